@@ -1,0 +1,6 @@
+/*
+ * Stand-in for the game's type d55 (not the real game): the members Works uses, with plain behaviour.
+ */
+public class d55
+{
+}
