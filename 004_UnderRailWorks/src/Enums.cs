@@ -70,6 +70,7 @@ namespace UnderRailWorks
         public const string Intimidation = "Intimidation";
         public const string Mercantile = "Mercantile";
     }
+#if false // also in Windows.cs, in the order of its Methods rows
     /// <summary>
     /// Members run from 0 to 11 in declared order; for example, Map is 7 and Container is 11.
     /// </summary>
@@ -78,23 +79,24 @@ namespace UnderRailWorks
         Inventory, CharacterSheet, CombatStats, Crafting, Notes, Oddities, Psi,
         Map, QuickInvoker, GameMenu, Barter, Container
     }
+#endif
 
     /// <summary>How an attack arrives.</summary>
-    public enum AttackKind { Melee, Ranged, Thrown }
+    public enum AttackKind { Melee, Ranged, Thrown, Move, Cast, Attack }
 
-    public enum LockKind { Mechanical, Electronic }
+    public enum LockKind { Lockpicking, Hacking }
 
     /// <summary>
     /// Other is 0, the value an unset field of this type holds.
     /// </summary>
-    public enum LayerKind { Other, Floor, Scenery, Body, Shadow, Marker, Shield, Outline }
+    public enum LayerKind { Other, Floor, Scenery, Character, Shadow, Marker, Shield, Outline }
 
     public enum MouseButton { Left, Right, Middle }
 
     /// <summary>
     /// Other is 0, so a default ObjectKind reads as Other.
     /// </summary>
-    public enum ObjectKind { Other, Door, Container, Switch }
+    public enum ObjectKind { Other, Door, Container, Switch, Machine, Fixture }
 
     /// <summary>
     /// Values run from 0 to 4 in declared order; Safeguards is 4.
@@ -175,7 +177,7 @@ namespace UnderRailWorks
     public enum HouseRoom { EntranceHall, LivingRoom, Kitchen }
 
     /// <summary>What is on a tile.</summary>
-    public enum TileKind { Nothing, Floor, Wall, Prop, Door }
+    public enum TileKind { Nothing, Floor, Wall, Prop, Door, Obstacle, Cabinet }
     public enum TileMarkStyle { Fill, Outline }
 
     public interface IPlayerScreens
@@ -211,12 +213,12 @@ namespace UnderRailWorks
     public enum ApplyResult
     {
         /// <summary>
-        /// Members run from 0 to 5 in order; Applied is 0.
+        /// Members run from 0 to 9 in order; Applied is 0.
         /// </summary>
-        Applied, WeakerThanExisting, AppliedAtMaxStacks, Refused, UnknownCode, NotACharacter
+        Applied, WeakerThanExisting, AppliedAtMaxStacks, Refused, UnknownCode, NotACharacter, Added, Strengthened, Refreshed, AlreadyThere
     }
 
-    public enum DisarmOutcome { Disarmed, Recovered, Failed, CriticalFailure }
+    public enum DisarmOutcome { Success, Improvised, Failure, CriticalFailure }
 
     /// <summary>
     /// Error is 0 and Debug is 3, in declared order.

@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using UnderRailWorks.Internal;
 
 namespace UnderRailWorks
 {

@@ -249,7 +249,7 @@ namespace UnderRailWorks
                 finally
                 {
                     ModScope.Current = before;
-                    if (t != 0L) Profiled(i, t);
+                    if (t != 0L) Profiled(list, i, t);
                 }
             }
 
@@ -261,14 +261,14 @@ namespace UnderRailWorks
 
         /// <summary>Start timing one handler run, for the profiler.</summary>
         internal long Starting() => Profiler.On ? Stopwatch.GetTimestamp() : 0L;
-        internal void Done(int i, long started)
+        internal void Done(T[] list, int i, long started)
         {
-            if (started != 0L) Profiled(i, started);
+            if (started != 0L) Profiled(list, i, started);
         }
-        void Profiled(int i, long started)
+        // The owner filed with the run's own array, so an Add or Remove during the run doesn't shift it.
+        void Profiled(T[] list, int i, long started)
         {
-            string[] o = owners;
-            Profiler.Add(i < o.Length ? o[i] : "?", name, Stopwatch.GetTimestamp() - started);
+            Profiler.Add(OwnerAt(list, i) ?? "?", name, Stopwatch.GetTimestamp() - started);
         }
 
         internal void Succeeded(T[] list, int i)
@@ -399,7 +399,7 @@ namespace UnderRailWorks
                 finally
                 {
                     ModScope.Current = before;
-                    Done(i, t);
+                    Done(list, i, t);
                 }
             }
         }

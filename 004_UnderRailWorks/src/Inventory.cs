@@ -10,6 +10,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Bag = dbi;
+using Content = coh;
+using GameCharacter = efk;
 
 namespace UnderRailWorks {
     /// <summary>A character's bag.</summary>

@@ -13,6 +13,8 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Ouroboros.Common.Data;
+using Content = coh;
+using ContentDefinition = bk3;
 
 namespace UnderRailWorks {
     /// <summary>One stack of an item: the game's <see cref="Content"/>, wrapped.</summary>

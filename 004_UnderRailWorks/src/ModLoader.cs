@@ -1354,6 +1354,7 @@ namespace UnderRailWorks {
                 // (string) entry logs no patches.
                 if (harmony == null && parameters.Length == 1 && parameters[0].ParameterType == typeof(WorksMod)) harmony = (Harmony)instance.Harmony;
                 mod.Loaded = true;
+                ModConfig.Register(mod, t.Assembly);
                 // GetPatchedMethods is called through reflection on whichever Harmony object the
                 // entry was given, and each patched method is listed as Type.Method.
                 string[] patched = harmony == null ? new string[0] : ((IEnumerable<MethodBase>)harmonyType.GetMethod("GetPatchedMethods", Type.EmptyTypes).Invoke(harmony, null)).Select(m => m.DeclaringType.Name + "." + m.Name).ToArray();
@@ -1435,6 +1436,8 @@ namespace UnderRailWorks {
                     onLoad.Invoke(null, p.Length == 1 ? new object[] { harmony } : new object[] { harmony, log });
                     IEnumerable<MethodBase> patched = (IEnumerable<MethodBase>)harmonyType.GetMethod("GetPatchedMethods", Type.EmptyTypes).Invoke(harmony, null);
                     mod.Loaded = true;
+                    // The DLL's [Config] types once, with its first entry point.
+                    if (entryPoints == 0) ModConfig.Register(mod, assembly);
                     UnderRailWorks.Internal.Log.Write("mods: loaded " + mod.Id + " " + mod.VersionText + " (" + Path.GetFileName(dll) + ", " + t.FullName + "), patched: " + string.Join(", ", patched.Select(m => m.DeclaringType.Name + "." + m.Name).ToArray()));
                     // Every OnLoad type in the DLL runs, and each one counts.
                     entryPoints++;

@@ -179,6 +179,20 @@ namespace UnderRailWorks
 			return ModIni.ParseInt(value, fallback, min, max);
 		}
 
+		/// <summary>A stored choice: the offered value it matches, ignoring case, in the offered spelling; anything else gives the fallback.</summary>
+		public static string ParseChoice(string value, string[] values, string fallback)
+		{
+			return value == null || values == null ? fallback : values.FirstOrDefault(v => string.Equals(v, value.Trim(), StringComparison.OrdinalIgnoreCase)) ?? fallback;
+		}
+
+		/// <summary>A stored number with decimals, kept between min and max; anything that isn't one gives the fallback.</summary>
+		public static double ParseDouble(string value, double fallback, double min, double max)
+		{
+			double v;
+			return value != null && double.TryParse(value.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v)
+				? Math.Max(min, Math.Min(max, v)) : fallback;
+		}
+
 		/// <summary>A number, kept between <paramref name="min"/> and <paramref name="max"/>.</summary>
 		public int Int(string key, int fallback, int min, int max)
 		{

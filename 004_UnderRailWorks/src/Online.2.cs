@@ -179,7 +179,7 @@ namespace UnderRailWorks
 				if (at >= 0 && at + 1 < args.Length) { launchLobby = args[at + 1]; Internal.Log.Write("online: started for lobby " + launchLobby); }
 			}
 			// Once we are on the main menu with no game running.
-			if (launchLobby != null && Hud.Current == null && Internal.UiPopups.Screen() is Screens.MainMenuScreen
+			if (launchLobby != null && Hud.Current == null && Internal.UiPopups.Screen() is a8k
 				&& Available && InviteAccepted.Any)
 			{
 				var l = new OnlineLobby { Lobby = launchLobby };

@@ -292,7 +292,7 @@ namespace UnderRailWorks {
             try { batch.End(); } catch { /* not begun */ }
             hook.Failed(all, h, ex); // another still draws
           }
-          finally { hook.Done(h, token); }
+          finally { hook.Done(all, h, token); }
           // A false return or an exception leaves input as it was, so the next handler reads the
           // same image and redraws the same output. Example: with three handlers where the second
           // returns false, the third reads the first's result.

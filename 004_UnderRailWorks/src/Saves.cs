@@ -841,7 +841,7 @@ namespace UnderRailWorks
 
             // Makes Tick announce the loaded zone once the zone and player exist.
             zonePending = true;
-            WorksPatches.Check("when a save was loaded");
+            WorksPatches.Check("when a save was loaded", null);
             var started = new GameStart { IsNew = false, Save = loadingSave };
             if (GameEvents.GameLoaded.Any) GameEvents.GameLoaded.Run(h => h(started));
             if (GameEvents.GameStarted.Any) GameEvents.GameStarted.Run(h => h(started));

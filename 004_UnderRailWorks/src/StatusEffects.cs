@@ -31,7 +31,7 @@ namespace UnderRailWorks
                 public string Name { get { return Game.ah() ?? Game.y8(); } }
 
                 /// <summary>How intense it is.</summary>
-                public int Stacks { get { return Game.t(); } set { UnderRailWorks.Internal.StatusEdit.SetStacks(Game, owner, value); } }
+                public int Stacks { get { return Game.t(); } set { UnderRailWorks.StatusEdit.SetStacks(Game, owner, value); } }
 
                 /// <summary>The most intense it can get.</summary>
                 public int MaxStacks { get { return Game.y(); } }
@@ -52,7 +52,7 @@ namespace UnderRailWorks
                 public bool Permanent { get { return Game.q() == 0; } }
 
                 /// <summary>Takes it off now.</summary>
-                public void Remove() { UnderRailWorks.Internal.StatusEdit.Remove(Game, owner); }
+                public void Remove() { UnderRailWorks.StatusEdit.Remove(Game, owner); }
                 /// <summary>
                 /// A two-stack effect with 2.5 turns left prints its name, then x2, then (3),
                 /// because turns round up. A permanent one-stack effect prints the name alone.

@@ -13,6 +13,7 @@ using System.Reflection;
 
 namespace UnderRailWorks
 {
+#if false // also in Cancellable.cs, which derives Cancellable
         /// <summary>Raised when the player starts talking to a merchant.</summary>
         public sealed class TradeStart
         {
@@ -21,6 +22,7 @@ namespace UnderRailWorks
                 /// <summary>The merchant.</summary>
                 public Character Merchant { get; internal set; }
         }
+#endif
 
         /// <summary>Raised when the barter window opens on a merchant.</summary>
         public sealed class TradeOpened

@@ -13,6 +13,10 @@ namespace UnderRailWorks {
 		private readonly mv view;
 		private mv View { get { return view; } }
 
+		internal UiWorldView(mv view) : base(view) {
+			this.view = view;
+		}
+
 		/// <summary>Where the view is pointed, in world coordinates (x and y).</summary>
 		public Vector2 Center {
 			get {

@@ -39,6 +39,7 @@ namespace UnderRailWorks
                 Container,
         }
 
+#if false // also in Hud.cs (OpenWindow, with StaysOpen) and WindowOpen.cs
         /// <summary>One window currently on screen.</summary>
         public sealed class OpenWindow
         {
@@ -64,6 +65,7 @@ namespace UnderRailWorks
                 /// <summary>The window that just opened.</summary>
                 public OpenWindow Window { get; internal set; }
         }
+#endif
 
         /// <summary>Raised when a part is added to the HUD.</summary>
         public sealed class HudPartAdd
@@ -81,7 +83,7 @@ namespace UnderRailWorks
                 static readonly string[,] Methods = new string[,]
                 {
                           { "alv", "alw" },
-                          { "al3", null },
+                          { "al3", "alu" },
                           { "al4", "al5" },
                           { "al6", "al7" },
                           { "alx", "aly" },

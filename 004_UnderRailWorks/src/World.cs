@@ -486,8 +486,8 @@ namespace UnderRailWorks
         /// <param name="hostile">whether to attack enemies</param>
         /// <returns>the character, once it exists</returns>
         internal static Character Spawn(string blueprint, int x, int y, bool hostile) {
-            // hostile maps to Side.Enemy, anything else to Side.Neutral.
-            return Spawn(blueprint, x, y, hostile ? Side.Enemy : Side.Neutral);
+            // hostile maps to Side.Hostile, anything else to Side.Neutral.
+            return Spawn(blueprint, x, y, hostile ? Side.Hostile : Side.Neutral);
         }
 
         /// <summary>Put a character where the player is, in their room</summary>
@@ -495,7 +495,7 @@ namespace UnderRailWorks
         /// <param name="x">positon - north</param>
         /// <param name="y">positon - east</param>
         /// <param name="side">Which side it stands on - Neutral fights nobody, Ally fights what
-        /// the player fights, Enemy what stands against the player.</param>
+        /// the player fights, Hostile what stands against the player.</param>
         /// <returns>the character, once it exists</returns>
         public static Character Spawn(string blueprint, int x, int y, Side side) {
             Character p = Player;

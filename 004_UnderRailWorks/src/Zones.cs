@@ -174,7 +174,7 @@ namespace UnderRailWorks
                 // at 11.2 s travels, provided the zone also loaded more than a second earlier.
                 if ((DateTime.UtcNow - made).TotalSeconds < 1) return;
                 World.Travel(toZone, toWaypoint);
-            });
+            }, null);
             AreaTrigger old = null;
             lock (edge)
             {

@@ -92,7 +92,7 @@ namespace UnderRailWorks
         }
 
         // #Playing,#Combat: switched off, no other member's skills count as yours.
-        public static bool TriggersCountMembers { get { return RuleHolds[(int)PartyRule.Triggers].On; } }
+        public static bool TriggersCountMembers { get { return RuleHolds[(int)PartyRule.TriggersCountMembers].On; } }
 
         // #Playing,#Combat: which side's skill tripped the rule whose gate is being asked
         // about.
@@ -103,9 +103,9 @@ namespace UnderRailWorks
         /// </summary>
         public static Character TriggeringCharacter { get; internal set; }
         // "I'm with my team": when it's off, a faction piece counts for you alone.
-        public static bool FactionArmorCountsAnyMember { get { return !armorAlone && RuleHolds[(int)PartyRule.FactionArmor].On; } }
-        public static bool ReactionsCountMembers { get { return RuleHolds[(int)PartyRule.Reactions].On; } }
-        public static bool TrapsCountMembers { get { return RuleHolds[(int)PartyRule.Traps].On; } }
+        public static bool FactionArmorCountsAnyMember { get { return !armorAlone && RuleHolds[(int)PartyRule.FactionArmorCountsAnyMember].On; } }
+        public static bool ReactionsCountMembers { get { return RuleHolds[(int)PartyRule.ReactionsCountMembers].On; } }
+        public static bool TrapsCountMembers { get { return RuleHolds[(int)PartyRule.TrapsCountMembers].On; } }
         public static bool Safeguards { get { return RuleHolds[(int)PartyRule.Safeguards].On; } }
 
         /// <summary>

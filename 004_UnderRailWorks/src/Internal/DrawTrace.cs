@@ -9,7 +9,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Harmony;
+using HarmonyLib;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 

@@ -494,8 +494,9 @@ namespace UnderRailWorks.Internal
                     MethodInfo register = pluginInfo.GetMethod("Register");
                     foreach (string typeName in f.Types)
                     {
-                        // Passing true makes a missing class throw rather than return null.
-                        Type type = assembly.GetType(typeName, true);
+                        // Passing true makes a missing class throw rather than return null; Cecil's
+                        // nested name Outer/Inner is Outer+Inner to reflection.
+                        Type type = assembly.GetType(typeName.Replace('/', '+'), true);
                         // Passing true also allows a non-public constructor; each plugin is
                         // registered with its file before its Load runs.
                         object plugin = Activator.CreateInstance(type, true);

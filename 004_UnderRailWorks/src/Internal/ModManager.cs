@@ -152,7 +152,7 @@ internal static class ModManager
       height = window.Height;
       // Drops every reference the screen holds so the next Open starts fresh. ModIcons.Release
       // frees the icon textures, which is why DrawRow and DrawIcon check IsDisposed.
-      window.Closed.Add(null, delegate(WindowClose e)
+      window.Closed.Add((string)null, delegate(WindowClose e)
       {
          window = null;
          list = null;
@@ -225,7 +225,7 @@ internal static class ModManager
       list.DrawRow = DrawRow;
       list.Separators = true;
       Ui.Add(window, list.View, gap, top0);
-      list.Selected.Add(null, delegate(ListSelect e)
+      list.Selected.Add((string)null, delegate(ListSelect e)
       {
          // Indices outside shown are ignored; a valid index becomes the selection and redraws the
          // details.
@@ -301,7 +301,7 @@ internal static class ModManager
       details = Ui.List(pw, bottomY - Ui.S(6) - detailsY, 0);
       Ui.Add(window, details.View, px, detailsY);
       // The details are for reading, not for picking
-      details.Selected.Add(null, delegate(ListSelect e) { e.List.Selection = -1; });
+      details.Selected.Add((string)null, delegate(ListSelect e) { e.List.Selection = -1; });
 
       // Ahead of the first DrawRow: the icon sizes are asked for before the first frame's draw
       ModIcons.Want(rowIconPixels, iconPixels);
@@ -532,7 +532,7 @@ internal static class ModManager
          KeyValuePair<string, string> hasUpdate;
          if (Updates.Available.TryGetValue(m.Id, out hasUpdate))
          {
-            put("Update: " + hasUpdate.Key + " is out (this is " + m.Version + "): " + hasUpdate.Value, Good);
+            put("Update: " + hasUpdate.Key + " is out (this is " + m.VersionText + "): " + hasUpdate.Value, Good);
          }
 
          if (m.Loaded)

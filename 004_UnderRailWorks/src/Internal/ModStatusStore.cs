@@ -212,6 +212,9 @@ namespace UnderRailWorks.Internal
 
         internal static void Install(Harmony harmony)
         {
+            // Nothing of the game's to patch: Saves strips, records, puts back and restores these
+            // around the game's own saving and loading, and Use hears the turns through
+            // StatusEffects.Ticked once a mod adds a status.
         }
     }
 }

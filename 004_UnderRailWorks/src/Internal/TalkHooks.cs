@@ -364,7 +364,7 @@ namespace UnderRailWorks.Internal
                 // earlier handlers' edits stay; Done runs for every handler either way.
                 try { handlers[i](label); hook.Succeeded(handlers, i); }
                 catch (Exception e) { label.Text = before; hook.Failed(handlers, i, e); }
-                finally { hook.Done(i, started); }
+                finally { hook.Done(handlers, i, started); }
             }
             // Written back through ref, so the row is built with the relabelled text.
             __1 = label.Text;

@@ -322,6 +322,18 @@ namespace UnderRailWorks.Internal {
         static readonly FieldInfo SizeW = typeof(esj).GetField("c");
         static readonly FieldInfo SizeH = typeof(esj).GetField("d");
         static readonly ConditionalWeakTable<bg1, Background> backgrounds = new ConditionalWeakTable<bg1, Background>();
+        /// <summary>The rectangle a recorded background is drawn in: the whole window when it was
+        /// stretched over it, and with BackgroundFit the whole art as large as fits, centred and
+        /// never stretched. A 1600x900 art in a 1280x1024 rect is drawn 1280x720 at y 152.</summary>
+        public static void BackgroundDraw(ref Rectangle r, bg1 background) {
+            Background b;
+            if (!backgrounds.TryGetValue(background, out b)) return;
+            if (b.Full) r = ScreenRect();
+            if (b.ArtW == 0) return;
+            float k = Math.Min((float)r.Width / b.ArtW, (float)r.Height / b.ArtH);
+            int w = (int)Math.Round(b.ArtW * k), h = (int)Math.Round(b.ArtH * k);
+            r = new Rectangle(r.X + (r.Width - w) / 2, r.Y + (r.Height - h) / 2, w, h);
+        }
         static readonly FieldInfo BgResource = typeof(bg1).GetField("b");
         static readonly FieldInfo BgCrop = typeof(bg1).GetField("d");
         static readonly PropertyInfo LocationProp = typeof(euz).GetProperty("Location");

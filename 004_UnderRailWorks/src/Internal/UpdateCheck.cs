@@ -163,7 +163,7 @@ namespace UnderRailWorks.Internal {
 							continue;
 						}
 						modId = "UnderRailWorks";
-						installed = "0.0.1";
+						installed = FixVersion.Shown;
 					}
 					else {
 						Version installedVersion = want.Value.Version;

@@ -1,6 +1,9 @@
 /*
- * Stand-in for the game's type abx (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type abx (not the real game): where the save/load screen was opened
+ * from; the default value is the main menu.
  */
-public class abx
+public enum abx
 {
+    MainMenu,
+    InGame
 }

@@ -1,6 +1,15 @@
 /*
- * Stand-in for the game's type acv (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type acv (not the real game): the GOG Galaxy reporter's interface
+ * (started, start, tick, shut down, reset, set/clear achievement, increment stat).
  */
-public class acv
+public interface acv
 {
+    bool su();
+    bool sv();
+    void sw();
+    void sx();
+    bool sy(bool achievements);
+    bool sz(string achievement);
+    bool s0(string achievement);
+    bool s1(string stat);
 }

@@ -1,6 +1,7 @@
 /*
- * Stand-in for the game's type bg3 (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type bg3 (not the real game): a worked-out hit chance (a, 0 to 1).
  */
 public class bg3
 {
+    public double a;
 }

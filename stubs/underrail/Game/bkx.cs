@@ -1,6 +1,7 @@
 /*
- * Stand-in for the game's type bkx (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type bkx (not the real game): a view of the world that layers are
+ * drawn for (the world view a7m is one).
  */
-public class bkx
+public interface bkx
 {
 }

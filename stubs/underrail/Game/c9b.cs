@@ -1,6 +1,8 @@
 /*
- * Stand-in for the game's type c9b (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type c9b (not the real game): how an attempt on a lock came out.
  */
-public class c9b
+public enum c9b
 {
+    Failed,
+    Success,
 }

@@ -1,6 +1,20 @@
 /*
- * Stand-in for the game's type cao (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type cao (not the real game): a control that can be clicked and ticked:
+ * whether it is ticked ae(), h(bool) to tick it, and c(handler) to be told of clicks.
  */
-public class cao
+using System;
+
+public class cao : euz
 {
+    private bool ticked;
+    private EventHandler<b25> clicked;
+
+    /// <summary>Whether the control is ticked.</summary>
+    public bool ae() { return ticked; }
+
+    /// <summary>Ticks or unticks the control.</summary>
+    public void h(bool value) { ticked = value; }
+
+    /// <summary>Adds a handler told of every click.</summary>
+    public void c(EventHandler<b25> handler) { clicked += handler; }
 }

@@ -1,6 +1,6 @@
 /*
- * Stand-in for the game's type cm3 (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type cm3 (not the real game): builds formatted text from game text.
  */
-public class cm3
+public static class cm3
 {
 }

@@ -1,6 +1,7 @@
 /*
- * Stand-in for the game's type cnb (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type cnb (not the real game): a door's aspect; its open state is the
+ * on/off state it inherits.
  */
-public class cnb
+public class cnb : b0e
 {
 }

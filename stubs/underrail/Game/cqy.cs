@@ -1,6 +1,64 @@
 /*
- * Stand-in for the game's type cqy (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type cqy (not the real game): an item cell, a control holding one item
+ * stack, named after its slot. It is both the place an item is dragged from and dropped on. The
+ * look fields (d, e, h, i, r, u) are the ones Works copies from the gear style by name.
  */
-public class cqy
+using System;
+using Microsoft.Xna.Framework;
+
+public class cqy : euz, ebk
 {
+    object d, e, h, i, r;
+    bool u;
+    Color background;
+    string group;
+    string slot;
+    internal coh item;
+
+    /// <summary>The item in the cell; null when empty.</summary>
+    public coh x6()
+    {
+        return item;
+    }
+
+    /// <summary>The slot's name.</summary>
+    public string bk()
+    {
+        return slot;
+    }
+
+    /// <summary>Where a drag from this cell starts.</summary>
+    public virtual ebk yh()
+    {
+        return this;
+    }
+
+    /// <summary>Where a drop on this cell lands.</summary>
+    public virtual ebk anr()
+    {
+        return this;
+    }
+
+    /// <summary>Whether the cell takes this item.</summary>
+    public virtual bool anq(coh candidate)
+    {
+        return candidate != null;
+    }
+
+    /// <summary>The cell's background colour.</summary>
+    public void a(Color color)
+    {
+        background = color;
+    }
+
+    /// <summary>The group of cells this one belongs to.</summary>
+    public void x9(string name)
+    {
+        group = name;
+    }
+
+    /// <summary>The confirm of a stack split started on this cell.</summary>
+    protected void a(object sender, EventArgs args)
+    {
+    }
 }

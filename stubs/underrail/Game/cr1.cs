@@ -1,6 +1,7 @@
 /*
- * Stand-in for the game's type cr1 (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type cr1 (not the real game): the quality of a crafted item.
  */
-public class cr1
+public enum cr1
 {
+    Common,
 }

@@ -1,6 +1,33 @@
 /*
- * Stand-in for the game's type d4n (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type d4n (not the real game): one fighter's record in a battle, its
+ * action and movement points for the turn.
  */
 public class d4n
 {
+    // What a turn starts with.
+    const double TurnActionPoints = 50;
+    const double TurnMovementPoints = 0;
+
+    public crp e;
+    public amc b;
+    public double c;
+    public double d;
+
+    public d4n(crp manager, amc fighter)
+    {
+        e = manager;
+        b = fighter;
+    }
+
+    /// <summary>Gives the fighter the points a turn starts with.</summary>
+    public void a()
+    {
+        c = TurnActionPoints;
+        d = TurnMovementPoints;
+    }
+
+    /// <summary>Ends this fighter's turn.</summary>
+    public void f()
+    {
+    }
 }

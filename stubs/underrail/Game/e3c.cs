@@ -1,6 +1,10 @@
 /*
- * Stand-in for the game's type e3c (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type e3c (not the real game): a quest's state in the quest log:
+ * a active, b completed, c failed.
  */
-public class e3c
+public enum e3c
 {
+    a,
+    b,
+    c,
 }

@@ -1,6 +1,7 @@
 /*
- * Stand-in for the game's type el7 (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type el7 (not the real game): an NPC's behaviour, the tree its AI
+ * decisions are read from.
  */
-public class el7
+public interface el7
 {
 }

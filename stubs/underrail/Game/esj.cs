@@ -1,6 +1,15 @@
 /*
- * Stand-in for the game's type esj (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type esj (not the real game): a size in whole pixels or tiles,
+ * width c and height d (Works reads both fields by name).
  */
-public class esj
+public struct esj
 {
+    public int c;
+    public int d;
+
+    public esj(int width, int height)
+    {
+        c = width;
+        d = height;
+    }
 }

@@ -1,6 +1,10 @@
 /*
- * Stand-in for the game's type evh (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type evh (not the real game): the inventory window, over a character's
+ * sheet.
  */
-public class evh
+public class evh : euz
 {
+    private readonly au2 sheet;
+
+    public evh(au2 sheet) { this.sheet = sheet; }
 }

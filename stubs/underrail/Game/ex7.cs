@@ -1,6 +1,10 @@
 /*
- * Stand-in for the game's type ex7 (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type ex7 (not the real game): the quest controller as the game state
+ * hands it out: start, complete and fail a quest by id.
  */
-public class ex7
+public interface ex7
 {
+    bool atb(string id, bool announce);
+    void atc(string id, bool announce);
+    void atd(string id, bool announce);
 }

@@ -1,6 +1,8 @@
 /*
- * Stand-in for the game's type eyp (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type eyp (not the real game): what a message box calls back with the
+ * tag of the button the player pressed.
  */
-public class eyp
+public interface eyp
 {
+    void g0(string tag);
 }

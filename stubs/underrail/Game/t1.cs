@@ -1,6 +1,7 @@
 /*
- * Stand-in for the game's type t1 (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type t1 (not the real game): the options dialog. Only its place among
+ * the controls is given so far; the members Works reaches by reflection are still to come.
  */
-public class t1
+public class t1 : euz
 {
 }

@@ -1,0 +1,13 @@
+/*
+ * Stand-in for the game's Firearm (not the real game): a gun stack, which holds the rounds
+ * loaded in its magazine.
+ */
+using System.Collections.Generic;
+
+public class Firearm : coh
+{
+    public Firearm(bk3 definition) : base(definition) { }
+
+    /// <summary>The rounds loaded.</summary>
+    public List<coh> Ammunition { get; } = new List<coh>();
+}

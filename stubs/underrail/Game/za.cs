@@ -1,0 +1,26 @@
+/*
+ * Stand-in for the game's type za (not the real game): a song's data: id, name, file, volume,
+ * sound kind and how it takes over from the song playing.
+ */
+public class za
+{
+    private string id;
+    private string name;
+    private string file;
+    private float volume = 1f;
+    private b1g kind;
+    private bbs takeOver;
+
+    public void b(string value) { id = value; }
+
+    public void c(string value) { name = value; }
+
+    /// <summary>Points the song at a file.</summary>
+    public void d(string value) { file = value; }
+
+    public void a(float value) { volume = value; }
+
+    public void a(b1g value) { kind = value; }
+
+    public void a(bbs value) { takeOver = value; }
+}

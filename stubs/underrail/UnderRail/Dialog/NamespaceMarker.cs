@@ -1,0 +1,11 @@
+/*
+ * Stand-in for the game (not the real game): the namespace UnderRail.Dialog, which Works' files import
+ * with a using directive but take no type from. A namespace exists only through a type, so it
+ * holds this empty one.
+ */
+namespace UnderRail.Dialog
+{
+    internal static class NamespaceMarker
+    {
+    }
+}
