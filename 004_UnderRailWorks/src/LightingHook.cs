@@ -230,7 +230,7 @@ namespace UnderRailWorks
                 // 0.
                 try { strength *= MathHelper.Clamp(requested[i](), 0f, 1f); requests.Succeeded(requested, i); }
                 catch (Exception ex) { requests.Failed(requested, i, ex); }
-                finally { requests.Done(i, at); }
+                finally { requests.Done(requested, i, at); }
             }
             // Qualified because the local of the same name hides the static field.
             Lights.strength = strength;
@@ -262,7 +262,7 @@ namespace UnderRailWorks
                 long at = hook.Starting();
                 try { methods[i](light2); hook.Succeeded(methods, i); }
                 catch (Exception ex) { hook.Failed(methods, i, ex); }
-                finally { hook.Done(i, at); }
+                finally { hook.Done(methods, i, at); }
             }
             light = light2.Color;
             // Cleared so the shared args object does not keep the last thing reachable between

@@ -1413,9 +1413,9 @@ namespace UnderRailWorks {
                         ModConfig.Register(mod, assembly);
                         // Patches are listed from the instance's Harmony after Load, once Load's
                         // patches are in.
-                        string[] patched = ((IEnumerable<MethodBase>)instance.Harmony.GetPatchedMethods()).Select(m => m.DeclaringType.Name + "." + m.Name).ToArray();
+                        string[] patchedNames = ((IEnumerable<MethodBase>)instance.Harmony.GetPatchedMethods()).Select(m => m.DeclaringType.Name + "." + m.Name).ToArray();
                         UnderRailWorks.Internal.Log.Write("mods: loaded " + mod.Id + " " + mod.VersionText + " (" + Path.GetFileName(dll) + ", " + t.FullName + ")"
-                            + (patched.Length > 0 ? ", patched: " + string.Join(", ", patched) : string.Empty));
+                            + (patchedNames.Length > 0 ? ", patched: " + string.Join(", ", patchedNames) : string.Empty));
                         entryPoints++;
                         // continue keeps a WorksMod type from also being tried as an OnLoad
                         // holder.

@@ -70,7 +70,7 @@ namespace UnderRailWorks
         internal static bool Offset(out Vector2 target)
         {
             target = Vector2.Zero;
-            var view = WorldDrawHooks.Drawing as euz;
+            var view = (object)WorldDrawHooks.Drawing as euz;
             if (view == null) return false;
             var at = (Point)WorldDrawHooks.LocationProp.GetValue(view, null);
             target = new Vector2(-at.X, -at.Y) * UiScaleFix.Scale;

@@ -151,11 +151,13 @@ namespace UnderRailWorks.Internal
         }
 
         /// <summary>
-        /// In place of the outline builder's adding of its layer to the creature's set.
+        /// In place of the outline builder's adding of its layer to the creature's set: the set
+        /// gets it, and Outlines notes the set as outlined.
         /// </summary>
         public static void Add(bym set, a2f layer)
         {
             set.a(layer);
+            Outlines.Outlined(set, layer);
         }
 
         /// <summary>
