@@ -2,14 +2,14 @@
  * Stand-in for the game (not the real game): the part of a character's sheet (efk) that holds its
  * name, bag, gear and bonus list (the field z, read by reflection) with the rebuild (bl), under the
  * game's names and the readable ones Works' Inventory uses. A separate base because efk also has
- * a method z().
+ * a method z(). The sheet kinds derive from efk: au2 (a sheet like the player's), Player, e3q.
  */
 using System.Collections.Generic;
 using System.Linq;
 using System;
 using TimelapseVertigo.Rules.Characters;
 
-public abstract class EfkSheet : au2
+public abstract class EfkSheet
 {
     /// <summary>How many quick slots the gear has.</summary>
     protected const int QuickSlots = 4;

@@ -1,10 +1,10 @@
 /*
- * Stand-in for the game's Firearm (not the real game): a gun stack, which holds the rounds
+ * Stand-in for the game's Firearm (not the real game): a gun stack (a weapon, cd1), which holds the rounds
  * loaded in its magazine.
  */
 using System.Collections.Generic;
 
-public class Firearm : coh
+public class Firearm : cd1
 {
     public Firearm(bk3 definition) : base(definition) { }
 

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
-public class a7m : dnn
+public class a7m : dnn, bkx
 {
     static RasterizerState aq = new RasterizerState { ScissorTestEnable = true };
 

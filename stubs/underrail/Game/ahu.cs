@@ -1,6 +1,19 @@
 /*
- * Stand-in for the game's type ahu (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type ahu (not the real game): the crafting panel of one blueprint (b):
+ * its component slots are its child controls, and i() crafts from what is in them.
  */
-public class ahu
+using System.Collections.Generic;
+using System.Linq;
+
+public class ahu : euz
 {
+    private readonly cwp b;
+    private readonly efk crafter;
+
+    public ahu(cwp blueprint, efk crafter)
+    {
+        b = blueprint;
+        this.crafter = crafter;
+    }
+
 }

@@ -35,11 +35,15 @@ public class amc : Ouroboros.Common.Aspects.Aspect<c5x>
     /// <summary>Gives the creature experience, for a reason shown in the log.</summary>
     public void a(int amount, string reason)
     {
+        var sheet = aa() as e3q;
+        if (sheet != null) sheet.c(amount);
     }
 
     /// <summary>Kills the creature; the blow is null for a scripted death.</summary>
     public void a(cwt blow, bool quiet)
     {
+        var sheet = aa();
+        if (sheet != null && !sheet.p()) sheet.a(blow, null, quiet);
     }
 
     /// <summary>The creature looks for traps on these tiles.</summary>

@@ -1,6 +1,66 @@
 /*
- * Stand-in for the game's type aud (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type aud (not the real game): an area of a zone: its name and size in
+ * tiles, its tiles, the entities in it and its triggers.
  */
+using System;
+using System.Collections.Generic;
+
 public class aud
 {
+    private readonly c1a zone;
+    private readonly ak1[,] tiles;
+    private readonly List<b0b> entities = new List<b0b>();
+    private readonly List<ya> triggers = new List<ya>();
+
+    public aud(c1a zone, string name, int width, int height)
+    {
+        this.zone = zone;
+        Name = name;
+        Size = new esj(width, height);
+        tiles = new ak1[width, height];
+    }
+
+    /// <summary>The area's name.</summary>
+    public string Name { get; set; }
+
+    /// <summary>The size in tiles.</summary>
+    public esj Size { get; private set; }
+
+    /// <summary>The zone the area is part of.</summary>
+    public c1a i() { return zone; }
+
+    /// <summary>The entities in the area.</summary>
+    public List<b0b> d() { return entities; }
+
+    /// <summary>The area's triggers.</summary>
+    public List<ya> j() { return triggers; }
+
+    /// <summary>The tile at (x, y); null off the map.</summary>
+    public ak1 b(int x, int y)
+    {
+        if (x < 0 || y < 0 || x >= Size.c || y >= Size.d) return null;
+        return tiles[x, y];
+    }
+
+    /// <summary>The entity with that id, or null.</summary>
+    public b0b a(Guid id)
+    {
+        return entities.Find(e => e.qe() == id);
+    }
+
+    /// <summary>Takes an entity in: it stands in this area, on the tile under it.</summary>
+    public void a(b0b entity)
+    {
+        if (!entities.Contains(entity)) entities.Add(entity);
+        entity.a(this);
+    }
+
+    /// <summary>Starts the area: each entity in it starts.</summary>
+    public void bc(bool withArea)
+    {
+        foreach (var entity in entities.ToArray())
+        {
+            entity.bc(withArea);
+        }
+    }
 }

@@ -1,6 +1,115 @@
 /*
- * Stand-in for the game's type b6d (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type b6d (not the real game): the audio bank, the game's dd7 service:
+ * its songs by id (m_e) and in a list (m_f), its sounds by id (g), and the sounds started from it,
+ * each known by a guid with its state and volume. c() builds the song table from the list.
+ * Sounds are not heard; the song playing is SFML's Music over the song's file (Works' patcher
+ * sends those calls to FixMusic).
  */
-public class b6d
+using System;
+using System.Collections.Generic;
+using Microsoft.Xna.Framework.Audio;
+using SFML.Audio;
+
+public class b6d : dd7
 {
+    private sealed class Playing
+    {
+        public SoundState State = SoundState.Playing;
+        public float Volume;
+    }
+
+    private readonly Dictionary<string, abr> m_e = new Dictionary<string, abr>(StringComparer.OrdinalIgnoreCase);
+    private readonly List<abr> m_f = new List<abr>();
+    private readonly Dictionary<string, d6c> g = new Dictionary<string, d6c>();
+    private readonly Dictionary<Guid, Playing> sounds = new Dictionary<Guid, Playing>();
+    private abr song;
+    private Music music;
+    private float musicVolume = 1f;
+
+    /// <summary>Builds the song table from the song list, each song under its id.</summary>
+    private void c()
+    {
+        m_e.Clear();
+        foreach (var s in m_f) m_e[s.d().a()] = s;
+    }
+
+    /// <summary>Starts a sound; Guid.Empty when the bank has no sound of that id.</summary>
+    public Guid aeb(string id, float volume, b1g kind, bool loop)
+    {
+        if (id == null || !g.ContainsKey(id)) return Guid.Empty;
+        var guid = Guid.NewGuid();
+        sounds[guid] = new Playing { Volume = volume };
+        return guid;
+    }
+
+    public SoundState aec(Guid sound)
+    {
+        Playing p;
+        return sounds.TryGetValue(sound, out p) ? p.State : SoundState.Stopped;
+    }
+
+    public bool ad7(Guid sound, bool fade)
+    {
+        return sounds.Remove(sound);
+    }
+
+    public bool ad8(Guid sound)
+    {
+        Playing p;
+        if (!sounds.TryGetValue(sound, out p) || p.State != SoundState.Playing) return false;
+        p.State = SoundState.Paused;
+        return true;
+    }
+
+    public bool ad9(Guid sound)
+    {
+        Playing p;
+        if (!sounds.TryGetValue(sound, out p) || p.State != SoundState.Paused) return false;
+        p.State = SoundState.Playing;
+        return true;
+    }
+
+    public void aea(Guid sound, float volume)
+    {
+        Playing p;
+        if (sounds.TryGetValue(sound, out p)) p.Volume = volume;
+    }
+
+    public float aed(Guid sound)
+    {
+        Playing p;
+        return sounds.TryGetValue(sound, out p) && p.State == SoundState.Playing ? p.Volume : 0f;
+    }
+
+    /// <summary>Plays the song of that id (an unknown id stops the music).</summary>
+    public void ad3(string id, float volume, b1g kind, bbs? takeOver)
+    {
+        abr found;
+        song = id != null && m_e.TryGetValue(id, out found) ? found : null;
+        if (music != null)
+        {
+            music.Stop();
+            music.Dispose();
+            music = null;
+        }
+        if (song == null || song.d().e() == null) return;
+        music = new Music(song.d().e());
+        music.Loop = true;
+        music.Volume = volume * song.d().f() * musicVolume * 100f;
+        music.Pitch = 1f;
+        music.Play();
+    }
+
+    /// <summary>Each frame: a song that stopped by itself starts again.</summary>
+    public void aef()
+    {
+        if (music != null && music.Status == SoundStatus.Stopped) music.Play();
+    }
+
+    /// <summary>The music volume setting (0 to 1), applied to the song playing.</summary>
+    public void aeg(float volume)
+    {
+        musicVolume = volume;
+        if (music != null) music.Volume = volume * (song == null ? 1f : song.d().f()) * 100f;
+    }
 }

@@ -1,6 +1,16 @@
 /*
- * Stand-in for the game's type bad (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type bad (not the real game): an order the player gives (walk, attack,
+ * talk, use...); a() is what it is given on (a tile, an entity) or null.
  */
-public class bad
+public abstract class bad
 {
+    private readonly object argument;
+
+    protected bad(object argument)
+    {
+        this.argument = argument;
+    }
+
+    /// <summary>What the order is given on, or null.</summary>
+    public object a() { return argument; }
 }

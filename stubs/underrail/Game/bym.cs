@@ -1,12 +1,18 @@
 /*
  * Stand-in for the game's type bym (not the real game): the set of layers an entity is drawn
- * with.
+ * with: the entity (b) and whether the set draws in the second mode (f).
  */
 using System.Collections.Generic;
 
 public class bym
 {
     readonly List<a2f> layers = new List<a2f>();
+
+    /// <summary>The entity the set draws.</summary>
+    public b0b b;
+
+    /// <summary>Whether the set draws in the second draw mode.</summary>
+    public bool f;
 
     /// <summary>Adds a layer to the set.</summary>
     public void a(a2f layer)

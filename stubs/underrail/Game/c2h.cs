@@ -8,7 +8,7 @@ public static class c2h
 {
     const int LevelCap = 30;
 
-    /// <summary>Experience needed to reach the level after <paramref name="level"/>.</summary>
+    /// <summary>Experience needed to reach <paramref name="level"/>.</summary>
     public static int a(int level, ExperienceSystem system, int intelligence)
     {
         int need = system == ExperienceSystem.Classic ? level * 1000 : level * 10;
@@ -21,10 +21,11 @@ public static class c2h
         return LevelCap;
     }
 
-    /// <summary>Whether the character may gain a level now.</summary>
+    /// <summary>Whether the character may gain a level now: below the cap, with the experience the next level needs.</summary>
     public static bool a(e3q character)
     {
-        return character != null;
+        return character != null && character.q() < LevelCap
+            && character.i() >= a(character.q() + 1, character.e(), character.BaseAbilities.Get<av8>().f());
     }
 
     /// <summary>The bonus factor an ability score gives, 0.05 per point over 5.</summary>

@@ -1,8 +1,10 @@
 /*
- * Stand-in for the game's type c7 (not the real game): the step of a throw's sequence where the
- * thrown thing lands on an entity.
+ * Stand-in for the game's type c7 (not the real game): the step of a throw's sequence (an action,
+ * auv) where the thrown thing lands on an entity; run, it lands and is done.
  */
-public class c7
+using System;
+
+public class c7 : auv
 {
     readonly b0b target;
     bool landed;
@@ -10,6 +12,13 @@ public class c7
     public c7(b0b target)
     {
         this.target = target;
+    }
+
+    /// <summary>Lands the thrown thing, once.</summary>
+    public override dc4 n(TimeSpan elapsed, TimeSpan total)
+    {
+        if (!landed) a();
+        return dc4.Success;
     }
 
     /// <summary>The thrown thing lands.</summary>

@@ -1,7 +1,8 @@
 /*
- * Stand-in for the game's type cd1 (not the real game): a weapon an attack is made with. Works
- * only names the type when it sorts an attack builder's arguments.
+ * Stand-in for the game's type cd1 (not the real game): a weapon, a stack of an item an attack is
+ * made with (Firearm is one).
  */
-public class cd1
+public class cd1 : coh
 {
+    public cd1(bk3 definition) : base(definition) { }
 }

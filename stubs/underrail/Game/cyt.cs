@@ -1,9 +1,10 @@
 /*
  * Stand-in for the game's type cyt (not the real game): the state of the game being played: the
- * player's sheet, the difficulty, the global variables, the quest log, the current zone and the
- * world and turn clocks.
+ * player's sheet, the difficulty, the global variables, the quest log, the current zone, the
+ * world and turn clocks, and the factions' attitudes toward each other.
  */
 using System;
+using System.Collections.Generic;
 using Ouroboros.Common.Data;
 using TimelapseVertigo.Rules;
 
@@ -11,6 +12,7 @@ public class cyt : GameStateRules
 {
     readonly PropertyCollection variables = new PropertyCollection();
     readonly bmw quests = new bmw();
+    readonly Dictionary<string, Dictionary<string, h>> factions = new Dictionary<string, Dictionary<string, h>>();
     au2 player;
     c1a zone;
     GameDifficulty difficulty = GameDifficulty.Normal;
@@ -21,6 +23,12 @@ public class cyt : GameStateRules
     public PropertyCollection r()
     {
         return variables;
+    }
+
+    /// <summary>The faction definitions: each faction's attitude toward the others, by name.</summary>
+    public Dictionary<string, Dictionary<string, h>> ac()
+    {
+        return factions;
     }
 
     /// <summary>The quest log.</summary>

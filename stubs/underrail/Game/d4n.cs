@@ -26,8 +26,9 @@ public class d4n
         d = TurnMovementPoints;
     }
 
-    /// <summary>Ends this fighter's turn.</summary>
+    /// <summary>Ends this fighter's turn, of its own will, and hands the turn on.</summary>
     public void f()
     {
+        if (e != null) e.ahq(this, true, true, true, false, true);
     }
 }

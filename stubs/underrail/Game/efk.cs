@@ -2,12 +2,14 @@
  * Stand-in for the game's type efk (not the real game): a character's sheet: name, bag, gear,
  * bonus list and rebuild (bl), under the game's names and the readable ones Works' Inventory uses
  * (it names it GameCharacter); id, level, faction, abilities, skills, feats, health and defense
- * (nw), effects (br5) and weapons (dcu). bl() rebuilds the values from the bases; an effective
- * value is its base, as the stand-in gives no bonus of its own.
+ * (nw), effects (br5) and weapons (dcu). Its skills are one of each of the game's skill types. bl() rebuilds the values from the bases; an effective
+ * value is its base, as the stand-in gives no bonus of its own. It also keeps its own variables
+ * (a8), its attitudes toward factions, and the bonuses registered from its effects.
  */
 using System.Collections.Generic;
 using System.Linq;
 using System;
+using Ouroboros.Common.Data;
 using TimelapseVertigo.Rules.Characters;
 
 public class efk : EfkSheet
@@ -22,11 +24,17 @@ public class efk : EfkSheet
     bool inCombat;
     float sightRange = 10f;
     readonly nw defense;
-    readonly br5 effects = new br5();
+    readonly br5 effects;
     readonly dcu weapons = new dcu();
     readonly FeatCollection feats = new FeatCollection();
-    readonly StatCollection<Stat<int>> abilities;
-    readonly StatCollection<csn> skills = new StatCollection<csn>(new csn[0], s => null);
+    readonly StatCollection<to> abilities;
+    readonly PropertyCollection variables = new PropertyCollection();
+    readonly Dictionary<string, h> attitudes = new Dictionary<string, h>();
+    readonly StatCollection<csn> skills;
+
+    /// <summary>The game's skills: every skill type (csn) it declares with a parameterless constructor.</summary>
+    static readonly Type[] SkillTypes = typeof(csn).Assembly.GetTypes()
+        .Where(t => t.IsSubclassOf(typeof(csn)) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToArray();
 
     /// <summary>A sheet of the character template <paramref name="id"/> (null for none), every ability at 5 and 100 health.</summary>
     public efk(string id, string name)
@@ -34,8 +42,10 @@ public class efk : EfkSheet
         this.id = id;
         Name = name;
         defense = new nw(this, 100f);
-        abilities = new StatCollection<Stat<int>>(new[] { "Strength", "Dexterity", "Agility", "Constitution", "Perception", "Will", "Intelligence" }
-            .Select(n => new Stat<int>(n, 5)), s => s.d());
+        effects = new br5(this);
+        abilities = new StatCollection<to>(this, new[] { "Strength", "Dexterity", "Agility", "Constitution", "Perception", "Will" }
+            .Select(n => new to(n, 5)).Concat(new to[] { new av8("Intelligence", 5) }), s => s.d());
+        skills = new StatCollection<csn>(this, SkillTypes.Select(t => (csn)Activator.CreateInstance(t)), s => s.fh());
     }
 
     /// <summary>The template id.</summary>
@@ -45,6 +55,9 @@ public class efk : EfkSheet
     public string a0() => Name;
 
     public int q() => level;
+
+    /// <summary>Sets the level (a level-up does).</summary>
+    protected void SetLevel(int value) => level = value;
 
     public string bm() => faction;
     public void e(string value) => faction = value;
@@ -74,13 +87,43 @@ public class efk : EfkSheet
     public br5 a7() => effects;
     public dcu u() => weapons;
     public FeatCollection aj() => feats;
-    public StatCollection<Stat<int>> BaseAbilities => abilities;
+    public StatCollection<to> BaseAbilities => abilities;
     public StatCollection<csn> bn() => skills;
 
-    /// <summary>Gathers the feats' bonuses into the bonus list.</summary>
+    /// <summary>The character's own variables.</summary>
+    public PropertyCollection a8() => variables;
+
+    /// <summary>Sets the character's own attitude toward a faction.</summary>
+    public void a(string otherFaction, h attitude) => attitudes[otherFaction] = attitude;
+
+    /// <summary>Clears the character's own attitude toward a faction.</summary>
+    public void c(string otherFaction) => attitudes.Remove(otherFaction);
+
+    /// <summary>
+    /// How the character feels toward a faction: its own attitude when it has one, else what the
+    /// faction definitions (the game state's ac(), null for none) give its faction toward that one,
+    /// else neutral.
+    /// </summary>
+    public h a(Dictionary<string, Dictionary<string, h>> definitions, string otherFaction)
+    {
+        h found;
+        Dictionary<string, h> ours;
+        if (otherFaction != null && attitudes.TryGetValue(otherFaction, out found)) return found;
+        if (definitions != null && faction != null && otherFaction != null && definitions.TryGetValue(faction, out ours) && ours.TryGetValue(otherFaction, out found)) return found;
+        return h.c;
+    }
+
+    /// <summary>Takes these bonuses (an effect's) off the bonus list.</summary>
+    public void a(IEnumerable<d3e> bonuses)
+    {
+        var gone = new HashSet<d3e>(bonuses);
+        base.z.RemoveAll(c => gone.Contains(c.Element));
+    }
+
+    /// <summary>Gathers the feats' bonuses into the bonus list anew; the effects' stay.</summary>
     public void ak()
     {
-        base.z.Clear();
+        base.z.RemoveAll(c => c.Source is ai8);
         foreach (var feat in feats)
             foreach (var bonus in feat.cy(this) ?? new System.Collections.Generic.List<d3e>())
                 base.z.Add(new RequirementRestrictedElementContainer<d3e>(bonus, null, feat));

@@ -1,7 +1,11 @@
 /*
  * Stand-in for the game's main type tb (not the real game): the FNA Game the stand-in runs. Works
- * hooks its Update and Draw, reads its screen sizes k0/k4 and the last screenshot in field x.
+ * hooks its Update and Draw, reads its screen sizes k0/k4 and the last screenshot in field x. The
+ * window is placed through the Windows Forms form behind its handle (lh, li, lj, lk), and lg gives
+ * the handle; Works' patcher sends those through FnaWindow.
  */
+using System;
+using System.Windows.Forms;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
@@ -26,4 +30,40 @@ public class tb : Game
 
     /// <summary>The window's size.</summary>
     public esj k4() { return new esj(Window.ClientBounds.Width, Window.ClientBounds.Height); }
+
+    /// <summary>The window's handle.</summary>
+    public IntPtr lg() { return Window.Handle; }
+
+    /// <summary>Centres the window when it is first shown.</summary>
+    void lh()
+    {
+        var form = (Form)Control.FromHandle(Window.Handle);
+        if (form != null) form.StartPosition = FormStartPosition.CenterScreen;
+    }
+
+    /// <summary>Windowed with a border, or borderless.</summary>
+    void li(bool borderless)
+    {
+        var form = (Form)Control.FromHandle(Window.Handle);
+        if (form != null && (form.FormBorderStyle == FormBorderStyle.None) != borderless)
+            form.FormBorderStyle = borderless ? FormBorderStyle.None : FormBorderStyle.FixedSingle;
+    }
+
+    /// <summary>The window's outer size.</summary>
+    esj lj()
+    {
+        var form = (Form)Control.FromHandle(Window.Handle);
+        return form == null ? k4() : new esj(form.Width, form.Height);
+    }
+
+    /// <summary>Moves the window so its outer size stays on a screen of the given size.</summary>
+    void lk(int screenWidth, int screenHeight)
+    {
+        var form = (Form)Control.FromHandle(Window.Handle);
+        if (form == null) return;
+        var at = form.Location;
+        var size = lj();
+        if (at.X + size.c > screenWidth || at.Y + size.d > screenHeight)
+            form.Location = new System.Drawing.Point(Math.Max(0, screenWidth - size.c), Math.Max(0, screenHeight - size.d));
+    }
 }

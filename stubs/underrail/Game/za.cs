@@ -11,6 +11,9 @@ public class za
     private b1g kind;
     private bbs takeOver;
 
+    /// <summary>The song's id.</summary>
+    public string a() { return id; }
+
     public void b(string value) { id = value; }
 
     public void c(string value) { name = value; }
@@ -23,4 +26,10 @@ public class za
     public void a(b1g value) { kind = value; }
 
     public void a(bbs value) { takeOver = value; }
+
+    /// <summary>The song's file.</summary>
+    public string e() { return file; }
+
+    /// <summary>The song's own volume.</summary>
+    public float f() { return volume; }
 }

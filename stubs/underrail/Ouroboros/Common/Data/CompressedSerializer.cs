@@ -26,7 +26,7 @@ namespace Ouroboros.Common.Data
             using (var file = File.Create(filePath))
             using (var zip = new GZipStream(file, CompressionLevel.Optimal))
             using (var w = new BinaryWriter(zip))
-                Write(w, graph, new Dictionary<object, int>(ReferenceEqualityComparer.Instance));
+                Write(w, graph, binder, new Dictionary<object, int>(ReferenceEqualityComparer.Instance));
         }
 
         public static T DeserializeFromBinaryFileCompressed<T>(string filePath, SerializationBinder binder, bool tryToRetrieveDataModelVersion)
@@ -46,7 +46,7 @@ namespace Ouroboros.Common.Data
                     if (!f.IsNotSerialized) yield return f;
         }
 
-        static void Write(BinaryWriter w, object o, Dictionary<object, int> seen)
+        static void Write(BinaryWriter w, object o, SerializationBinder binder, Dictionary<object, int> seen)
         {
             if (o == null) { w.Write(Null); return; }
             var t = o.GetType();
@@ -61,11 +61,11 @@ namespace Ouroboros.Common.Data
             if (o is System.Array a)
             {
                 w.Write(Array); w.Write(t.GetElementType().AssemblyQualifiedName); w.Write(a.Length);
-                foreach (var e in a) Write(w, e, seen);
+                foreach (var e in a) Write(w, e, binder, seen);
                 return;
             }
-            w.Write(Object); w.Write(t.Assembly.GetName().Name); w.Write(t.FullName);
-            foreach (var f in AllFields(t)) Write(w, f.GetValue(o), seen);
+            w.Write(Object); be3.a(w, t, binder);
+            foreach (var f in AllFields(t)) Write(w, f.GetValue(o), binder, seen);
         }
 
         static object Read(BinaryReader r, SerializationBinder binder, List<object> seen)

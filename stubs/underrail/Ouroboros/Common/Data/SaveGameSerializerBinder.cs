@@ -1,20 +1,14 @@
 /*
- * Stand-in for the game's SaveGameSerializerBinder (not the real game): turns the type names a
- * save holds back into types, looking in the game's own assembly first.
+ * Stand-in for the game's SaveGameSerializerBinder (not the real game): the binder saves are
+ * written and read with (e6e's names: the game's own assembly first).
  */
 using System;
 using System.Runtime.Serialization;
 
 namespace Ouroboros.Common.Data
 {
-    public class SaveGameSerializerBinder : SerializationBinder
+    public class SaveGameSerializerBinder : e6e
     {
         public static readonly SaveGameSerializerBinder Instance = new SaveGameSerializerBinder();
-
-        public override Type BindToType(string assemblyName, string typeName)
-        {
-            return typeof(SaveGameSerializerBinder).Assembly.GetType(typeName)
-                ?? Type.GetType(typeName + ", " + assemblyName, true);
-        }
     }
 }
