@@ -23,7 +23,7 @@ public static class a0l
         if (entity.ag() != area)
         {
             entity.an();
-            entity.a(area);
+            area.a(entity);
         }
         entity.acs(at);
         if (facing.HasValue) entity.a(facing.Value);

@@ -24,7 +24,7 @@ public class a8k : euz
     /// <summary>Gives a button the menu's look.</summary>
     void a(zt button)
     {
-        button.a = Color.White;
+        button.textColour = Color.White;
         button.b = Color.Gold;
         button.c = Color.Gray;
         button.h = Color.Gray;

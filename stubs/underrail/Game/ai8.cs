@@ -20,6 +20,12 @@ public abstract class ai8
         return name;
     }
 
+    /// <summary>The key of the feat's description in the game's text.</summary>
+    public string wn()
+    {
+        return name + "Description";
+    }
+
     /// <summary>The requirements a character must meet to pick it.</summary>
     public virtual List<brl> j0()
     {

@@ -1,6 +1,9 @@
 /*
- * Stand-in for the game's type atp (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type atp (not the real game): how urgent a queued action is.
  */
-public class atp
+public enum atp
 {
+    Low,
+    Medium,
+    High
 }

@@ -1,15 +1,21 @@
 /*
  * Stand-in for the game's type cqy (not the real game): an item cell, a control holding one item
  * stack, named after its slot. It is both the place an item is dragged from and dropped on. The
- * look fields (d, e, h, i, r, u) are the ones Works copies from the gear style by name.
+ * look fields (d, e, h, i, r, u) are the ones Works copies from the gear style by name; they are
+ * declared under other names and get those names after the build ([GameName]), as the controls
+ * also have methods of those names.
  */
 using System;
 using Microsoft.Xna.Framework;
 
 public class cqy : euz, ebk
 {
-    object d, e, h, i, r;
-    bool u;
+    [GameName("d")] object lookD;
+    [GameName("e")] object lookE;
+    [GameName("h")] object lookH;
+    [GameName("i")] object lookI;
+    [GameName("r")] object lookR;
+    [GameName("u")] bool lookU;
     Color background;
     string group;
     string slot;

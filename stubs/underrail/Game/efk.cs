@@ -22,6 +22,7 @@ public class efk : EfkSheet
     bool passive;
     bool dead;
     bool inCombat;
+    d8o flags;
     float sightRange = 10f;
     readonly nw defense;
     readonly br5 effects;
@@ -43,8 +44,8 @@ public class efk : EfkSheet
         Name = name;
         defense = new nw(this, 100f);
         effects = new br5(this);
-        abilities = new StatCollection<to>(this, new[] { "Strength", "Dexterity", "Agility", "Constitution", "Perception", "Will" }
-            .Select(n => new to(n, 5)).Concat(new to[] { new av8("Intelligence", 5) }), s => s.d());
+        abilities = new StatCollection<to>(this, new to[] { new d3m("Strength", 5), new cwu("Dexterity", 5), new dqg("Agility", 5),
+            new axa("Constitution", 5), new eav("Perception", 5), new axr("Will", 5), new av8("Intelligence", 5) }, s => s.d());
         skills = new StatCollection<csn>(this, SkillTypes.Select(t => (csn)Activator.CreateInstance(t)), s => s.fh());
     }
 
@@ -66,6 +67,9 @@ public class efk : EfkSheet
     public void c(bool value) => passive = value;
 
     public bool p() => dead;
+
+    /// <summary>Whether the sheet has all of these flags.</summary>
+    public bool b(d8o flag) => (flags & flag) == flag;
 
     /// <summary>Whether the character can act (is alive).</summary>
     public bool v() => !dead;

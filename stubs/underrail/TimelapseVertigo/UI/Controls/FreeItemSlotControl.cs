@@ -1,8 +1,11 @@
 /*
  * Stand-in for the game's FreeItemSlotControl<T> (not the real game): an interface cell showing
- * the item of an ItemSlot<T>, which a dragged item can be dropped on. b is where the item's icon
- * is drawn and c where its count is.
+ * the item of an ItemSlot<T>, which a dragged item can be dropped on when the cell takes it (aek).
+ * b is where the item's icon is drawn and c where its count is (declared under other names,
+ * renamed after the build: [GameName]); a(source) gives it where the item picked in the bag comes
+ * from.
  */
+using System;
 using Microsoft.Xna.Framework;
 using TimelapseVertigo.Rules.Items;
 
@@ -10,13 +13,20 @@ namespace TimelapseVertigo.UI.Controls
 {
     public class FreeItemSlotControl<T> : cqy where T : class
     {
-        protected readonly ItemSlot<T> a;
-        protected Rectangle b;
-        protected Rectangle c;
+        protected readonly ItemSlot<T> slot;
+        [GameName("b")] protected Rectangle iconArea;
+        [GameName("c")] protected Rectangle countArea;
+        Func<T> picked;
 
         public FreeItemSlotControl(ItemSlot<T> slot)
         {
-            a = slot;
+            this.slot = slot;
+        }
+
+        /// <summary>Where the item picked in the bag comes from.</summary>
+        public void a(Func<T> source)
+        {
+            picked = source;
         }
 
         /// <summary>Whether the dragged thing can be dropped here.</summary>

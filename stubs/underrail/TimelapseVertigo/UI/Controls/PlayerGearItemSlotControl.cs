@@ -2,6 +2,8 @@
  * Stand-in for the game's PlayerGearItemSlotControl<T> (not the real game): a cell of the
  * character's gear screen, named after its slot, optionally with a cell size and an icon size.
  * e is the name, f the cell size and g the icon size; b is the slot's place in the gear screen's order, -1 for none.
+ * They are declared under other names and get those names after the build ([GameName]), as the
+ * controls also have methods of those names.
  */
 using TimelapseVertigo.Rules.Items;
 
@@ -9,20 +11,20 @@ namespace TimelapseVertigo.UI.Controls
 {
     public class PlayerGearItemSlotControl<T> : FreeItemSlotControl<T> where T : class
     {
-        protected int b;
-        protected readonly string e;
-        protected readonly esj f;
-        protected readonly esj g;
+        [GameName("b")] protected int order;
+        [GameName("e")] protected readonly string name;
+        [GameName("f")] protected readonly esj cellSize;
+        [GameName("g")] protected readonly esj iconSize;
 
         public PlayerGearItemSlotControl(ItemSlot<T> slot, string name) : base(slot)
         {
-            e = name;
+            this.name = name;
         }
 
         public PlayerGearItemSlotControl(ItemSlot<T> slot, string name, esj cellSize, esj iconSize) : this(slot, name)
         {
-            f = cellSize;
-            g = iconSize;
+            this.cellSize = cellSize;
+            this.iconSize = iconSize;
         }
     }
 }

@@ -1,0 +1,8 @@
+/*
+ * Stand-in for the game's type a2n (not the real game): the Stealth skill.
+ */
+[a1("Stealth")]
+public class a2n : csn
+{
+    public a2n(string name, int value) : base(name, value) { }
+}

@@ -1,0 +1,9 @@
+/*
+ * Stand-in for the game's type c0b (not the real game): the Traps skill (finding and disarming
+ * traps).
+ */
+[a1("Traps")]
+public class c0b : csn
+{
+    public c0b(string name, int value) : base(name, value) { }
+}
