@@ -1091,7 +1091,7 @@ namespace UnderRailWorks
                     if (a.Count > 1)
                     {
                         // A field is tried before a method of the same name.
-                        System.Reflection.MemberInfo member = GameCode.Field(a[0], a[1]) ?? GameCode.Method(a[0], a[1]);
+                        System.Reflection.MemberInfo member = (System.Reflection.MemberInfo)GameCode.Field(a[0], a[1]) ?? GameCode.Method(a[0], a[1]);
                         return member == null ? "not found" : String.Concat(a[0], ".", a[1], " = ",
                             member.DeclaringType.FullName, ".", member.Name, " ", member.ToString());
                     }

@@ -3,6 +3,7 @@
  * loaded in its magazine.
  */
 using System.Collections.Generic;
+using System.Linq;
 
 public class Firearm : cd1
 {
@@ -10,4 +11,7 @@ public class Firearm : cd1
 
     /// <summary>The rounds loaded.</summary>
     public List<coh> Ammunition { get; } = new List<coh>();
+
+    /// <summary>The round loaded: the first in the magazine, or null when it is empty.</summary>
+    public override coh a() => Ammunition.FirstOrDefault();
 }

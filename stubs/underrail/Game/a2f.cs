@@ -3,6 +3,7 @@
  * (its sprite d, source c), drawn into a box (m) with a tint, rotation and flip, owned by the
  * layer set of an entity (n). f3 draws it through its sprite; nothing is rendered.
  */
+using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
@@ -35,10 +36,16 @@ public class a2f
     /// <summary>The layer set the layer belongs to.</summary>
     public bym n;
 
+    /// <summary>The shader the layer is drawn with (an outline), or null.</summary>
+    public string u;
+
+    /// <summary>The shader's parameters, or null.</summary>
+    public Dictionary<string, object> v;
+
     /// <summary>Draws the layer through its sprite.</summary>
     public virtual void f3(cp9 context, bkx view)
     {
         if (!b || d == null) return;
-        d.avw(context, m, c, e ?? Color.White, i, Vector2.Zero, k, 0f, (byte)1, Vector2.One);
+        d.avw(context, m, c, e ?? Color.White, i, Vector2.Zero, k, 0f, (byte)(n == null || !n.f ? 1 : 2), Vector2.One);
     }
 }

@@ -4,5 +4,5 @@
 [a1("Stealth")]
 public class a2n : csn
 {
-    public a2n(string name, int value) : base(name, value) { }
+    public a2n() : base("Stealth", 0) { }
 }

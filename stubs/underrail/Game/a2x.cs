@@ -9,6 +9,6 @@ public static class a2x
     /// <summary>Puts the control at the screen's top-left corner.</summary>
     public static void c(euz control)
     {
-        control.Location = Vector2.Zero;
+        control.Location = Point.Zero;
     }
 }

@@ -22,6 +22,7 @@ public class a7m : dnn, bkx
     /// <summary>Works out the view's half size again after it was moved or resized.</summary>
     public void f()
     {
+        @as = new esj(a3().c / 2, a3().d / 2);
     }
 
     /// <summary>Starts the world batch with these states.</summary>

@@ -16,4 +16,14 @@ public class ahu : euz
         this.crafter = crafter;
     }
 
+    /// <summary>Crafts the blueprint from the items in the slots.</summary>
+    public cfe i()
+    {
+        var components = new Dictionary<string, coh>();
+        foreach (var slot in al().OfType<emy>())
+        {
+            if (slot.x6() != null) components[slot.d()] = slot.x6();
+        }
+        return b.a(crafter, components);
+    }
 }

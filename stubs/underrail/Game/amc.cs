@@ -4,9 +4,13 @@
  * the player, and carries the creature's own acts: experience, death, the trap scan and attacks.
  */
 using System.Collections.Generic;
+using System.Linq;
+using TimelapseVertigo.Rules.Combat;
 
 public class amc : Ouroboros.Common.Aspects.Aspect<c5x>
 {
+    static readonly System.Random dice = new System.Random();
+
     Ouroboros.Common.IProvider<efk> m_m;
     bool player;
 
@@ -32,6 +36,18 @@ public class amc : Ouroboros.Common.Aspects.Aspect<c5x>
         player = isPlayer;
     }
 
+    /// <summary>Lets go of the player's control of a borrowed body for a while (its file is written so).</summary>
+    public void al()
+    {
+        player = false;
+    }
+
+    /// <summary>Takes the player's control of the borrowed body up again.</summary>
+    public void w()
+    {
+        player = true;
+    }
+
     /// <summary>Gives the creature experience, for a reason shown in the log.</summary>
     public void a(int amount, string reason)
     {
@@ -46,14 +62,45 @@ public class amc : Ouroboros.Common.Aspects.Aspect<c5x>
         if (sheet != null && !sheet.p()) sheet.a(blow, null, quiet);
     }
 
-    /// <summary>The creature looks for traps on these tiles.</summary>
+    /// <summary>
+    /// The creature looks for traps on these tiles: each trap it has not spotted yet whose detect
+    /// difficulty its score (qw.a) reaches is spotted, and the player discovers it.
+    /// </summary>
     public void a(List<ak1> tiles)
     {
+        var sheet = aa();
+        if (sheet == null || tiles == null) return;
+        var who = ((cae)a8()).qe();
+        var score = qw.a(sheet);
+        foreach (var tile in tiles)
+            foreach (var entity in tile.g().OfType<c5x>().ToList())
+            {
+                var trap = entity.GetAspect<b4h>() as ed2;
+                if (trap == null || trap.spottedBy.Contains(who) || score < trap.c) continue;
+                trap.spottedBy.Add(who);
+                if (player) trap.a(a8(), false, false);
+            }
     }
 
-    /// <summary>Attacks another creature; the blow made, or null when none could be made.</summary>
+    /// <summary>
+    /// Attacks another creature with the weapon in hand: the blow hits with a roll in each of the
+    /// weapon's damage ranges (bare hands: 1 to 3 mechanical), and the target takes it. The blow
+    /// made, or null when either side has no sheet.
+    /// </summary>
     public cwt b(amc target)
     {
-        return target == null ? null : new cwt();
+        var sheet = aa();
+        var other = target == null ? null : target.aa();
+        if (sheet == null || other == null) return null;
+        var weapon = sheet.u().u();
+        var blow = new cwt { b = true, q = true, i = new ap9(sheet), ai = weapon };
+        var ranges = weapon == null || weapon.fu() == null ? null : weapon.fu().l();
+        if (ranges == null || ranges.Count == 0)
+            blow.f.Add(new csk(DamageType.Mechanical, dice.Next(1, 4)));
+        else
+            foreach (var range in ranges)
+                blow.f.Add(new csk(range.c(), dice.Next(range.a(), System.Math.Max(range.a(), range.b()) + 1)));
+        other.a6().a(blow);
+        return blow;
     }
 }

@@ -1,6 +1,16 @@
 /*
- * Stand-in for the game's type ane (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type ane (not the real game): a key press handed to the screens: the
+ * key (a, read by name).
  */
-public class ane
+using System;
+using Microsoft.Xna.Framework.Input;
+
+public class ane : EventArgs
 {
+    public Keys a;
+
+    public ane(Keys key)
+    {
+        a = key;
+    }
 }

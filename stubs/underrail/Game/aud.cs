@@ -1,9 +1,10 @@
 /*
  * Stand-in for the game's type aud (not the real game): an area of a zone: its name and size in
- * tiles, its tiles, the entities in it and its triggers.
+ * tiles, its tiles, the entities in it, its triggers and its light.
  */
 using System;
 using System.Collections.Generic;
+using Microsoft.Xna.Framework;
 
 public class aud
 {
@@ -11,6 +12,9 @@ public class aud
     private readonly ak1[,] tiles;
     private readonly List<b0b> entities = new List<b0b>();
     private readonly List<ya> triggers = new List<ya>();
+    private Color ambient = Color.White;
+    private Color darkest = Color.Black;
+    private Color brightest = Color.White;
 
     public aud(c1a zone, string name, int width, int height)
     {
@@ -18,6 +22,9 @@ public class aud
         Name = name;
         Size = new esj(width, height);
         tiles = new ak1[width, height];
+        for (int x = 0; x < width; x++)
+            for (int y = 0; y < height; y++)
+                tiles[x, y] = new ak1(new Point(x, y));
     }
 
     /// <summary>The area's name.</summary>
@@ -25,6 +32,26 @@ public class aud
 
     /// <summary>The size in tiles.</summary>
     public esj Size { get; private set; }
+
+    /// <summary>The size in tiles.</summary>
+    public esj n() { return Size; }
+
+    /// <summary>The area's ambient light.</summary>
+    public Color p() { return ambient; }
+
+    /// <summary>The darkest the area's light gets.</summary>
+    public Color h() { return darkest; }
+
+    /// <summary>The brightest the area's light gets.</summary>
+    public Color k() { return brightest; }
+
+    /// <summary>Sets the area's light: ambient, darkest and brightest.</summary>
+    public void a(Color ambientLight, Color darkestLight, Color brightestLight)
+    {
+        ambient = ambientLight;
+        darkest = darkestLight;
+        brightest = brightestLight;
+    }
 
     /// <summary>The zone the area is part of.</summary>
     public c1a i() { return zone; }
@@ -53,6 +80,9 @@ public class aud
     {
         if (!entities.Contains(entity)) entities.Add(entity);
         entity.a(this);
+        var at = entity.aj();
+        var tile = b((int)Math.Floor(at.X), (int)Math.Floor(at.Y));
+        if (tile != null && !tile.g().Contains(entity)) tile.g().Add(entity);
     }
 
     /// <summary>Starts the area: each entity in it starts.</summary>

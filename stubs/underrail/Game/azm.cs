@@ -18,6 +18,9 @@ public class azm
         this.pauses = pauses;
     }
 
+    /// <summary>The conversation's name.</summary>
+    public string e() { return name; }
+
     /// <summary>The actors taking part.</summary>
     public List<ax8> a() { return actors; }
 

@@ -14,8 +14,8 @@ public class bdl : c5h
 
     public bdl()
     {
-        al().Add(first);
-        al().Add(last);
+        aox(first);
+        aox(last);
     }
 
     /// <summary>Makes the bar vertical (true) or horizontal.</summary>

@@ -121,8 +121,8 @@ public class ItemAbilityInfo
     public ItemAbility d() => Ability;
 }
 
-/// <summary>An item's use, told by its tag (<c>"heal"</c>).</summary>
-public class ItemAbility
+/// <summary>An item's use (an ability, c3n), told by its tag (<c>"heal"</c>).</summary>
+public class ItemAbility : c3n
 {
     public string UseTag { get; set; }
 }

@@ -11,6 +11,7 @@ public class bke : bk3
     private double critChance;
     private double critDamage;
     private int minStrength;
+    private double range = 1;
 
     /// <summary>The damage ranges (the list itself, edited in place).</summary>
     public List<a1q> l() { return damage; }
@@ -34,4 +35,7 @@ public class bke : bk3
     public int i() { return minStrength; }
 
     public void b(int value) { minStrength = value; }
+
+    /// <summary>The range in tiles; 1 for a melee weapon.</summary>
+    public double ad() { return range; }
 }

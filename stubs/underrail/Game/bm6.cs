@@ -1,9 +1,12 @@
 /*
  * Stand-in for the game's type bm6 (not the real game): the AI aspect of an NPC: its behaviour
- * tree, its memory of targets and places, whom it has noticed, and its turn.
+ * tree, its memory of targets and places, whom it has noticed, and its turn. It sees a tile of its
+ * own area within its sheet's sight range (efk.ay()); its awareness poll notices every creature of
+ * its area it sees.
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 public class bm6 : Ouroboros.Common.Aspects.Aspect<c5x>
 {
@@ -29,23 +32,40 @@ public class bm6 : Ouroboros.Common.Aspects.Aspect<c5x>
         return other != null && noticed.Contains(other);
     }
 
-    /// <summary>Whether the NPC sees this character now.</summary>
+    /// <summary>Whether the NPC sees this character now (on the tile it stands on); <paramref name="remember"/> notices it when seen.</summary>
     public bool b(amc other, bool remember)
     {
-        bool seen = e(other);
+        var body = other == null ? null : other.a8();
+        var area = body == null ? null : body.ag();
+        if (area == null || area != a8().ag()) return false;
+        var at = body.aj();
+        var seen = a(area.b((int)Math.Round(at.X), (int)Math.Round(at.Y)));
         if (seen && remember) noticed.Add(other);
         return seen;
     }
 
-    /// <summary>Whether the NPC sees this tile.</summary>
+    /// <summary>Whether the NPC sees this tile: one of its own area within its sight range.</summary>
     public bool a(ak1 tile)
     {
-        return tile != null;
+        var self = a8();
+        var area = self.ag();
+        var creature = self.GetAspect<amc>();
+        var sheet = creature == null ? null : creature.aa();
+        if (tile == null || area == null || sheet == null) return false;
+        var at = tile.n();
+        if (area.b(at.X, at.Y) != tile) return false;
+        var from = self.aj();
+        double dx = at.X - from.X, dy = at.Y - from.Y;
+        return dx * dx + dy * dy <= sheet.ay() * sheet.ay();
     }
 
-    /// <summary>The awareness poll of a turn.</summary>
+    /// <summary>The awareness poll of a turn: every other creature of the area the NPC sees is noticed.</summary>
     void a(eds turn)
     {
+        var area = a8().ag();
+        if (area == null) return;
+        foreach (var other in area.d().OfType<c5x>().Where(x => x != a8()).Select(x => x.GetAspect<amc>()).Where(x => x != null).ToList())
+            b(other, true);
     }
 
     /// <summary>The NPC's AI turn: awareness first, then its decisions.</summary>

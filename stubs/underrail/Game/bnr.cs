@@ -32,8 +32,9 @@ public class bnr : euz
         string picture, string font, int countdown, cpk[] buttons, euz owner, euz parent)
     {
         var box = new bnr(title, text, acceptTag, cancelTag, countdown, buttons, reply);
+        box.d(size);
         var on = parent ?? (bjn.b() == null ? null : bjn.b().aau());
-        if (on != null) on.al().Add(box);
+        if (on != null) on.aox(box);
         return box;
     }
 }

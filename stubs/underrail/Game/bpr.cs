@@ -23,6 +23,9 @@ public class bpr : auv
     /// <summary>Where the step goes.</summary>
     public Vector3 f() { return to; }
 
+    /// <summary>Runs the step for a frame.</summary>
+    public override dc4 n(TimeSpan elapsed, TimeSpan total) { return fr(elapsed, total); }
+
     /// <summary>Takes the step: the walking entity arrives at the step's point.</summary>
     public dc4 fr(TimeSpan elapsed, TimeSpan total)
     {

@@ -13,8 +13,6 @@ public class br5 : br5Fields
         base.a = owner;
     }
 
-    public br5() { }
-
     /// <summary>The effects.</summary>
     public List<els> d() { return base.c; }
 

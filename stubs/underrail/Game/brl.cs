@@ -1,6 +1,7 @@
 /*
- * Stand-in for the game's type brl (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type brl (not the real game): a feat's requirement (ai8.j0()); the kinds
+ * (awr, bap, c6x) say what they need through ToString.
  */
-public class brl
+public abstract class brl
 {
 }

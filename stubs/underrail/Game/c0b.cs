@@ -5,5 +5,5 @@
 [a1("Traps")]
 public class c0b : csn
 {
-    public c0b(string name, int value) : base(name, value) { }
+    public c0b() : base("Traps", 0) { }
 }

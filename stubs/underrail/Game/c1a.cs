@@ -20,6 +20,9 @@ public class c1a
         return File.Exists(file) ? new c1a(Path.GetFileNameWithoutExtension(file)) : null;
     }
 
+    /// <summary>The zone's id.</summary>
+    public string b() { return id; }
+
     /// <summary>The zone's areas.</summary>
     public List<aud> j() { return areas; }
 

@@ -8,7 +8,7 @@ public class c5h : cs9
 
     public c5h()
     {
-        al().Add(thumb);
+        aox(thumb);
     }
 
     /// <summary>The thumb.</summary>

@@ -23,6 +23,16 @@ public class cfe : cfeMade
     /// <summary>The skill levels the craft needs, by skill name.</summary>
     public new Dictionary<string, int> a() { return needs; }
 
+    /// <summary>Whether the character has every skill the craft needs.</summary>
+    public bool a(efk who)
+    {
+        foreach (var need in needs)
+        {
+            var skill = who.bn().a(need.Key);
+            if (skill == null || skill.g() < need.Value) return false;
+        }
+        return true;
+    }
 }
 
 /// <summary>The field half of cfe: the items the craft made.</summary>

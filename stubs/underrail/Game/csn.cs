@@ -2,7 +2,8 @@
  * Stand-in for the game's type csn (not the real game): a skill: a named value (Stat<int>: base f,
  * effective g, a(v) sets the base) with its key (fh), the expansion it needs (j6, null for none),
  * the abilities that feed it (fi) and the skills that lend it synergy (fj). csn.a(level) is the
- * cap on a skill's base at a level.
+ * cap on a skill's base at a level; the game has it beside the instance a(v), which C# can't
+ * declare, so it is written as Cap and named a by the build ([GameName]).
  */
 using System;
 using System.Collections.Generic;
@@ -29,6 +30,9 @@ public class csn : Stat<int>
     /// <summary>The skills that lend this one synergy, with their weights.</summary>
     public virtual Dictionary<Type, float> fj() { return new Dictionary<Type, float>(); }
 
+    /// <summary>Sets the base value (declared here too, so the static a(level) beside it hides nothing).</summary>
+    public new void a(int value) { base.a(value); }
+
     /// <summary>The cap on a skill's base value at a level.</summary>
-    public static int a(int level) { return 10 + 5 * level; }
+    [GameName("a")] public static int Cap(int level) { return 10 + 5 * level; }
 }

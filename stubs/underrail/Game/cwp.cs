@@ -32,7 +32,7 @@ public abstract class cwp
     /// <summary>The component slots by label.</summary>
     public Dictionary<string, cgo> b() { return slots; }
 
-    /// <summary>Whether the components fill the slots: every slot that may not stay empty holds enough of an item.</summary>
+    /// <summary>Whether the components fill the slots: every slot that may not stay empty holds enough of an item its filter (eh0) takes.</summary>
     public bool b(Dictionary<string, coh> components)
     {
         foreach (var kv in slots)
@@ -44,6 +44,7 @@ public abstract class cwp
                 if (kv.Value.b) continue;
                 return false;
             }
+            if (kv.Value.a != null && !kv.Value.a.ahb(item)) return false;
             if (item.agg() < System.Math.Max(1, kv.Value.d)) return false;
         }
         return true;

@@ -1,6 +1,7 @@
 /*
- * Stand-in for the game's type d3e (not the real game): the members Works uses, with plain behaviour.
+ * Stand-in for the game's type d3e (not the real game): a bonus a feat or an effect gives a
+ * character's stats; each kind of bonus is a subclass holding its amount.
  */
-public class d3e
+public abstract class d3e
 {
 }

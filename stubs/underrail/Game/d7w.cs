@@ -1,14 +1,11 @@
 /*
- * Stand-in for the game's type d7w (not the real game): a text label: its font (a(string), g()),
- * its text (g(string)) and its text colour (l).
+ * Stand-in for the game's type d7w (not the real game): a text label: its font (a(string), g())
+ * and its colour from the UI's palette (a(cab)); its text and text colour are the control's (euz).
  */
-using Microsoft.Xna.Framework;
-
 public class d7w : euz
 {
     private string font;
-    private string text;
-    private Color color = Color.White;
+    private cab palette = cab.a;
 
     /// <summary>Sets the font, by its resource name.</summary>
     public void a(string fontName) { font = fontName; }
@@ -16,9 +13,6 @@ public class d7w : euz
     /// <summary>The font's resource name.</summary>
     public string g() { return font; }
 
-    /// <summary>Sets the text.</summary>
-    public void g(string value) { text = value; }
-
-    /// <summary>Sets the text colour.</summary>
-    public void l(Color value) { color = value; }
+    /// <summary>Sets the text colour from the palette (cab.a: plain white).</summary>
+    public void a(cab colour) { palette = colour; }
 }

@@ -60,14 +60,30 @@ public class dnn : euz
         return new Vector2((x - at.X) * TileWidth * y, ((yAt - at.Y) * TileHeight - z) * y);
     }
 
-    /// <summary>The camera: its position (Z the height) and the box it is kept in.</summary>
+    /// <summary>The camera: its position (Z the height), the box it is kept in, and the entity it
+    /// follows (ae0, ae1 stops); while it follows one, it stands where that one stands.</summary>
     public class Camera
     {
         private Vector3 at;
         private Vector2 corner, size;
         private bool kept;
+        private b0b followed;
 
-        public Vector3 t1() { return at; }
+        public Vector3 t1() { return followed != null ? followed.aj() : at; }
+
+        /// <summary>Follows an entity (the speed is how fast the game's camera glides there; the stand-in's is there at once).</summary>
+        public void ae0(b0b target, float speed, bool instant)
+        {
+            followed = target;
+            if (target != null) t2(target.aj());
+        }
+
+        /// <summary>Stops following.</summary>
+        public void ae1()
+        {
+            if (followed != null) at = followed.aj();
+            followed = null;
+        }
 
         /// <summary>Moves the camera; while kept, it stays inside the box.</summary>
         public void t2(Vector3 value)

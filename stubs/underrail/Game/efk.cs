@@ -4,7 +4,7 @@
  * (it names it GameCharacter); id, level, faction, abilities, skills, feats, health and defense
  * (nw), effects (br5) and weapons (dcu). Its skills are one of each of the game's skill types. bl() rebuilds the values from the bases; an effective
  * value is its base, as the stand-in gives no bonus of its own. It also keeps its own variables
- * (a8), its attitudes toward factions, and the bonuses registered from its effects.
+ * (a8), its attitudes toward factions, its specializations, and the bonuses registered from its effects.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -26,12 +26,13 @@ public class efk : EfkSheet
     float sightRange = 10f;
     readonly nw defense;
     readonly br5 effects;
-    readonly dcu weapons = new dcu();
+    readonly dcu weapons;
     readonly FeatCollection feats = new FeatCollection();
     readonly StatCollection<to> abilities;
     readonly PropertyCollection variables = new PropertyCollection();
     readonly Dictionary<string, h> attitudes = new Dictionary<string, h>();
     readonly StatCollection<csn> skills;
+    readonly Dictionary<string, f> specializations = new Dictionary<string, f>();
 
     /// <summary>The game's skills: every skill type (csn) it declares with a parameterless constructor.</summary>
     static readonly Type[] SkillTypes = typeof(csn).Assembly.GetTypes()
@@ -44,6 +45,7 @@ public class efk : EfkSheet
         Name = name;
         defense = new nw(this, 100f);
         effects = new br5(this);
+        weapons = new dcu(this);
         abilities = new StatCollection<to>(this, new to[] { new d3m("Strength", 5), new cwu("Dexterity", 5), new dqg("Agility", 5),
             new axa("Constitution", 5), new eav("Perception", 5), new axr("Will", 5), new av8("Intelligence", 5) }, s => s.d());
         skills = new StatCollection<csn>(this, SkillTypes.Select(t => (csn)Activator.CreateInstance(t)), s => s.fh());
@@ -94,6 +96,9 @@ public class efk : EfkSheet
     public StatCollection<to> BaseAbilities => abilities;
     public StatCollection<csn> bn() => skills;
 
+    /// <summary>The specializations, by name.</summary>
+    public Dictionary<string, f> ba() => specializations;
+
     /// <summary>The character's own variables.</summary>
     public PropertyCollection a8() => variables;
 
@@ -115,6 +120,13 @@ public class efk : EfkSheet
         if (otherFaction != null && attitudes.TryGetValue(otherFaction, out found)) return found;
         if (definitions != null && faction != null && otherFaction != null && definitions.TryGetValue(faction, out ours) && ours.TryGetValue(otherFaction, out found)) return found;
         return h.c;
+    }
+
+    /// <summary>Puts these bonuses (an effect's) on the bonus list, from their source (null for none).</summary>
+    public void a(IEnumerable<d3e> bonuses, object source, c6m granter)
+    {
+        foreach (var bonus in bonuses)
+            base.z.Add(new RequirementRestrictedElementContainer<d3e>(bonus, null, source));
     }
 
     /// <summary>Takes these bonuses (an effect's) off the bonus list.</summary>

@@ -18,6 +18,9 @@ public class eza
 
     public void a(e3c value) { state = value; }
 
+    /// <summary>Whether the entry was read.</summary>
+    public bool b() { return read; }
+
     /// <summary>Marks the entry read or unread.</summary>
     public void a(bool value) { read = value; }
 }

@@ -4,6 +4,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 public class ix : cix
 {
@@ -23,10 +24,11 @@ public class ix : cix
 
     readonly List<Queued> queue = new List<Queued>();
 
-    /// <summary>Queues an action.</summary>
+    /// <summary>Queues an action and hands it this scheduler.</summary>
     public override void g9(auv action, atp priority)
     {
         queue.Add(new Queued(action, priority));
+        action.v(this);
     }
 
     public List<Queued> g8()
@@ -34,8 +36,22 @@ public class ix : cix
         return queue;
     }
 
-    /// <summary>One tick: every queued action runs for the time that passed.</summary>
-    public void a(TimeSpan total, TimeSpan elapsed)
+    /// <summary>
+    /// One tick: every queued action that is not cancelled runs for the time that passed. A
+    /// low-priority one leaves the queue once it is no longer busy, a medium one once it has
+    /// succeeded; any other stays queued and is handed the scheduler again.
+    /// </summary>
+    public void a(TimeSpan elapsed, TimeSpan total)
     {
+        foreach (var task in queue.ToList())
+        {
+            if (task.c) continue;
+            var result = task.a.n(elapsed, total);
+            if (result == dc4.Busy || task.c) continue;
+            if (task.b == atp.Low || (result == dc4.Success && task.b == atp.Medium))
+                queue.Remove(task);
+            else
+                task.a.v(this);
+        }
     }
 }

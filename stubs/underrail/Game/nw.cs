@@ -58,9 +58,30 @@ public class nw
     public int ab() { return fortitude; }
     public int ae() { return resolve; }
 
-    /// <summary>Takes a blow; what it did comes back.</summary>
+    /// <summary>
+    /// Takes a blow; what it did comes back. Each damage part of a hit is lessened by the
+    /// resistance of its type (when resistances apply): the threshold first, then the fraction of
+    /// the rest; what is left comes off health. A blow that empties health kills the owner.
+    /// </summary>
     public cru a(cwt blow)
     {
-        return new cru();
+        var result = new cru();
+        if (blow == null || !blow.b || owner.p()) return result;
+        foreach (var part in blow.f)
+        {
+            var amount = part.a();
+            du2 resistance;
+            if (blow.q && resistances.TryGetValue(part.b(), out resistance))
+                amount = (int)System.Math.Round(System.Math.Max(0, amount - resistance.a()) * (1 - resistance.c()));
+            if (amount <= 0) continue;
+            result.a.Add(new csk(part.b(), amount));
+            health.zp(health.zo() - amount);
+        }
+        if (health.zo() <= 0)
+        {
+            result.c = true;
+            owner.a(blow, result, false);
+        }
+        return result;
     }
 }

@@ -1,9 +1,11 @@
 /*
  * Stand-in for the game's type wj (not the real game): the interface style in use (a() is the
- * current one): classic mode (c) or the sized style's fonts, sizes and offsets, as public fields
- * Works reads, some by name.
+ * current one, a(size) makes the one for an interface size current): classic mode (c) or the
+ * sized style's fonts, sizes and offsets, as public fields Works reads, some by name.
  */
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using TimelapseVertigo.Common.Settings;
 
 public class wj
 {
@@ -37,18 +39,29 @@ public class wj
     public Point fg = new Point(4, 4);
     public esj fh = new esj(200, 25);
 
-    /// <summary>The gear cells: cell size, slot size, their looks, the hand pair's origin and size.</summary>
+    /// <summary>The gear cells: cell size, slot size, their looks (f is also a text box's look), the hand pair's origin and size.</summary>
     public esj cs = new esj(64, 64);
     public esj o = new esj(64, 64);
-    public string f;
-    public string cr;
-    public string w;
-    public string x;
+    public Texture2D f;
+    public Texture2D cr;
+    public Texture2D w;
+    public Texture2D x;
     public Point co = new Point(0, 0);
     public esj cp = new esj(64, 64);
 
     /// <summary>The style in use.</summary>
     public static wj a() { return current; }
+
+    /// <summary>Makes the style for an interface size the one in use: Classic is the classic style,
+    /// the others the sized style at their step (Auto and Small 1, Large 2, Huge 3).</summary>
+    public static void a(UiSize size)
+    {
+        current = new wj
+        {
+            m_classic = size == UiSize.Classic,
+            d = size == UiSize.Huge ? 3 : size == UiSize.Large ? 2 : 1,
+        };
+    }
 
     /// <summary>Whether the classic style is in use.</summary>
     public bool c() { return m_classic; }

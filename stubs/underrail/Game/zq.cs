@@ -1,13 +1,15 @@
 /*
  * Stand-in for the game's type zq (not the real game): the dialogue controller. It opens the
- * dialogue window over a talk (e89), shows its lines, and closes it with the talk's result.
+ * dialogue window over a talk (e89), shows its lines, and closes it with the talk's result. m_a is
+ * the conversation held and g who started the talk.
  */
+using System.Linq;
+
 public class zq : TimelapseVertigo.Game.Controllers.LocaleSubInterfaceController<d49, e89>
 {
     azm m_a;
     b0b g;
     e89 talk;
-    d49 window;
     ax8 speaker;
     string shown;
 
@@ -19,7 +21,7 @@ public class zq : TimelapseVertigo.Game.Controllers.LocaleSubInterfaceController
     /// <summary>The dialogue window, null while closed.</summary>
     public d49 h()
     {
-        return window;
+        return c;
     }
 
     /// <summary>The talk being held.</summary>
@@ -28,13 +30,22 @@ public class zq : TimelapseVertigo.Game.Controllers.LocaleSubInterfaceController
         return talk;
     }
 
-    /// <summary>Opens the window over a talk; false when there is no talk.</summary>
+    /// <summary>
+    /// Opens the window over a talk and shows its first line; the conversation's first actor is
+    /// bound to the one talked to and speaks. False when there is no talk.
+    /// </summary>
     public bool n1(e89 t)
     {
         if (t == null) return false;
         talk = t;
-        window = new d49();
-        b = y5.bmq;
+        m_a = t.d();
+        g = t.h();
+        speaker = m_a == null ? null : m_a.a().FirstOrDefault();
+        if (speaker != null) speaker.a(t.e());
+        c = new d49();
+        c.a(t);
+        m_b = y5.bmq;
+        nz();
         return true;
     }
 
@@ -42,15 +53,18 @@ public class zq : TimelapseVertigo.Game.Controllers.LocaleSubInterfaceController
     public void n2(el5 result)
     {
         talk = null;
-        window = null;
+        g = null;
         speaker = null;
         shown = null;
         ad();
     }
 
-    /// <summary>Shows the talk's current line.</summary>
+    /// <summary>Shows the talk's current line (none when the talk has ended).</summary>
     public void nz()
     {
+        var line = talk == null ? null : talk.at7();
+        shown = line == null ? null : line.b();
+        if (c != null) c.a();
     }
 
     /// <summary>Who speaks the line shown.</summary>

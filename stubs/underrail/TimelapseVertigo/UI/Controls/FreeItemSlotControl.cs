@@ -29,8 +29,12 @@ namespace TimelapseVertigo.UI.Controls
             picked = source;
         }
 
-        /// <summary>Whether the dragged thing can be dropped here.</summary>
-        public virtual bool iq(e08 A_0) => A_0 != null;
+        /// <summary>Whether the dragged thing can be dropped here: an item the slot and this cell take.</summary>
+        public virtual bool iq(e08 A_0)
+        {
+            var item = A_0 == null ? null : A_0.c() as T;
+            return item != null && slot.c(item) && aek(item);
+        }
 
         /// <summary>Whether this cell takes the item.</summary>
         protected virtual bool aek(T A_0) => true;

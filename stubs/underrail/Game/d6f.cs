@@ -1,0 +1,226 @@
+/*
+ * Stand-in for the game's type d6f (not the real game): the game manager behind the cnk service.
+ * It keeps the state of the game being played (cyt) and its quest controller, the player's
+ * settings, the world map and the zone being played. It saves a game into its folder (info.dat,
+ * the save's header, and global.dat, the state), loads one back, lists and deletes saves, starts
+ * a new game's state, enters zones, runs the gameplay clock and exports the player's character.
+ * Zone files live in data/maps (<id>.uz, the first level <id>_L1.uzl) and the world map in
+ * data/maps/worldmap.txt, one "id=shown name" a line.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Ouroboros.Common.Data;
+
+public class d6f : cnk
+{
+    private cyt state;
+    private ek2 quests;
+    private ls settings;
+    private dse map;
+    private string zoneId;
+    private float fixedZoom = 1f;
+    private readonly bl1 keeper = new bl1();
+
+    private static string MapFolder()
+    {
+        return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "maps");
+    }
+
+    public cyt aqu()
+    {
+        return state;
+    }
+
+    public ex7 aqz()
+    {
+        if (quests == null && state != null) quests = new ek2(state);
+        return quests;
+    }
+
+    public c1a aqw()
+    {
+        return state == null ? null : state.c();
+    }
+
+    public ls aq1()
+    {
+        if (settings == null) settings = ls.a();
+        return settings;
+    }
+
+    public void arb(ls value)
+    {
+        CompressedSerializer.SerializeToBinaryFileCompressed(d5x.f(), value, SaveGameSerializerBinder.Instance, NameEncodeStrategyEnum.FULL, false);
+        a(value);
+    }
+
+    /// <summary>Applies the settings.</summary>
+    public void a(ls value)
+    {
+        settings = value;
+    }
+
+    public void ar1(float zoom, bool apply)
+    {
+        fixedZoom = zoom;
+        if (!apply) return;
+        var screen = bpo.GetService<ps>();
+        var view = screen == null ? null : screen.akw();
+        if (view != null) view.y = fixedZoom;
+    }
+
+    public bool arh()
+    {
+        return state != null && state.v() != null;
+    }
+
+    public void arf()
+    {
+        state = new cyt();
+        quests = null;
+        zoneId = null;
+    }
+
+    /// <summary>The world map, read from its file the first time.</summary>
+    public dse aq0()
+    {
+        if (map == null) map = ar7();
+        return map;
+    }
+
+    /// <summary>Reads the world map file; an empty map when there is none.</summary>
+    private static dse ar7()
+    {
+        var read = new dse();
+        string file = Path.Combine(MapFolder(), "worldmap.txt");
+        if (!File.Exists(file)) return read;
+        foreach (string line in File.ReadAllLines(file))
+        {
+            int at = line.IndexOf('=');
+            if (at <= 0) continue;
+            read.a().Add(new bfc(line.Substring(0, at).Trim(), line.Substring(at + 1).Trim()));
+        }
+        return read;
+    }
+
+    /// <summary>Puts a zone's first level file where the game reads it (the loose folder or the
+    /// save's store); true when it was not there yet, i.e. on the zone's first visit.</summary>
+    private static bool a(bfc zone)
+    {
+        string file = zone.d() + "_L1.uzl";
+        string source = Path.Combine(MapFolder(), file);
+        byte[] bytes = File.Exists(source) ? File.ReadAllBytes(source) : new byte[0];
+        if (bmg.LooseFiles)
+        {
+            string copy = Path.Combine(d5x.m(), file);
+            if (File.Exists(copy)) return false;
+            Directory.CreateDirectory(d5x.m());
+            File.WriteAllBytes(copy, bytes);
+            return true;
+        }
+        string key = Path.Combine(d5x.x, file).ToLowerInvariant();
+        if (bmg.b(key)) return false;
+        bmg.b().a(key, bytes, 0, bytes.Length, null);
+        return true;
+    }
+
+    /// <summary>Enters a zone of the world map: its first level file is placed on a first visit,
+    /// the zone is read from its file and becomes the one being played. False when the game has
+    /// no state, or the zone is not on the map or has no file.</summary>
+    public bool arp(string id)
+    {
+        bfc row = aq0().a().Find(z => string.Equals(z.d(), id, StringComparison.OrdinalIgnoreCase));
+        if (state == null || row == null) return false;
+        a(row);
+        c1a zone = c1a.a(Path.Combine(MapFolder(), row.d() + ".uz"));
+        if (zone == null) return false;
+        if (state.c() != null) arr(true);
+        zoneId = row.d();
+        state.a(zone);
+        return true;
+    }
+
+    /// <summary>Stores the zone being played with the zones left behind.</summary>
+    public void arr(bool leaving)
+    {
+        if (state != null && state.c() != null && zoneId != null) keeper.yp(zoneId, state.c(), leaving);
+    }
+
+    /// <summary>Writes the game's state to the save's global.dat.</summary>
+    private void b(string name, bool auto)
+    {
+        CompressedSerializer.SerializeToBinaryFileCompressed(Path.Combine(d5x.d(name), "global.dat"), state, SaveGameSerializerBinder.Instance, NameEncodeStrategyEnum.FULL, true);
+    }
+
+    public void arg(string name, bool auto, bool keepPrevious)
+    {
+        string folder = d5x.d(name);
+        if (!keepPrevious && Directory.Exists(folder)) Directory.Delete(folder, true);
+        Directory.CreateDirectory(folder);
+        arr(false);
+        b(name, auto);
+        var entry = new a3r(name, DateTime.Now, state.m(), new List<string>(dk2.b()), dm9.d);
+        CompressedSerializer.SerializeToBinaryFileCompressed(Path.Combine(folder, "info.dat"), entry, SaveGameSerializerBinder.Instance, NameEncodeStrategyEnum.FULL, true);
+    }
+
+    /// <summary>Loads the named save: its state becomes the game being played.</summary>
+    public void ari(string name)
+    {
+        state = CompressedSerializer.DeserializeFromBinaryFileCompressed<cyt>(Path.Combine(d5x.d(name), "global.dat"), SaveGameSerializerBinder.Instance, true);
+        quests = null;
+    }
+
+    public void arn(string name)
+    {
+        string folder = d5x.d(name);
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
+    }
+
+    public List<a3r> arm()
+    {
+        var saves = new List<a3r>();
+        if (!Directory.Exists(d5x.k())) return saves;
+        foreach (string folder in Directory.GetDirectories(d5x.k()))
+        {
+            string info = Path.Combine(folder, "info.dat");
+            if (File.Exists(info)) saves.Add(CompressedSerializer.DeserializeFromBinaryFileCompressed<a3r>(info, SaveGameSerializerBinder.Instance, true));
+        }
+        return saves;
+    }
+
+    /// <summary>The game's update: the gameplay clock runs while a game is played and the screen
+    /// is not paused.</summary>
+    public void d1(TimeSpan elapsed)
+    {
+        var screen = bpo.GetService<ps>();
+        if (state != null && (screen == null || !screen.ak4())) a(this, new c4i(elapsed));
+    }
+
+    /// <summary>The gameplay clock's step: the world time moves on.</summary>
+    private void a(object sender, c4i step)
+    {
+        state.a(step.a);
+    }
+
+    /// <summary>Builds a body for a character's sheet: an entity named after it whose character
+    /// aspect reads the sheet, bound to the sheet.</summary>
+    private c5x a(au2 sheet)
+    {
+        var body = new c5x();
+        ((cae)body).q(((efk)sheet).Name);
+        body.SetAspect(new amc(body, new StandAloneProvider<efk>(sheet)));
+        sheet.a((b0b)body);
+        return body;
+    }
+
+    public void arv()
+    {
+        au2 player = state == null ? null : state.v();
+        if (player == null) return;
+        var file = new ajk { a = player, b = dm9.d, c = DateTime.Now, d = state.m(), e = new List<string>(dk2.b()) };
+        string folder = Path.Combine(d5x.e(), "Characters");
+        Directory.CreateDirectory(folder);
+        file.WriteFile(Path.Combine(folder, ((efk)player).Name + ".ucf"));
+    }
+}
