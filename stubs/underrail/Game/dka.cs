@@ -221,10 +221,11 @@ public class dka : ps
         m_loot.a((bim)null);
     }
 
-    /// <summary>Clears the screen's sub-interfaces: the conversation's window closes.</summary>
+    /// <summary>Clears the screen's sub-interfaces: the conversation's window closes while its controller is open (y5.bmq).</summary>
     private void d()
     {
-        if (m_talk != null && m_talk.h() != null) m_talk.n2(new el5(cku.Cancel));
+        if (m_talk == null || m_talk.ae() != y5.bmq) return;
+        m_talk.n2(new el5(cku.Cancel));
         m_talk = null;
     }
 
@@ -296,15 +297,22 @@ public class dka : ps
         hud.g(window);
     }
 
+    /// <summary>The player's sheet, or null outside a game.</summary>
+    private static au2 Sheet()
+    {
+        var game = bpo.GetService<cnk>();
+        var state = game == null ? null : game.aqu();
+        return state == null ? null : state.v();
+    }
+
     /// <summary>The window control of a kind; a plain window for the kinds without one of their own.</summary>
     private static euz Make(string kind)
     {
         switch (kind)
         {
             case "inventory":
-                var game = bpo.GetService<cnk>();
-                var state = game == null ? null : game.aqu();
-                return new evh(state == null ? null : state.v());
+                return new evh(Sheet());
+            case "crafting": return new eed(Sheet() as e3q);
             case "notes": return new dhn();
             case "oddities": return new ckj();
             case "psi": return new ax3();

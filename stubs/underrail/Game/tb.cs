@@ -1,10 +1,14 @@
 /*
  * Stand-in for the game's main type tb (not the real game): the FNA Game the stand-in runs. Works
  * hooks its Update and Draw, reads its screen sizes k0/k4 and the last screenshot in field x. The
+ * console's lines come from standard input, read on a thread of their own and run one a line in
+ * Update through the game's console (bdg.c); the game ends when input ends. The
  * window is placed through the Windows Forms form behind its handle (lh, li, lj, lk), and lg gives
  * the handle; Works' patcher sends those through FnaWindow.
  */
 using System;
+using System.Collections.Concurrent;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -16,12 +20,39 @@ public class tb : Game
     /// <summary>The last screenshot taken.</summary>
     public Texture2D x;
 
+    /// <summary>Typed lines not run yet.</summary>
+    private readonly ConcurrentQueue<string> typed = new ConcurrentQueue<string>();
+    private volatile bool inputEnded;
+
     public tb()
     {
         graphics = new GraphicsDeviceManager(this);
     }
 
-    protected override void Update(GameTime gameTime) { base.Update(gameTime); }
+    protected override void Initialize()
+    {
+        base.Initialize();
+        enu.a();
+        var input = new Thread(() =>
+        {
+            string line;
+            while ((line = Console.In.ReadLine()) != null) typed.Enqueue(line);
+            inputEnded = true;
+        }) { IsBackground = true, Name = "console input" };
+        input.Start();
+    }
+
+    protected override void Update(GameTime gameTime)
+    {
+        string line;
+        while (typed.TryDequeue(out line)) bdg.c(line);
+        if (inputEnded && typed.IsEmpty)
+        {
+            enu.d();
+            Exit();
+        }
+        base.Update(gameTime);
+    }
 
     protected override void Draw(GameTime gameTime) { base.Draw(gameTime); }
 
