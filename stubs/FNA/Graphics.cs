@@ -384,6 +384,8 @@ namespace Microsoft.Xna.Framework.Graphics
 
         public void Draw(Texture2D texture, Rectangle destinationRectangle, Rectangle? sourceRectangle, Color color) { Drew(texture); }
 
+        public void Draw(Texture2D texture, Vector2 position, Rectangle? sourceRectangle, Color color, float rotation, Vector2 origin, float scale, SpriteEffects effects, float layerDepth) { Drew(texture); }
+
         public void DrawString(SpriteFont spriteFont, string text, Vector2 position, Color color)
         {
             if (spriteFont == null) throw new ArgumentNullException("spriteFont");
