@@ -1,10 +1,13 @@
 /*
  * Test folders: a temporary game folder with Works' folder inside it, laid out from the built
- * launcher and patcher, and the launcher run as a process there.
+ * launcher and patcher, or copied from the game folder the build lays out (game/), and the
+ * launcher run as a process there with typed console lines.
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Mono.Cecil;
 
 namespace UnderRailWorks.Tests
@@ -13,19 +16,54 @@ namespace UnderRailWorks.Tests
     {
         public readonly string Game, Works, Mods;
 
-        public Folders()
+        public Folders(bool game = false)
         {
             Game = Path.Combine(Path.GetTempPath(), "urw-test-" + Guid.NewGuid().ToString("N"));
             Works = Path.Combine(Game, "UnderRailWorks");
             Mods = Path.Combine(Game, "Mods");
             Directory.CreateDirectory(Works);
             Directory.CreateDirectory(Mods);
+            if (game)
+            {
+                Copy(Path.Combine(Root, "game"), Game);
+                return;
+            }
             foreach (var file in Directory.GetFiles(AppContext.BaseDirectory))
             {
                 var name = Path.GetFileName(file);
                 if (name.EndsWith(".dll") || name == "UnderRailLauncher.runtimeconfig.json")
                     File.Copy(file, Path.Combine(Works, name));
             }
+        }
+
+        // The checkout: the folder of UnderRailWorks.slnx.
+        public static string Root
+        {
+            get
+            {
+                var dir = AppContext.BaseDirectory;
+                while (!File.Exists(Path.Combine(dir, "UnderRailWorks.slnx"))) dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+                return dir;
+            }
+        }
+
+        // A copy of the laid-out game, without its patched cache and its mods.
+        static void Copy(string from, string to)
+        {
+            foreach (var dir in Directory.GetDirectories(from).Where(d => Path.GetFileName(d) != "UnderRailWorks.cache" && Path.GetFileName(d) != "Mods"))
+                Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
+            Directory.CreateDirectory(to);
+            foreach (var file in Directory.GetFiles(from).Where(f => !f.EndsWith(".log")))
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
+        }
+
+        // The example mod (example/HelloMod), built with the tests, into the mods folder.
+        public void HelloMod()
+        {
+            Directory.CreateDirectory(Path.Combine(Mods, "hello"));
+            var built = Path.Combine(Root, "example", "HelloMod");
+            File.Copy(Path.Combine(built, "mod.json"), Path.Combine(Mods, "hello", "mod.json"));
+            File.Copy(Directory.GetFiles(Path.Combine(built, "bin"), "HelloMod.dll", SearchOption.AllDirectories).First(), Path.Combine(Mods, "hello", "HelloMod.dll"));
         }
 
         // An UnderRailWorks.dll that holds only FixVersion.Value, for the patcher's "works" check.
@@ -46,22 +84,29 @@ namespace UnderRailWorks.Tests
             File.WriteAllText(Path.Combine(Mods, folder, "mod.json"), json);
         }
 
-        public int Launch(string args = "")
+        public string Output = "";
+        public readonly Dictionary<string, string> Environment = new Dictionary<string, string>();
+
+        // Runs the launcher with these lines typed into the game's console; Output is what it printed.
+        public int Launch(string args = "", params string[] typed)
         {
             var start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(Works, "UnderRailLauncher.dll") + "\" " + args)
             { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             start.Environment["UNDERRAILWORKS_TEST_NOBOX"] = "1";
             start.Environment["UNDERRAILWORKS_GAME_DIR"] = Game;
+            foreach (var setting in Environment) start.Environment[setting.Key] = setting.Value;
             using (var process = Process.Start(start))
             {
+                foreach (var line in typed) process.StandardInput.WriteLine(line);
                 process.StandardInput.Close();
-                process.StandardOutput.ReadToEnd();
+                Output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 return process.ExitCode;
             }
         }
 
         public string LauncherLog { get { return File.ReadAllText(Path.Combine(Works, "UnderRailLauncher.log")); } }
+        public string WorksLog { get { return File.ReadAllText(Path.Combine(Works, "UnderRailWorks.log")); } }
 
         public void Dispose()
         {

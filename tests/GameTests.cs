@@ -1,0 +1,92 @@
+/*
+ * The programs and Works' start, run as a player runs them: the launcher against a copy of the
+ * laid-out game (P1, P2, P3, P5), a mod loading (M1) and the console (C1, C2).
+ */
+using System.IO;
+using Mono.Cecil;
+using Xunit;
+
+namespace UnderRailWorks.Tests
+{
+    // A mod's patcher for the P3 test: it adds a type to the game.
+    public static class TestPatcher
+    {
+        public static void Patch(ModuleDefinition module)
+        {
+            module.Types.Add(new TypeDefinition("", "PatchedByTestMod", TypeAttributes.Public | TypeAttributes.Class, module.TypeSystem.Object));
+        }
+    }
+
+    public class GameTests
+    {
+        [Fact]
+        public void LaunchBuildsTheCacheOnceAndRunsTheGameWithWorks()
+        {
+            using (var f = new Folders(true))
+            {
+                Assert.Equal(0, f.Launch());
+                Assert.Contains("patched the game into UnderRailWorks.cache", f.LauncherLog);
+                var cache = Path.Combine(f.Works, "UnderRailWorks.cache");
+                foreach (var file in new[] { "UnderRail.Game.exe", "stamp.txt", "sfmlnet-audio-2.dll", "sfmlnet-window-2.dll", "0Harmony.dll" })
+                    Assert.True(File.Exists(Path.Combine(cache, file)), file);
+                Assert.Contains("mods: none installed", f.WorksLog);
+                Assert.Equal(0, f.Launch());
+                Assert.Contains("patched game up to date", f.LauncherLog);
+            }
+        }
+
+        [Fact]
+        public void UnsupportedGameStartsStockAndIsToldOnceAWeek()
+        {
+            using (var f = new Folders(true))
+            {
+                f.Environment["UNDERRAILWORKS_TEST_UNPATCHABLE"] = "1";
+                // Main returns 22355; a Linux process's exit status keeps its low 8 bits.
+                Assert.Equal(22355 & 0xFF, f.Launch());
+                Assert.Contains("doesn't support this version of UnderRail yet", f.LauncherLog);
+                Assert.Equal(22355 & 0xFF, f.Launch());
+                Assert.Contains("not shown again before", f.LauncherLog);
+            }
+        }
+
+        [Fact]
+        public void ModPatcherChangesTheBuiltGame()
+        {
+            using (var f = new Folders(true))
+            {
+                f.Mod("pm", "{\"id\": \"pm\", \"works\": \"0.0.1\", \"patcher\": \"UnderRailWorks.Tests.TestPatcher\"}");
+                Directory.CreateDirectory(Path.Combine(f.Mods, "pm", "patchers"));
+                File.Copy(typeof(TestPatcher).Assembly.Location, Path.Combine(f.Mods, "pm", "patchers", "TestPatcher.dll"));
+                Assert.Equal(0, f.Launch());
+                Assert.Contains("patcher pm (UnderRailWorks.Tests.TestPatcher): ran", f.LauncherLog);
+                Assert.Equal("pm\tok\tUnderRailWorks.Tests.TestPatcher\n", File.ReadAllText(Path.Combine(f.Works, "UnderRailWorks.cache", "patchers.txt")));
+                using (var game = ModuleDefinition.ReadModule(Path.Combine(f.Works, "UnderRailWorks.cache", "UnderRail.Game.exe")))
+                    Assert.NotNull(game.GetType("PatchedByTestMod"));
+            }
+        }
+
+        [Fact]
+        public void ModLoadsAndItsCommandAnswers()
+        {
+            using (var f = new Folders(true))
+            {
+                f.HelloMod();
+                Assert.Equal(0, f.Launch("", "hello Hero", "works.mods"));
+                Assert.Contains("Hello, Hero!", f.Output);
+                Assert.Contains("Hello 1.0.0: loaded", f.Output);
+                Assert.Contains("mods: loaded hello 1.0.0", f.WorksLog);
+            }
+        }
+
+        [Fact]
+        public void ConsoleListsCommandsAndGivesUsage()
+        {
+            using (var f = new Folders(true))
+            {
+                Assert.Equal(0, f.Launch("", "works", "works.give", "nonsense"));
+                Assert.Contains("[cmd]works.give[/cmd]", f.Output);
+                Assert.Contains("[error]works.give <item path> [count]", f.Output);
+            }
+        }
+    }
+}
