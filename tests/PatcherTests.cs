@@ -1,11 +1,13 @@
 /*
  * P2's version rule and P3's mod patchers: which patchers run, in what order.
  */
+extern alias patching;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Xunit;
+using GameBuilds = patching::UnderRailWorks.GameBuilds;
 
 namespace UnderRailWorks.Tests
 {

@@ -1,6 +1,7 @@
 /*
  * Stand-in for the game's type a1q (not the real game): one damage range of a weapon: its damage
- * type c(), least a() and most b().
+ * type c(), least a() and most b(); as the game names its setters, b(int) sets the least and
+ * a(int) the most.
  */
 using TimelapseVertigo.Rules.Combat;
 
@@ -13,12 +14,12 @@ public class a1q
     /// <summary>The least damage.</summary>
     public int a() { return min; }
 
-    public void a(int value) { min = value; }
+    public void a(int value) { max = value; }
 
     /// <summary>The most damage.</summary>
     public int b() { return max; }
 
-    public void b(int value) { max = value; }
+    public void b(int value) { min = value; }
 
     /// <summary>The damage type.</summary>
     public DamageType c() { return type; }

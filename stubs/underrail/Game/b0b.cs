@@ -89,9 +89,15 @@ public class b0b : cae
     /// <summary>Records the area the entity stands in (the area calls it when it takes the entity in).</summary>
     public void a(aud value) { area = value; }
 
-    /// <summary>Takes the entity out of its area.</summary>
+    /// <summary>Takes the entity out of its area (and off its tile there).</summary>
     public void an()
     {
+        if (area != null)
+        {
+            area.d().Remove(this);
+            var tile = area.b((int)Math.Floor(d.X), (int)Math.Floor(d.Y));
+            if (tile != null) tile.g().Remove(this);
+        }
         area = null;
     }
 

@@ -6,6 +6,10 @@ public class b0e : bim
 {
     private bool on;
 
+    protected b0e() { }
+
+    public b0e(c5x owner) : base(owner) { }
+
     /// <summary>Whether it is on (a door: open).</summary>
     public bool q() { return on; }
 

@@ -1,9 +1,18 @@
 /*
- * Stand-in for the game's type c1a (not the real game): a zone (a level): its id, its areas and
- * its variables. a(string) loads one from its file.
+ * Stand-in for the game's type c1a (not the real game): a zone (a level): its id, its areas, its
+ * variables and the point where the player enters it. a(string) loads one from its file, named
+ * after the file: one "Key=Value" a line (blank lines and lines starting with # are skipped):
+ *   Area=<name> <width> <height>   an area of that many tiles; what follows stands in it
+ *   Entry=<x> <y>                  where the player enters (in the first area)
+ *   Character=<blueprint> <x> <y>  a creature made from its blueprint (vq)
+ *   Container=<name> <x> <y> [<item path>[*<count>] ...]   a container holding those items
+ *   Door=<name> <x> <y> [open]     a door, shut unless open
  */
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using Microsoft.Xna.Framework;
 using Ouroboros.Common.Data;
 
 public class c1a
@@ -14,10 +23,68 @@ public class c1a
 
     public c1a(string id) { this.id = id; }
 
-    /// <summary>Loads the zone in a file, named after the file; null when there is no such file.</summary>
+    /// <summary>Where the player enters the zone, in its first area.</summary>
+    public Vector3 Entry { get; set; }
+
+    /// <summary>Loads the zone in a file (see the header); null when there is no such file.</summary>
     public static c1a a(string file)
     {
-        return File.Exists(file) ? new c1a(Path.GetFileNameWithoutExtension(file)) : null;
+        if (!File.Exists(file)) return null;
+        var zone = new c1a(Path.GetFileNameWithoutExtension(file));
+        aud area = null;
+        foreach (string raw in File.ReadAllLines(file))
+        {
+            string line = raw.Trim();
+            int eq = line.IndexOf('=');
+            if (line.Length == 0 || line.StartsWith("#") || eq < 0) continue;
+            string key = line.Substring(0, eq).Trim();
+            string[] words = line.Substring(eq + 1).Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            if (key == "Area")
+            {
+                area = new aud(zone, words[0], int.Parse(words[1]), int.Parse(words[2]));
+                zone.areas.Add(area);
+                continue;
+            }
+            var at = new Vector3(float.Parse(words[key == "Entry" ? 0 : 1], CultureInfo.InvariantCulture),
+                float.Parse(words[key == "Entry" ? 1 : 2], CultureInfo.InvariantCulture), 0);
+            if (key == "Entry") zone.Entry = at;
+            else if (key == "Character") vq.a(words[0], zone, new bt4(area.Name, at), true);
+            else if (key == "Container") area.a(Container(words, at));
+            else if (key == "Door") area.a(Door(words, at));
+        }
+        return zone;
+    }
+
+    /// <summary>A container entity holding the items listed after its place.</summary>
+    private static c5x Container(string[] words, Vector3 at)
+    {
+        var entity = new c5x();
+        entity.q(words[0]);
+        entity.acs(at);
+        var box = new c7j(entity);
+        box.a(ctz.NoOwner);
+        for (int i = 3; i < words.Length; i++)
+        {
+            string[] item = words[i].Split('*');
+            coh stack = coh.Create(item[0]);
+            if (stack == null) continue;
+            if (item.Length > 1) stack.agh(int.Parse(item[1]));
+            box.air().z3(stack, true);
+        }
+        entity.SetAspect<bim>(box);
+        return entity;
+    }
+
+    /// <summary>A door entity, open when its line says so.</summary>
+    private static c5x Door(string[] words, Vector3 at)
+    {
+        var entity = new c5x();
+        entity.q(words[0]);
+        entity.acs(at);
+        var door = new cnb(entity);
+        door.d(words.Length > 3 && words[3] == "open");
+        entity.SetAspect<bim>(door);
+        return entity;
     }
 
     /// <summary>The zone's id.</summary>

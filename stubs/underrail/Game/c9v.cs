@@ -4,7 +4,8 @@
  * at the running y (ai) of the current column (ah), moving to the next column when the page is
  * full. The difficulty and experience options are radio groups of bw9 whose tags are the values;
  * d is the custom difficulty's control, enabled only for it. a(bool) accepts the rules chosen
- * into the game state.
+ * into the game state (the Accept button) or not (Close) and closes the screen; whoever opened it
+ * is told how it closed (a(handler)).
  */
 using System;
 using System.Collections.Generic;
@@ -30,6 +31,7 @@ public class c9v : euz
     List<bw9> experience = new List<bw9>();
     dak accept = new dak();
     dak close = new dak();
+    EventHandler<el5> closing;
     readonly Dictionary<string, oz> sliders = new Dictionary<string, oz>();
     euz hovered;
 
@@ -53,6 +55,14 @@ public class c9v : euz
         close.g(dh9.c("Close"));
         aox(accept);
         aox(close);
+        accept.c((sender, e) => a(true));
+        close.c((sender, e) => a(false));
+    }
+
+    /// <summary>Adds a handler told how the screen closed (OK: the rules were accepted).</summary>
+    public void a(EventHandler<el5> handler)
+    {
+        closing += handler;
     }
 
     /// <summary>One option of a radio group, in a row of its own, tagged with its value.</summary>
@@ -167,7 +177,8 @@ public class c9v : euz
 
     /// <summary>
     /// Accepts the rules chosen (<paramref name="confirmed"/>): the game state takes the difficulty
-    /// and the player's sheet the experience system. Either way the screen closes.
+    /// and the player's sheet the experience system. Either way the screen closes and its handlers
+    /// are told how.
     /// </summary>
     public void a(bool confirmed)
     {
@@ -180,5 +191,6 @@ public class c9v : euz
             if (sheet != null) sheet.a(Experience());
         }
         o(false);
+        if (closing != null) closing(this, new el5(confirmed ? cku.DialogResult_OK : cku.Cancel));
     }
 }

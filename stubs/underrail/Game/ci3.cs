@@ -1,6 +1,6 @@
 /*
  * Stand-in for the game's type ci3 (not the real game): the status screen (the HUD): its parts
- * (fields m_g .. m_u, w, x, read by name), the world view (m_t), whether it shows r() and a(bool)
+ * (fields m_g .. m_u, w, x, read by name), the world view (m_t, made with it), whether it shows r() and a(bool)
  * to show or hide it, k() / j() to open and close the console, a() to size the world view and the
  * zoom buttons' handlers b / c.
  */
@@ -11,6 +11,13 @@ public class ci3 : euz
     private bool shown = true;
     private bool console;
     private int zoomSteps;
+
+    /// <summary>The status screen over the world view, which fills it.</summary>
+    public ci3(a7m view)
+    {
+        m_t = view;
+        aox(view);
+    }
 
     /// <summary>Whether the status screen shows.</summary>
     public bool r() { return shown; }

@@ -4,4 +4,5 @@
  */
 public class cnb : b0e
 {
+    public cnb(c5x owner) : base(owner) { }
 }

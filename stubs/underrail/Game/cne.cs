@@ -2,7 +2,8 @@
  * Stand-in for the game's type cne (not the real game): the game's resources: what it loaded, by
  * name (the first dictionary field, Works' asset store reads and writes it). GetResource<T>(name)
  * gives a loaded one, a picture (Texture2D) being loaded from data/<name>.png the first time
- * (GetResource<T>(name, fallback) gives the fallback instead of failing);
+ * (GetResource<T>(name, fallback) gives the fallback instead of failing); a(name, resource) keeps
+ * one the game made itself (its fonts);
  * u0(texture) is a texture's hit mask, one bit a pixel, set where the pixel is not see-through.
  */
 using System;
@@ -20,6 +21,12 @@ public class cne
     public cne(GraphicsDevice device)
     {
         this.device = device;
+    }
+
+    /// <summary>Keeps a resource under its name.</summary>
+    public void a(string name, object resource)
+    {
+        loaded[name] = resource;
     }
 
     /// <summary>The resource of that name; throws when there is none.</summary>

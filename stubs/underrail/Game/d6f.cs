@@ -3,9 +3,11 @@
  * It keeps the state of the game being played (cyt) and its quest controller, the player's
  * settings, the world map and the zone being played. It saves a game into its folder (info.dat,
  * the save's header, and global.dat, the state), loads one back, lists and deletes saves, starts
- * a new game's state, enters zones, runs the gameplay clock and exports the player's character.
- * Zone files live in data/maps (<id>.uz, the first level <id>_L1.uzl) and the world map in
- * data/maps/worldmap.txt, one "id=shown name" a line.
+ * a new game's state (with a new player sheet), enters zones (the player's body, made on his
+ * first zone, stands at the zone's entry point), runs the gameplay clock, exports the player's
+ * character and leaves the game (b()). Zone files live in data/maps (<id>.uz, the first level
+ * <id>_L1.uzl) and the world map in data/maps/worldmap.txt, one "id=shown name" a line; a new game
+ * starts in its first zone.
  */
 using System;
 using System.Collections.Generic;
@@ -78,6 +80,15 @@ public class d6f : cnk
     public void arf()
     {
         state = new cyt();
+        state.a(new e3q(null, "Player"));
+        quests = null;
+        zoneId = null;
+    }
+
+    /// <summary>Leaves the game being played: no state remains.</summary>
+    public void b()
+    {
+        state = null;
         quests = null;
         zoneId = null;
     }
@@ -138,7 +149,31 @@ public class d6f : cnk
         if (state.c() != null) arr(true);
         zoneId = row.d();
         state.a(zone);
+        a(zone);
+        new ehb().b4();
         return true;
+    }
+
+    /// <summary>The player enters the zone: his body (made the first time, as the player's) stands
+    /// at the zone's entry point in its first area.</summary>
+    private void a(c1a zone)
+    {
+        au2 sheet = state.v();
+        if (sheet == null || zone.j().Count == 0) return;
+        var body = sheet.b() as c5x;
+        if (body == null)
+        {
+            body = new c5x();
+            ((cae)body).q(((efk)sheet).Name);
+            var character = new amc(body, new dsx());
+            character.h(true);
+            body.SetAspect(character);
+            body.g |= e2b.d;
+            sheet.a((b0b)body);
+        }
+        body.an();
+        body.acs(zone.Entry);
+        zone.j()[0].a(body);
     }
 
     /// <summary>Stores the zone being played with the zones left behind.</summary>

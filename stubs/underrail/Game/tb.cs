@@ -2,8 +2,11 @@
  * Stand-in for the game's main type tb (not the real game): the FNA Game the stand-in runs. Works
  * hooks its Update and Draw, reads its screen sizes k0/k4 and the last screenshot in field x. The
  * console's lines come from standard input, read on a thread of their own and run one a line in
- * Update through the game's console (bdg.c); the game ends when input ends. The
- * window is placed through the Windows Forms form behind its handle (lh, li, lj, lk), and lg gives
+ * Update through the game's console (bdg.c); the game ends when input ends. Initialize registers
+ * the game's services (the game manager cnk, the workflow runner d4m, the UI's screens, resources
+ * with the "Default" font, audio, text feeds, input, combat, conversations, the player service,
+ * the achievement definitions) and runs the Startup workflow (the main menu); Update runs the
+ * gameplay clock and the game screen's frame. The window is placed through the Windows Forms form behind its handle (lh, li, lj, lk), and lg gives
  * the handle; Works' patcher sends those through FnaWindow.
  */
 using System;
@@ -31,8 +34,21 @@ public class tb : Game
 
     protected override void Initialize()
     {
+        bpo.AddService<cnk>(new d6f());
+        bpo.AddService<d4m>(new GameFlow());
+        bjn.a = new bcm();
+        bpo.AddService<bcm>(bjn.a);
+        bpo.AddService<cne>(new cne(GraphicsDevice));
+        bpo.AddService<dd7>(new b6d());
+        bpo.AddService<aha>(new a96("Default"));
+        bpo.AddService<d1a>(new d1a());
+        bpo.AddService<d02>(new crp());
+        bpo.AddService<eve>(new eve());
+        bpo.AddService<PlayerService>(new PlayerService());
+        bpo.AddService<eil>(new eil());
         base.Initialize();
         enu.a();
+        bpo.GetService<d4m>().avp(dla.a(TimelapseVertigo.Common.TimelapseWorkflows.Startup));
         var input = new Thread(() =>
         {
             string line;
@@ -46,12 +62,21 @@ public class tb : Game
     {
         string line;
         while (typed.TryDequeue(out line)) bdg.c(line);
+        ((d6f)bpo.GetService<cnk>()).d1(gameTime.ElapsedGameTime);
+        var screen = bpo.GetService<ps>() as dka;
+        if (screen != null) screen.b(new e6d(gameTime));
         if (inputEnded && typed.IsEmpty)
         {
             enu.d();
             Exit();
         }
         base.Update(gameTime);
+    }
+
+    /// <summary>The game's own resources: its font.</summary>
+    protected override void LoadContent()
+    {
+        bpo.GetService<cne>().a("Default", new SpriteFont(18, 8));
     }
 
     protected override void Draw(GameTime gameTime) { base.Draw(gameTime); }
