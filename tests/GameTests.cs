@@ -3,6 +3,7 @@
  * laid-out game (P1, P2, P3, P5), a mod loading (M1) and the console (C1, C2).
  */
 using System.IO;
+using System.Linq;
 using Mono.Cecil;
 using Xunit;
 
@@ -86,6 +87,23 @@ namespace UnderRailWorks.Tests
                 Assert.Equal(0, f.Launch("", "works", "works.give", "nonsense"));
                 Assert.Contains("[cmd]works.give[/cmd]", f.Output);
                 Assert.Contains("[error]works.give <item path> [count]", f.Output);
+            }
+        }
+    
+
+        [Fact]
+        public void NewGameAcceptedThenGivenItemsLandInTheBag()
+        {
+            using (var f = new Folders(true))
+            {
+                f.Mod("probe", "{\"id\": \"probe\", \"works\": \"0.0.1\"}");
+                File.Copy(Directory.GetFiles(Path.Combine(Folders.Root, "tests", "ProbeMod", "bin"), "ProbeMod.dll", SearchOption.AllDirectories).First(), Path.Combine(f.Mods, "probe", "ProbeMod.dll"));
+                f.Environment["UNDERRAILWORKS_TEST"] = "1";
+                Assert.Equal(0, f.Launch("", "works.give currency\\StygianCoin 2", "works.newgame", "works.accept Hero", "works.give currency\\StygianCoin 2", "probe.bag"));
+                Assert.Equal(new[] { "[error]no game", "character creation", "accepted", "gave 2 Stygian Coin", "bag: Stygian Coin x2" },
+                    f.Output.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToArray());
+                // The game's achievement goes through SteamBridge to the helper program.
+                Assert.Contains("helper: SetAchievement NEW_GAME -> 1", f.WorksLog);
             }
         }
     }

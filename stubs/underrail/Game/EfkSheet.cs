@@ -34,10 +34,9 @@ public abstract class EfkSheet
     /// <summary>The quick slot count.</summary>
     public int n() => QuickSlots;
 
-    /// <summary>Rebuilds the character's values (after a change of gear, feats or stats).</summary>
-    public void bl() => Rebuild();
-
-    protected abstract void Rebuild();
+    /// <summary>Rebuilds the character's values (after a change of gear, feats or stats); the
+    /// sheet (efk) declares it, as Works patches it there.</summary>
+    public abstract void bl();
 
     /// <summary>
     /// The stacks of the item code the character holds, at most <paramref name="max"/> of them:

@@ -6,8 +6,8 @@
  *   CharacterCreation: character creation (h1) over the new game's state.
  *   NewGame_Start: the new game starts: the player enters the world map's first zone, the game
  *     screen shows, and the store hears of it (an achievement).
- *   MainMenu_SelectSaveGame, MainMenu_SelectLoadGameSaveFileWhilePaused: the save named by the
- *     first argument is loaded and the game screen shows.
+ *   MainMenu_SelectSaveGame, MainMenu_SelectLoadGameSaveFileWhilePaused: the save the first
+ *     argument is (its a3r header) is loaded and the game screen shows.
  */
 using TimelapseVertigo.Common;
 
@@ -22,6 +22,7 @@ public class GameFlow : d4m
             case TimelapseWorkflows.QuitToMainMenu:
                 game.b();
                 bpo.AddService<ps>(null);
+                bpo.AddService<li>(null);
                 Menu();
                 break;
             case TimelapseWorkflows.MainMenu_NewGame:
@@ -37,7 +38,7 @@ public class GameFlow : d4m
                 break;
             case TimelapseWorkflows.MainMenu_SelectSaveGame:
             case TimelapseWorkflows.MainMenu_SelectLoadGameSaveFileWhilePaused:
-                game.ari((string)request.b()[0]);
+                game.ari(((a3r)request.b()[0]).c());
                 Play(game);
                 break;
         }
@@ -53,9 +54,9 @@ public class GameFlow : d4m
     /// camera on the player.</summary>
     static void Play(d6f game)
     {
-        var view = new a7m();
+        var view = new mv(game.aqw());
         var hud = new ci3(view);
-        bpo.AddService<ps>(new dka(hud, view, new c5m()));
+        bpo.AddService<ps>(new dka(hud, view, view.ap0()));
         bpo.AddService<li>(new li(game.aqw()));
         var body = game.aqu().v() == null ? null : game.aqu().v().b();
         if (body != null)

@@ -1,8 +1,12 @@
 /*
  * Stand-in for the game's type a7m (not the real game): the world view, the control the map is
- * shown in. It keeps the drawing lists by picture name, its half size and the batch states a world
- * pass begins with; the stand-in draws nothing.
+ * shown in. Its draw (iv) runs the world pass (every tile of the area shown, row by row: what
+ * stands there, each thing's layers in the thing's light; a layer with a shader waits in that
+ * shader's list, field x), the outline pass (b(cp9): each shader's layers with its effect) and
+ * the overlays (vo). It keeps its half size and the batch states a world pass begins with. The
+ * stand-in draws nothing: its batch and device only record.
  */
+using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -19,6 +23,9 @@ public class a7m : dnn, bkx
     DepthStencilState depth;
     RasterizerState rasterizer;
 
+    /// <summary>The layer set each thing drawn is drawn with.</summary>
+    readonly Dictionary<b0b, bym> sets = new Dictionary<b0b, bym>();
+
     /// <summary>Works out the view's half size again after it was moved or resized.</summary>
     public void f()
     {
@@ -33,31 +40,150 @@ public class a7m : dnn, bkx
         sampler = sa;
         depth = d;
         rasterizer = r;
+        context.b().w3(s, b, sa, d, r, null);
     }
 
-    /// <summary>Draws one layer of the world.</summary>
-    public void a(cp9 context, a2f layer, bool shaderPass, bkx pass)
+    /// <summary>Draws the view: the world, the outlines, then the overlays.</summary>
+    public override void iv(e6d time, cp9 context)
     {
+        vn(context);
+        b(context);
+        vo(time, context);
     }
 
-    /// <summary>Draws the world.</summary>
-    public void b(cp9 context)
+    /// <summary>
+    /// The world pass: the interface's batch ends, the world's batch draws every tile of the area
+    /// shown, row by row; then the target goes back to the screen (a save's screenshot holds the
+    /// world alone) and the interface's batch begins again.
+    /// </summary>
+    void vn(cp9 context)
     {
+        context.a();
+        foreach (var list in x.Values) list.Clear();
+        iu(context, SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, aq);
+        var area = anz();
+        if (area != null)
+        {
+            var size = area.n();
+            for (int ty = 0; ty < size.d; ty++)
+                for (int tx = 0; tx < size.c; tx++)
+                    b(context, area.b(tx, ty));
+        }
+        context.a();
+        context.c.SetRenderTarget(null);
+        context.a(null);
     }
 
-    /// <summary>Draws what sits on one tile.</summary>
+    /// <summary>Draws what stands on one tile: each thing's layers; a layer with a shader waits in
+    /// that shader's list for the outline pass.</summary>
     public void b(cp9 context, ak1 tile)
     {
+        foreach (var thing in tile.g())
+        {
+            foreach (var layer in Set(thing).c())
+            {
+                if (layer.u == null)
+                {
+                    a(context, layer, false, this);
+                    continue;
+                }
+                List<a2f> shaded;
+                if (!x.TryGetValue(layer.u, out shaded)) x[layer.u] = shaded = new List<a2f>();
+                shaded.Add(layer);
+            }
+        }
     }
 
-    /// <summary>Draws the view's overlays.</summary>
+    /// <summary>The thing's layer set, made with its body's layer the first time it is drawn.</summary>
+    bym Set(b0b thing)
+    {
+        bym set;
+        if (sets.TryGetValue(thing, out set)) return set;
+        set = new bym { b = thing };
+        set.a(new a2f { a = "body", n = set });
+        sets[thing] = set;
+        return set;
+    }
+
+    /// <summary>Draws one layer of the world, tinted by the light its thing stands in (the outline
+    /// pass draws its layers as they are).</summary>
+    public void a(cp9 context, a2f layer, bool shaderPass, bkx pass)
+    {
+        if (!layer.b) return;
+        var own = layer.e;
+        var thing = layer.n == null ? null : layer.n.b;
+        if (thing != null && !shaderPass)
+        {
+            Color tint = own ?? Color.White, light = a(thing, thing.c(c.d));
+            layer.e = new Color(tint.R * light.R / 255, tint.G * light.G / 255, tint.B * light.B / 255, tint.A);
+        }
+        layer.f3(context, pass);
+        layer.e = own;
+    }
+
+    /// <summary>A thing's light: the light of the tile it stands on, or the area's ambient light
+    /// where no lamp reaches; the area's darkest light while the thing is out of sight.</summary>
+    public Color a(b0b thing, bool inSight)
+    {
+        var area = thing.ag();
+        if (area == null) return Color.White;
+        if (!inSight) return area.h();
+        var at = thing.aj();
+        var tile = area.b((int)Math.Floor(at.X), (int)Math.Floor(at.Y));
+        var lit = tile == null ? null : tile.f();
+        return lit ?? area.p();
+    }
+
+    /// <summary>The outline pass: each shader's waiting layers, drawn in a batch with the shader's
+    /// effect, clipped to the view.</summary>
+    public void b(cp9 context)
+    {
+        var device = context.c;
+        Rectangle was = device.ScissorRectangle;
+        var at = this.at();
+        device.ScissorRectangle = new Rectangle(at.X, at.Y, a3().c, a3().d);
+        foreach (var shaded in x)
+        {
+            if (shaded.Value.Count == 0) continue;
+            var shader = b6l.a(shaded.Key);
+            var effect = shader.d3(((DrawContextBase)context).a, this);
+            context.a();
+            context.b().w3(SpriteSortMode.Immediate, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.None, aq, effect);
+            foreach (var layer in shaded.Value)
+            {
+                shader.d4(effect, layer, this);
+                a(context, layer, true, this);
+            }
+            context.a();
+            context.a(null);
+        }
+        device.ScissorRectangle = was;
+    }
+
+    /// <summary>Draws the view's overlays (the controls over the map) while the overlay shows,
+    /// clipped to the view.</summary>
     public void vo(e6d device, cp9 context)
     {
+        var graphics = context.c;
+        Rectangle was = graphics.ScissorRectangle;
+        var at = this.at();
+        graphics.ScissorRectangle = Rectangle.Intersect(was, new Rectangle(at.X, at.Y, a3().c, a3().d));
+        if (e.a)
+        {
+            foreach (var control in al().ToArray())
+            {
+                if (control.aw()) control.iv(device, context);
+            }
+        }
+        graphics.ScissorRectangle = was;
     }
 
-    /// <summary>Where a tile's floor is drawn on the view.</summary>
+    /// <summary>Where a tile's floor is drawn on the view: the view's centre, moved by where the
+    /// tile lies from the camera.</summary>
     public Vector2 b(int tileX, int tileY)
     {
-        return new Vector2(tileX, tileY);
+        var origin = at();
+        var from = vq(tileX, tileY, 0f);
+        return new Vector2(origin.X + @as.c + from.X, origin.Y + @as.d + from.Y);
     }
 }

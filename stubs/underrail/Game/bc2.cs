@@ -1,21 +1,18 @@
 /*
- * Stand-in for the game's type bc2 (not the real game): the game's wrapper around a sprite batch
- * (the base of its batch ob); w3 begins the batch with the given states and effect.
+ * Stand-in for the game's type bc2 (not the real game): the game's sprite batch class (the base of
+ * its batch ob); w3 begins the batch with the given states and effect.
  */
 using Microsoft.Xna.Framework.Graphics;
 
-public class bc2
+public class bc2 : SpriteBatch
 {
-    private readonly SpriteBatch batch;
-
-    public bc2(SpriteBatch batch)
+    public bc2(GraphicsDevice device) : base(device)
     {
-        this.batch = batch;
     }
 
     /// <summary>Begins the batch.</summary>
     public void w3(SpriteSortMode sort, BlendState blend, SamplerState sampler, DepthStencilState depth, RasterizerState rasterizer, Effect effect)
     {
-        batch.Begin(sort, blend, sampler, depth, rasterizer, effect);
+        Begin(sort, blend, sampler, depth, rasterizer, effect);
     }
 }

@@ -17,7 +17,7 @@ public class bg1 : euz
     public override void iv(e6d time, cp9 context)
     {
         var cache = bpo.GetService<cne>();
-        var art = cache == null || b == null ? null : cache.GetResource<Texture2D>(b);
+        var art = cache == null || b == null ? null : cache.GetResource<Texture2D>(b, null);
         if (art == null) return;
         var area = new Rectangle(Location.X, Location.Y, a3().c, a3().d);
         context.b().xa(art, area, d, Color.White);

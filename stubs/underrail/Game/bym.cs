@@ -1,6 +1,6 @@
 /*
  * Stand-in for the game's type bym (not the real game): the set of layers an entity is drawn
- * with: the entity (b) and whether the set draws in the second mode (f).
+ * with: the entity (b), its layers (c()) and whether the set draws in the second mode (f).
  */
 using System.Collections.Generic;
 
@@ -13,6 +13,12 @@ public class bym
 
     /// <summary>Whether the set draws in the second draw mode.</summary>
     public bool f;
+
+    /// <summary>The set's layers, in drawing order.</summary>
+    public List<a2f> c()
+    {
+        return layers;
+    }
 
     /// <summary>Adds a layer to the set.</summary>
     public void a(a2f layer)

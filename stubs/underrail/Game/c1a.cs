@@ -4,8 +4,9 @@
  * after the file: one "Key=Value" a line (blank lines and lines starting with # are skipped):
  *   Area=<name> <width> <height>   an area of that many tiles; what follows stands in it
  *   Entry=<x> <y>                  where the player enters (in the first area)
+ *   Ground=<x> <y> <width> <height>   the ground on those tiles (the tiles one can stand on)
  *   Character=<blueprint> <x> <y>  a creature made from its blueprint (vq)
- *   Container=<name> <x> <y> [<item path>[*<count>] ...]   a container holding those items
+ *   Container=<name> <x> <y> [<item path>[*<count>] ...]   a (solid) container holding those items
  *   Door=<name> <x> <y> [open]     a door, shut unless open
  */
 using System;
@@ -45,9 +46,11 @@ public class c1a
                 zone.areas.Add(area);
                 continue;
             }
-            var at = new Vector3(float.Parse(words[key == "Entry" ? 0 : 1], CultureInfo.InvariantCulture),
-                float.Parse(words[key == "Entry" ? 1 : 2], CultureInfo.InvariantCulture), 0);
+            int first = key == "Entry" || key == "Ground" ? 0 : 1;
+            var at = new Vector3(float.Parse(words[first], CultureInfo.InvariantCulture),
+                float.Parse(words[first + 1], CultureInfo.InvariantCulture), 0);
             if (key == "Entry") zone.Entry = at;
+            else if (key == "Ground") Ground(area, (int)at.X, (int)at.Y, int.Parse(words[2]), int.Parse(words[3]));
             else if (key == "Character") vq.a(words[0], zone, new bt4(area.Name, at), true);
             else if (key == "Container") area.a(Container(words, at));
             else if (key == "Door") area.a(Door(words, at));
@@ -55,7 +58,15 @@ public class c1a
         return zone;
     }
 
-    /// <summary>A container entity holding the items listed after its place.</summary>
+    /// <summary>The ground on each tile of the rectangle.</summary>
+    private static void Ground(aud area, int x, int y, int width, int height)
+    {
+        for (int ty = y; ty < y + height; ty++)
+            for (int tx = x; tx < x + width; tx++)
+                area.a(new b0b { g = true, d = new Vector3(tx, ty, 0) });
+    }
+
+    /// <summary>A solid container entity holding the items listed after its place.</summary>
     private static c5x Container(string[] words, Vector3 at)
     {
         var entity = new c5x();
@@ -72,6 +83,7 @@ public class c1a
             box.air().z3(stack, true);
         }
         entity.SetAspect<bim>(box);
+        entity.SetAspect(new cd0(entity));
         return entity;
     }
 

@@ -1,6 +1,7 @@
 /*
  * Stand-in for the game's type c5m (not the real game): the world view's zoom: aq8() the zoom,
- * ud(min)/uf(max) set its limits (keeping the zoom within them), uo(step) zooms by a step.
+ * ud(min)/uf(max) set its limits (keeping the zoom within them), a(zoom) sets it, uo(step) zooms
+ * by a step.
  */
 using System;
 
@@ -25,6 +26,12 @@ public class c5m
     {
         max = value;
         zoom = Math.Min(zoom, max);
+    }
+
+    /// <summary>Sets the zoom, within the limits.</summary>
+    public void a(float value)
+    {
+        zoom = Math.Max(min, Math.Min(max, value));
     }
 
     /// <summary>Zooms by the step (negative zooms out), within the limits.</summary>

@@ -62,9 +62,4 @@ public class cqy : euz, ebk
     {
         group = name;
     }
-
-    /// <summary>The confirm of a stack split started on this cell.</summary>
-    protected void a(object sender, EventArgs args)
-    {
-    }
 }

@@ -5,9 +5,9 @@
  * the save's header, and global.dat, the state), loads one back, lists and deletes saves, starts
  * a new game's state (with a new player sheet), enters zones (the player's body, made on his
  * first zone, stands at the zone's entry point), runs the gameplay clock, exports the player's
- * character and leaves the game (b()). Zone files live in data/maps (<id>.uz, the first level
- * <id>_L1.uzl) and the world map in data/maps/worldmap.txt, one "id=shown name" a line; a new game
- * starts in its first zone.
+ * character and leaves the game (b()). Zone files live in data/maps/locale/static (<id>.uz), a
+ * zone's first level in data/maps (<id>_L1.uzl) and the world map in data/maps/worldmap.txt, one
+ * "id=shown name" a line; a new game starts in its first zone.
  */
 using System;
 using System.Collections.Generic;
@@ -144,7 +144,7 @@ public class d6f : cnk
         bfc row = aq0().a().Find(z => string.Equals(z.d(), id, StringComparison.OrdinalIgnoreCase));
         if (state == null || row == null) return false;
         a(row);
-        c1a zone = c1a.a(Path.Combine(MapFolder(), row.d() + ".uz"));
+        c1a zone = c1a.a(Path.Combine(MapFolder(), "locale", "static", row.d() + ".uz"));
         if (zone == null) return false;
         if (state.c() != null) arr(true);
         zoneId = row.d();
@@ -204,6 +204,7 @@ public class d6f : cnk
     {
         state = CompressedSerializer.DeserializeFromBinaryFileCompressed<cyt>(Path.Combine(d5x.d(name), "global.dat"), SaveGameSerializerBinder.Instance, true);
         quests = null;
+        zoneId = state.c() == null ? null : state.c().b();
     }
 
     public void arn(string name)

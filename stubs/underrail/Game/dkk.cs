@@ -1,7 +1,10 @@
 /*
  * Stand-in for the game's type dkk (not the real game): a cell of a bag view. A drag from it and
- * a drop on it are each their own small endpoint that knows the cell.
+ * a drop on it are each their own small endpoint that knows the cell; a(sender, args) confirms a
+ * stack split.
  */
+using System;
+
 public class dkk : cqy
 {
     /// <summary>A drop on the cell.</summary>
@@ -24,6 +27,26 @@ public class dkk : cqy
         {
             this.cell = cell;
         }
+    }
+
+    /// <summary>The confirm of a stack split started on this cell (sender, the split popup tg,
+    /// tells how many): a new stack of that many goes into the bag, the cell's stack keeps the
+    /// rest. Declared under another name, as the nested type a shares the name; renamed after
+    /// the build.</summary>
+    [GameName("a")]
+    private void Split(object sender, EventArgs args)
+    {
+        var popup = sender as tg;
+        var stack = x6();
+        if (popup == null || stack == null || popup.f() <= 0 || popup.f() >= stack.agg()) return;
+        euz view = this;
+        while (view != null && !(view is b3w)) view = view.ag();
+        var bag = view as b3w;
+        if (bag == null) return;
+        var part = stack.fy();
+        part.agh(popup.f());
+        stack.agh(stack.agg() - popup.f());
+        bag.x().z3(part, false);
     }
 
     public override ebk yh()

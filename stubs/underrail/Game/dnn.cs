@@ -1,6 +1,6 @@
 /*
  * Stand-in for the game's type dnn (not the real game): a view of an area's map (the gameplay
- * view, a7m, and the small map views, mv, derive from it). It holds the area shown (an0/anz), the
+ * view a7m derives from it, and mv, the view the player uses, from a7m). It holds the area shown (an0/anz), the
  * camera (an9), the zoom (field y), the fog (h), whom the fog is measured from (c), the map
  * projection (d) and the overlay (e), what is under the mouse (an2, an1) and where a map point
  * lands on screen (vq).

@@ -8,6 +8,7 @@ public class ds : a6k
 {
     public ds(ad5 action, object trap) : base(action, trap) { }
 
-    /// <summary>A frame of the disarming: done at once in the stand-in.</summary>
-    protected override dc4 fr(TimeSpan elapsed, TimeSpan total) { return dc4.Success; }
+    /// <summary>A frame of the disarming: done at once in the stand-in. Public, as the trap's
+    /// own code runs it (it hides the activity's frame).</summary>
+    public new dc4 fr(TimeSpan elapsed, TimeSpan total) { return dc4.Success; }
 }

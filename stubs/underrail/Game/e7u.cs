@@ -13,9 +13,9 @@ public class e7u : euz
 
         public b(string path) { m_b = path; }
 
-        public void g0(string tag)
+        public void g0(string A_0)
         {
-            if (tag == "Y" && File.Exists(m_b)) File.Delete(m_b);
+            if (A_0 == "Y" && File.Exists(m_b)) File.Delete(m_b);
         }
     }
 }

@@ -146,7 +146,7 @@ public class efk : EfkSheet
     }
 
     /// <summary>Rebuilds the effective values.</summary>
-    protected override void Rebuild()
+    public override void bl()
     {
         ak();
         foreach (var s in abilities) s.b(s.f());

@@ -8,40 +8,37 @@ using Microsoft.Xna.Framework.Graphics;
 
 public class ob : bc2
 {
-    private readonly SpriteBatch batch;
-
-    public ob(SpriteBatch batch) : base(batch)
+    public ob(GraphicsDevice device) : base(device)
     {
-        this.batch = batch;
     }
 
     /// <summary>Draws a texture into a rectangle.</summary>
     public void xa(Texture2D texture, Rectangle area, Color color)
     {
-        batch.Draw(texture, area, color);
+        Draw(texture, area, color);
     }
 
     /// <summary>Draws part of a texture (all of it for a null source) into a rectangle.</summary>
     public void xa(Texture2D texture, Rectangle area, Rectangle? source, Color color)
     {
-        batch.Draw(texture, area, source, color);
+        Draw(texture, area, source, color);
     }
 
     /// <summary>Draws a texture at a point, scaled, turned and flipped.</summary>
     public void w7(Texture2D texture, Vector2 position, Rectangle? source, Color color, float rotation, Vector2 origin, float scale, SpriteEffects effects, float depth)
     {
-        batch.Draw(texture, position, color);
+        Draw(texture, position, source, color, rotation, origin, scale, effects, depth);
     }
 
     /// <summary>Draws a string.</summary>
     public void xb(SpriteFont font, string text, Vector2 position, Color color)
     {
-        batch.DrawString(font, text, position, color);
+        DrawString(font, text, position, color);
     }
 
     /// <summary>Ends the batch.</summary>
     public void an()
     {
-        batch.End();
+        End();
     }
 }

@@ -1,13 +1,15 @@
 /*
  * Stand-in for the game's main type tb (not the real game): the FNA Game the stand-in runs. Works
  * hooks its Update and Draw, reads its screen sizes k0/k4 and the last screenshot in field x. The
- * console's lines come from standard input, read on a thread of their own and run one a line in
+ * console's lines come from standard input, read on a thread of their own and run one a frame in
  * Update through the game's console (bdg.c); the game ends when input ends. Initialize registers
  * the game's services (the game manager cnk, the workflow runner d4m, the UI's screens, resources
  * with the "Default" font, audio, text feeds, input, combat, conversations, the player service,
  * the achievement definitions) and runs the Startup workflow (the main menu); Update runs the
- * gameplay clock and the game screen's frame. The window is placed through the Windows Forms form behind its handle (lh, li, lj, lk), and lg gives
- * the handle; Works' patcher sends those through FnaWindow.
+ * gameplay clock and the game screen's frame (a left click goes to the game screen); Draw draws
+ * the loading picture or the screens shown, and a screenshot into x when ll() asks. The window
+ * is placed through the Windows Forms form behind its handle (lh, li, lj, lk), and lg gives the
+ * handle; Works' patcher sends those through FnaWindow.
  */
 using System;
 using System.Collections.Concurrent;
@@ -15,6 +17,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
 
 public class tb : Game
 {
@@ -22,6 +25,16 @@ public class tb : Game
 
     /// <summary>The last screenshot taken.</summary>
     public Texture2D x;
+
+    /// <summary>Whether the next frame is drawn as a screenshot too (ll()).</summary>
+    private static bool shotDue;
+
+    /// <summary>The sprite batch and the drawing context every frame is drawn with.</summary>
+    private ob batch;
+    private cp9 context;
+
+    /// <summary>The mouse as the last frame found it.</summary>
+    private MouseState pressed;
 
     /// <summary>Typed lines not run yet.</summary>
     private readonly ConcurrentQueue<string> typed = new ConcurrentQueue<string>();
@@ -61,10 +74,13 @@ public class tb : Game
     protected override void Update(GameTime gameTime)
     {
         string line;
-        while (typed.TryDequeue(out line)) bdg.c(line);
+        if (typed.TryDequeue(out line)) bdg.c(line);
         ((d6f)bpo.GetService<cnk>()).d1(gameTime.ElapsedGameTime);
         var screen = bpo.GetService<ps>() as dka;
         if (screen != null) screen.b(new e6d(gameTime));
+        var mouse = Mouse.GetState();
+        if (screen != null && mouse.LeftButton == Microsoft.Xna.Framework.Input.ButtonState.Pressed && pressed.LeftButton != Microsoft.Xna.Framework.Input.ButtonState.Pressed) screen.a(this, new a3x());
+        pressed = mouse;
         if (inputEnded && typed.IsEmpty)
         {
             enu.d();
@@ -77,9 +93,75 @@ public class tb : Game
     protected override void LoadContent()
     {
         bpo.GetService<cne>().a("Default", new SpriteFont(18, 8));
+        batch = new ob(GraphicsDevice);
+        context = new cp9(GraphicsDevice, batch);
     }
 
-    protected override void Draw(GameTime gameTime) { base.Draw(gameTime); }
+    /// <summary>
+    /// Draws a frame in the interface's batch: before any screen shows (the game loading), the
+    /// loading picture over the whole back buffer; then the screen shown (sized to the screen),
+    /// its popups and its top layer. The cursor's picture goes at the mouse. A screenshot asked
+    /// for (ll()) is the frame drawn into a target of the screen's size, at most 2048 by 2048 (a
+    /// larger screen's top-left part), kept in x.
+    /// </summary>
+    protected override void Draw(GameTime gameTime)
+    {
+        var device = GraphicsDevice;
+        var screens = bjn.b();
+        if (screens == null || screens.aau() == null)
+        {
+            var waiting = Mouse.GetState();
+            device.Clear(Color.Black);
+            context.a(null);
+            var loading = Art("loading");
+            if (loading != null) batch.xa(loading, new Rectangle(0, 0, graphics.PreferredBackBufferWidth, graphics.PreferredBackBufferHeight), Color.White);
+            Cursor(waiting);
+            context.a();
+            base.Draw(gameTime);
+            return;
+        }
+        RenderTarget2D shot = null;
+        if (shotDue)
+        {
+            var buffer = device.PresentationParameters;
+            shot = new RenderTarget2D(device, Math.Min(buffer.BackBufferWidth, 2048), Math.Min(buffer.BackBufferHeight, 2048), false, SurfaceFormat.Color, DepthFormat.Depth24Stencil8, 0, RenderTargetUsage.DiscardContents);
+            device.SetRenderTarget(shot);
+            shotDue = false;
+        }
+        device.Clear(Color.Black);
+        var time = new e6d(gameTime);
+        var size = k0();
+        context.a(null);
+        foreach (var layer in new[] { screens.aau(), screens.aaw(), screens.aa0() })
+        {
+            if (layer.a3().c != size.c || layer.a3().d != size.d) layer.d(size);
+            if (layer.aw()) layer.iv(time, context);
+        }
+        Cursor(Mouse.GetState());
+        context.a();
+        if (shot != null)
+        {
+            device.SetRenderTarget(null);
+            x = shot;
+        }
+        base.Draw(gameTime);
+    }
+
+    /// <summary>Asks for a screenshot with the next frame (the picture a save keeps).</summary>
+    public static void ll() { shotDue = true; }
+
+    /// <summary>The cursor's picture at the mouse.</summary>
+    private void Cursor(MouseState mouse)
+    {
+        var pointer = Art("cursor");
+        if (pointer != null) batch.xa(pointer, new Rectangle(mouse.X, mouse.Y, pointer.Width, pointer.Height), Color.White);
+    }
+
+    /// <summary>A picture of the game's resources, or null when there is none.</summary>
+    private static Texture2D Art(string name)
+    {
+        return bpo.GetService<cne>().GetResource<Texture2D>(name, null);
+    }
 
     /// <summary>The back buffer's size.</summary>
     public esj k0() { return new esj(graphics.PreferredBackBufferWidth, graphics.PreferredBackBufferHeight); }

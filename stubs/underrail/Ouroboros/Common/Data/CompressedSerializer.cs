@@ -2,14 +2,18 @@
  * Stand-in for the game's CompressedSerializer (not the real game): writes an object graph to a
  * gzip-compressed file and reads it back. Every object is written as its type's name and its
  * instance fields (the base classes' included); strings, primitives, enums, decimal, DateTime and
- * Guid as text; arrays element by element; an object met again as a reference to the first, so
- * shared and circular references survive. Types are found again through the binder.
+ * Guid as text, and types by their full names; arrays (of any rank) element by element; a
+ * delegate as the methods it calls (by token) and their targets; an object met again as a
+ * reference to the first, so shared and circular references survive. Types are found again
+ * through the binder; an object is written with the fields of the type its saved name reads back
+ * as.
  */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
@@ -18,7 +22,7 @@ namespace Ouroboros.Common.Data
 {
     public static class CompressedSerializer
     {
-        const byte Null = 0, Ref = 1, Text = 2, Array = 3, Object = 4;
+        const byte Null = 0, Ref = 1, Text = 2, Array = 3, Object = 4, Call = 5;
         const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
         public static void SerializeToBinaryFileCompressed(string filePath, object graph, SerializationBinder binder, NameEncodeStrategyEnum names, bool writeDataModelVersion)
@@ -37,7 +41,7 @@ namespace Ouroboros.Common.Data
                 return (T)Read(r, binder, new List<object>());
         }
 
-        static bool IsText(Type t) => t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || t == typeof(DateTime) || t == typeof(Guid);
+        static bool IsText(Type t) => t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || t == typeof(DateTime) || t == typeof(Guid) || typeof(Type).IsAssignableFrom(t);
 
         static IEnumerable<FieldInfo> AllFields(Type t)
         {
@@ -53,19 +57,47 @@ namespace Ouroboros.Common.Data
             if (IsText(t))
             {
                 w.Write(Text); w.Write(t.AssemblyQualifiedName);
-                w.Write(o is IFormattable f ? f.ToString(t == typeof(DateTime) ? "o" : null, CultureInfo.InvariantCulture) : o.ToString());
+                w.Write(o is Type type ? type.AssemblyQualifiedName
+                    : o is IFormattable f ? f.ToString(t == typeof(DateTime) ? "o" : null, CultureInfo.InvariantCulture) : o.ToString());
                 return;
             }
             if (seen.TryGetValue(o, out var id)) { w.Write(Ref); w.Write(id); return; }
             seen[o] = seen.Count;
+            if (o is Delegate d)
+            {
+                w.Write(Call); w.Write(t.AssemblyQualifiedName);
+                var calls = d.GetInvocationList();
+                w.Write(calls.Length);
+                foreach (var c in calls)
+                {
+                    w.Write(c.Method.DeclaringType.AssemblyQualifiedName); w.Write(c.Method.MetadataToken);
+                    Write(w, c.Target, binder, seen);
+                }
+                return;
+            }
             if (o is System.Array a)
             {
-                w.Write(Array); w.Write(t.GetElementType().AssemblyQualifiedName); w.Write(a.Length);
+                w.Write(Array); w.Write(t.GetElementType().AssemblyQualifiedName); w.Write(a.Rank);
+                for (int i = 0; i < a.Rank; i++) w.Write(a.GetLength(i));
                 foreach (var e in a) Write(w, e, binder, seen);
                 return;
             }
             w.Write(Object); be3.a(w, t, binder);
-            foreach (var f in AllFields(t)) Write(w, f.GetValue(o), binder, seen);
+            var read = ReadBack(t, binder);
+            foreach (var f in AllFields(read)) Write(w, read.IsInstanceOfType(o) ? f.GetValue(o) : null, binder, seen);
+        }
+
+        /// <summary>
+        /// The type an object's header reads back as: the binder may save a type under another's
+        /// name (.NET Framework's string comparer for .NET's own), and the fields written are that
+        /// type's (empty where the object has none), so the reader finds the fields it expects.
+        /// </summary>
+        static Type ReadBack(Type t, SerializationBinder binder)
+        {
+            if (binder == null) return t;
+            string assembly, name;
+            binder.BindToName(t, out assembly, out name);
+            return binder.BindToType(assembly ?? t.Assembly.FullName, name ?? t.FullName);
         }
 
         static object Read(BinaryReader r, SerializationBinder binder, List<object> seen)
@@ -79,6 +111,7 @@ namespace Ouroboros.Common.Data
                         var t = Type.GetType(r.ReadString(), true);
                         var s = r.ReadString();
                         if (t == typeof(string)) return s;
+                        if (typeof(Type).IsAssignableFrom(t)) return Type.GetType(s, true);
                         if (t.IsEnum) return Enum.Parse(t, s);
                         if (t == typeof(Guid)) return Guid.Parse(s);
                         if (t == typeof(DateTime)) return DateTime.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
@@ -86,10 +119,35 @@ namespace Ouroboros.Common.Data
                     }
                 case Array:
                     {
-                        var a = System.Array.CreateInstance(Type.GetType(r.ReadString(), true), r.ReadInt32());
+                        var element = Type.GetType(r.ReadString(), true);
+                        var lengths = new int[r.ReadInt32()];
+                        for (int i = 0; i < lengths.Length; i++) lengths[i] = r.ReadInt32();
+                        var a = System.Array.CreateInstance(element, lengths);
                         seen.Add(a);
-                        for (int i = 0; i < a.Length; i++) a.SetValue(Read(r, binder, seen), i);
+                        var at = new int[lengths.Length];
+                        for (int i = 0; i < a.Length; i++)
+                        {
+                            for (int k = lengths.Length - 1, rest = i; k >= 0; k--) { at[k] = rest % lengths[k]; rest /= lengths[k]; }
+                            a.SetValue(Read(r, binder, seen), at);
+                        }
                         return a;
+                    }
+                case Call:
+                    {
+                        var t = Type.GetType(r.ReadString(), true);
+                        int at = seen.Count, count = r.ReadInt32();
+                        seen.Add(null);
+                        Delegate d = null;
+                        for (int i = 0; i < count; i++)
+                        {
+                            var declaring = Type.GetType(r.ReadString(), true);
+                            int token = r.ReadInt32();
+                            var method = declaring.GetMethods(Fields | BindingFlags.Static).First(m => m.MetadataToken == token);
+                            var target = Read(r, binder, seen);
+                            d = Delegate.Combine(d, method.IsStatic ? Delegate.CreateDelegate(t, method) : Delegate.CreateDelegate(t, target, method));
+                        }
+                        seen[at] = d;
+                        return d;
                     }
                 default:
                     {
