@@ -99,9 +99,11 @@ namespace UnderRailWorks.Tests
                 f.Mod("probe", "{\"id\": \"probe\", \"works\": \"0.0.1\"}");
                 File.Copy(Directory.GetFiles(Path.Combine(Folders.Root, "tests", "ProbeMod", "bin"), "ProbeMod.dll", SearchOption.AllDirectories).First(), Path.Combine(f.Mods, "probe", "ProbeMod.dll"));
                 f.Environment["UNDERRAILWORKS_TEST"] = "1";
-                Assert.Equal(0, f.Launch("", "works.give currency\\StygianCoin 2", "works.newgame", "works.accept Hero", "works.give currency\\StygianCoin 2", "probe.bag"));
+                Assert.Equal(0, f.Launch("", "works.give currency\\StygianCoin 2", "works.newgame", "works.accept Hero", "works.give currency\\StygianCoin 2", "probe.bag", "works.health"));
                 Assert.Equal(new[] { "[error]no game", "character creation", "accepted", "gave 2 Stygian Coin", "bag: Stygian Coin x2" },
-                    f.Output.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToArray());
+                    f.Output.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).Take(5).ToArray());
+                // Every engine-fix and interface hook group installed on the stand-in game.
+                Assert.Contains("parts that didn't start: none; game members not found: 0; patch errors: 0", f.Output);
                 // The game's achievement goes through SteamBridge to the helper program.
                 Assert.Contains("helper: SetAchievement NEW_GAME -> 1", f.WorksLog);
             }

@@ -166,5 +166,21 @@ namespace Microsoft.Xna.Framework.Audio
             base.Stop();
             queued.Clear();
         }
+
+        private DateTime headStarted;
+
+        /// <summary>Takes off the buffers whose playing time has passed: nothing is heard, but time is kept.</summary>
+        private void Update()
+        {
+            var now = DateTime.UtcNow;
+            if (State != SoundState.Playing || queued.Count == 0) { headStarted = now; return; }
+            while (queued.Count > 0)
+            {
+                var length = TimeSpan.FromSeconds(queued.Peek().Length / (2.0 * (int)Channels * SampleRate));
+                if (now - headStarted < length) break;
+                headStarted += length;
+                queued.Dequeue();
+            }
+        }
     }
 }

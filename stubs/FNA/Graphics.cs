@@ -420,7 +420,9 @@ namespace Microsoft.Xna.Framework.Graphics
             SupportedDisplayModes = supportedDisplayModes;
         }
 
-        public static GraphicsAdapter DefaultAdapter { get; set; }
+        /// <summary>The stand-in has no display of its own: one 1920x1080 screen, unless the game sets another.</summary>
+        public static GraphicsAdapter DefaultAdapter { get; set; } = new GraphicsAdapter(new DisplayMode(1920, 1080),
+            new List<DisplayMode> { new DisplayMode(1280, 720), new DisplayMode(1600, 900), new DisplayMode(1920, 1080) });
 
         public DisplayMode CurrentDisplayMode { get; private set; }
         public IList<DisplayMode> SupportedDisplayModes { get; private set; }

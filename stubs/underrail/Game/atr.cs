@@ -15,6 +15,6 @@ public class atr : dzc
     /// <summary>Sets the condition under which the answer is greyed out.</summary>
     public void a(dnh when) { greyedWhen = when; }
 
-    /// <summary>Whether the answer is greyed out when it has no condition.</summary>
-    public bool d() { return greyed; }
+    /// <summary>Whether the answer is greyed out: while its condition holds, else as the game's data has it.</summary>
+    public bool d() { return greyedWhen != null ? greyedWhen.cw(null, null) : greyed; }
 }

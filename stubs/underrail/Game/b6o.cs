@@ -5,12 +5,12 @@
  * another name as the field g shares it, renamed after the build) works out the deal's balance;
  * h, the Trade button, swaps the two offers when the player can pay. d() is what the merchant
  * pays of an item's value (the inverse of its markup); aeg(item) tells whether it will buy an
- * item (anything but what the window was told not to take).
+ * item (anything but what the window was told not to take). It is a framed window (a9t).
  */
 using System.Collections.Generic;
 using System.Linq;
 
-public class b6o : euz
+public class b6o : a9t
 {
     private readonly HashSet<coh> refused = new HashSet<coh>();
     private dvp merchant;

@@ -4,9 +4,7 @@
  */
 public class bn5 : j7
 {
-    private string dialog;
-
-    public bn5(c5x entity) : base(entity.qe().ToString(), null) { }
+    public bn5(c5x entity) : base(entity, entity.qe().ToString(), null) { }
 
     /// <summary>Sets the conversation it has of its own.</summary>
     public void b(string name) { dialog = name; }

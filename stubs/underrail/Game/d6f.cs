@@ -4,10 +4,10 @@
  * settings, the world map and the zone being played. It saves a game into its folder (info.dat,
  * the save's header, and global.dat, the state), loads one back, lists and deletes saves, starts
  * a new game's state (with a new player sheet), enters zones (the player's body, made on his
- * first zone, stands at the zone's entry point), runs the gameplay clock, exports the player's
- * character and leaves the game (b()). Zone files live in data/maps/locale/static (<id>.uz), a
- * zone's first level in data/maps (<id>_L1.uzl) and the world map in data/maps/worldmap.txt, one
- * "id=shown name" a line; a new game starts in its first zone.
+ * first zone with a talk aspect, stands at the zone's entry point), runs the gameplay clock,
+ * exports the player's character and leaves the game (b()). Zone files live in
+ * data/maps/locale/static (<id>.uz), a zone's first level in data/maps (<id>_L1.uzl) and the world
+ * map in data/maps/worldmap.txt, one "id=shown name" a line; a new game starts in its first zone.
  */
 using System;
 using System.Collections.Generic;
@@ -168,6 +168,7 @@ public class d6f : cnk
             var character = new amc(body, new dsx());
             character.h(true);
             body.SetAspect(character);
+            body.SetAspect<j7>(new bn5(body));
             body.g |= e2b.d;
             sheet.a((b0b)body);
         }

@@ -1,9 +1,10 @@
 /*
  * Stand-in for the game's type dka (not the real game): the game screen (the ps service). It holds
  * the HUD (ci3), the world view (a7m) and its zoom (c5m), and opens and closes the HUD's
- * windows as controls on the HUD, one per kind. It starts conversations (amu by name, amv with a
- * conversation) through its dialogue controller (field of type zq), opens the loot window through
- * its loot controller (field of type aiq), barter, the monitor, the character sheet and the
+ * windows as controls on the HUD, one per kind. It starts conversations (amu by name: read and put
+ * into the language played in; amv with a conversation) through its dialogue controller (field of
+ * type zq), opens the loot window through its loot controller (field of type aiq), barter (bound
+ * to the merchant and the player's bag), the monitor, the character sheet and the
  * steal window, pauses and blocks the HUD while a conversation runs, answers keys (a(object, ane):
  * Escape closes the newest window, a hotkey toggles its window) and the mouse (a(object, a3x)),
  * keeps the zoom in its limits each frame (b(e6d)), and ends the game (y()).
@@ -95,10 +96,19 @@ public class dka : ps
         Close("container");
     }
 
+    /// <summary>Opens barter: the merchant's stock is filled from its store when due, and the barter
+    /// window shows it beside the player's bag; false when either is missing.</summary>
     public bool amw(b0b player, b0b merchant)
     {
-        if (player == null || merchant == null) return false;
+        var trader = merchant == null ? null : merchant.GetAspect<dvp>();
+        var body = player == null ? null : player.GetAspect<amc>();
+        var sheet = body == null ? null : body.aa();
+        if (trader == null || sheet == null) return false;
+        trader.Restock();
+        if (IsOpen("barter")) return true;
         Open("barter");
+        var window = windows.Find(w => w.Key == "barter").Value as b6o;
+        if (window != null) window.a(trader, sheet.m());
         return true;
     }
 
@@ -109,6 +119,7 @@ public class dka : ps
     {
         var conversations = bpo.GetService<eve>();
         var model = conversations == null || name == null ? null : conversations.y3(name);
+        if (model != null) aji.a(model, name);
         return amv(model, initiator, target, actors, ignoreCombat, barkMode, face, temp, a8, ignoreHostility);
     }
 

@@ -1,12 +1,13 @@
 /*
  * Stand-in for the game's type dvp (not the real game): the merchant aspect of a character: the
- * store it keeps, its stock bag, and the markup it asks of a buyer.
+ * store it keeps, its stock bag, and the markup it asks of a buyer. The stock is filled from the
+ * store's shipments (c8j) when barter opens and it is not stocked yet (a new merchant, or aqc(false)).
  */
 public class dvp : Ouroboros.Common.Aspects.Aspect<c5x>
 {
     readonly dbi stock = new dbi();
     string store;
-    bool restocks = true;
+    bool stocked;
     float markup = 1f;
 
     public dvp(c5x owner) : base(owner)
@@ -24,10 +25,24 @@ public class dvp : Ouroboros.Common.Aspects.Aspect<c5x>
         store = name;
     }
 
-    /// <summary>Whether the stock is refilled from the store's list.</summary>
-    public void aqc(bool refill)
+    /// <summary>Sets whether the stock is filled from the store already (false: it is filled when barter next opens).</summary>
+    public void aqc(bool value)
     {
-        restocks = refill;
+        stocked = value;
+    }
+
+    /// <summary>Fills the stock from the store when it is not stocked yet: every shipment's items go in.</summary>
+    public void Restock()
+    {
+        if (stocked) return;
+        stocked = true;
+        var book = c8j.a(store);
+        if (book == null) return;
+        foreach (var shipment in book.b())
+        {
+            if (shipment.i() == null) continue;
+            foreach (var item in shipment.i().z2().ToArray()) stock.z3(item, true);
+        }
     }
 
     /// <summary>The bag holding the stock.</summary>

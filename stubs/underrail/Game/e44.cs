@@ -22,9 +22,18 @@ public class e44 : euz
         return mode;
     }
 
+    e3q sheet;
+
+    /// <summary>Shows the sheet's abilities again.</summary>
+    void a()
+    {
+        if (sheet != null) a(sheet);
+    }
+
     /// <summary>Builds the rows for the sheet's abilities.</summary>
     public void a(e3q sheet)
     {
+        this.sheet = sheet;
         m_a.Clear();
         foreach (var ability in sheet.BaseAbilities)
             m_a.Add(new c3p(ability, mode == a9m.Builder ? aiy.y : ability.f()));

@@ -1,7 +1,10 @@
 /*
  * Stand-in for the game's type e89 (not the real game): a talk being held: the conversation
  * (d(), an azm) walked from its start node, who started it (h()) and with whom (e()). at7() is
- * the line shown now, with its answers; aud(i) takes answer i, aue() goes on without one.
+ * the line shown now, with its answers; aud(i) takes answer i, aue() goes on without one. A node
+ * shows only while its condition holds (the answers shown are those); a node that only groups
+ * others passes on to the first of them that shows; the effects of a line run when it is reached
+ * and those of an answer when it is taken.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -18,7 +21,7 @@ public class e89
         this.conversation = conversation;
         this.initiator = initiator;
         this.with = with;
-        at = conversation == null ? null : conversation.b();
+        at = conversation == null ? null : Reach(conversation.b());
     }
 
     /// <summary>The conversation.</summary>
@@ -37,18 +40,47 @@ public class e89
         return text == null ? null : new Line(text);
     }
 
-    /// <summary>Takes answer <paramref name="index"/> of the line shown: the talk goes on after it.</summary>
+    /// <summary>Takes answer <paramref name="index"/> of the answers shown: its effects run and the talk goes on after it.</summary>
     public void aud(int index)
     {
         var line = at as ad7;
-        if (line == null || index < 0 || index >= line.a().Count) return;
-        at = line.a()[index].k().FirstOrDefault();
+        var answers = line == null ? null : line.a().Where(Shows).ToList();
+        if (answers == null || index < 0 || index >= answers.Count) return;
+        Run(answers[index]);
+        at = Next(answers[index]);
     }
 
     /// <summary>Goes on to the node after this one.</summary>
     public void aue()
     {
-        at = at == null ? null : at.k().FirstOrDefault();
+        at = at == null ? null : Next(at);
+    }
+
+    /// <summary>Whether a node shows: it has no condition or its condition holds.</summary>
+    static bool Shows(d55 node)
+    {
+        return node.i() == null || node.i().cw(null, null);
+    }
+
+    /// <summary>The node shown after this one: the first that follows it and shows, reached.</summary>
+    static d55 Next(d55 node)
+    {
+        var next = node.k().FirstOrDefault(Shows);
+        return next == null ? null : Reach(next);
+    }
+
+    /// <summary>A node reached: one that says something is shown, its effects run; one that only groups passes on.</summary>
+    static d55 Reach(d55 node)
+    {
+        var text = node as dzc;
+        if (text == null) return Next(node);
+        Run(text);
+        return text;
+    }
+
+    static void Run(dzc node)
+    {
+        foreach (var effect in node.e()) effect.d5(null, null);
     }
 
     /// <summary>A line as the window shows it: its text (b()) and its answers (d()).</summary>
@@ -61,7 +93,7 @@ public class e89
         {
             text = node.g();
             var line = node as ad7;
-            if (line != null) foreach (var option in line.a()) answers.Add(new Answer(option));
+            if (line != null) foreach (var option in line.a().Where(Shows)) answers.Add(new Answer(option));
         }
 
         public string b() { return text; }

@@ -27,8 +27,23 @@ public class iw : amm
     /// <summary>What the screen is open for.</summary>
     public a9m h() { return mode; }
 
-    /// <summary>Builds the screen's pages.</summary>
-    private void c() { }
+    /// <summary>Builds the screen's pages: abilities, then skills.</summary>
+    private void c()
+    {
+        m_c = new dpg();
+        var abilities = new e44(mode);
+        abilities.a(sheet);
+        foreach (var page in new[] { Page("Abilities", abilities), Page("Skills", new dh5(sheet)) }) m_c.n().Add(page);
+        aox(m_c);
+    }
+
+    static cvh Page(string title, euz content)
+    {
+        var page = new cvh();
+        page.g(title);
+        page.aox(content);
+        return page;
+    }
 
     /// <summary>Sets up the import button.</summary>
     private void d() { }

@@ -1,15 +1,19 @@
 /*
  * Stand-in for the game's type j7 (not the real game): an entity's talk aspect: its actor id in
- * dialogues e9(), the conversation it has of its own fd(), and a(..) to start talking to another.
+ * dialogues e9(), the conversation it has of its own fd(), and a(..) to start talking to another:
+ * the conversation opens on the game screen (ps.amu) between the two entities.
  */
+using System.Collections.Generic;
+
 public class j7 : ble
 {
+    private readonly b0b entity;
     private readonly string actorId;
-    private readonly string dialog;
-    private j7 talkingTo;
+    protected string dialog;
 
-    public j7(string actorId, string dialog)
+    public j7(b0b entity, string actorId, string dialog)
     {
+        this.entity = entity;
         this.actorId = actorId;
         this.dialog = dialog;
     }
@@ -20,9 +24,12 @@ public class j7 : ble
     /// <summary>The conversation it has of its own, or null.</summary>
     public string fd() { return dialog; }
 
-    /// <summary>Starts talking to another (with a conversation of its own when one is named).</summary>
+    /// <summary>Starts talking to another: the conversation named, else the other's own; nothing without one or outside the game screen.</summary>
     public void a(j7 other, bool forced, string conversation, bool quiet)
     {
-        talkingTo = other;
+        var screen = bpo.GetService<ps>();
+        string name = conversation ?? other.fd();
+        if (screen == null || name == null) return;
+        screen.amu(name, entity, other.entity, new List<ble> { this, other }, forced, false, true, null, false, false);
     }
 }

@@ -1,8 +1,10 @@
 /*
  * Stand-in for the game's type vq (not the real game): makes an entity from a blueprint and puts
  * it at a place in a zone. A blueprint is a file data/meta/playfield/blueprints/locale/<path>.upeb
- * of Key=Value lines: Name (the entity's name; the file's name without it) and Character=true for
- * a creature, which gets a character aspect (amc) over a sheet of its own.
+ * of Key=Value lines: Name (the entity's name; the file's name without it), Character=true for
+ * a creature, which gets a character aspect (amc) over a sheet of its own, Dialog=<conversation>
+ * for one that has a conversation of its own (a talk aspect, bn5) and Store=<store id> for a
+ * merchant (dvp) keeping that store.
  */
 using System;
 using System.IO;
@@ -20,6 +22,7 @@ public static class vq
         if (!File.Exists(file) || area == null) return null;
         string name = Path.GetFileNameWithoutExtension(file);
         bool character = false;
+        string dialog = null, store = null;
         foreach (var line in File.ReadAllLines(file))
         {
             int eq = line.IndexOf('=');
@@ -27,10 +30,24 @@ public static class vq
             string key = line.Substring(0, eq).Trim(), value = line.Substring(eq + 1).Trim();
             if (key == "Name") name = value;
             else if (key == "Character") character = bool.Parse(value);
+            else if (key == "Dialog") dialog = value;
+            else if (key == "Store") store = value;
         }
         var entity = new c5x();
         entity.q(name);
         if (character) entity.SetAspect(new amc(entity, new StandAloneProvider<efk>(new efk(blueprint, name))));
+        if (dialog != null)
+        {
+            var talk = new bn5(entity);
+            talk.b(dialog);
+            entity.SetAspect<j7>(talk);
+        }
+        if (store != null)
+        {
+            var trade = new dvp(entity);
+            trade.b(store);
+            entity.SetAspect(trade);
+        }
         entity.acs(location.b());
         area.a(entity);
         return entity;

@@ -32,11 +32,11 @@ public class zq : TimelapseVertigo.Game.Controllers.LocaleSubInterfaceController
 
     /// <summary>
     /// Opens the window over a talk and shows its first line; the conversation's first actor is
-    /// bound to the one talked to and speaks. False when there is no talk.
+    /// bound to the one talked to and speaks. False when there is no talk or it has nothing to say.
     /// </summary>
     public bool n1(e89 t)
     {
-        if (t == null) return false;
+        if (t == null || t.at7() == null) return false;
         talk = t;
         m_a = t.d();
         g = t.h();
@@ -59,10 +59,15 @@ public class zq : TimelapseVertigo.Game.Controllers.LocaleSubInterfaceController
         ad();
     }
 
-    /// <summary>Shows the talk's current line (none when the talk has ended).</summary>
+    /// <summary>Shows the talk's current line; when the talk has ended the window closes.</summary>
     public void nz()
     {
         var line = talk == null ? null : talk.at7();
+        if (talk != null && line == null)
+        {
+            n2(new el5(cku.DialogResult_OK));
+            return;
+        }
         shown = line == null ? null : line.b();
         if (c != null) c.a();
     }

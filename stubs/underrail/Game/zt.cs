@@ -9,6 +9,9 @@ using Microsoft.Xna.Framework.Graphics;
 
 public class zt : cao
 {
+    /// <summary>Where the text sits in the button, top to bottom.</summary>
+    public VerticalAlignment VerticalAlignment { get; set; }
+
     [GameName("a")] internal Color textColour = Color.White;
     internal Color b = Color.White;
     internal Color c = Color.White;
@@ -26,3 +29,6 @@ public class zt : cao
         font = value;
     }
 }
+
+/// <summary>Where a text sits, top to bottom.</summary>
+public enum VerticalAlignment { Top, Center, Bottom }
