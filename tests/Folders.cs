@@ -84,6 +84,9 @@ namespace UnderRailWorks.Tests
             File.WriteAllText(Path.Combine(Mods, folder, "mod.json"), json);
         }
 
+        // The test mod (tests/ProbeMod), built with the tests.
+        public string ProbeMod { get { return Directory.GetFiles(Path.Combine(Root, "tests", "ProbeMod", "bin"), "ProbeMod.dll", SearchOption.AllDirectories).First(); } }
+
         public string Output = "";
         public readonly Dictionary<string, string> Environment = new Dictionary<string, string>();
 

@@ -67,15 +67,23 @@ namespace UnderRailWorks.Tests
         }
 
         [Fact]
-        public void ModLoadsAndItsCommandAnswers()
+        public void ModsLoadEachWayAndTheirCommandsAnswer()
         {
             using (var f = new Folders(true))
             {
                 f.HelloMod();
+                f.Mod("probe", "{\"id\": \"probe\", \"works\": \"0.0.1\"}");
+                f.Mod("probe-entry", "{\"id\": \"probe-entry\", \"works\": \"0.0.1\", \"entry\": \"ProbeEntry.Start\"}");
+                foreach (var mod in new[] { "probe", "probe-entry" }) File.Copy(f.ProbeMod, Path.Combine(f.Mods, mod, "ProbeMod.dll"));
                 Assert.Equal(0, f.Launch("", "hello Hero", "works.mods"));
                 Assert.Contains("Hello, Hero!", f.Output);
                 Assert.Contains("Hello 1.0.0: loaded", f.Output);
-                Assert.Contains("mods: loaded hello 1.0.0", f.WorksLog);
+                var log = f.WorksLog;
+                Assert.Contains("mods: loaded hello 1.0.0", log);
+                Assert.Contains("mods: probe: OnLoad ran with mod.probe", log);
+                Assert.Contains("mods: probe: post-load ran", log);
+                Assert.Contains("mods: probe-entry: entry ran", log);
+                Assert.Contains("mods: 3 of 3 installed loaded", log);
             }
         }
 
@@ -97,7 +105,7 @@ namespace UnderRailWorks.Tests
             using (var f = new Folders(true))
             {
                 f.Mod("probe", "{\"id\": \"probe\", \"works\": \"0.0.1\"}");
-                File.Copy(Directory.GetFiles(Path.Combine(Folders.Root, "tests", "ProbeMod", "bin"), "ProbeMod.dll", SearchOption.AllDirectories).First(), Path.Combine(f.Mods, "probe", "ProbeMod.dll"));
+                File.Copy(f.ProbeMod, Path.Combine(f.Mods, "probe", "ProbeMod.dll"));
                 f.Environment["UNDERRAILWORKS_TEST"] = "1";
                 Assert.Equal(0, f.Launch("", "works.give currency\\StygianCoin 2", "works.newgame", "works.accept Hero", "works.give currency\\StygianCoin 2", "probe.bag", "works.health"));
                 Assert.Equal(new[] { "[error]no game", "character creation", "accepted", "gave 2 Stygian Coin", "bag: Stygian Coin x2" },

@@ -1,7 +1,11 @@
 /*
- * A test mod: the command probe.bag names what the player's bag holds, through Works' API.
+ * A test mod: the command probe.bag names what the player's bag holds, through Works' API. The
+ * same DLL also carries an OnLoad(Harmony) class and an entry method, for the other two ways a
+ * mod's code is started.
  */
+using System;
 using System.Linq;
+using HarmonyLib;
 using UnderRailWorks;
 
 public class ProbeMod : WorksMod
@@ -11,4 +15,16 @@ public class ProbeMod : WorksMod
         Commands.Add(this, "probe.bag", "probe.bag: the player's bag", run => World.Player == null ? "no player"
             : "bag: " + string.Join(", ", World.Player.Inventory.Items.Select(i => i.Name + " x" + i.Stacks)));
     }
+
+    public override void PostLoad() { Log.Write("post-load ran"); }
+}
+
+public static class ProbeOnLoad
+{
+    public static void OnLoad(Harmony harmony, Action<string> log) { log("OnLoad ran with " + harmony.Id); }
+}
+
+public static class ProbeEntry
+{
+    public static void Start(WorksMod mod) { mod.Log.Write("entry ran"); }
 }
