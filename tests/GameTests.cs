@@ -18,6 +18,12 @@ namespace UnderRailWorks.Tests
         }
     }
 
+    // A mod's patcher that fails: the game is built again without it.
+    public static class ThrowingPatcher
+    {
+        public static void Patch(ModuleDefinition module) { throw new System.InvalidOperationException("broken patcher"); }
+    }
+
     public class GameTests
     {
         [Fact]
@@ -50,19 +56,55 @@ namespace UnderRailWorks.Tests
             }
         }
 
+        void PatcherMod(Folders f, string id, string type)
+        {
+            f.Mod(id, "{\"id\": \"" + id + "\", \"works\": \"0.0.1\", \"patcher\": \"" + type + "\"}");
+            Directory.CreateDirectory(Path.Combine(f.Mods, id, "patchers"));
+            File.Copy(typeof(TestPatcher).Assembly.Location, Path.Combine(f.Mods, id, "patchers", "TestPatcher.dll"));
+        }
+
         [Fact]
-        public void ModPatcherChangesTheBuiltGame()
+        public void ModPatcherChangesTheBuiltGameAndAFailingOneIsLeftOut()
         {
             using (var f = new Folders(true))
             {
-                f.Mod("pm", "{\"id\": \"pm\", \"works\": \"0.0.1\", \"patcher\": \"UnderRailWorks.Tests.TestPatcher\"}");
-                Directory.CreateDirectory(Path.Combine(f.Mods, "pm", "patchers"));
-                File.Copy(typeof(TestPatcher).Assembly.Location, Path.Combine(f.Mods, "pm", "patchers", "TestPatcher.dll"));
+                PatcherMod(f, "pm", "UnderRailWorks.Tests.TestPatcher");
+                PatcherMod(f, "broken", "UnderRailWorks.Tests.ThrowingPatcher");
                 Assert.Equal(0, f.Launch());
                 Assert.Contains("patcher pm (UnderRailWorks.Tests.TestPatcher): ran", f.LauncherLog);
-                Assert.Equal("pm\tok\tUnderRailWorks.Tests.TestPatcher\n", File.ReadAllText(Path.Combine(f.Works, "UnderRailWorks.cache", "patchers.txt")));
+                Assert.Contains("patcher broken (UnderRailWorks.Tests.ThrowingPatcher): failed, left out", f.LauncherLog);
+                Assert.Contains("broken\tfailed\t", File.ReadAllText(Path.Combine(f.Works, "UnderRailWorks.cache", "patchers.txt")));
                 using (var game = ModuleDefinition.ReadModule(Path.Combine(f.Works, "UnderRailWorks.cache", "UnderRail.Game.exe")))
                     Assert.NotNull(game.GetType("PatchedByTestMod"));
+            }
+        }
+
+        [Fact]
+        public void FailedRebuildRunsTheLastPatchedGameOfTheSameFiles()
+        {
+            using (var f = new Folders(true))
+            {
+                Assert.Equal(0, f.Launch());
+                PatcherMod(f, "pm", "UnderRailWorks.Tests.TestPatcher");
+                f.Environment["UNDERRAILWORKS_TEST_MISSINGNAME"] = "x";
+                Assert.Equal(0, f.Launch());
+                Assert.Contains("couldn't patch the game: this game version isn't supported", f.LauncherLog);
+                Assert.Contains("running the last patched game", f.LauncherLog);
+            }
+        }
+
+        [Fact]
+        public void ModsPathFromTheCommandLineIsTheModsFolder()
+        {
+            using (var f = new Folders(true))
+            {
+                var managed = Path.Combine(f.Game, "profile");
+                Directory.Move(Path.Combine(f.Mods), managed);
+                f.HelloMod();
+                Directory.Move(Path.Combine(f.Mods, "hello"), Path.Combine(managed, "hello"));
+                Assert.Equal(0, f.Launch("--mods-path=" + managed, "hello"));
+                Assert.Contains("Hello, Underrail!", f.Output);
+                Assert.Contains("from " + managed, f.WorksLog);
             }
         }
 
