@@ -63,7 +63,7 @@ namespace UnderRailWorks.Tests
             Directory.CreateDirectory(Path.Combine(Mods, "hello"));
             var built = Path.Combine(Root, "example", "HelloMod");
             File.Copy(Path.Combine(built, "mod.json"), Path.Combine(Mods, "hello", "mod.json"));
-            File.Copy(Directory.GetFiles(Path.Combine(built, "bin"), "HelloMod.dll", SearchOption.AllDirectories).First(), Path.Combine(Mods, "hello", "HelloMod.dll"));
+            File.Copy(Built(built, "HelloMod.dll"), Path.Combine(Mods, "hello", "HelloMod.dll"));
         }
 
         // An UnderRailWorks.dll that holds only FixVersion.Value, for the patcher's "works" check.
@@ -85,7 +85,13 @@ namespace UnderRailWorks.Tests
         }
 
         // The test mod (tests/ProbeMod), built with the tests.
-        public string ProbeMod { get { return Directory.GetFiles(Path.Combine(Root, "tests", "ProbeMod", "bin"), "ProbeMod.dll", SearchOption.AllDirectories).First(); } }
+        public string ProbeMod { get { return Built(Path.Combine(Root, "tests", "ProbeMod"), "ProbeMod.dll"); } }
+
+        // A DLL a project of the checkout built into its bin folder.
+        static string Built(string project, string dll)
+        {
+            return Directory.GetFiles(Path.Combine(project, "bin"), dll, SearchOption.AllDirectories).First();
+        }
 
         public string Output = "";
         public readonly Dictionary<string, string> Environment = new Dictionary<string, string>();

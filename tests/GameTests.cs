@@ -99,7 +99,7 @@ namespace UnderRailWorks.Tests
             using (var f = new Folders(true))
             {
                 var managed = Path.Combine(f.Game, "profile");
-                Directory.Move(Path.Combine(f.Mods), managed);
+                Directory.Move(f.Mods, managed);
                 f.HelloMod();
                 Directory.Move(Path.Combine(f.Mods, "hello"), Path.Combine(managed, "hello"));
                 Assert.Equal(0, f.Launch("--mods-path=" + managed, "hello"));

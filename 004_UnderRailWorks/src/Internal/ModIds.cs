@@ -59,7 +59,12 @@ namespace UnderRailWorks.Internal
         internal static int Compare(Version a, string preA, Version b, string preB)
         {
             int numbers = a.CompareTo(b);
-            if (numbers != 0) return numbers;
+            return numbers != 0 ? numbers : ComparePre(preA, preB);
+        }
+
+        // pre-release parts of equal numbers: none (the release) comes last
+        internal static int ComparePre(string preA, string preB)
+        {
             if (string.IsNullOrEmpty(preA) || string.IsNullOrEmpty(preB))
                 return string.IsNullOrEmpty(preA) ? (string.IsNullOrEmpty(preB) ? 0 : 1) : -1;
             return string.Compare(preA, preB, StringComparison.OrdinalIgnoreCase);

@@ -37,8 +37,7 @@ namespace UnderRailWorks.Internal
                 int x = i < a.Numbers.Length ? a.Numbers[i] : 0, y = i < b.Numbers.Length ? b.Numbers[i] : 0;
                 if (x != y) return x.CompareTo(y);
             }
-            if (a.Pre == null || b.Pre == null) return a.Pre == null ? (b.Pre == null ? 0 : 1) : -1;
-            return string.Compare(a.Pre, b.Pre, StringComparison.OrdinalIgnoreCase);
+            return ModIds.ComparePre(a.Pre, b.Pre);
         }
 
         // null when have is at least want; otherwise why not

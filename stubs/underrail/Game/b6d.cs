@@ -25,6 +25,7 @@ public class b6d : dd7
     private abr song;
     private Music music;
     private float musicVolume = 1f;
+    private float asked = 1f;
 
     /// <summary>Builds the song table from the song list, each song under its id.</summary>
     private void c()
@@ -95,7 +96,8 @@ public class b6d : dd7
         if (song == null || song.d().e() == null) return;
         music = new Music(song.d().e());
         music.Loop = true;
-        music.Volume = volume * song.d().f() * musicVolume * 100f;
+        asked = volume;
+        music.Volume = Level();
         music.Pitch = 1f;
         music.Play();
     }
@@ -106,10 +108,13 @@ public class b6d : dd7
         if (music != null && music.Status == SoundStatus.Stopped) music.Play();
     }
 
+    /// <summary>SFML's volume (0 to 100) for the song playing: the volume asked for, the song's own and the setting.</summary>
+    private float Level() { return asked * song.d().f() * musicVolume * 100f; }
+
     /// <summary>The music volume setting (0 to 1), applied to the song playing.</summary>
     public void aeg(float volume)
     {
         musicVolume = volume;
-        if (music != null) music.Volume = volume * (song == null ? 1f : song.d().f()) * 100f;
+        if (music != null) music.Volume = Level();
     }
 }
