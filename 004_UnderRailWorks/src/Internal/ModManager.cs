@@ -97,12 +97,12 @@ internal static class ModManager
 
    /// <summary>
    /// While a restart is pending, Enabled (the state after the restart) decides; otherwise being
-   /// loaded or enabled is enough. For example, Loaded true, Enabled false and no restart gives
-   /// true, so wanting it off counts as a change.
+   /// loaded does. For example, Loaded true, Enabled false and no restart gives true, so wanting it
+   /// off counts as a change, and a newly found enabled mod, not loaded yet, counts as off.
    /// </summary>
    private static bool IsOn(ModInfo m)
    {
-      return m.RestartPending ? m.Enabled : m.Loaded || m.Enabled;
+      return m.RestartPending ? m.Enabled : m.Loaded;
    }
 
    /// <summary>
