@@ -991,9 +991,10 @@ namespace UnderRailWorks {
             try {
                 Directory.CreateDirectory(ProfileFolder);
                 var lines = new List<string> { "; UnderRailWorks mod profile \"" + name + "\": which mods are on (<id>=1/0) and their load order. Main menu -> Mods -> Profiles." };
-                // Null mods leave just the header; each pair becomes a line such as "foo=1" or
-                // "bar=0".
-                lines.AddRange((mods ?? new KeyValuePair<string, bool>[0]).Select(kv => kv.Key + "=" + (kv.Value ? "1" : "0")));
+                // Null mods leave just the header; each id becomes one line such as "foo=1" or
+                // "bar=0", on when any copy of it is (a refused duplicate doesn't switch it off).
+                lines.AddRange((mods ?? new KeyValuePair<string, bool>[0]).GroupBy(kv => kv.Key, System.StringComparer.OrdinalIgnoreCase)
+                    .Select(g => g.Key + "=" + (g.Any(kv => kv.Value) ? "1" : "0")));
                 // The order line is written only when there is an order.
                 if (order != null && order.Count > 0) lines.Add(OrderKey + "=" + string.Join(",", order.ToArray()));
                 // A profile of the same name is replaced whole.
