@@ -228,6 +228,7 @@ namespace UnderRailWorks
 					string name; if (!memberNames.TryGetValue(p[1], out name)) name = p[1];
 					memberNames.Remove(p[1]);
 					if (p[1] != myId && MemberLeft.Any) { var m = new OnlineMember { Player = new OnlinePlayer { Id = p[1], Name = name, Lobby = Lobby } }; MemberLeft.Run(h => h(m)); }
+					if (p[1] != myId && p[1] == LobbyOwner) { Internal.Log.Write("online: the host left lobby " + Lobby); Lobby = null; LobbyOwner = null; partial.Clear(); }	// the lobby went with its host
 					break;
 				case "data":
 					byte[] bytes = Convert.FromBase64String(p[2]);
