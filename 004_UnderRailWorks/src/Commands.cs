@@ -939,12 +939,13 @@ namespace UnderRailWorks
                 "works.perf [seconds]: time each mod's handlers for a while (default 10 s), then list the busiest (also in the log)",
                 a =>
                 {
-                    double seconds = 10;
-                    // Parsed in the invariant culture, so "2.5" reads the same in any locale;
-                    // Profiler.Start always gets at least 1 second.
-                    if (a.Count > 0) double.TryParse(a[0], System.Globalization.NumberStyles.Float,
-                        System.Globalization.CultureInfo.InvariantCulture, out seconds);
-                    Profiler.Start(Math.Max(1d, seconds));
+                    double seconds = 10, asked;
+                    // Parsed in the invariant culture, so "2.5" reads the same in any locale; what
+                    // isn't a number keeps the default. Profiler.Start always gets at least 1 second.
+                    if (a.Count > 0 && double.TryParse(a[0], System.Globalization.NumberStyles.Float,
+                        System.Globalization.CultureInfo.InvariantCulture, out asked)) seconds = asked;
+                    seconds = Math.Max(1d, seconds);
+                    Profiler.Start(seconds);
                     return "profiling for " + seconds + " s";
                 });
 
