@@ -200,7 +200,7 @@ namespace UnderRailWorks.Internal
             if (!Active) return;
             // This runs before any native call so SDL3 and FNA3D are found in x64. RouteFnaLog
             // must run before FNA3D starts, or its "FNA3D Driver" line is missed and Ready warns.
-            SetDllDirectory(Path.Combine(WorksHome.Folder, "x64"));
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) SetDllDirectory(Path.Combine(WorksHome.Folder, "x64"));
             Log.Write("64-bit FNA mode: " + Fna);
             RouteFnaLog();
             ForceDriver();
