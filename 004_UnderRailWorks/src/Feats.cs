@@ -347,8 +347,10 @@ namespace UnderRailWorks.Internal
         internal static void Register(ModFeat f)
         {
             // All mod feat types share one run-only dynamic assembly and module, made on the first
-            // Register; type names are feat keys, so each key can be defined only once.
+            // Register; type names are feat keys, so each key can be defined only once. The
+            // assembly is found by its name (a save's binder asks for it) the way mods' are.
             if (module == null) module = AssemblyBuilder.DefineDynamicAssembly(new System.Reflection.AssemblyName("UnderRailWorks.Feats"), AssemblyBuilderAccess.Run).DefineDynamicModule("UnderRailWorks.Feats");
+            ModCode.ByName[module.Assembly.GetName().Name] = module.Assembly;
             var tb = module.DefineType(f.Key, System.Reflection.TypeAttributes.Public | System.Reflection.TypeAttributes.AnsiClass | System.Reflection.TypeAttributes.BeforeFieldInit, typeof(WorksFeat));
             var ctor = tb.DefineConstructor(System.Reflection.MethodAttributes.Public, System.Reflection.CallingConventions.Standard, Type.EmptyTypes);
             var il = ctor.GetILGenerator();
