@@ -104,8 +104,8 @@ namespace UnderRailWorks
             var c = Inventory.PutInto(Items_, item.Game, merge);
             var co = who == null ? null : who.Entity as c5x; var a = co == null ? null : co.GetAspect<amc>();
             // As in TakeAs, kk runs only when there is a taker with an amc aspect; that call is
-            // what raises ItemPut.
-            if (a != null) try { Game.kk(Items_, item.Game, a); } catch (Exception e) { Log.Warn("containers: putting for " + who.Name + ": " + e.Message); }
+            // what raises ItemPut, with the stack that now holds the item.
+            if (a != null) try { Game.kk(Items_, c ?? item.Game, a); } catch (Exception e) { Log.Warn("containers: putting for " + who.Name + ": " + e.Message); }
             return c == null ? null : new Item(c);
         }
 

@@ -16,11 +16,13 @@ public class dbi
     /// <summary>
     /// Takes the stack in. With <paramref name="merge"/>, its items first fill the stacks of the
     /// same code already here, up to the stack size; what is left stays in the stack, which joins
-    /// the bag. A made-unique stack neither merges nor is merged into.
+    /// the bag. A made-unique stack neither merges nor is merged into. The stack told of (g) is the
+    /// one that now holds the items: the stack itself when it joined, else the last one it filled.
     /// </summary>
     public void Add(coh item, bool merge)
     {
         var stack = (coh)item;
+        var holder = stack;
         var def = stack.Definition;
         if (merge && def != null && !string.IsNullOrEmpty(def.ItemCode) && def.StackSize > 1 && !stack.Branded)
             foreach (var other in items)
@@ -31,9 +33,10 @@ public class dbi
                 if (moved <= 0) continue;
                 other.SetStacks(other.Stacks + moved);
                 stack.SetStacks(stack.Stacks - moved);
+                holder = other;
             }
-        if (stack.Stacks > 0) items.Add(stack);
-        g(stack);
+        if (stack.Stacks > 0) items.Add(holder = stack);
+        g(holder);
     }
 
     /// <summary>Takes this very stack out; false when it was not here.</summary>
