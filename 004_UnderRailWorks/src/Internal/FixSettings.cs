@@ -59,6 +59,10 @@ SettingsVersion=4
 ;     about you is sent. 0 = never.
 UpdateChecks=1
 
+; Where the update check asks: GitHub's releases (the repository's name and /releases follow) and Nexus Mods' GraphQL.
+UpdateGitHub=https://api.github.com/repos
+UpdateNexus=https://api.nexusmods.com/v2/graphql
+
 ; 1 = resolution list built from the modes the monitor reports, long dropdowns scroll, and the resolution is
 ; kept below instead of in config.dat (config.dat is left untouched). 0 = the game's own list and config.dat.
 ResolutionFix=1
@@ -285,6 +289,10 @@ HotReload=0
 
         /// <summary>Whether to check, in the background, whether a newer build of Works or a mod is out.</summary>
         public static bool UpdateChecks => Flag("UpdateChecks");
+
+        /// <summary>Where the update check reads GitHub's releases and asks Nexus Mods; today's addresses when missing.</summary>
+        public static string UpdateGitHub => Get("UpdateGitHub") ?? "https://api.github.com/repos";
+        public static string UpdateNexus => Get("UpdateNexus") ?? "https://api.nexusmods.com/v2/graphql";
 
         /// <summary>
         /// 'native', zero, negatives and other text all give null, the same null that SetSize

@@ -16,7 +16,7 @@ using System.Threading;
 
 namespace UnderRailWorks.Internal {
 	/// <summary>
-	/// At launch, asks GitHub releases and Nexus Mods for the newest version of UnderRailWorks and of each mod, by their updateKeys.
+	/// At launch, asks GitHub releases and Nexus Mods (at the addresses UnderRailWorks.ini gives) for the newest version of UnderRailWorks and of each mod, by their updateKeys.
 	/// The answers are kept for twelve hours (one hour after a failed check) in updates.json. Every mod that has a newer version is
 	/// put in Updates.
 	/// </summary>
@@ -212,7 +212,7 @@ namespace UnderRailWorks.Internal {
 		private static List<object> Releases(string repo, List<UpdateKey> keys) {
 			List<object> all = new List<object>();
 			for (int page = 1; page <= 10; page++) {
-				List<object> got = Json.Parse(Http("https://api.github.com/repos/" + repo + "/releases?per_page=100&page=" + page)) as List<object>;
+				List<object> got = Json.Parse(Http(FixSettings.UpdateGitHub.TrimEnd('/') + "/" + repo + "/releases?per_page=100&page=" + page)) as List<object>;
 				// A non-array answer ends the loop, keeping the releases read so far.
 				if (got == null) {
 					break;
@@ -232,7 +232,7 @@ namespace UnderRailWorks.Internal {
 		private static string AskNexus(UpdateKey k) {
 			// The mod id is written into the query text, and the game id is fixed.
 			string query = "{\"query\":\"{ mod(modId: " + k.NexusId + ", gameId: 2933) { version } }\"}";
-			Dictionary<string, object> answer = Json.Parse(Http("https://api.nexusmods.com/v2/graphql", query)) as Dictionary<string, object>;
+			Dictionary<string, object> answer = Json.Parse(Http(FixSettings.UpdateNexus, query)) as Dictionary<string, object>;
 			Dictionary<string, object> data = answer != null && answer.ContainsKey("data") ? answer["data"] as Dictionary<string, object> : null;
 			Dictionary<string, object> info = data != null && data.ContainsKey("mod") ? data["mod"] as Dictionary<string, object> : null;
 			// Errors are logged only when no mod data came back.
