@@ -14,6 +14,7 @@ using UnderRailWorks;
 public static class FixesProbe
 {
     static ModFeat feat;
+    static bool heard;
 
     public static void Start(WorksMod mod)
     {
@@ -29,6 +30,8 @@ public static class FixesProbe
         });
         Commands.Add(mod, "fixes.feat", "fixes.feat: give the player the mod feat", run =>
             Feats.Give(World.Player, feat.Key) ? "feat given" : "feat not given");
+        Commands.Add(mod, "fixes.unfeat", "fixes.unfeat: take the mod feat from the player", run =>
+            Feats.Remove(World.Player, feat.Key) ? "feat taken" : "feat not taken");
         Commands.Add(mod, "fixes.hasfeat", "fixes.hasfeat: whether the player holds the mod feat", run =>
             World.Player == null ? "no player" : "has feat: " + World.Player.HasFeat(feat.Key));
         Commands.Add(mod, "fixes.save", "fixes.save <name>: save the game", run =>
@@ -47,13 +50,19 @@ public static class FixesProbe
             var held = box == null || item == null ? null : box.Put(item, World.Player);
             return held == null ? "not put" : "put: " + held.Name + " x" + held.Stacks;
         });
-        Commands.Add(mod, "fixes.online", "fixes.online join|waitmembers|waitgone: the test store's lobbies", run =>
+        Online.Received.Add(mod, m => heard = true);
+        // The other game's lobby, joined once it is there; "send" tells its host we are in it, and
+        // the host's "waitword" waits for that word (received, or still in the test store's folder) before it leaves.
+        Commands.Add(mod, "fixes.online", "fixes.online join|send|waitword|waitgone: the test store's lobbies", run =>
         {
             var until = DateTime.UtcNow.AddSeconds(60);
+            var inbox = Path.Combine(Environment.GetEnvironmentVariable("UNDERRAILWORKS_TEST_STORE") ?? ".", "inbox", Online.MyId ?? "-");
             Func<bool> done = run[0] == "join" ? () => Online.FriendsHosting().Count > 0
-                : run[0] == "waitmembers" ? () => Online.Members().Count > 1 : (Func<bool>)(() => Online.FriendsHosting().Count == 0);
+                : run[0] == "waitword" ? () => heard || Directory.Exists(inbox) && Directory.GetFiles(inbox, "*.msg").Length > 0
+                : run[0] == "waitgone" ? () => Online.FriendsHosting().Count == 0 : (Func<bool>)(() => true);
             while (!done() && DateTime.UtcNow < until) Thread.Sleep(100);
             if (run[0] == "join") return Online.Join(Online.FriendsHosting().First().Lobby) ? "joining" : "can't join";
+            if (run[0] == "send" && Online.LobbyOwner != null) Online.Send(Online.LobbyOwner, new byte[] { 1 });
             return "online: " + (Online.Lobby ?? "no lobby") + ", host " + (Online.LobbyOwner ?? "none");
         });
         Commands.Add(mod, "fixes.updates", "fixes.updates: the updates the check found (waits for it)", run =>
