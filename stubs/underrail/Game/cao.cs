@@ -17,4 +17,11 @@ public class cao : euz
 
     /// <summary>Adds a handler told of every click.</summary>
     public void c(EventHandler<b25> handler) { clicked += handler; }
+
+    /// <summary>A click tells the handlers.</summary>
+    protected override void Click(b25 e)
+    {
+        base.Click(e);
+        if (clicked != null) clicked(this, e);
+    }
 }

@@ -27,4 +27,11 @@ public class dak : euz
         if (!enabled) return;
         foreach (var handler in clicks.ToArray()) handler(this, e);
     }
+
+    /// <summary>A click presses the button.</summary>
+    protected override void Click(b25 e)
+    {
+        base.Click(e);
+        ae(e);
+    }
 }

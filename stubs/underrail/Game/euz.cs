@@ -4,10 +4,14 @@
  * another name and renamed after the build as the control also has a method p; guarded by the
  * lock q), its text, colour, visibility, enabled and focus states, its mouse handlers, and the
  * draw and mouse calls that walk the children. Nothing is drawn: drawing clips the children to
- * the control's bounds through the device's scissor and asks each child to draw.
+ * the control's bounds through the device's scissor and asks each child to draw. The mouse goes
+ * to the controls under it (a(layers, mouse), each frame): the frontmost shown control that takes
+ * it and the controls it sits in are entered (ik) and left (nr) as the mouse comes and goes; a
+ * left press on a control and its release there click it (iw).
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -73,9 +77,11 @@ public class euz
     /// <summary>Removes a child control.</summary>
     public void g(euz child)
     {
+        bool removed;
         q.AcquireWriterLock(-1);
-        try { children.Remove(child); }
+        try { removed = children.Remove(child); }
         finally { q.ReleaseWriterLock(); }
+        if (removed) child.Parent = null;
     }
 
     /// <summary>The place relative to the parent.</summary>
@@ -96,6 +102,9 @@ public class euz
 
     /// <summary>The text.</summary>
     public string ai() { return text; }
+
+    /// <summary>The text, as a property.</summary>
+    public string Text { get { return text; } set { text = value; } }
 
     /// <summary>Sets the text.</summary>
     public void g(string value) { text = value; }
@@ -139,13 +148,15 @@ public class euz
     /// <summary>Sets the value the control stands for.</summary>
     public void bm(object value) { tag = value; }
 
-    /// <summary>Shows the control in front of its siblings.</summary>
+    /// <summary>Shows the control in front of its siblings; one on no screen yet (a popup) goes
+    /// over the screen shown.</summary>
     public void bj()
     {
         shown = true;
         var parent = Parent;
-        if (parent == null) return;
-        parent.d(this);
+        var screens = bjn.b();
+        if (parent == null && screens != null && screens.aau() != null && screens.aau() != this) screens.aau().aox(this);
+        else if (parent != null) parent.d(this);
     }
 
     /// <summary>Adds a handler for the mouse wheel.</summary>
@@ -204,5 +215,55 @@ public class euz
     {
         mouseOver = false;
         if (left != null) left(this, args);
+    }
+
+    /// <summary>The control was clicked.</summary>
+    protected virtual void Click(b25 args)
+    {
+        if (clicked != null) clicked(this, args);
+    }
+
+    /// <summary>The controls the mouse is over, outermost first, and the one a left press went
+    /// down on, as the last frame left them.</summary>
+    private static List<euz> over = new List<euz>();
+    private static euz pressedOn;
+    private static bool leftWasDown;
+
+    /// <summary>Sends the mouse to the controls of the layers (frontmost first): the first layer
+    /// with a control under the mouse takes it.</summary>
+    public static void a(euz[] layers, MouseState mouse)
+    {
+        var now = new List<euz>();
+        foreach (var layer in layers)
+        {
+            if (layer == null || !layer.shown) continue;
+            foreach (var child in layer.children.ToArray().Reverse())
+                if (child.shown && child.a(mouse, now)) break;
+            if (now.Count > 0) break;
+        }
+        var none = new b25((eoo)0, 0);
+        foreach (var gone in over) if (!now.Contains(gone)) gone.nr(gone, none);
+        foreach (var come in now) if (!over.Contains(come)) come.ik(come, none);
+        over = now;
+        var target = now.Count == 0 ? null : now[now.Count - 1];
+        bool down = mouse.LeftButton == ButtonState.Pressed;
+        if (down && !leftWasDown) pressedOn = target;
+        if (!down && leftWasDown)
+        {
+            if (pressedOn != null && pressedOn == target && target.enabled) target.Click(new b25((eoo)1, 0));
+            pressedOn = null;
+        }
+        leftWasDown = down;
+    }
+
+    /// <summary>Whether the mouse is on this control: if so, it and the frontmost of its shown
+    /// children the mouse is on (and so on down) join the path.</summary>
+    private bool a(MouseState mouse, List<euz> path)
+    {
+        if (!iz(mouse)) return false;
+        path.Add(this);
+        foreach (var child in children.ToArray().Reverse())
+            if (child.shown && child.a(mouse, path)) break;
+        return true;
     }
 }

@@ -6,7 +6,8 @@
  * the game's services (the game manager cnk, the workflow runner d4m, the UI's screens, resources
  * with the "Default" font, audio, text feeds, input, combat, conversations, the player service,
  * the achievement definitions) and runs the Startup workflow (the main menu); Update runs the
- * gameplay clock and the game screen's frame (a left click goes to the game screen); Draw draws
+ * gameplay clock and the game screen's frame, sends the mouse to the controls under it (a left
+ * click goes to the game screen too) and a key going down to the game screen; Draw draws
  * the loading picture or the screens shown, and a screenshot into x when ll() asks. The window
  * is placed through the Windows Forms form behind its handle (lh, li, lj, lk), and lg gives the
  * handle; Works' patcher sends those through FnaWindow.
@@ -35,6 +36,9 @@ public class tb : Game
 
     /// <summary>The mouse as the last frame found it.</summary>
     private MouseState pressed;
+
+    /// <summary>The keyboard as the last frame found it.</summary>
+    private KeyboardState keys;
 
     /// <summary>Typed lines not run yet.</summary>
     private readonly ConcurrentQueue<string> typed = new ConcurrentQueue<string>();
@@ -79,8 +83,15 @@ public class tb : Game
         var screen = bpo.GetService<ps>() as dka;
         if (screen != null) screen.b(new e6d(gameTime));
         var mouse = Mouse.GetState();
+        var screens = bjn.b();
+        euz.a(new[] { screens.aa0(), screens.aaw(), screens.aau() }, mouse);
         if (screen != null && mouse.LeftButton == Microsoft.Xna.Framework.Input.ButtonState.Pressed && pressed.LeftButton != Microsoft.Xna.Framework.Input.ButtonState.Pressed) screen.a(this, new a3x());
         pressed = mouse;
+        var keyboard = Keyboard.GetState();
+        if (screen != null)
+            foreach (Microsoft.Xna.Framework.Input.Keys key in Enum.GetValues(typeof(Microsoft.Xna.Framework.Input.Keys)))
+                if (keyboard.IsKeyDown(key) && !keys.IsKeyDown(key)) screen.a(this, new ane(key));
+        keys = keyboard;
         if (inputEnded && typed.IsEmpty)
         {
             enu.d();
