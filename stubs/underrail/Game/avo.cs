@@ -1,6 +1,6 @@
 /*
- * Stand-in for the game's type avo (not the real game): a plain text label (a d7w). g() is its
- * text (the d7w's g() is the font), and Color its text colour as a property.
+ * Stand-in for the game's type avo (not the real game): a plain text label (a d7w): its text is the
+ * control's (ai()), g() its font as the d7w's, and Color its text colour as a property.
  */
 using Microsoft.Xna.Framework;
 
@@ -11,11 +11,5 @@ public class avo : d7w
     {
         get { return bo(); }
         set { l(value); }
-    }
-
-    /// <summary>The label's text.</summary>
-    public new string g()
-    {
-        return ai();
     }
 }
