@@ -2,9 +2,12 @@
  * Stand-in for the game's type a8k (not the real game): the main menu screen, made with the main
  * menu's controller. Its six buttons (zt fields) stand top to bottom in a column panel: New Game,
  * Resume, Load Game, Options, Credits, Exit; a label under them gives the game's version. New Game
- * asks the controller, Options opens the options dialog over the menu.
+ * asks the controller; Load Game, Options and Credits open the load screen, the options dialog and
+ * the credits over the menu.
  */
+using System.Collections.Generic;
 using Microsoft.Xna.Framework;
+using TimelapseVertigo.UI;
 
 public class a8k : euz
 {
@@ -43,7 +46,9 @@ public class a8k : euz
         credits.g("Credits");
         exit.g("Exit");
         newGame.c((sender, e) => this.controller.aty());
+        loadGame.c((sender, e) => aox(new arv(SavedGameManipulationMode.Load, abx.MainMenu)));
         options.c((sender, e) => aox(new t1()));
+        credits.c((sender, e) => aox(new cco(new List<string>())));
         version.g("Version: " + dm9.d);
         version.Location = new Point(40, 300 + 6 * ButtonGap);
         aox(version);

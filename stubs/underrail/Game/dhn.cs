@@ -1,6 +1,6 @@
 /*
  * Stand-in for the game's type dhn (not the real game): the notes window.
  */
-public class dhn : euz
+public class dhn : a9t
 {
 }

@@ -4,7 +4,7 @@
  */
 using Microsoft.Xna.Framework.Input;
 
-public class dm1 : euz
+public class dm1 : a9t
 {
     protected bool yf(euz control)
     {
