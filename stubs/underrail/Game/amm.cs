@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game's type amm (not the real game): a window that closes with a result (OK,
  * Cancel...), as the level-up and creation screens do. Whoever opened it is told once, when it
- * closes, how it closed (a(handler)); a window closed without a result closed with Cancel.
+ * closes, how it closed (a(handler)); a window closed without a result closed with Cancel. A closed
+ * window leaves the control it was shown on.
  */
 using System;
 
@@ -30,5 +31,7 @@ public class amm : euz
         if (closed) return;
         closed = true;
         if (closing != null) closing(this, new el5(result));
+        var parent = ag();
+        if (parent != null) parent.g(this);
     }
 }

@@ -6,7 +6,8 @@
  * type zq), opens the loot window through its loot controller (field of type aiq), barter (bound
  * to the merchant and the player's bag), the monitor, the character sheet and the
  * steal window, pauses and blocks the HUD while a conversation runs, answers keys (a(object, ane):
- * Escape closes the newest window, a hotkey toggles its window) and the mouse (a(object, a3x)),
+ * Escape closes the newest window or opens the escape menu (cef), a hotkey toggles its window; a
+ * window closed on its own is forgotten) and the mouse (a(object, a3x)),
  * keeps the zoom in its limits each frame (b(e6d)), and ends the game (y()).
  */
 using System;
@@ -240,12 +241,15 @@ public class dka : ps
         m_talk = null;
     }
 
-    /// <summary>A key went down: Escape closes the newest window; a hotkey opens its window or closes it.</summary>
+    /// <summary>A key went down: Escape closes the newest window, or opens the escape menu when
+    /// none is open; a hotkey opens its window or closes it.</summary>
     public void a(object sender, ane e)
     {
+        windows.RemoveAll(w => w.Value.ag() == null);
         if (e.a == Keys.Escape)
         {
             if (windows.Count > 0) Close(windows[windows.Count - 1].Key);
+            else if (!blocked) Open("menu");
             return;
         }
         var game = bpo.GetService<cnk>();
@@ -331,6 +335,7 @@ public class dka : ps
             case "combatstats": return new dm1();
             case "barter": return new b6o();
             case "container": return new c15();
+            case "menu": return new cef();
             default: return new a9t();
         }
     }
