@@ -61,7 +61,8 @@ public class dnn : euz
     }
 
     /// <summary>The camera: its position (Z the height), the box it is kept in, and the entity it
-    /// follows (ae0, ae1 stops); while it follows one, it stands where that one stands.</summary>
+    /// follows (ae0, ae1 stops); while it follows one, it stands where that one stands. Moved
+    /// (t2), it stands where it was moved and follows no one.</summary>
     public class Camera
     {
         private Vector3 at;
@@ -74,8 +75,8 @@ public class dnn : euz
         /// <summary>Follows an entity (the speed is how fast the game's camera glides there; the stand-in's is there at once).</summary>
         public void ae0(b0b target, float speed, bool instant)
         {
-            followed = target;
             if (target != null) t2(target.aj());
+            followed = target;
         }
 
         /// <summary>Stops following.</summary>
@@ -85,11 +86,12 @@ public class dnn : euz
             followed = null;
         }
 
-        /// <summary>Moves the camera; while kept, it stays inside the box.</summary>
+        /// <summary>Moves the camera, which stops following; while kept, it stays inside the box.</summary>
         public void t2(Vector3 value)
         {
             if (kept) value = new Vector3(MathHelper.Clamp(value.X, corner.X, corner.X + size.X), MathHelper.Clamp(value.Y, corner.Y, corner.Y + size.Y), value.Z);
             at = value;
+            followed = null;
         }
 
         public Vector2 t4() { return corner; }
