@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game's type zq (not the real game): the dialogue controller. It opens the
- * dialogue window over a talk (e89), shows its lines, and closes it with the talk's result. m_a is
- * the conversation held and g who started the talk.
+ * dialogue window over a talk (e89), shows its lines, and closes it with the talk's result (n2;
+ * closing the window, ad(), closes the talk there). m_a is the conversation held and g who started
+ * the talk.
  */
 using System.Linq;
 
@@ -56,7 +57,14 @@ public class zq : TimelapseVertigo.Game.Controllers.LocaleSubInterfaceController
         g = null;
         speaker = null;
         shown = null;
-        ad();
+        base.ad();
+    }
+
+    /// <summary>Closes the window: a talk held closes (n2), cancelled.</summary>
+    public override void ad()
+    {
+        if (talk != null) n2(new el5(cku.Cancel));
+        else base.ad();
     }
 
     /// <summary>Shows the talk's current line; when the talk has ended the window closes.</summary>

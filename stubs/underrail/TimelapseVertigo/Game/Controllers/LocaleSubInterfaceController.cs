@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game's LocaleSubInterfaceController<TWindow, TModel> (not the real game): runs
  * one of the world screen's windows (dialog, trade...) over its model: m_b is its state (open or
- * closed, ae()), c the window it shows, b(bool) whether the window holds the game's input, ad() closes it.
+ * closed, ae()), c the window it shows, b(bool) whether the window holds the game's input, ad() closes it (a controller
+ * with a close of its own closes through that).
  */
 namespace TimelapseVertigo.Game.Controllers
 {
@@ -24,7 +25,7 @@ namespace TimelapseVertigo.Game.Controllers
         }
 
         /// <summary>Closes the window.</summary>
-        public void ad()
+        public virtual void ad()
         {
             m_b = y5.bmp;
             c = null;
