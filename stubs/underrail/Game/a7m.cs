@@ -2,9 +2,10 @@
  * Stand-in for the game's type a7m (not the real game): the world view, the control the map is
  * shown in. Its draw (iv) runs the world pass (every tile of the area shown, row by row: what
  * stands there, each thing's layers in the thing's light; a layer with a shader waits in that
- * shader's list, field x), the outline pass (b(cp9): each shader's layers with its effect) and
- * the overlays (vo). It keeps its half size and the batch states a world pass begins with. The
- * stand-in draws nothing: its batch and device only record.
+ * shader's list, field x; each layer drawn into its thing's box, m), the outline pass (b(cp9):
+ * each shader's layers with its effect) and the overlays (vo). It keeps its half size and the
+ * batch states a world pass begins with. The stand-in draws nothing: its batch and device only
+ * record.
  */
 using System;
 using System.Collections.Generic;
@@ -117,6 +118,7 @@ public class a7m : dnn, bkx
             Color tint = own ?? Color.White, light = a(thing, thing.c(c.d));
             layer.e = new Color(tint.R * light.R / 255, tint.G * light.G / 255, tint.B * light.B / 255, tint.A);
         }
+        if (thing != null) layer.m = Box(thing);
         layer.f3(context, pass);
         layer.e = own;
     }
@@ -176,6 +178,17 @@ public class a7m : dnn, bkx
             }
         }
         graphics.ScissorRectangle = was;
+    }
+
+    /// <summary>The box a thing's layers are drawn into: a tile wide and as high, standing on
+    /// where the thing stands on the view.</summary>
+    Rectangle Box(b0b thing)
+    {
+        var origin = at();
+        var place = thing.aj();
+        var foot = vq(place.X, place.Y, place.Z);
+        int width = (int)(64 * y), height = (int)(64 * y);
+        return new Rectangle(origin.X + @as.c + (int)foot.X - width / 2, origin.Y + @as.d + (int)foot.Y - height, width, height);
     }
 
     /// <summary>Where a tile's floor is drawn on the view: the view's centre, moved by where the
