@@ -1,0 +1,117 @@
+/*
+ * The interface (U1-U5), dialogs, quests and content packs (D1-D4), and the test commands that
+ * find controls and characters on screen (C2), in one game run from the main menu into a game:
+ * the test mod (tests/ProbeMod/InterfaceProbe.cs) presses the mouse and keys through FNA's state,
+ * the game does the rest, and the probe says what it saw.
+ */
+using System.IO;
+using Xunit;
+
+namespace UnderRailWorks.Tests
+{
+    public sealed class InterfaceRun
+    {
+        public readonly string Output;
+
+        public InterfaceRun()
+        {
+            using (var f = new Folders(true))
+            {
+                f.Mod("iface", "{\"id\": \"iface\", \"works\": \"0.0.1\", \"entry\": \"InterfaceProbe.Start\"}");
+                File.Copy(f.ProbeMod, Path.Combine(f.Mods, "iface", "ProbeMod.dll"));
+                Directory.CreateDirectory(Path.Combine(f.Mods, "iface", "content"));
+                File.WriteAllText(Path.Combine(f.Mods, "iface", "content", "probe.json"), "{\"text\": {\"ui/pack_greeting\": \"Hello from a pack.\"}}");
+                f.Environment["UNDERRAILWORKS_TEST"] = "1";
+                // A click takes two frames (a line each): the lines after one give them.
+                f.Launch("", "iface.list", "iface.pack", "iface.seen", "iface.listcheck",
+                    "iface.click Load Game", "iface.seen", "iface.seen", "iface.click Credits", "iface.seen", "iface.seen",
+                    "iface.ask", "iface.click OK", "iface.seen", "iface.seen", "iface.asknumber", "iface.click OK", "iface.seen", "iface.seen",
+                    "iface.click Options", "iface.seen", "iface.seen",
+                    "works.newgame", "works.accept Hero", "works.screenof Hero", "works.screenof Hero", "iface.camera", "iface.quest",
+                    "iface.key Escape", "works.findtext Probe", "iface.click Probe Row", "iface.seen", "iface.seen",
+                    "iface.key Escape", "iface.click Probe Action", "iface.seen", "iface.seen",
+                    "iface.key Escape", "iface.click Save", "iface.seen", "iface.seen",
+                    "iface.key Escape", "iface.click Load", "iface.seen", "iface.seen",
+                    "iface.windows", "iface.openwindows",
+                    "iface.talk", "iface.talkstate", "iface.close", "iface.talkstate", "iface.dialog", "iface.seen");
+                Output = f.Output;
+            }
+        }
+    }
+
+    public class InterfaceTests : IClassFixture<InterfaceRun>
+    {
+        readonly string output;
+
+        public InterfaceTests(InterfaceRun run) { output = run.Output; }
+
+        [Fact]
+        public void U1_TheMouseReachesTheControlUnderIt()
+        {
+            Assert.Contains("hot=True list=1", output);
+            Assert.Contains("options screen", output);
+        }
+
+        [Fact]
+        public void U2_AskAndAskNumberAreAnsweredWithTheirOkButton()
+        {
+            Assert.Contains("asked Bob", output);
+            Assert.Contains("number 4", output);
+        }
+
+        [Fact]
+        public void U3_MenusOpenTheirScreensAndGameWindowsAreSeen()
+        {
+            Assert.Contains("load screen (in game False); credits screen", output);
+            Assert.Contains("save screen; load screen (in game True)", output);
+            Assert.Contains("windows: Inventory,Notes", output);
+            Assert.Contains("opened Inventory; opened Notes", output);
+            Assert.Contains("closed True\nopen=False shown=False hud=True", output);
+        }
+
+        [Fact]
+        public void U4_EscapeOpensTheMenuWithTheModsRows()
+        {
+            Assert.Contains("/ci3/cef/zt \"Probe Row\" at", output);
+            Assert.Contains("escape row clicked; escape action clicked", output);
+        }
+
+        [Fact]
+        public void U5_TheCameraStandsWhereItIsPut()
+        {
+            Assert.Contains("camera 3,4 then 6,4 guard 6,4", output);
+        }
+
+        [Fact]
+        public void C2_TestCommandsFindCharactersOnScreen()
+        {
+            Assert.Matches("screen Hero [1-9][0-9]* [1-9][0-9]*", output);
+        }
+
+        [Fact]
+        public void D1_AModsConversationShowsItsLine()
+        {
+            Assert.Contains("dialog started iface/chat", output);
+            Assert.Contains("line Hello from the probe. [Bye.]", output);
+        }
+
+        [Fact]
+        public void D2_ClosingAScriptedTalkEndsIt()
+        {
+            Assert.Contains("open=True shown=True hud=False\nclosed True\nopen=False", output);
+            Assert.Contains("dialog ended characters\\guard; talk ended", output);
+        }
+
+        [Fact]
+        public void D3_QuestsAndTextChange()
+        {
+            Assert.Contains("quest Active then Completed, text Probe word", output);
+        }
+
+        [Fact]
+        public void D4_AContentPacksTextIsRead()
+        {
+            Assert.Contains("pack text: Hello from a pack.", output);
+        }
+    }
+}

@@ -1,0 +1,125 @@
+/*
+ * A test mod for the interface: it works the game as a player does, through FNA's mouse and
+ * keyboard (the stand-in device) and Works' API, and answers with what it sees: iface.press x y
+ * and iface.click <text> presses the left button on the control showing that text (down a frame,
+ * then up), iface.key <key> taps a key, and the other commands ask the API. iface.seen lists the events heard.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using UnderRailWorks;
+
+public static class InterfaceProbe
+{
+    static readonly List<string> seen = new List<string>();
+    static UiElement menu;
+    static UiList list;
+    static readonly Queue<MouseState> mouse = new Queue<MouseState>();
+    static bool keyUp;
+
+    // A press at a point: the button goes down there for a frame, then up.
+    static void Press(int x, int y)
+    {
+        foreach (var state in new[] { ButtonState.Pressed, ButtonState.Released })
+            mouse.Enqueue(new MouseState(x, y, 0, state, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+    }
+
+    static Character Named(string name) { return World.Characters.FirstOrDefault(c => c.Name == name); }
+
+    public static void Start(WorksMod mod)
+    {
+        MainMenu.Created.Add(mod, b => menu = b.Root);
+        LoadGameScreen.Created.Add(mod, b => seen.Add("load screen (in game " + b.InGame + ")"));
+        SaveGameScreen.Created.Add(mod, b => seen.Add("save screen"));
+        CreditsScreen.Created.Add(mod, b => seen.Add("credits screen"));
+        OptionsScreen.Created.Add(mod, b => seen.Add("options screen"));
+        Windows.Opened.Add(mod, w => seen.Add("opened " + w.Window.Kind));
+        EscapeMenu.AddButton(mod, "Probe Row", () => seen.Add("escape row clicked"), EscapeMenu.GameButton.Load);
+        EscapeMenu.AddModAction(mod, "Probe Action", () => seen.Add("escape action clicked"));
+        // The mouse takes one state a frame, after the game's; a key goes up once the game saw it down.
+        GameEvents.Update.Add(mod, u =>
+        {
+            if (mouse.Count > 0) Mouse.SetState(mouse.Dequeue());
+            if (keyUp) Keyboard.SetState(new KeyboardState());
+            keyUp = false;
+        });
+
+        Commands.Add(mod, "iface.click", "iface.click <text>: press the middle of the control showing that text", a =>
+        {
+            string want = string.Join(" ", a), found = null;
+            foreach (var line in Reply("works.findtext " + want).Split('|'))
+                if (line.Contains("\"" + want + "\" at ")) found = line;
+            if (found == null) return "no " + want;
+            var at = found.Substring(found.LastIndexOf(" at ") + 4).Trim().Split(' ');
+            Press(int.Parse(at[0]), int.Parse(at[1]));
+            return "clicked " + want;
+        });
+        Commands.Add(mod, "iface.key", "iface.key <key>", a =>
+        {
+            Keyboard.SetState(new KeyboardState((Keys)Enum.Parse(typeof(Keys), a[0])));
+            keyUp = true;
+            return "key " + a[0];
+        });
+        Commands.Add(mod, "iface.list", "iface.list: a list of three rows on the main menu; the mouse on its second row", a =>
+        {
+            list = Ui.List(200, 100, 20);
+            list.Items = new List<string> { "first", "second", "third" };
+            Ui.Add(menu, list.View, 500, 100);
+            var b = list.View.Bounds;
+            Press(b.X + 20, b.Y + 2 + 30);
+            return "list";
+        });
+        Commands.Add(mod, "iface.listcheck", "iface.listcheck", a => "hot=" + Ui.IsHot(list.View) + " list=" + list.Selection);
+        Commands.Add(mod, "iface.ask", "iface.ask", a => "ask " + Ui.Ask(mod, "Your name?", "Bob", t => seen.Add("asked " + t)));
+        Commands.Add(mod, "iface.asknumber", "iface.asknumber", a => "asknumber " + Ui.AskNumber(mod, "How many?", 1, 10, 4, n => seen.Add("number " + n)));
+        Commands.Add(mod, "iface.windows", "iface.windows: open the inventory and the notes", a =>
+            "open " + Windows.Open(Window.Inventory) + " " + Windows.Open(Window.Notes));
+        Commands.Add(mod, "iface.openwindows", "iface.openwindows", a => "windows: " + string.Join(",", Windows.OpenWindows.Select(w => w.Kind)));
+        Commands.Add(mod, "iface.camera", "iface.camera: centre on (3,4), then on the guard", a =>
+        {
+            Camera.Center = new Vector2(3, 4);
+            var first = Camera.Center;
+            var guard = Named("Guard");
+            Camera.CenterOn(guard);
+            return "camera " + first.Value.X + "," + first.Value.Y + " then " + Camera.Center.Value.X + "," + Camera.Center.Value.Y
+                + " guard " + guard.Position.X + "," + guard.Position.Y;
+        });
+        Commands.Add(mod, "iface.talk", "iface.talk: the player beside the guard talks to him", a =>
+        {
+            var guard = Named("Guard");
+            World.Player.TeleportTo((int)guard.Position.X - 1, (int)guard.Position.Y);
+            return "talk " + TalkAs.Talk(World.Player, guard, l => { }, () => seen.Add("talk ended"));
+        });
+        Commands.Add(mod, "iface.talkstate", "iface.talkstate", a => "open=" + TalkAs.IsOpen + " shown=" + TalkAs.IsShown + " hud=" + Hud.Visible);
+        Commands.Add(mod, "iface.close", "iface.close: close the talk shown", a => "closed " + TalkAs.CloseShown());
+        Dialogs.Add(mod, "chat", b => b.Line("hi", "Hello from the probe.").Option("Bye.", null));
+        Dialogs.Started.Add(mod, d => seen.Add("dialog started " + d.Name));
+        Dialogs.Ended.Add(mod, d => seen.Add("dialog ended " + d.Name));
+        Dialogs.LineShown.Add(mod, l => seen.Add("line " + l.Text + " [" + string.Join("/", l.Options.Select(o => o.Text)) + "]"));
+        Commands.Add(mod, "iface.dialog", "iface.dialog: the guard's talk of the probe's own", a => "dialog " + Dialogs.Start(Named("Guard"), "chat"));
+        Commands.Add(mod, "iface.quest", "iface.quest: a quest of the probe's started and completed, and a text of its own", a =>
+        {
+            var id = Quests.Add(mod, "find_probe", "Probe", "Find the probe.");
+            Quests.Start(id, false);
+            var was = Quests.State(id);
+            Quests.Complete(id, false);
+            Text.Set(mod, "ui", "probe_word", "Probe word");
+            return "quest " + was + " then " + Quests.State(id) + ", text " + Text.Get("ui/probe_word");
+        });
+        Commands.Add(mod, "iface.pack", "iface.pack: the text the mod's content pack gives", a => "pack text: " + Text.Get("ui/pack_greeting"));
+        Commands.Add(mod, "iface.seen", "iface.seen", a => "seen: " + string.Join("; ", seen));
+    }
+
+    // What a console line answers: what it printed.
+    static string Reply(string line)
+    {
+        var was = Console.Out;
+        var said = new System.IO.StringWriter();
+        Console.SetOut(said);
+        try { Commands.Execute(line); }
+        finally { Console.SetOut(was); }
+        return said.ToString();
+    }
+}
