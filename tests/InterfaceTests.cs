@@ -24,14 +24,15 @@ namespace UnderRailWorks.Tests
                 f.Environment["UNDERRAILWORKS_TEST"] = "1";
                 // A click takes two frames (a line each): the lines after one give them.
                 f.Launch("", "iface.list", "iface.pack", "iface.seen", "iface.listcheck",
-                    "iface.click Load Game", "iface.seen", "iface.seen", "iface.click Credits", "iface.seen", "iface.seen",
+                    "iface.click Load Game", "iface.seen", "iface.seen", "iface.listcheck", "iface.click Credits", "iface.seen", "iface.seen",
                     "iface.ask", "iface.click OK", "iface.seen", "iface.seen", "iface.asknumber", "iface.click OK", "iface.seen", "iface.seen",
                     "iface.click Options", "iface.seen", "iface.seen",
                     "works.newgame", "works.accept Hero", "works.screenof Hero", "works.screenof Hero", "iface.camera", "iface.quest",
                     "iface.key Escape", "works.findtext Probe", "iface.click Probe Row", "iface.seen", "iface.seen",
                     "iface.key Escape", "iface.click Probe Action", "iface.seen", "iface.seen",
-                    "iface.key Escape", "iface.click Save", "iface.seen", "iface.seen",
-                    "iface.key Escape", "iface.click Load", "iface.seen", "iface.seen",
+                    "iface.key Escape", "iface.click Save", "iface.seen", "iface.seen", "iface.click New save", "iface.seen", "iface.seen",
+                    "iface.click Save", "iface.seen", "iface.seen", "iface.key Escape", "iface.click Load", "iface.seen", "iface.seen",
+                    "iface.click Save 1", "iface.seen", "iface.seen", "iface.click Load", "iface.seen", "iface.seen",
                     "iface.windows", "iface.openwindows",
                     "iface.talk", "iface.talkstate", "iface.close", "iface.talkstate", "iface.dialog", "iface.seen");
                 Output = f.Output;
@@ -49,6 +50,7 @@ namespace UnderRailWorks.Tests
         public void U1_TheMouseReachesTheControlUnderIt()
         {
             Assert.Contains("hot=True list=1", output);
+            Assert.Contains("hot=False list=1", output);
             Assert.Contains("options screen", output);
         }
 
@@ -60,10 +62,10 @@ namespace UnderRailWorks.Tests
         }
 
         [Fact]
-        public void U3_MenusOpenTheirScreensAndGameWindowsAreSeen()
+        public void U3_MenusOpenTheirScreensWhichSaveAndLoadAndGameWindowsAreSeen()
         {
             Assert.Contains("load screen (in game False); credits screen", output);
-            Assert.Contains("save screen; load screen (in game True)", output);
+            Assert.Contains("save screen; saved; load screen (in game True); loaded", output);
             Assert.Contains("windows: Inventory,Notes", output);
             Assert.Contains("opened Inventory; opened Notes", output);
             Assert.Contains("closed True\nopen=False shown=False hud=True", output);

@@ -34,6 +34,8 @@ public static class InterfaceProbe
         LoadGameScreen.Created.Add(mod, b => seen.Add("load screen (in game " + b.InGame + ")"));
         SaveGameScreen.Created.Add(mod, b => seen.Add("save screen"));
         CreditsScreen.Created.Add(mod, b => seen.Add("credits screen"));
+        GameEvents.Saved.Add(mod, w => seen.Add("saved"));
+        GameEvents.GameLoaded.Add(mod, g => seen.Add("loaded"));
         OptionsScreen.Created.Add(mod, b => seen.Add("options screen"));
         Windows.Opened.Add(mod, w => seen.Add("opened " + w.Window.Kind));
         EscapeMenu.AddButton(mod, "Probe Row", () => seen.Add("escape row clicked"), EscapeMenu.GameButton.Load);
