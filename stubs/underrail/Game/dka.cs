@@ -320,7 +320,8 @@ public class dka : ps
         return state == null ? null : state.v();
     }
 
-    /// <summary>The window control of a kind; a plain window for the kinds without one of their own.</summary>
+    /// <summary>The window control of a kind (the character sheet titled with the character's name);
+    /// a plain window for the kinds without one of their own.</summary>
     private static euz Make(string kind)
     {
         switch (kind)
@@ -336,6 +337,10 @@ public class dka : ps
             case "barter": return new b6o();
             case "container": return new c15();
             case "menu": return new cef();
+            case "character":
+                var sheet = new a9t();
+                sheet.g(Sheet() == null ? null : Sheet().a0());
+                return sheet;
             default: return new a9t();
         }
     }
