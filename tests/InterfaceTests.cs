@@ -33,7 +33,7 @@ namespace UnderRailWorks.Tests
                     "iface.key Escape", "iface.click Save", "iface.seen", "iface.seen", "iface.click New save", "iface.seen", "iface.seen",
                     "iface.click Save", "iface.seen", "iface.seen", "iface.key Escape", "iface.click Load", "iface.seen", "iface.seen",
                     "iface.click Save 1", "iface.seen", "iface.seen", "iface.click Load", "iface.seen", "iface.seen",
-                    "iface.windows", "iface.openwindows",
+                    "iface.windows", "iface.openwindows", "works.findtext Hero",
                     "iface.talk", "iface.talkstate", "iface.close", "iface.talkstate", "iface.dialog", "iface.seen");
                 Output = f.Output;
             }
@@ -85,9 +85,10 @@ namespace UnderRailWorks.Tests
         }
 
         [Fact]
-        public void C2_TestCommandsFindCharactersOnScreen()
+        public void C2_TestCommandsFindCharactersAndTextOnScreen()
         {
             Assert.Matches("screen Hero [1-9][0-9]* [1-9][0-9]*", output);
+            Assert.Contains("1: /ci3/a9t \"Hero\" at", output);
         }
 
         [Fact]

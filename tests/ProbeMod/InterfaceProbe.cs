@@ -76,8 +76,8 @@ public static class InterfaceProbe
         Commands.Add(mod, "iface.listcheck", "iface.listcheck", a => "hot=" + Ui.IsHot(list.View) + " list=" + list.Selection);
         Commands.Add(mod, "iface.ask", "iface.ask", a => "ask " + Ui.Ask(mod, "Your name?", "Bob", t => seen.Add("asked " + t)));
         Commands.Add(mod, "iface.asknumber", "iface.asknumber", a => "asknumber " + Ui.AskNumber(mod, "How many?", 1, 10, 4, n => seen.Add("number " + n)));
-        Commands.Add(mod, "iface.windows", "iface.windows: open the inventory and the notes", a =>
-            "open " + Windows.Open(Window.Inventory) + " " + Windows.Open(Window.Notes));
+        Commands.Add(mod, "iface.windows", "iface.windows: open the inventory, the notes and the character sheet", a =>
+            "open " + Windows.Open(Window.Inventory) + " " + Windows.Open(Window.Notes) + " " + Windows.Open(Window.CharacterSheet));
         Commands.Add(mod, "iface.openwindows", "iface.openwindows", a => "windows: " + string.Join(",", Windows.OpenWindows.Select(w => w.Kind)));
         Commands.Add(mod, "iface.camera", "iface.camera: centre on (3,4), then on the guard", a =>
         {
