@@ -8,6 +8,8 @@
  *   Character=<blueprint> <x> <y>  a creature made from its blueprint (vq)
  *   Container=<name> <x> <y> [<item path>[*<count>] ...]   a (solid) container holding those items
  *   Door=<name> <x> <y> [open]     a door, shut unless open
+ *   Lock=<difficulty> [hack]       a lock (d2b) on the container or door of the line before
+ *   Loot=<item path> <chance>      an entry of the loot table (ery) of the container before
  */
 using System;
 using System.Collections.Generic;
@@ -15,6 +17,7 @@ using System.Globalization;
 using System.IO;
 using Microsoft.Xna.Framework;
 using Ouroboros.Common.Data;
+using TimelapseVertigo.Playfield.Locale;
 
 public class c1a
 {
@@ -33,6 +36,7 @@ public class c1a
         if (!File.Exists(file)) return null;
         var zone = new c1a(Path.GetFileNameWithoutExtension(file));
         aud area = null;
+        c5x last = null;
         foreach (string raw in File.ReadAllLines(file))
         {
             string line = raw.Trim();
@@ -46,14 +50,19 @@ public class c1a
                 zone.areas.Add(area);
                 continue;
             }
+            if (key == "Lock" || key == "Loot")
+            {
+                Aspect(last, key, words);
+                continue;
+            }
             int first = key == "Entry" || key == "Ground" ? 0 : 1;
             var at = new Vector3(float.Parse(words[first], CultureInfo.InvariantCulture),
                 float.Parse(words[first + 1], CultureInfo.InvariantCulture), 0);
             if (key == "Entry") zone.Entry = at;
             else if (key == "Ground") Ground(area, (int)at.X, (int)at.Y, int.Parse(words[2]), int.Parse(words[3]));
             else if (key == "Character") vq.a(words[0], zone, new bt4(area.Name, at), true);
-            else if (key == "Container") area.a(Container(words, at));
-            else if (key == "Door") area.a(Door(words, at));
+            else if (key == "Container") area.a(last = Container(words, at));
+            else if (key == "Door") area.a(last = Door(words, at));
         }
         return zone;
     }
@@ -85,6 +94,20 @@ public class c1a
         entity.SetAspect<bim>(box);
         entity.SetAspect(new cd0(entity));
         return entity;
+    }
+
+    /// <summary>A lock on the object, or an entry of its loot table (rolled when it is first opened).</summary>
+    private static void Aspect(c5x entity, string key, string[] words)
+    {
+        if (key == "Lock")
+        {
+            var kind = words.Length > 1 && words[1] == "hack" ? LockType.Hack : LockType.Lockpick;
+            entity.SetAspect(new d2b(entity, kind, int.Parse(words[0]), true, null, d1c.Normal));
+            return;
+        }
+        var loot = entity.GetAspect<ery>();
+        if (loot == null) entity.SetAspect(loot = new ery(entity, new c9y()));
+        loot.f().a(words[0], double.Parse(words[1], CultureInfo.InvariantCulture));
     }
 
     /// <summary>A door entity, open when its line says so.</summary>

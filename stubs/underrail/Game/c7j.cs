@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game's type c7j (not the real game): a container's use aspect. It holds the
  * container's bag (air), who owns it (ait), whether it has been searched (d), and the open (mz),
- * take (kj, then kl) and put (kk) steps Works hooks by name.
+ * take (kj, then kl) and put (kk) steps Works hooks by name. A locked container (d2b) is picked by
+ * the one using it before it opens; its loot (ery), if any, is rolled when it is first opened.
  */
 public class c7j : bim
 {
@@ -24,6 +25,9 @@ public class c7j : bim
     /// <summary>Using a container opens it.</summary>
     protected override bool Use(c5x user, object tool)
     {
+        var lockAspect = a8().GetAspect<d2b>();
+        if (lockAspect != null && lockAspect.n() && lockAspect.a(user == null ? null : user.GetAspect<amc>(), lockAspect.j(), 0) != c9b.Success)
+            return false;
         mz(user, null);
         return true;
     }
@@ -31,6 +35,8 @@ public class c7j : bim
     /// <summary>Opens the container for a character (null: the game); the reason is for the log.</summary>
     public void mz(c5x opener, string reason)
     {
+        var loot = searched ? null : a8().GetAspect<ery>();
+        if (loot != null) loot.mx();
         searched = true;
     }
 

@@ -1,8 +1,12 @@
 /*
  * Stand-in for the game's type cp (not the real game): carries out a made-ready ability (eu7) for
  * a character: the use (an a62 of the ability, its user and its target), done at once (dea).
- * a() uses it as it is; b() first asks it whether it can be used now, and refuses (null) when not.
+ * a() uses it as it is; b() first asks it whether it can be used now, refuses (null) when not,
+ * and otherwise goes on through a(). An item whose use is a throw (its tag "throw") is thrown
+ * first: the throw (ekm) queues its flight with a scheduler of its own, which runs it at once.
  */
+using System;
+
 public static class cp
 {
     /// <summary>Uses the ability (through its item, if any) on the target.</summary>
@@ -15,12 +19,19 @@ public static class cp
     public static ad5 b(eu7 ability, c5x user, object target)
     {
         if (!ability.yw()) return null;
-        return Use(ability, user, target);
+        return a(ability, user, target);
     }
 
     static ad5 Use(eu7 ability, c5x user, object target)
     {
         var use = new a62(ability, user, target);
+        var tag = ability.p() as ItemAbility;
+        if (tag != null && tag.UseTag == "throw")
+        {
+            var flight = new ix();
+            new ekm(use, ability.b9(), flight).a();
+            flight.a(TimeSpan.Zero, TimeSpan.Zero);
+        }
         new dea(use, ability.b9()).dt();
         return use;
     }

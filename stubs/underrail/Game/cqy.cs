@@ -3,12 +3,14 @@
  * stack, named after its slot. It is both the place an item is dragged from and dropped on. The
  * look fields (d, e, h, i, r, u) are the ones Works copies from the gear style by name; they are
  * declared under other names and get those names after the build ([GameName]), as the controls
- * also have methods of those names.
+ * also have methods of those names. With the mouse over it (looked at as it is drawn) the cell is
+ * the hovered one (ta) and its item's tooltip is built (cq4) for the window's character.
  */
 using System;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 
-public class cqy : euz, ebk
+public class cqy : euz, ebk, ta
 {
     [GameName("d")] object lookD;
     [GameName("e")] object lookE;
@@ -20,11 +22,36 @@ public class cqy : euz, ebk
     string group;
     string slot;
     internal coh item;
+    ecs tip;
 
     /// <summary>The item in the cell; null when empty.</summary>
     public coh x6()
     {
         return item;
+    }
+
+    /// <summary>Puts the item in the cell (null empties it).</summary>
+    internal virtual void a(coh value)
+    {
+        item = value;
+    }
+
+    /// <summary>The mouse comes over the cell or leaves it; then the cell is drawn.</summary>
+    public override void iv(e6d time, cp9 context)
+    {
+        bool over = iz(Mouse.GetState());
+        if (over && !et()) ik(this, null);
+        else if (!over && et()) nr(this, null);
+        base.iv(time, context);
+    }
+
+    /// <summary>The mouse came over the cell: its item's tooltip is built.</summary>
+    protected override void ik(object sender, b25 args)
+    {
+        base.ik(sender, args);
+        euz window = this;
+        while (window != null && !(window is evh)) window = window.ag();
+        tip = item == null ? null : cq4.a(item, window == null ? null : ((evh)window).a(), false, 300, "Default", null, Color.White, Color.Gray, Color.White);
     }
 
     /// <summary>The slot's name.</summary>

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the game's type dkk (not the real game): a cell of a bag view. A drag from it and
- * a drop on it are each their own small endpoint that knows the cell; a(sender, args) confirms a
- * stack split.
+ * a drop on it are each their own small endpoint that knows the cell; a split started on it
+ * shows the split popup (tg), whose OK confirms the split (a(sender, args)).
  */
 using System;
 
@@ -10,7 +10,7 @@ public class dkk : cqy
     /// <summary>A drop on the cell.</summary>
     class a : ebk
     {
-        readonly dkk cell;
+        internal readonly dkk cell;
 
         public a(dkk cell)
         {
@@ -21,7 +21,7 @@ public class dkk : cqy
     /// <summary>A drag from the cell.</summary>
     class b : ebk
     {
-        readonly dkk cell;
+        internal readonly dkk cell;
 
         public b(dkk cell)
         {
@@ -47,6 +47,25 @@ public class dkk : cqy
         part.agh(popup.f());
         stack.agh(stack.agg() - popup.f());
         bag.x().z3(part, false);
+    }
+
+    /// <summary>The bag cell a drag from or a drop on stands for (or the cell itself), or null.</summary>
+    internal static dkk Of(ebk end)
+    {
+        return end is a ? ((a)end).cell : end is b ? ((b)end).cell : end as dkk;
+    }
+
+    /// <summary>Starts a split of the cell's stack: the split popup shows over the screen and
+    /// closes once its OK has confirmed the split.</summary>
+    internal void StartSplit()
+    {
+        var stack = x6();
+        var screens = bjn.b();
+        if (stack == null || stack.agg() < 2 || screens == null) return;
+        var popup = new tg(stack.agg());
+        popup.c(Split);
+        popup.c((sender, args) => screens.aaw().g(popup));
+        screens.aaw().aox(popup);
     }
 
     public override ebk yh()

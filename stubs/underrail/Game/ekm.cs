@@ -15,6 +15,12 @@ public class ekm : a6k
         this.scheduler = scheduler;
     }
 
+    /// <summary>Throws: runs the activity.</summary>
+    public void a()
+    {
+        fr(TimeSpan.Zero, TimeSpan.Zero);
+    }
+
     /// <summary>Queues the throw's sequence, landing on the action's target.</summary>
     protected override dc4 fr(TimeSpan elapsed, TimeSpan total)
     {

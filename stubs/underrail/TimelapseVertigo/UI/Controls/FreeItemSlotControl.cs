@@ -3,7 +3,7 @@
  * the item of an ItemSlot<T>, which a dragged item can be dropped on when the cell takes it (aek).
  * b is where the item's icon is drawn and c where its count is (declared under other names,
  * renamed after the build: [GameName]); a(source) gives it where the item picked in the bag comes
- * from.
+ * from. The cell shows the slot's item, and an item put in the cell goes into the slot.
  */
 using System;
 using Microsoft.Xna.Framework;
@@ -21,6 +21,14 @@ namespace TimelapseVertigo.UI.Controls
         public FreeItemSlotControl(ItemSlot<T> slot)
         {
             this.slot = slot;
+            item = slot.a() as coh;
+        }
+
+        /// <summary>Puts the item in the cell and its slot.</summary>
+        internal override void a(coh value)
+        {
+            base.a(value);
+            slot.Item = value as T;
         }
 
         /// <summary>Where the item picked in the bag comes from.</summary>
