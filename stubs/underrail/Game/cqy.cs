@@ -3,12 +3,11 @@
  * stack, named after its slot. It is both the place an item is dragged from and dropped on. The
  * look fields (d, e, h, i, r, u) are the ones Works copies from the gear style by name; they are
  * declared under other names and get those names after the build ([GameName]), as the controls
- * also have methods of those names. With the mouse over it (looked at as it is drawn) the cell is
- * the hovered one (ta) and its item's tooltip is built (cq4) for the window's character.
+ * also have methods of those names. With the mouse over it the cell is the hovered one (ta) and
+ * its item's tooltip is built (cq4) for the window's character.
  */
 using System;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Input;
 
 public class cqy : euz, ebk, ta
 {
@@ -34,15 +33,6 @@ public class cqy : euz, ebk, ta
     internal virtual void a(coh value)
     {
         item = value;
-    }
-
-    /// <summary>The mouse comes over the cell or leaves it; then the cell is drawn.</summary>
-    public override void iv(e6d time, cp9 context)
-    {
-        bool over = iz(Mouse.GetState());
-        if (over && !et()) ik(this, null);
-        else if (!over && et()) nr(this, null);
-        base.iv(time, context);
     }
 
     /// <summary>The mouse came over the cell: its item's tooltip is built.</summary>

@@ -55,8 +55,8 @@ public class dkk : cqy
         return end is a ? ((a)end).cell : end is b ? ((b)end).cell : end as dkk;
     }
 
-    /// <summary>Starts a split of the cell's stack: the split popup shows over the screen and
-    /// closes once its OK has confirmed the split.</summary>
+    /// <summary>Starts a split of the cell's stack: the split popup shows over the screen; its OK
+    /// confirms the split.</summary>
     internal void StartSplit()
     {
         var stack = x6();
@@ -64,7 +64,6 @@ public class dkk : cqy
         if (stack == null || stack.agg() < 2 || screens == null) return;
         var popup = new tg(stack.agg());
         popup.c(Split);
-        popup.c((sender, args) => screens.aaw().g(popup));
         screens.aaw().aox(popup);
     }
 

@@ -3,8 +3,9 @@
  * sheet. Its cells: a gear cell (cqy) for each gear slot, the weapons first, a bag view (b3w) with
  * a cell (dkk) for each stack in the bag, and the ground beside it (b3g). Each drawn frame it
  * follows the mouse: an item picked up in a cell with the left button goes where the button is let
- * go (c69.a); picked up with Shift held on a bag cell, it starts a split of the stack instead. The
- * bag view's cells are made again when the bag changes.
+ * go (c69.a); picked up with Shift held on a bag cell, it starts a split of the stack instead. A
+ * popup shown over the screen takes the mouse. The bag view's cells are made again when the bag
+ * changes.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -13,7 +14,7 @@ using Microsoft.Xna.Framework.Input;
 using TimelapseVertigo.Rules.Characters;
 using TimelapseVertigo.UI.Controls;
 
-public class evh : euz
+public class evh : a9t
 {
     private readonly au2 sheet;
     private readonly b3w bag;
@@ -96,7 +97,8 @@ public class evh : euz
     /// <summary>Follows the mouse (an item picked up, let go, a split started), then draws.</summary>
     public override void iv(e6d time, cp9 context)
     {
-        if (sheet != null)
+        var popups = bjn.b() == null ? null : bjn.b().aaw();
+        if (sheet != null && (popups == null || !popups.al().Any(c => c.aw())))
         {
             var mouse = Mouse.GetState();
             if (mouse.LeftButton == ButtonState.Pressed && button != ButtonState.Pressed)
@@ -112,11 +114,11 @@ public class evh : euz
                 picked = null;
                 var onto = Under(mouse);
                 ebk to = onto != null ? onto.anr() : al().OfType<ebk>().Cast<euz>().LastOrDefault(c => c.iz(mouse)) as ebk;
-                if (to != null && to != from.anr()) c69.a(from.yh(), to, from.x6(), false);
+                if (to != null && onto != from) c69.a(from.yh(), to, from.x6(), false);
             }
             button = mouse.LeftButton;
-            if (!shown.SequenceEqual(bag.x().z2())) Fill();
         }
+        if (sheet != null && !shown.SequenceEqual(bag.x().z2())) Fill();
         base.iv(time, context);
     }
 }
