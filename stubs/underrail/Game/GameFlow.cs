@@ -4,7 +4,8 @@
  *   Startup, QuitToMainMenu: no game is played any more; the main menu shows.
  *   MainMenu_NewGame: back to the main menu from the new game's screens (the new game's state stays).
  *   CharacterCreation: character creation (h1) over the new game's state.
- *   NewGame_Start: the new game starts: the player enters the world map's first zone, the game
+ *   NewGame_Start: the new game starts: made from the state its screens set up, if they did
+ *     (d6f.arf), the player enters the world map's first zone, the game
  *     screen shows, and the store hears of it (an achievement).
  *   MainMenu_SelectSaveGame, MainMenu_SelectLoadGameSaveFileWhilePaused: the save the first
  *     argument is (its a3r header) is loaded and the game screen shows.
@@ -32,6 +33,7 @@ public class GameFlow : d4m
                 new h1().a();
                 break;
             case TimelapseWorkflows.NewGame_Start:
+                if (game.ard()) game.arf();
                 game.arp(game.aq0().a()[0].d());
                 Play(game);
                 enu.b("NEW_GAME");

@@ -3,9 +3,10 @@
  * It keeps the state of the game being played (cyt) and its quest controller, the player's
  * settings, the world map and the zone being played. It saves a game into its folder (info.dat,
  * the save's header, and global.dat, the state), loads one back, lists and deletes saves, starts
- * a new game's state (with a new player sheet), enters zones (the player's body, made on his
- * first zone with a talk aspect, stands at the zone's entry point), runs the gameplay clock,
- * exports the player's character and leaves the game (b()). Zone files live in
+ * a new game's state for the new game's screens (are), makes the new game from it once its
+ * character is accepted (arf, the player's body made, with a talk aspect), enters zones (the
+ * player's body stands at the zone's entry point; entering one, or loading a game, is the
+ * player's arrival, ehb.b4), runs the gameplay clock, exports the player's character and leaves the game (b()). Zone files live in
  * data/maps/locale/static (<id>.uz), a zone's first level in data/maps (<id>_L1.uzl) and the world
  * map in data/maps/worldmap.txt, one "id=shown name" a line; a new game starts in its first zone.
  */
@@ -21,6 +22,7 @@ public class d6f : cnk
     private ls settings;
     private dse map;
     private string zoneId;
+    private bool setUp;
     private float fixedZoom = 1f;
     private readonly bl1 keeper = new bl1();
 
@@ -77,17 +79,44 @@ public class d6f : cnk
         return state != null && state.v() != null;
     }
 
-    public void arf()
+    /// <summary>
+    /// A new game's state for the new game's screens (rules, character creation) to fill: a new
+    /// player sheet. The game itself is made from it (arf) once the character is accepted.
+    /// </summary>
+    public void are()
     {
         state = new cyt();
         state.a(new e3q(null, "Player"));
         quests = null;
         zoneId = null;
+        setUp = true;
+    }
+
+    /// <summary>Whether the state is a new game's that its screens set up (are) and arf has not made into the game yet.</summary>
+    public bool ard()
+    {
+        return setUp;
+    }
+
+    /// <summary>Makes the new game: from the state its screens set up, or a fresh one (a new
+    /// player sheet); the player's body is made.</summary>
+    public void arf()
+    {
+        if (!setUp)
+        {
+            state = new cyt();
+            state.a(new e3q(null, "Player"));
+        }
+        setUp = false;
+        quests = null;
+        zoneId = null;
+        PlayerBody();
     }
 
     /// <summary>Leaves the game being played: no state remains.</summary>
     public void b()
     {
+        setUp = false;
         state = null;
         quests = null;
         zoneId = null;
@@ -158,23 +187,30 @@ public class d6f : cnk
     /// at the zone's entry point in its first area.</summary>
     private void a(c1a zone)
     {
-        au2 sheet = state.v();
-        if (sheet == null || zone.j().Count == 0) return;
-        var body = sheet.b() as c5x;
-        if (body == null)
-        {
-            body = new c5x();
-            ((cae)body).q(((efk)sheet).Name);
-            var character = new amc(body, new dsx());
-            character.h(true);
-            body.SetAspect(character);
-            body.SetAspect<j7>(new bn5(body));
-            body.g |= e2b.d;
-            sheet.a((b0b)body);
-        }
+        if (state.v() == null || zone.j().Count == 0) return;
+        var body = PlayerBody();
         body.an();
         body.acs(zone.Entry);
         zone.j()[0].a(body);
+    }
+
+    /// <summary>The player's body, made the first time, as the player's (with a talk aspect);
+    /// null without a player sheet.</summary>
+    private c5x PlayerBody()
+    {
+        au2 sheet = state.v();
+        if (sheet == null) return null;
+        var body = sheet.b() as c5x;
+        if (body != null) return body;
+        body = new c5x();
+        ((cae)body).q(((efk)sheet).Name);
+        var character = new amc(body, new dsx());
+        character.h(true);
+        body.SetAspect(character);
+        body.SetAspect<j7>(new bn5(body));
+        body.g |= e2b.d;
+        sheet.a((b0b)body);
+        return body;
     }
 
     /// <summary>Stores the zone being played with the zones left behind.</summary>
@@ -206,6 +242,7 @@ public class d6f : cnk
         state = CompressedSerializer.DeserializeFromBinaryFileCompressed<cyt>(Path.Combine(d5x.d(name), "global.dat"), SaveGameSerializerBinder.Instance, true);
         quests = null;
         zoneId = state.c() == null ? null : state.c().b();
+        if (state.c() != null) new ehb().b4();
     }
 
     public void arn(string name)

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the game's type t1 (not the real game): the options dialog. Its tab strip (u)
  * holds the pages; rows are laid on the current page (s) from its left edge (e) at the running y (r): a
- * label, then the control. Sliders are kept by key (a9). h() builds the dialog's own tab; the
+ * label, then the control. Sliders are kept by key (a9). h() builds the dialog's own tabs (General, and Controls with the key binding panel); the
  * accept button (ac) applies the settings (d()) and closes it, cancel closes it.
  */
 using System;
@@ -38,7 +38,7 @@ public class t1 : euz
         h();
     }
 
-    /// <summary>Builds the dialog's own tab, the General page.</summary>
+    /// <summary>Builds the dialog's own tabs: the General page, then Controls, the key binding panel.</summary>
     void h()
     {
         var page = new cvh();
@@ -46,6 +46,15 @@ public class t1 : euz
         page.Location = new Point(0, 40);
         page.d(new esj(800, 500));
         u.n().Add(page);
+        var controls = new cvh();
+        controls.g("Controls");
+        controls.Location = new Point(0, 40);
+        controls.d(new esj(800, 500));
+        var keys = new ar4();
+        keys.Location = new Point(e, Top);
+        keys.a(new esj(760, 480));
+        controls.aox(keys);
+        u.n().Add(controls);
         s = page;
         g();
     }

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the game's PlayerHouseElement (not the real game): the parts of the player's house
- * whose state the game keeps (cc_ph_houseState).
+ * whose state the game keeps (cc_ph_houseState), the debris on each floor among them.
  */
 namespace TimelapseVertigo.Playfield.CustomLogic.Data
 {
@@ -11,5 +11,8 @@ namespace TimelapseVertigo.Playfield.CustomLogic.Data
         Storage,
         Lights,
         Door,
+        MainFloorDebris,
+        UpperFloorDebris,
+        LowerFloorDebris,
     }
 }
