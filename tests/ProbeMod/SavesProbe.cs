@@ -1,0 +1,119 @@
+/*
+ * A test mod for settings, keys, saves and new games: each saves.* command does what a player or
+ * a mod would (the game's buttons pressed, FNA's keyboard set) and prints what Works answers; the
+ * game events it hears are written to its log.
+ */
+using System;
+using System.Linq;
+using Microsoft.Xna.Framework.Input;
+using UnderRailWorks;
+
+public static class SavesProbe
+{
+    static Keybind key;
+
+    public static void Start(WorksMod mod)
+    {
+        key = Keybinds.Add(mod, "toggle", "Toggle", Keys.F7);
+        Keybinds.Changed.Add(mod, c => mod.Log.Write("changed " + c.OldKey + " -> " + c.Key));
+        SettingsPage.Add(mod, page => page.KeyField(key, "Toggle key"), null, (k, e) => mod.Log.Write("edited " + k + "=" + e.Get(k)));
+        GameEvents.NewGame.Add(mod, g => mod.Log.Write("new game, player " + (World.Player == null ? "none" : World.Player.Name)));
+        GameEvents.GameLoaded.Add(mod, g => mod.Log.Write("loaded " + g.Save));
+        GameEvents.ZoneSettled.Add(mod, z => mod.Log.Write("settled in " + z.Zone));
+        CharacterCreation.Accepting.Add(mod, c => { if (c.Name == "Nobody") c.Cancel(); });
+        CharacterCreation.Imported.Add(mod, i => mod.Log.Write("imported " + i.Name));
+
+        Commands.Add(mod, "saves.settings", "settings of Works and the mod, a text", run =>
+        {
+            mod.Settings.Set("colour", "red");
+            return "settings: MaxFps=" + WorksSettings.Get("MaxFps") + " colour=" + mod.Settings.Get("colour") + " text=" + mod.T("greeting");
+        });
+        // Options, opened as the main menu's Options button opens it: the Works tab's key row.
+        Commands.Add(mod, "saves.options", "open the options", run =>
+        {
+            bjn.b().aau().aox(new t1());
+            return "options open, key " + key.Key;
+        });
+        // Options -> Controls: the mod's row's button opens the rebind dialog; F8 is pressed.
+        Commands.Add(mod, "saves.rebind", "rebind the key in Options -> Controls", run =>
+        {
+            var row = Press(bjn.b().aau(), key.ModName + ": " + key.Label, "F7", true);
+            Keyboard.SetState(new KeyboardState(Keys.F8));
+            return "row " + row;
+        });
+        Commands.Add(mod, "saves.rebound", "accept the rebind dialog, then the options", run =>
+        {
+            Keyboard.SetState(new KeyboardState());
+            Press(bjn.b().aaw(), null, "Accept");
+            var rebound = key.Key;
+            OptionsScreen.Close(true);
+            return "key " + rebound + ", after the options " + key.Key;
+        });
+        // The main menu's New Game: the rules accepted, the character named and accepted.
+        Commands.Add(mod, "saves.newgame", "a new game from the main menu", run =>
+        {
+            if (!Session.StartNewGame()) return "not on the main menu";
+            Press(bjn.b().aau(), null, "Accept");
+            var made = CharacterCreation.Current;
+            if (made == null) return "no character creation";
+            var feats = string.Join(",", made.FeatsAvailable);
+            if (run.Count > 1) Import(run[1]);
+            CharacterCreation.Current.Name = run[0];
+            Press(bjn.b().aau(), null, "Accept");
+            return "feats " + feats + "; player " + (World.Player == null ? "none" : World.Player.Name);
+        });
+        Commands.Add(mod, "saves.goback", "character creation with Go back, left by it", run =>
+        {
+            Session.OpenCharacterCreation("Go back");
+            Press(bjn.b().aau(), null, "Go back");
+            return "back, on the main menu: " + (bjn.b().aau() is a8k);
+        });
+        Commands.Add(mod, "saves.keep", "mod data, the house, a save", run =>
+        {
+            SaveData.Of(mod).Set("visits", 3);
+            SaveData.CharacterOf(mod).Set("origin", "probe");
+            PlayerHouse.SetElement("MainFloorDebris", "cleared");
+            Variables.Global.Set("probe_var", 7);
+            return "kept, renovated " + PlayerHouse.Renovated(HouseFloor.Main) + ", saved " + SaveGames.SaveNow("probe1");
+        });
+        Commands.Add(mod, "saves.load", "load the save", run =>
+        {
+            SaveData.Of(mod).Set("visits", 0);
+            return "load " + SaveGames.Load("probe1");
+        });
+        Commands.Add(mod, "saves.read", "what the save brought back", run =>
+            "visits " + SaveData.Of(mod).Get<int>("visits") + ", var " + Variables.Global.Get<int>("probe_var") + ", renovated "
+            + PlayerHouse.Renovated(HouseFloor.Main) + ", clock " + (GameClock.WorldTime > TimeSpan.Zero) + ", in " + World.ZoneId);
+        Commands.Add(mod, "saves.quit", "quit to the main menu", run => "quit " + Session.QuitToMainMenu());
+    }
+
+    // Creation's Import: the character file list opens, the named file is picked and accepted.
+    static void Import(string name)
+    {
+        Press(bjn.b().aau(), null, "Import");
+        Press(bjn.b().aaw(), null, name);
+        Press(bjn.b().aaw(), null, "Accept");
+    }
+
+    // Presses the last button with this text (after the row labelled so, when given) under root;
+    // the text of the row's button, or null.
+    static string Press(euz root, string row, string text, bool startsWith = false)
+    {
+        var all = Walk(root).ToList();
+        var from = row == null ? 0 : all.FindIndex(c => c.ai() == row);
+        if (from < 0) return null;
+        var button = all.Skip(from).OfType<dak>().Where(b => b.ai() != null && (startsWith ? b.ai().StartsWith(text) : b.ai() == text));
+        var pressed = row == null ? button.LastOrDefault() : button.FirstOrDefault();
+        if (pressed == null) return null;
+        pressed.ae(null);
+        return pressed.ai();
+    }
+
+    static System.Collections.Generic.IEnumerable<euz> Walk(euz root)
+    {
+        yield return root;
+        var pages = root as dpg;
+        foreach (var child in root.al().ToList().Concat(pages == null ? new euz[0] : pages.n().Cast<euz>()))
+            foreach (var c in Walk(child)) yield return c;
+    }
+}

@@ -1,0 +1,123 @@
+/*
+ * Settings, keys, saves and new games (S1-S5, G1-G6), from the game's start: one run of the game
+ * with the saves probe mod (tests/ProbeMod/SavesProbe.cs) and its console lines, read by a Fact
+ * a job.
+ */
+using System;
+using System.IO;
+using Xunit;
+
+namespace UnderRailWorks.Tests
+{
+    public sealed class SavesRun : IDisposable
+    {
+        readonly Folders F = new Folders(true);
+        public readonly string Output, Log;
+
+        public SavesRun()
+        {
+            F.Mod("saves", "{\"id\": \"saves\", \"name\": \"Probe\", \"works\": \"0.0.1\", \"entry\": \"SavesProbe.Start\"}");
+            File.Copy(F.ProbeMod, Path.Combine(F.Mods, "saves", "ProbeMod.dll"));
+            Directory.CreateDirectory(Path.Combine(F.Mods, "saves", "i18n"));
+            File.WriteAllText(Path.Combine(F.Mods, "saves", "i18n", "english.json"), "{\"greeting\": \"Hello there\"}");
+            F.Environment["UNDERRAILWORKS_TEST"] = "1";
+            F.Launch("", "saves.settings", "saves.options", "saves.rebind", "saves.rebound", "saves.goback", "saves.newgame Nobody",
+                "saves.newgame Hero", "saves.keep", "works.export", "saves.load", "saves.read", "saves.quit", "saves.newgame Again Hero");
+            Output = F.Output;
+            Log = F.WorksLog;
+        }
+
+        public string Config(string name) { return File.ReadAllText(Path.Combine(F.Works, "config", name)); }
+
+        public void Dispose() { F.Dispose(); }
+    }
+
+    public class SettingsSavesTests : IClassFixture<SavesRun>
+    {
+        readonly SavesRun run;
+
+        public SettingsSavesTests(SavesRun run) { this.run = run; }
+
+        [Fact]
+        public void WorksSettingsFileIsMadeAndRead()
+        {
+            Assert.Contains("settings: MaxFps=0", run.Output);
+            Assert.Contains("MaxFps=0", run.Config("UnderRailWorks.ini"));
+        }
+
+        [Fact]
+        public void ModSettingsAreKeptInTheModsFile()
+        {
+            Assert.Contains("colour=red", run.Output);
+            Assert.Contains("colour=red", run.Config("saves.ini"));
+        }
+
+        [Fact]
+        public void WorksTabKeyRowHoldsTheBoundKeyAndAcceptKeepsIt()
+        {
+            Assert.Contains("after the options F8", run.Output);
+            Assert.DoesNotContain("saves: edited", run.Log);
+            Assert.DoesNotContain("now (none)", run.Log);
+        }
+
+        [Fact]
+        public void ControlsTabRowRebindsTheKeyFromTheKeyboard()
+        {
+            Assert.Contains("row F7", run.Output);
+            Assert.Contains("keys: Probe (Toggle) now F8 (Options)", run.Log);
+            Assert.Contains("saves: changed F7 -> F8", run.Log);
+        }
+
+        [Fact]
+        public void ModTextsComeFromItsFolder()
+        {
+            Assert.Contains("text=Hello there", run.Output);
+        }
+
+        [Fact]
+        public void ModSaveDataComesBackWithTheSave()
+        {
+            Assert.Contains("visits 3", run.Output);
+        }
+
+        [Fact]
+        public void SaveIsWrittenAndLoaded()
+        {
+            Assert.Contains("saved True", run.Output);
+            Assert.Contains("load True", run.Output);
+            Assert.Contains("mods: saves: loaded probe1", run.Log);
+        }
+
+        [Fact]
+        public void NewGameHasItsPlayerAndZonesSettleAfterALoad()
+        {
+            Assert.Contains("saves: new game, player Hero", run.Log);
+            Assert.DoesNotContain("new game, player Nobody", run.Log);
+            Assert.DoesNotContain("new game, player none", run.Log);
+            var loaded = run.Log.IndexOf("saves: loaded probe1");
+            Assert.True(loaded > 0 && run.Log.IndexOf("saves: settled in yard", loaded) > 0);
+        }
+
+        [Fact]
+        public void CharacterCreationOpensWithItsOwnBackButton()
+        {
+            Assert.Contains("world: character creation's Cancel says Go back", run.Log);
+            Assert.Contains("back, on the main menu: True", run.Output);
+        }
+
+        [Fact]
+        public void CreationOffersFeatsCancelsAndImports()
+        {
+            Assert.Contains("feats LightStep,SteadyAim,ThickSkin", run.Output);
+            Assert.Contains("saves: Nobody made in character creation; back to the main menu", run.Log);
+            Assert.Contains("saves: imported Hero", run.Log);
+        }
+
+        [Fact]
+        public void ClockVariablesAndHouseAnswer()
+        {
+            Assert.Contains("renovated True, saved", run.Output);
+            Assert.Contains("var 7, renovated True, clock True", run.Output);
+        }
+    }
+}
