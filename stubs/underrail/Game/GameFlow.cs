@@ -5,8 +5,8 @@
  *   MainMenu_NewGame: back to the main menu from the new game's screens (the new game's state stays).
  *   CharacterCreation: character creation (h1) over the new game's state.
  *   NewGame_Start: the new game starts: made from the state its screens set up, if they did
- *     (d6f.arf), the player enters the world map's first zone, the game
- *     screen shows, and the store hears of it (an achievement).
+ *     (d6f.arf), the player enters the world map's first zone, the game screen shows, and the
+ *     store hears of it (an achievement).
  *   MainMenu_SelectSaveGame, MainMenu_SelectLoadGameSaveFileWhilePaused: the save the first
  *     argument is (its a3r header) is loaded and the game screen shows.
  */

@@ -23,7 +23,7 @@ public class ar4 : euz
         d(value);
         shown.Clear();
         shown.AddRange(b);
-        al().Clear();
+        foreach (var old in al().ToArray()) g(old);
         var y = 0;
         foreach (var hotkey in shown)
         {

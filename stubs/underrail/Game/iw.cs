@@ -6,6 +6,7 @@
  * and the new game's state, its sheet.
  */
 using Microsoft.Xna.Framework;
+
 public class iw : amm
 {
     private e3q sheet;
