@@ -38,21 +38,21 @@ namespace UnderRailWorks.Tests
 
         public SettingsSavesTests(SavesRun run) { this.run = run; }
 
-        [Fact]
+        [Fact] // S1
         public void WorksSettingsFileIsMadeAndRead()
         {
             Assert.Contains("settings: MaxFps=0", run.Output);
             Assert.Contains("MaxFps=0", run.Config("UnderRailWorks.ini"));
         }
 
-        [Fact]
+        [Fact] // S2
         public void ModSettingsAreKeptInTheModsFile()
         {
             Assert.Contains("colour=red", run.Output);
             Assert.Contains("colour=red", run.Config("saves.ini"));
         }
 
-        [Fact]
+        [Fact] // S3
         public void WorksTabKeyRowHoldsTheBoundKeyAndAcceptKeepsIt()
         {
             Assert.Contains("after the options F8", run.Output);
@@ -60,7 +60,7 @@ namespace UnderRailWorks.Tests
             Assert.DoesNotContain("now (none)", run.Log);
         }
 
-        [Fact]
+        [Fact] // S4
         public void ControlsTabRowRebindsTheKeyFromTheKeyboard()
         {
             Assert.Contains("row F7", run.Output);
@@ -68,19 +68,19 @@ namespace UnderRailWorks.Tests
             Assert.Contains("saves: changed F7 -> F8", run.Log);
         }
 
-        [Fact]
+        [Fact] // S5
         public void ModTextsComeFromItsFolder()
         {
             Assert.Contains("text=Hello there", run.Output);
         }
 
-        [Fact]
+        [Fact] // G1
         public void ModSaveDataComesBackWithTheSave()
         {
             Assert.Contains("visits 3", run.Output);
         }
 
-        [Fact]
+        [Fact] // G2
         public void SaveIsWrittenAndLoaded()
         {
             Assert.Contains("saved True", run.Output);
@@ -88,7 +88,7 @@ namespace UnderRailWorks.Tests
             Assert.Contains("mods: saves: loaded probe1", run.Log);
         }
 
-        [Fact]
+        [Fact] // G3
         public void NewGameHasItsPlayerAndZonesSettleAfterALoad()
         {
             Assert.Contains("saves: new game, player Hero", run.Log);
@@ -98,14 +98,14 @@ namespace UnderRailWorks.Tests
             Assert.True(loaded > 0 && run.Log.IndexOf("saves: settled in yard", loaded) > 0);
         }
 
-        [Fact]
+        [Fact] // G4
         public void CharacterCreationOpensWithItsOwnBackButton()
         {
             Assert.Contains("world: character creation's Cancel says Go back", run.Log);
             Assert.Contains("back, on the main menu: True", run.Output);
         }
 
-        [Fact]
+        [Fact] // G5
         public void CreationOffersFeatsCancelsAndImports()
         {
             Assert.Contains("feats LightStep,SteadyAim,ThickSkin", run.Output);
@@ -113,7 +113,7 @@ namespace UnderRailWorks.Tests
             Assert.Contains("saves: imported Hero", run.Log);
         }
 
-        [Fact]
+        [Fact] // G6
         public void ClockVariablesAndHouseAnswer()
         {
             Assert.Contains("renovated True, saved", run.Output);
