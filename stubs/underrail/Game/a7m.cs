@@ -3,8 +3,11 @@
  * shown in. Its draw (iv) runs the world pass (every tile of the area shown, row by row: what
  * stands there, each thing's layers in the thing's light; a layer with a shader waits in that
  * shader's list, field x), the outline pass (b(cp9): each shader's layers with its effect) and
- * the overlays (vo). It keeps its half size and the batch states a world pass begins with. The
- * stand-in draws nothing: its batch and device only record.
+ * the overlays (vo). It keeps its half size and the batch states a world pass begins with, and
+ * owns the world's batch (drl), whose projection it sets for the screen each world pass. A thing
+ * standing up (not a floor or the ground) is drawn with the sprite world\body of the game's
+ * resources, its box standing on the thing's tile. The stand-in draws nothing: its batch and
+ * device only record.
  */
 using System;
 using System.Collections.Generic;
@@ -22,6 +25,9 @@ public class a7m : dnn, bkx
     SamplerState sampler;
     DepthStencilState depth;
     RasterizerState rasterizer;
+
+    /// <summary>The world's batch.</summary>
+    drl world;
 
     /// <summary>The layer set each thing drawn is drawn with.</summary>
     readonly Dictionary<b0b, bym> sets = new Dictionary<b0b, bym>();
@@ -61,6 +67,8 @@ public class a7m : dnn, bkx
         context.a();
         foreach (var list in x.Values) list.Clear();
         iu(context, SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, aq);
+        if (world == null) world = new drl(new Effect(context.c, new byte[0]));
+        world.a(context.c.Viewport.Width, context.c.Viewport.Height);
         var area = anz();
         if (area != null)
         {
@@ -80,8 +88,11 @@ public class a7m : dnn, bkx
     {
         foreach (var thing in tile.g())
         {
+            var at = thing.aj();
+            var spot = b((int)Math.Floor(at.X), (int)Math.Floor(at.Y));
             foreach (var layer in Set(thing).c())
             {
+                if (layer.d != null) layer.m = new Rectangle((int)spot.X - layer.c.Width / 2, (int)spot.Y - layer.c.Height, layer.c.Width, layer.c.Height);
                 if (layer.u == null)
                 {
                     a(context, layer, false, this);
@@ -94,13 +105,21 @@ public class a7m : dnn, bkx
         }
     }
 
-    /// <summary>The thing's layer set, made with its body's layer the first time it is drawn.</summary>
+    /// <summary>The thing's layer set, made with its body's layer the first time it is drawn (a
+    /// thing standing up with the body's sprite).</summary>
     bym Set(b0b thing)
     {
         bym set;
         if (sets.TryGetValue(thing, out set)) return set;
         set = new bym { b = thing };
-        set.a(new a2f { a = "body", n = set });
+        var body = new a2f { a = "body", n = set };
+        var picture = thing.f || thing.g ? null : bpo.GetService<cne>().GetResource<Texture2D>("world\\body", null);
+        if (picture != null)
+        {
+            body.d = new chf(picture);
+            body.c = new Rectangle(0, 0, picture.Width, picture.Height);
+        }
+        set.a(body);
         sets[thing] = set;
         return set;
     }

@@ -1,12 +1,14 @@
 /*
  * Stand-in for the game's type b6d (not the real game): the audio bank, the game's dd7 service:
  * its songs by id (m_e) and in a list (m_f), its sounds by id (g), and the sounds started from it,
- * each known by a guid with its state and volume. c() builds the song table from the list.
- * Sounds are not heard; the song playing is SFML's Music over the song's file (Works' patcher
+ * each known by a guid with its state and volume. a(data) loads the game's audio with its content
+ * (songs from data/music/<id>.ogg, sounds from data/sounds/<id>.wav), then c() builds the song
+ * table from the list. Sounds are not heard; the song playing is SFML's Music over the song's file (Works' patcher
  * sends those calls to FixMusic).
  */
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Microsoft.Xna.Framework.Audio;
 using SFML.Audio;
 
@@ -26,6 +28,38 @@ public class b6d : dd7
     private Music music;
     private float musicVolume = 1f;
     private float asked = 1f;
+
+    /// <summary>Loads the songs and sounds in the game's data folder, then builds the song table.</summary>
+    public void a(string data)
+    {
+        foreach (var file in Files(Path.Combine(data, "music"), "*.ogg"))
+        {
+            var song = new za();
+            song.b(Path.GetFileNameWithoutExtension(file).ToLowerInvariant());
+            song.c(Path.GetFileNameWithoutExtension(file));
+            song.d(file);
+            song.a(1f);
+            song.a(b1g.d09);
+            song.a(bbs.c9n);
+            m_f.Add(new abr(song));
+        }
+        foreach (var file in Files(Path.Combine(data, "sounds"), "*.wav"))
+        {
+            var sound = new dv5();
+            sound.b(Path.GetFileNameWithoutExtension(file));
+            sound.c(Path.GetFileNameWithoutExtension(file));
+            sound.d(file);
+            var loaded = new d6c(sound);
+            loaded.c();
+            g[Path.GetFileNameWithoutExtension(file)] = loaded;
+        }
+        c();
+    }
+
+    private static string[] Files(string folder, string pattern)
+    {
+        return Directory.Exists(folder) ? Directory.GetFiles(folder, pattern) : new string[0];
+    }
 
     /// <summary>Builds the song table from the song list, each song under its id.</summary>
     private void c()

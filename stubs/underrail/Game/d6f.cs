@@ -189,8 +189,10 @@ public class d6f : cnk
         CompressedSerializer.SerializeToBinaryFileCompressed(Path.Combine(d5x.d(name), "global.dat"), state, SaveGameSerializerBinder.Instance, NameEncodeStrategyEnum.FULL, true);
     }
 
+    /// <summary>Saves the game under a name; the next frame is taken as the save's picture (tb.ll()).</summary>
     public void arg(string name, bool auto, bool keepPrevious)
     {
+        tb.ll();
         string folder = d5x.d(name);
         if (!keepPrevious && Directory.Exists(folder)) Directory.Delete(folder, true);
         Directory.CreateDirectory(folder);

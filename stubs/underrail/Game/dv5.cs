@@ -13,4 +13,7 @@ public class dv5
 
     /// <summary>Points the sound at a file.</summary>
     public void d(string value) { file = value; }
+
+    /// <summary>The sound's file.</summary>
+    public string e() { return file; }
 }

@@ -5,8 +5,10 @@
  * Update through the game's console (bdg.c); the game ends when input ends. Initialize registers
  * the game's services (the game manager cnk, the workflow runner d4m, the UI's screens, resources
  * with the "Default" font, audio, text feeds, input, combat, conversations, the player service,
- * the achievement definitions) and runs the Startup workflow (the main menu); Update runs the
- * gameplay clock and the game screen's frame (a left click goes to the game screen); Draw draws
+ * the achievement definitions), applies the window size its video settings hold and runs the
+ * Startup workflow (the main menu); LoadContent loads the audio bank and makes the music chooser;
+ * Update runs the gameplay clock, the music (the chooser picks the song, the bank keeps it
+ * playing) and the game screen's frame (a left click goes to the game screen); Draw draws
  * the loading picture or the screens shown, and a screenshot into x when ll() asks. The window
  * is placed through the Windows Forms form behind its handle (lh, li, lj, lk), and lg gives the
  * handle; Works' patcher sends those through FnaWindow.
@@ -32,6 +34,10 @@ public class tb : Game
     /// <summary>The sprite batch and the drawing context every frame is drawn with.</summary>
     private ob batch;
     private cp9 context;
+
+    /// <summary>The audio bank and the music chooser, which picks the game's song each frame.</summary>
+    private b6d audio;
+    private c4m music;
 
     /// <summary>The mouse as the last frame found it.</summary>
     private MouseState pressed;
@@ -59,6 +65,10 @@ public class tb : Game
         bpo.AddService<eve>(new eve());
         bpo.AddService<PlayerService>(new PlayerService());
         bpo.AddService<eil>(new eil());
+        var mode = efw.a(bpo.GetService<cnk>().aq1().g().a);
+        graphics.PreferredBackBufferWidth = mode.a;
+        graphics.PreferredBackBufferHeight = mode.b;
+        graphics.ApplyChanges();
         base.Initialize();
         enu.a();
         bpo.GetService<d4m>().avp(dla.a(TimelapseVertigo.Common.TimelapseWorkflows.Startup));
@@ -76,6 +86,8 @@ public class tb : Game
         string line;
         if (typed.TryDequeue(out line)) bdg.c(line);
         ((d6f)bpo.GetService<cnk>()).d1(gameTime.ElapsedGameTime);
+        music.ai6();
+        audio.aef();
         var screen = bpo.GetService<ps>() as dka;
         if (screen != null) screen.b(new e6d(gameTime));
         var mouse = Mouse.GetState();
@@ -89,10 +101,13 @@ public class tb : Game
         base.Update(gameTime);
     }
 
-    /// <summary>The game's own resources: its font.</summary>
+    /// <summary>The game's own resources: its font, its audio and the music chooser.</summary>
     protected override void LoadContent()
     {
         bpo.GetService<cne>().a("Default", new SpriteFont(18, 8));
+        audio = (b6d)bpo.GetService<dd7>();
+        audio.a(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
+        music = new c4m(audio, "theme");
         batch = new ob(GraphicsDevice);
         context = new cp9(GraphicsDevice, batch);
     }
