@@ -1,0 +1,104 @@
+/*
+ * Drawing, sound, assets and online play, used from the game's start: one run of the laid-out game
+ * at 3840x2160 and a 200% interface, with a mod that carries a PNG (a texture pack), a WAV and two
+ * OGGs and the probe commands of tests/ProbeMod/DrawSoundProbe.cs (R1-R5, O1, O2).
+ */
+using System;
+using System.IO;
+using Xunit;
+
+namespace UnderRailWorks.Tests
+{
+    public sealed class DrawSoundRun : IDisposable
+    {
+        readonly Folders f = new Folders(true);
+        public readonly string Output, Log, Trace;
+
+        public DrawSoundRun()
+        {
+            var mod = Path.Combine(f.Mods, "drawsound");
+            f.Mod("drawsound", "{\"id\": \"drawsound\", \"works\": \"0.0.1\", \"entry\": \"DrawSoundProbe.Start\"}");
+            File.Copy(f.ProbeMod, Path.Combine(mod, "ProbeMod.dll"));
+            foreach (var song in new[] { "song.ogg", "tune.ogg" }) File.Copy(Path.Combine(f.Game, "data", "music", "theme.ogg"), Path.Combine(mod, song));
+            // Half the game's click: 400 samples of silence.
+            var wav = new MemoryStream();
+            using (var w = new BinaryWriter(wav))
+            {
+                w.Write("RIFF".ToCharArray()); w.Write(36 + 800); w.Write("WAVEfmt ".ToCharArray());
+                w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
+                w.Write("data".ToCharArray()); w.Write(800); w.Write(new byte[800]);
+            }
+            File.WriteAllBytes(Path.Combine(mod, "beep.wav"), wav.ToArray());
+            Directory.CreateDirectory(Path.Combine(mod, "textures"));
+            File.WriteAllBytes(Path.Combine(mod, "textures", "cursor.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAACCAYAAABytg0kAAAAEUlEQVR4nGP4z8DwH4QZYAwAR8oH+WdZbrcAAAAASUVORK5CYII="));
+            var ini = Path.Combine(f.Works, "config", "UnderRailWorks.ini");
+            File.WriteAllText(ini, File.ReadAllText(ini).Replace("Width=native", "Width=3840").Replace("Height=native", "Height=2160").Replace("UiScale=auto", "UiScale=200"));
+            File.Delete(Path.Combine(f.Game, "config.dat"));
+            f.Environment["UNDERRAILWORKS_TEST"] = "1";
+            f.Environment["UNDERRAILWORKS_TEST_STORE"] = Path.Combine(f.Game, "store");
+            f.Launch("", "works.newgame", "works.accept Hero", "works.drawtrace", "drawsound.host", "drawsound.cursor", "drawsound.body",
+                "drawsound.sound", "drawsound.song tune", "drawsound.send", "drawsound.save", "drawsound.shots", "works.health");
+            Output = f.Output;
+            Log = f.WorksLog;
+            Trace = File.ReadAllText(Path.Combine(f.Works, "drawtrace.txt"));
+        }
+
+        public void Dispose() { f.Dispose(); }
+    }
+
+    public class DrawSoundTests : IClassFixture<DrawSoundRun>
+    {
+        readonly DrawSoundRun run;
+
+        public DrawSoundTests(DrawSoundRun run) { this.run = run; }
+
+        [Fact]
+        public void TexturePackPictureStandsInForTheGamesCursor()
+        {
+            Assert.Contains("cursor 2x2, the game's 4x4", run.Output);
+        }
+
+        [Fact]
+        public void ModSoundsAndSongsPlayThroughTheGamesBankAndMusic()
+        {
+            Assert.Contains("sound Playing, paused True Paused, resumed True, stopped True Stopped; the game's click plays 800 bytes", run.Output);
+            Assert.Contains("music: opened song.ogg", run.Log);
+            Assert.DoesNotContain("music: opened theme.ogg", run.Log);
+            Assert.Contains("music: opened tune.ogg", run.Log);
+        }
+
+        [Fact]
+        public void CharactersDrawWithSpritesWhoseMasksAnswerFromPixels()
+        {
+            Assert.Contains("body 8x16 drawable True, solid in the middle True, at the corner False, overlap with itself 30", run.Output);
+            Assert.Matches(@"Character of Hero at 2,2 screen \d+,\d+ 8x16\r?\n", run.Trace);
+        }
+
+        [Fact]
+        public void ScreenTakesTheSetSizeWithScaleHalfPixelAndSavePicture()
+        {
+            Assert.Contains("interface: 200% scale, 3840x2160 area at 0,0 on 3840x2160, laid out for 1920x1080", run.Log);
+            Assert.Contains("the half-pixel offset taken out of the world batch's projection", run.Log);
+            Assert.Contains("save pictures 1920x1080", run.Output);
+        }
+
+        [Fact]
+        public void HealthFindsEveryGameName()
+        {
+            Assert.Contains("parts that didn't start: none; game members not found: 0; patch errors: 0", run.Output);
+        }
+
+        [Fact]
+        public void OnlineGameHostedOverTheTestStoreCarriesAMessage()
+        {
+            Assert.Contains("hosted a game", run.Output);
+            Assert.Contains("received hello", run.Output);
+        }
+
+        [Fact]
+        public void GamesAchievementGoesThroughTheHelper()
+        {
+            Assert.Contains("helper: SetAchievement NEW_GAME -> 1", run.Log);
+        }
+    }
+}

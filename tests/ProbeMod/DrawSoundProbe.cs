@@ -1,0 +1,59 @@
+/*
+ * The test mod's drawing, sound and online probe: at its start it puts its song and sound in
+ * place of the game's, adds its own, and chooses a song when asked; its commands answer what the
+ * running game draws and plays through Works, and play online over the test store.
+ */
+using System.Collections.Generic;
+using System.Reflection;
+using System.Text;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
+using Microsoft.Xna.Framework.Graphics;
+using UnderRailWorks;
+
+public static class DrawSoundProbe
+{
+    static string song;
+    static Layer body;
+    static readonly SortedSet<string> shots = new SortedSet<string>();
+
+    public static void Start(WorksMod mod)
+    {
+        Music.Replace(mod, "theme", "song.ogg");
+        Music.Add(mod, "tune", "tune.ogg");
+        Sound.Replace(mod, "click", "beep.wav");
+        Sound.Add(mod, "beep", "beep.wav");
+        Music.Choosing.Add(mod, c => { if (song != null) c.Song = song; });
+        WorldDraw.LayerDrawing.Add(mod, r => { if (r.Layer.Kind == LayerKind.Character) body = r.Layer; });
+        WorldDraw.PostProcess.Add(mod, p => { if (p.ForSaveScreenshot) shots.Add(p.Width + "x" + p.Height); return false; });
+        Online.Hosted.Add(mod, l => Commands.Print("hosted a game"));
+        Online.Received.Add(mod, m => Commands.Print("received " + Encoding.UTF8.GetString(m.Data)));
+        Commands.Add(mod, "drawsound.sound", "a mod's sound started, paused, resumed and stopped", run =>
+        {
+            var h = Sound.Start(mod, "beep");
+            var started = h.State;
+            var paused = h.Pause() + " " + h.State;
+            var clip = typeof(d6c).GetField("b", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(
+                ((Dictionary<string, d6c>)typeof(b6d).GetField("g", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(bpo.GetService<dd7>()))["click"]);
+            return "sound " + started + ", paused " + paused + ", resumed " + h.Resume() + ", stopped " + h.Stop() + " " + h.State
+                + "; the game's click plays " + ((SoundEffect)clip).Buffer.Length + " bytes";
+        });
+        Commands.Add(mod, "drawsound.song", "the song to choose", run => { song = run.Count > 0 ? run[0] : null; return "choosing " + song; });
+        Commands.Add(mod, "drawsound.cursor", "the cursor's picture", run =>
+        {
+            var shown = bpo.GetService<cne>().GetResource<Texture2D>("cursor");
+            var own = Assets.Game("cursor");
+            return "cursor " + shown.Width + "x" + shown.Height + ", the game's " + own.Width + "x" + own.Height;
+        });
+        Commands.Add(mod, "drawsound.body", "the player's body layer", run =>
+        {
+            var b = body.Bounds;
+            return "body " + b.Width + "x" + b.Height + " drawable " + body.Drawable + ", solid in the middle " + body.IsSolidAt(b.Center)
+                + ", at the corner " + body.IsSolidAt(new Point(b.X, b.Y)) + ", overlap with itself " + body.SolidOverlap(body, 2);
+        });
+        Commands.Add(mod, "drawsound.save", "saves, with the save's picture", run => "saved " + SaveGames.SaveNow("drawsound"));
+        Commands.Add(mod, "drawsound.shots", "the save pictures drawn", run => "save pictures " + string.Join(", ", shots));
+        Commands.Add(mod, "drawsound.host", "hosts an online game", run => "hosting " + Online.Host(2));
+        Commands.Add(mod, "drawsound.send", "sends itself a message", run => "sent " + Online.Send(Online.MyId, Encoding.UTF8.GetBytes("hello")));
+    }
+}
