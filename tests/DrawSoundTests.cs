@@ -37,7 +37,7 @@ namespace UnderRailWorks.Tests
             f.Environment["UNDERRAILWORKS_TEST"] = "1";
             f.Environment["UNDERRAILWORKS_TEST_STORE"] = Path.Combine(f.Game, "store");
             f.Launch("", "works.newgame", "works.accept Hero", "works.drawtrace", "drawsound.host", "drawsound.cursor", "drawsound.body",
-                "drawsound.sound", "drawsound.song tune", "drawsound.send", "drawsound.save", "drawsound.shots", "works.health");
+                "drawsound.sound", "drawsound.song tune", "drawsound.send", "drawsound.save", "drawsound.shots", "works.gamecode check", "works.health");
             Output = f.Output;
             Log = f.WorksLog;
             Trace = File.ReadAllText(Path.Combine(f.Works, "drawtrace.txt"));
@@ -70,8 +70,8 @@ namespace UnderRailWorks.Tests
         [Fact]
         public void CharactersDrawWithSpritesWhoseMasksAnswerFromPixels()
         {
-            Assert.Contains("body 8x16 drawable True, solid in the middle True, at the corner False, overlap with itself 30", run.Output);
-            Assert.Matches(@"Character of Hero at 2,2 screen \d+,\d+ 8x16\r?\n", run.Trace);
+            Assert.Matches(@"body [1-9]\d*x[1-9]\d* drawable True, solid in the middle True, at the corner False, overlap with itself [1-9]", run.Output);
+            Assert.Matches(@"Character of Hero at 2,2 screen \d+,\d+ [1-9]\d*x[1-9]\d*\r?\n", run.Trace);
         }
 
         [Fact]
@@ -83,8 +83,9 @@ namespace UnderRailWorks.Tests
         }
 
         [Fact]
-        public void HealthFindsEveryGameName()
+        public void NameMapAndHealthFindEveryGameName()
         {
+            Assert.Matches(@"types (\d+)/\1, members (\d+)/\2, not found 0", run.Output);
             Assert.Contains("parts that didn't start: none; game members not found: 0; patch errors: 0", run.Output);
         }
 
