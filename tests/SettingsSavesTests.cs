@@ -21,7 +21,7 @@ namespace UnderRailWorks.Tests
             Directory.CreateDirectory(Path.Combine(F.Mods, "saves", "i18n"));
             File.WriteAllText(Path.Combine(F.Mods, "saves", "i18n", "english.json"), "{\"greeting\": \"Hello there\"}");
             F.Environment["UNDERRAILWORKS_TEST"] = "1";
-            F.Launch("", "saves.settings", "saves.options", "saves.rebind", "saves.rebound", "saves.goback", "saves.newgame Nobody",
+            F.Launch("", "saves.settings", "saves.click Options", "saves.wait", "saves.wait", "saves.options", "saves.rebind", "saves.rebound", "saves.goback", "saves.newgame Nobody",
                 "saves.newgame Hero", "saves.keep", "works.export", "saves.load", "saves.read", "saves.quit", "saves.newgame Again Hero");
             Output = F.Output;
             Log = F.WorksLog;
@@ -55,6 +55,7 @@ namespace UnderRailWorks.Tests
         [Fact] // S3
         public void WorksTabKeyRowHoldsTheBoundKeyAndAcceptKeepsIt()
         {
+            Assert.Contains("options open True, key F7", run.Output);
             Assert.Contains("after the options F8", run.Output);
             Assert.DoesNotContain("saves: edited", run.Log);
             Assert.DoesNotContain("now (none)", run.Log);

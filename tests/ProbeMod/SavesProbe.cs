@@ -11,6 +11,7 @@ using UnderRailWorks;
 public static class SavesProbe
 {
     static Keybind key;
+    static readonly System.Collections.Generic.Queue<MouseState> mouse = new System.Collections.Generic.Queue<MouseState>();
 
     public static void Start(WorksMod mod)
     {
@@ -23,17 +24,27 @@ public static class SavesProbe
         CharacterCreation.Accepting.Add(mod, c => { if (c.Name == "Nobody") c.Cancel(); });
         CharacterCreation.Imported.Add(mod, i => mod.Log.Write("imported " + i.Name));
 
+        // The mouse takes one state a frame: a click is the left button down for a frame, then up.
+        GameEvents.Update.Add(mod, u => { if (mouse.Count > 0) Mouse.SetState(mouse.Dequeue()); });
+        Commands.Add(mod, "saves.click", "saves.click <text>: click the middle of the control showing that text", run =>
+        {
+            var want = string.Join(" ", run);
+            var found = Reply("works.findtext " + want).Split('|').LastOrDefault(l => l.Contains("\"" + want + "\" at "));
+            if (found == null) return "no " + want;
+            var at = found.Substring(found.LastIndexOf(" at ") + 4).Trim().Split(' ');
+            foreach (var state in new[] { ButtonState.Pressed, ButtonState.Released })
+                mouse.Enqueue(new MouseState(int.Parse(at[0]), int.Parse(at[1]), 0, state, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            return null;
+        });
+        Commands.Add(mod, "saves.wait", "a frame", run => null);
         Commands.Add(mod, "saves.settings", "settings of Works and the mod, a text", run =>
         {
             mod.Settings.Set("colour", "red");
             return "settings: MaxFps=" + WorksSettings.Get("MaxFps") + " colour=" + mod.Settings.Get("colour") + " text=" + mod.T("greeting");
         });
-        // Options, opened as the main menu's Options button opens it: the Works tab's key row.
-        Commands.Add(mod, "saves.options", "open the options", run =>
-        {
-            bjn.b().aau().aox(new t1());
-            return "options open, key " + key.Key;
-        });
+        // Options, opened from the main menu's Options button.
+        Commands.Add(mod, "saves.options", "the options", run =>
+            "options open " + bjn.b().aau().al().OfType<t1>().Any() + ", key " + key.Key);
         // Options -> Controls: the mod's row's button opens the rebind dialog; F8 is pressed.
         Commands.Add(mod, "saves.rebind", "rebind the key in Options -> Controls", run =>
         {
@@ -85,6 +96,17 @@ public static class SavesProbe
             "visits " + SaveData.Of(mod).Get<int>("visits") + ", var " + Variables.Global.Get<int>("probe_var") + ", renovated "
             + PlayerHouse.Renovated(HouseFloor.Main) + ", clock " + (GameClock.WorldTime > TimeSpan.Zero) + ", in " + World.ZoneId);
         Commands.Add(mod, "saves.quit", "quit to the main menu", run => "quit " + Session.QuitToMainMenu());
+    }
+
+    // What a console line prints.
+    static string Reply(string line)
+    {
+        var was = Console.Out;
+        var said = new System.IO.StringWriter();
+        Console.SetOut(said);
+        try { Commands.Execute(line); }
+        finally { Console.SetOut(was); }
+        return said.ToString();
     }
 
     // Creation's Import: the character file list opens, the named file is picked and accepted.
