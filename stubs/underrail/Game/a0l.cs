@@ -11,7 +11,8 @@ public static class a0l
     /// <summary>The travel asked for and not yet carried out; null when none.</summary>
     public static c2w b;
 
-    /// <summary>Asks for the mover's travel to the request's zone and entry.</summary>
+    /// <summary>Asks for the mover's travel to the request's zone and entry; the game's next
+    /// update (d6f) carries it out.</summary>
     public static void a(c5x mover, c2w request, int delay, Point? at)
     {
         b = request;

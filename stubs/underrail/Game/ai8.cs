@@ -88,6 +88,12 @@ public abstract class ai8
     public bool a(efk character, out brl failed)
     {
         failed = null;
+        foreach (var requirement in j0() ?? new List<brl>())
+        {
+            if (requirement.MetBy(character)) continue;
+            failed = requirement;
+            return false;
+        }
         return true;
     }
 }

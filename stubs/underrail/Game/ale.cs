@@ -1,8 +1,16 @@
 /*
  * Stand-in for the game's type ale (not the real game): the movement aspect of a creature's
  * entity. It takes walking orders: to a tile (a), to an exit on a tile (a(tile, exit)) or up to a
- * thing within reach (b). The order given is the tile walked to; it stays until the next one.
+ * thing within reach (b). An order becomes a walk (em1): a course of one step a tile (bpr) from
+ * where the creature stands, straight toward the tile, stopping within the distance asked. The
+ * walk is the order the creature carries out (ny) and the game's action scheduler (the cix
+ * service) runs it; a new order ends the walk before it. Through an exit, the creature that
+ * arrives walks into the exit's trigger.
  */
+using System;
+using System.Collections.Generic;
+using Microsoft.Xna.Framework;
+
 public class ale : Ouroboros.Common.Aspects.Aspect<c5x>
 {
     private ak1 destination;
@@ -19,6 +27,7 @@ public class ale : Ouroboros.Common.Aspects.Aspect<c5x>
         destination = tile;
         within = stopWithin;
         exit = null;
+        Walk();
         return tile;
     }
 
@@ -29,6 +38,7 @@ public class ale : Ouroboros.Common.Aspects.Aspect<c5x>
         destination = tile;
         within = 0;
         exit = through;
+        Walk();
         return tile;
     }
 
@@ -43,6 +53,49 @@ public class ale : Ouroboros.Common.Aspects.Aspect<c5x>
         destination = tile;
         within = adjacent ? 1 : reach;
         exit = null;
+        Walk();
         return tile;
+    }
+
+    /// <summary>The walk to the destination: the course's steps, given to the creature as its
+    /// order and to the scheduler to run.</summary>
+    private void Walk()
+    {
+        var body = a8();
+        var orders = body.GetAspect<ny>();
+        var steps = new List<auv>();
+        Vector3 at = body.aj();
+        Point to = destination.n();
+        int x = (int)Math.Floor(at.X), y = (int)Math.Floor(at.Y);
+        while (Math.Max(Math.Abs(to.X - x), Math.Abs(to.Y - y)) > within)
+        {
+            x += Math.Sign(to.X - x);
+            y += Math.Sign(to.Y - y);
+            steps.Add(new bpr(body.GetAspect<a6p>(), new Vector3(x, y, at.Z)));
+        }
+        if (exit != null) steps.Add(new ExitStep(this, exit));
+        var walk = new em1(new qy(steps), orders);
+        if (orders != null) orders.a(walk);
+        var scheduler = bpo.GetService<cix>();
+        if (scheduler != null) scheduler.g9(walk, atp.Low);
+    }
+
+    /// <summary>The last step through an exit: the creature walks into its trigger.</summary>
+    private sealed class ExitStep : auv
+    {
+        private readonly ale mover;
+        private readonly ya trigger;
+
+        public ExitStep(ale mover, ya trigger)
+        {
+            this.mover = mover;
+            this.trigger = trigger;
+        }
+
+        public override dc4 n(TimeSpan elapsed, TimeSpan total)
+        {
+            trigger.e(mover.a8());
+            return dc4.Success;
+        }
     }
 }

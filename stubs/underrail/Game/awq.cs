@@ -7,6 +7,9 @@ public static class awq
     /// <summary>Gives the player experience, for a reason shown in the log.</summary>
     public static void a(int amount, string reason)
     {
+        var game = bpo.GetService<cnk>();
+        var sheet = game == null || game.aqu() == null ? null : game.aqu().v() as e3q;
+        if (sheet != null) sheet.c(amount);
     }
 
     /// <summary>The melee attack modifier of one character against another.</summary>

@@ -15,5 +15,11 @@ public class awr : brl
         this.minimum = minimum;
     }
 
+    public override bool MetBy(efk character)
+    {
+        var stat = System.Linq.Enumerable.FirstOrDefault(character.BaseAbilities, a => ability.IsInstanceOfType(a));
+        return stat != null && stat.f() >= minimum;
+    }
+
     public override string ToString() { return ability.Name + " " + minimum; }
 }

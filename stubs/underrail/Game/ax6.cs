@@ -12,4 +12,9 @@ public class ax6 : d3e
         this.ability = ability;
         this.amount = amount;
     }
+
+    public override int Adds(string stat)
+    {
+        return string.Equals(stat, ability, System.StringComparison.OrdinalIgnoreCase) ? amount : 0;
+    }
 }

@@ -2,7 +2,8 @@
  * Stand-in for the game's type br5 (not the real game): a character's status effects: the
  * character (field a) and its effects (field c), both on the base type br5Fields, since a C# type
  * cannot have a field and methods both named a or c. a(els, ...) takes an effect in, d(els) takes
- * one out, b() and a(double, bool) let turns and time pass.
+ * one out, b() and a(double, bool) let turns and time pass. An effect's bonuses are on the
+ * character's sheet while it is in the list.
  */
 using System.Collections.Generic;
 
@@ -27,6 +28,8 @@ public class br5 : br5Fields
         {
             base.c.Add(effect);
             effect.Context = new ll(base.a);
+            base.a.a(effect.v(), effect, null);
+            base.a.bl();
             return ea4.bmj;
         }
         if (refresh)
@@ -48,10 +51,12 @@ public class br5 : br5Fields
         if (base.c.Remove(effect)) c(effect);
     }
 
-    /// <summary>An effect has left the list.</summary>
+    /// <summary>An effect has left the list: its bonuses leave the sheet.</summary>
     private void c(els effect)
     {
         effect.Context = null;
+        base.a.a(effect.v());
+        base.a.bl();
     }
 
     /// <summary>A turn passes for every effect; those whose time is up leave.</summary>

@@ -4,6 +4,7 @@
  * after the file: one "Key=Value" a line (blank lines and lines starting with # are skipped):
  *   Area=<name> <width> <height>   an area of that many tiles; what follows stands in it
  *   Entry=<x> <y>                  where the player enters (in the first area)
+ *   Waypoint=<name> <x> <y>        a named entry point (in this area) where travel may arrive
  *   Ground=<x> <y> <width> <height>   the ground on those tiles (the tiles one can stand on)
  *   Character=<blueprint> <x> <y>  a creature made from its blueprint (vq)
  *   Container=<name> <x> <y> [<item path>[*<count>] ...]   a (solid) container holding those items
@@ -26,6 +27,9 @@ public class c1a
 
     /// <summary>Where the player enters the zone, in its first area.</summary>
     public Vector3 Entry { get; set; }
+
+    /// <summary>The named entry points: where travel to the zone arrives.</summary>
+    public readonly Dictionary<string, bt4> Waypoints = new Dictionary<string, bt4>(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Loads the zone in a file (see the header); null when there is no such file.</summary>
     public static c1a a(string file)
@@ -52,6 +56,7 @@ public class c1a
             if (key == "Entry") zone.Entry = at;
             else if (key == "Ground") Ground(area, (int)at.X, (int)at.Y, int.Parse(words[2]), int.Parse(words[3]));
             else if (key == "Character") vq.a(words[0], zone, new bt4(area.Name, at), true);
+            else if (key == "Waypoint") zone.Waypoints[words[0]] = new bt4(area.Name, at);
             else if (key == "Container") area.a(Container(words, at));
             else if (key == "Door") area.a(Door(words, at));
         }

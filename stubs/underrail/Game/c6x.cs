@@ -11,5 +11,7 @@ public class c6x : brl
         this.level = level;
     }
 
+    public override bool MetBy(efk character) { return character.q() >= level; }
+
     public override string ToString() { return "level " + level; }
 }

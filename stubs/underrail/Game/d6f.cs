@@ -4,7 +4,8 @@
  * settings, the world map and the zone being played. It saves a game into its folder (info.dat,
  * the save's header, and global.dat, the state), loads one back, lists and deletes saves, starts
  * a new game's state (with a new player sheet), enters zones (the player's body, made on his
- * first zone with a talk aspect, stands at the zone's entry point), runs the gameplay clock,
+ * first zone with a talk aspect, stands at the zone's entry point), runs the gameplay clock and
+ * the characters' actions, carries out the travel asked for (a0l),
  * exports the player's character and leaves the game (b()). Zone files live in
  * data/maps/locale/static (<id>.uz), a zone's first level in data/maps (<id>_L1.uzl) and the world
  * map in data/maps/worldmap.txt, one "id=shown name" a line; a new game starts in its first zone.
@@ -22,6 +23,7 @@ public class d6f : cnk
     private dse map;
     private string zoneId;
     private float fixedZoom = 1f;
+    private TimeSpan played;
     private readonly bl1 keeper = new bl1();
 
     private static string MapFolder()
@@ -168,6 +170,9 @@ public class d6f : cnk
             var character = new amc(body, new dsx());
             character.h(true);
             body.SetAspect(character);
+            body.SetAspect(new a6p(body, null));
+            body.SetAspect(new ale(body));
+            body.SetAspect(new ny(body));
             body.SetAspect<j7>(new bn5(body));
             body.g |= e2b.d;
             sheet.a((b0b)body);
@@ -226,12 +231,30 @@ public class d6f : cnk
         return saves;
     }
 
-    /// <summary>The game's update: the gameplay clock runs while a game is played and the screen
-    /// is not paused.</summary>
+    /// <summary>The game's update: while a game is played and the screen is not paused, the
+    /// gameplay clock and the characters' actions run, and a travel asked for is carried out.</summary>
     public void d1(TimeSpan elapsed)
     {
         var screen = bpo.GetService<ps>();
-        if (state != null && (screen == null || !screen.ak4())) a(this, new c4i(elapsed));
+        if (state == null || (screen != null && screen.ak4())) return;
+        a(this, new c4i(elapsed));
+        played += elapsed;
+        var actions = bpo.GetService<cix>() as ix;
+        if (actions != null) actions.a(elapsed, played);
+        c();
+    }
+
+    /// <summary>Carries out the travel asked for (a0l.b): the player enters the zone, at its entry
+    /// point of the name asked for when it has one.</summary>
+    private void c()
+    {
+        c2w request = a0l.b;
+        a0l.b = null;
+        if (request == null || !arp(request.b())) return;
+        bt4 entry;
+        var body = state.v().b() as c5x;
+        var area = state.c().Waypoints.TryGetValue(request.c() ?? "", out entry) ? state.c().j().Find(x => x.Name == entry.a()) : null;
+        if (body != null && area != null) a0l.a(body, area, entry.b(), null, true);
     }
 
     /// <summary>The gameplay clock's step: the world time moves on.</summary>
@@ -247,6 +270,9 @@ public class d6f : cnk
         var body = new c5x();
         ((cae)body).q(((efk)sheet).Name);
         body.SetAspect(new amc(body, new StandAloneProvider<efk>(sheet)));
+        body.SetAspect(new a6p(body, ((efk)sheet).ab()));
+        body.SetAspect(new ale(body));
+        body.SetAspect(new ny(body));
         sheet.a((b0b)body);
         return body;
     }

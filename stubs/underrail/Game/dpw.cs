@@ -12,4 +12,9 @@ public class dpw : d3e
         this.skill = skill;
         this.amount = amount;
     }
+
+    public override int Adds(string stat)
+    {
+        return string.Equals(stat, skill, System.StringComparison.OrdinalIgnoreCase) ? amount : 0;
+    }
 }

@@ -2,8 +2,8 @@
  * Stand-in for the game's type efk (not the real game): a character's sheet: name, bag, gear,
  * bonus list and rebuild (bl), under the game's names and the readable ones Works' Inventory uses
  * (it names it GameCharacter); id, level, faction, abilities, skills, feats, health and defense
- * (nw), effects (br5) and weapons (dcu). Its skills are one of each of the game's skill types. bl() rebuilds the values from the bases; an effective
- * value is its base, as the stand-in gives no bonus of its own. It also keeps its own variables
+ * (nw), effects (br5) and weapons (dcu). Its skills are one of each of the game's skill types. bl() rebuilds the values from the bases and
+ * the bonus list (its feats' and effects' bonuses, and those Works adds). It also keeps its own variables
  * (a8), its attitudes toward factions, its specializations, and the bonuses registered from its effects.
  */
 using System.Collections.Generic;
@@ -145,11 +145,23 @@ public class efk : EfkSheet
                 base.z.Add(new RequirementRestrictedElementContainer<d3e>(bonus, null, feat));
     }
 
-    /// <summary>Rebuilds the effective values.</summary>
+    /// <summary>
+    /// Rebuilds the effective values: each ability is its base plus the bonus list's for it; each
+    /// skill its base, the abilities that feed it (fi) and the skills that lend it synergy (fj,
+    /// their bases) by their weights, plus the bonus list's for it.
+    /// </summary>
     public override void bl()
     {
         ak();
-        foreach (var s in abilities) s.b(s.f());
+        var list = base.z;
+        Func<string, int> bonus = stat => list.Where(c => c.Element != null && c.Applies).Sum(c => c.Element.Adds(stat));
+        foreach (var s in abilities) s.b(s.f() + bonus(s.d()));
+        foreach (var s in skills)
+        {
+            double fed = s.fi().Sum(w => w.Value * (abilities.FirstOrDefault(a => w.Key.IsInstanceOfType(a))?.g() ?? 0))
+                + s.fj().Sum(w => w.Value * (skills.FirstOrDefault(o => w.Key.IsInstanceOfType(o))?.f() ?? 0));
+            s.b(s.f() + (int)Math.Round(fed) + bonus(s.fh()));
+        }
     }
 
     /// <summary>Dies of a hit (null for none).</summary>

@@ -4,7 +4,7 @@
  * console's lines come from standard input, read on a thread of their own and run one a frame in
  * Update through the game's console (bdg.c); the game ends when input ends. Initialize registers
  * the game's services (the game manager cnk, the workflow runner d4m, the UI's screens, resources
- * with the "Default" font, audio, text feeds, input, combat, conversations, the player service,
+ * with the "Default" font, audio, text feeds, input, combat, the characters' actions, conversations, the player service,
  * the achievement definitions) and runs the Startup workflow (the main menu); Update runs the
  * gameplay clock and the game screen's frame (a left click goes to the game screen); Draw draws
  * the loading picture or the screens shown, and a screenshot into x when ll() asks. The window
@@ -56,6 +56,7 @@ public class tb : Game
         bpo.AddService<aha>(new a96("Default"));
         bpo.AddService<d1a>(new d1a());
         bpo.AddService<d02>(new crp());
+        bpo.AddService<cix>(new ix());
         bpo.AddService<eve>(new eve());
         bpo.AddService<PlayerService>(new PlayerService());
         bpo.AddService<eil>(new eil());

@@ -2,7 +2,8 @@
  * Stand-in for the game's type vq (not the real game): makes an entity from a blueprint and puts
  * it at a place in a zone. A blueprint is a file data/meta/playfield/blueprints/locale/<path>.upeb
  * of Key=Value lines: Name (the entity's name; the file's name without it), Character=true for
- * a creature, which gets a character aspect (amc) over a sheet of its own, Dialog=<conversation>
+ * a creature, which gets a character aspect (amc) over a sheet of its own, a body naming its
+ * blueprint (a6p) and walks (ale, taking orders through ny), Dialog=<conversation>
  * for one that has a conversation of its own (a talk aspect, bn5) and Store=<store id> for a
  * merchant (dvp) keeping that store.
  */
@@ -35,7 +36,13 @@ public static class vq
         }
         var entity = new c5x();
         entity.q(name);
-        if (character) entity.SetAspect(new amc(entity, new StandAloneProvider<efk>(new efk(blueprint, name))));
+        if (character)
+        {
+            entity.SetAspect(new amc(entity, new StandAloneProvider<efk>(new efk(blueprint, name))));
+            entity.SetAspect(new a6p(entity, blueprint));
+            entity.SetAspect(new ale(entity));
+            entity.SetAspect(new ny(entity));
+        }
         if (dialog != null)
         {
             var talk = new bn5(entity);

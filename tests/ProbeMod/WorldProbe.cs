@@ -1,0 +1,100 @@
+/*
+ * A test mod for the character, rules, world, party and zone jobs: its world.* commands use the
+ * API on the player and the yard's guard and print what the game answers. world.wait prints
+ * nothing; it lets a frame pass.
+ */
+using System;
+using System.Linq;
+using Microsoft.Xna.Framework;
+using UnderRailWorks;
+
+public static class WorldProbe
+{
+    static bool willBonus;
+
+    static Character Named(string name)
+    {
+        return World.Characters.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
+    }
+
+    static string Where(Character c)
+    {
+        return c.Name + " at " + (int)c.Position.X + "," + (int)c.Position.Y + " in " + World.ZoneId;
+    }
+
+    public static void Start(WorksMod mod)
+    {
+        var needs = new FeatRequirements();
+        needs.Abilities["Strength"] = 6;
+        var feat = Feats.Add(mod, "nimble", "Nimble", "Agility +2", needs, null, new[] { StatBonus.Ability("Agility", 2) });
+        var sharp = StatusEffects.Add(mod, "sharp", "Sharp", "Perception +1", null, StatBonus.Ability("Perception", 1));
+        Stats.Modify.Add(mod, r => { if (willBonus) r.Add(StatBonus.Ability("Will", 3)); });
+        Zones.Leaving.Add(mod, e => mod.Log.Write("leaving " + e.From + " for " + e.To));
+        Commands.Add(mod, "world.wait", "world.wait: a frame passes", run => null);
+        Commands.Add(mod, "world.where", "world.where [name]: where the player (or a character) stands", run =>
+        {
+            var c = run.Count > 0 ? Named(run[0]) : World.Player;
+            return c == null ? "no such character" : Where(c);
+        });
+        // W1: a skill's base counts, experience is gained, a walk moves.
+        Commands.Add(mod, "world.sheet", "world.sheet: Stealth 20 and 120 experience for the player", run =>
+        {
+            var p = World.Player;
+            p.SetBaseSkill("Stealth", 20);
+            p.GiveXp(120);
+            return "stealth " + p.Skill("Stealth") + ", xp " + p.Xp;
+        });
+        Commands.Add(mod, "world.walk", "world.walk <name|player> <x> <y>: walks there", run =>
+        {
+            var c = run[0] == "player" ? World.Player : Named(run[0]);
+            return "walk " + c.Name + ": " + c.WalkTo(int.Parse(run[1]), int.Parse(run[2]));
+        });
+        // In a fight with the guard: the player walks on his turn for points, the guard waits for his.
+        Commands.Add(mod, "world.fight", "world.fight: the player and the guard fight; the player walks on his turn", run =>
+        {
+            var p = World.Player;
+            var guard = Named("Guard");
+            Combat.Join(p);
+            Combat.Join(guard);
+            return "guard moves: " + guard.MoveTo(5, 4) + ", player walks: " + p.WalkTo(5, 2) + ", ap " + Combat.ActionPoints(p);
+        });
+        Commands.Add(mod, "world.points", "world.points: the player's action points", run => "ap " + Combat.ActionPoints(World.Player));
+        // W2: a feat's requirement and bonus, a status effect's bonus and a Stats.Modify bonus count.
+        Commands.Add(mod, "world.rules", "world.rules: a feat, a status effect and a bonus on the player", run =>
+        {
+            var p = World.Player;
+            string why;
+            var before = Feats.CanTake(p, feat.Key, out why) + " (" + why + ")";
+            p.SetBaseAbility("Strength", 6);
+            var after = Feats.CanTake(p, feat.Key);
+            Feats.Give(p, feat.Key);
+            sharp.Apply(p, 3);
+            willBonus = true;
+            Stats.Refresh(p);
+            return "feat at strength 5: " + before + ", at 6: " + after + "; agility " + p.Ability("Agility")
+                + ", perception " + p.Ability("Perception") + ", will " + p.Ability("Will");
+        });
+        // W3: travel to another zone's waypoint.
+        Commands.Add(mod, "world.travel", "world.travel <zone> <entry>", run => "travel: " + World.Travel(run[0], run[1]));
+        // W4: the party needs to be together to leave the zone; the guard is one of it.
+        Commands.Add(mod, "world.party", "world.party: the guard joins the party, which must be within 3 tiles to leave", run =>
+        {
+            Party.Add(mod, Named("Guard"));
+            Party.NeedTogether(mod, PartyNeed.EnterZone, null, 3);
+            return "party: " + string.Join(", ", Party.Members.Select(c => c.Name));
+        });
+        // W5: an exit to use in the street, an edge of the yard to step on, a zone's pack.
+        Commands.Add(mod, "world.exits", "world.exits: an exit in the street back to the yard, an edge exit of the yard", run =>
+        {
+            Zones.AddExit(mod, "door", "street", "Street", 5, 5, "yard", "Gate");
+            Zones.AddEdgeExit(mod, "edge", "yard", "Yard", new Rectangle(0, 8, 12, 2), "street", "FromYard");
+            return "exits made";
+        });
+        Commands.Add(mod, "world.use", "world.use <placement>: the player uses what a placement put there", run => "use: " + World.Use(World.Player, run[0]));
+        Commands.Add(mod, "world.export", "world.export <zone>: the zone's pack", run =>
+        {
+            var pack = Zones.Export(run[0]);
+            return pack == null ? "export: none" : "export: " + Zones.ZoneOf(pack);
+        });
+    }
+}
