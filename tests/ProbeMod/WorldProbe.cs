@@ -49,14 +49,14 @@ public static class WorldProbe
             var c = run[0] == "player" ? World.Player : Named(run[0]);
             return "walk " + c.Name + ": " + c.WalkTo(int.Parse(run[1]), int.Parse(run[2]));
         });
-        // In a fight with the guard: the player walks on his turn for points, the guard waits for his.
-        Commands.Add(mod, "world.fight", "world.fight: the player and the guard fight; the player walks on his turn", run =>
+        // In a fight with a rat: the player walks on his turn for points, the rat waits for its own.
+        Commands.Add(mod, "world.fight", "world.fight: a rat and the player fight; the player walks on his turn", run =>
         {
             var p = World.Player;
-            var guard = Named("Guard");
+            var rat = World.Spawn("characters\\Rat", 8, 6, Side.Hostile);
             Combat.Join(p);
-            Combat.Join(guard);
-            return "guard moves: " + guard.MoveTo(5, 4) + ", player walks: " + p.WalkTo(5, 2) + ", ap " + Combat.ActionPoints(p);
+            Combat.Join(rat);
+            return "rat moves: " + rat.MoveTo(7, 6) + ", player walks: " + p.WalkTo((int)p.Position.X + 3, (int)p.Position.Y) + ", ap " + Combat.ActionPoints(p);
         });
         Commands.Add(mod, "world.points", "world.points: the player's action points", run => "ap " + Combat.ActionPoints(World.Player));
         // W2: a feat's requirement and bonus, a status effect's bonus and a Stats.Modify bonus count.
@@ -76,11 +76,19 @@ public static class WorldProbe
         });
         // W3: travel to another zone's waypoint.
         Commands.Add(mod, "world.travel", "world.travel <zone> <entry>", run => "travel: " + World.Travel(run[0], run[1]));
-        // W4: the party needs to be together to leave the zone; the guard is one of it.
-        Commands.Add(mod, "world.party", "world.party: the guard joins the party, which must be within 3 tiles to leave", run =>
+        // W4: the party needs to be together to leave the zone; the guard is one of it, then not.
+        Commands.Add(mod, "world.party", "world.party on|off: the guard in the party, which must be within 3 tiles to leave", run =>
         {
-            Party.Add(mod, Named("Guard"));
-            Party.NeedTogether(mod, PartyNeed.EnterZone, null, 3);
+            if (run[0] == "off")
+            {
+                Party.DontNeedTogether(mod, PartyNeed.EnterZone, null);
+                foreach (var c in Party.Members.Where(c => !c.IsPlayer).ToList()) Party.Remove(c);
+            }
+            else
+            {
+                Party.Add(mod, Named("Guard"));
+                Party.NeedTogether(mod, PartyNeed.EnterZone, null, 3);
+            }
             return "party: " + string.Join(", ", Party.Members.Select(c => c.Name));
         });
         // W5: an exit to use in the street, an edge of the yard to step on, a zone's pack.

@@ -1,0 +1,88 @@
+/*
+ * The character, rules, world, party and zone jobs (W1-W5), used as a mod uses them: one game run
+ * from the start with the test mod's world.* commands (tests/ProbeMod/WorldProbe.cs) typed in,
+ * each Fact reading what that run printed and logged. "wait:N" stands for N frames passing.
+ */
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace UnderRailWorks.Tests
+{
+    public sealed class WorldRun : System.IDisposable
+    {
+        public readonly string Output, Log;
+
+        public WorldRun()
+        {
+            using (var f = new Folders(true))
+            {
+                f.Mod("world", "{\"id\": \"world\", \"works\": \"0.0.1\", \"entry\": \"WorldProbe.Start\"}");
+                File.Copy(f.ProbeMod, Path.Combine(f.Mods, "world", "ProbeMod.dll"));
+                f.Environment["UNDERRAILWORKS_TEST"] = "1";
+                var lines = new[] {
+                    "works.newgame", "works.accept Hero", "world.sheet", "world.rules", "world.exits",
+                    // W4: the guard, 4 tiles off, holds the party back; within 3 it lets it go.
+                    "world.party on", "world.travel street FromYard", "world.wait", "world.where",
+                    "world.walk Guard 3 3", "wait:40", "world.where Guard", "world.travel street FromYard", "world.wait", "world.where",
+                    "world.party off",
+                    // W1: a walk in the street.
+                    "world.walk player 4 4", "world.where", "wait:40", "world.where",
+                    // W5: the exit back to the yard, the yard's pack, its edge after a second there.
+                    "world.use world.exit.door", "world.wait", "world.where", "world.export street", "world.export nowhere",
+                    "wait:70", "world.walk player 10 8", "wait:40", "world.where",
+                    // W1: in a fight, a walk on the player's turn costs points; the rat waits.
+                    "world.fight", "wait:40", "world.points" };
+                f.Launch("", lines.SelectMany(l => l.StartsWith("wait:") ? Enumerable.Repeat("world.wait", int.Parse(l.Substring(5))) : new[] { l }).ToArray());
+                Output = f.Output;
+                Log = f.WorksLog;
+            }
+        }
+
+        public void Dispose() { }
+    }
+
+    public class WorldTests : IClassFixture<WorldRun>
+    {
+        readonly WorldRun run;
+
+        public WorldTests(WorldRun run) { this.run = run; }
+
+        [Fact]
+        public void W1_SkillsExperienceAndWalking()
+        {
+            Assert.Contains("stealth 20, xp 120", run.Output);
+            Assert.Contains("walk Hero: True\nHero at 1,4 in street\nHero at 4,4 in street", run.Output.Replace("\r", ""));
+            Assert.Contains("rat moves: False, player walks: True, ap 50", run.Output);
+            Assert.Contains("ap 47", run.Output);
+        }
+
+        [Fact]
+        public void W2_FeatRequirementsAndEveryBonusCount()
+        {
+            Assert.Contains("feat at strength 5: False (needs d3m 6), at 6: True; agility 7, perception 6, will 8", run.Output);
+        }
+
+        [Fact]
+        public void W3_TravelMovesThePlayerToTheEntry()
+        {
+            Assert.Contains("travel: True\nHero at 1,4 in street", run.Output.Replace("\r", ""));
+        }
+
+        [Fact]
+        public void W4_APartyLeavesOnlyTogether()
+        {
+            Assert.Contains("party: Hero, Guard\ntravel: True\nHero at 2,2 in yard", run.Output.Replace("\r", ""));
+            Assert.Contains("Guard at 3,3 in yard", run.Output);
+        }
+
+        [Fact]
+        public void W5_ExitsMoveThePlayerAndAZoneExports()
+        {
+            Assert.Contains("use: True\nHero at 10,5 in yard\nexport: street\nexport: none", run.Output.Replace("\r", ""));
+            Assert.Contains("walk Hero: True\nHero at 1,4 in street\nrat moves", run.Output.Replace("\r", ""));
+            Assert.Equal(3, Regex.Matches(run.Log, "leaving (yard for street|street for yard)").Count);
+        }
+    }
+}
