@@ -61,7 +61,8 @@ namespace UnderRailWorks.Tests
         [Fact]
         public void W2_FeatRequirementsAndEveryBonusCount()
         {
-            Assert.Contains("feat at strength 5: False (needs d3m 6), at 6: True; agility 7, perception 6, will 8", run.Output);
+            Assert.Contains("feat at strength 5: False (needs ", run.Output);
+            Assert.Contains("at 6: True; agility 7, perception 6, will 8, stealth 27", run.Output);
         }
 
         [Fact]

@@ -70,9 +70,10 @@ public static class WorldProbe
             Feats.Give(p, feat.Key);
             sharp.Apply(p, 3);
             willBonus = true;
+            Skills.SetAbilities(mod, "Stealth", new System.Collections.Generic.Dictionary<string, float> { { "Agility", 1 } });
             Stats.Refresh(p);
             return "feat at strength 5: " + before + ", at 6: " + after + "; agility " + p.Ability("Agility")
-                + ", perception " + p.Ability("Perception") + ", will " + p.Ability("Will");
+                + ", perception " + p.Ability("Perception") + ", will " + p.Ability("Will") + ", stealth " + p.Skill("Stealth");
         });
         // W3: travel to another zone's waypoint.
         Commands.Add(mod, "world.travel", "world.travel <zone> <entry>", run => "travel: " + World.Travel(run[0], run[1]));
