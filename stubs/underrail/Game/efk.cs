@@ -2,9 +2,10 @@
  * Stand-in for the game's type efk (not the real game): a character's sheet: name, bag, gear,
  * bonus list and rebuild (bl), under the game's names and the readable ones Works' Inventory uses
  * (it names it GameCharacter); id, level, faction, abilities, skills, feats, health and defense
- * (nw), effects (br5) and weapons (dcu). Its skills are one of each of the game's skill types. bl() rebuilds the values from the bases and
- * the bonus list (its feats' and effects' bonuses, and those Works adds). It also keeps its own variables
- * (a8), its attitudes toward factions, its specializations, and the bonuses registered from its effects.
+ * (nw), effects (br5) and weapons (dcu). Its skills are one of each of the game's skill types.
+ * bl() rebuilds the values from the bases and the bonus list (its feats' and effects' bonuses,
+ * and those Works adds). It also keeps its own variables (a8), its attitudes toward factions, its
+ * specializations, and the bonuses registered from its effects.
  */
 using System.Collections.Generic;
 using System.Linq;
