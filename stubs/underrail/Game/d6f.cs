@@ -6,9 +6,11 @@
  * a new game's state for the new game's screens (are), makes the new game from it once its
  * character is accepted (arf, the player's body made, with a talk aspect), enters zones (the
  * player's body stands at the zone's entry point; entering one, or loading a game, is the
- * player's arrival, ehb.b4), runs the gameplay clock, exports the player's character and leaves the game (b()). Zone files live in
- * data/maps/locale/static (<id>.uz), a zone's first level in data/maps (<id>_L1.uzl) and the world
- * map in data/maps/worldmap.txt, one "id=shown name" a line; a new game starts in its first zone.
+ * player's arrival, ehb.b4), runs the gameplay clock and the characters' actions, carries out
+ * the travel asked for (a0l), exports the player's character and leaves the game (b()). Zone
+ * files live in data/maps/locale/static (<id>.uz), a zone's first level in data/maps
+ * (<id>_L1.uzl) and the world map in data/maps/worldmap.txt, one "id=shown name" a line; a new
+ * game starts in its first zone.
  */
 using System;
 using System.Collections.Generic;
@@ -24,6 +26,7 @@ public class d6f : cnk
     private string zoneId;
     private bool setUp;
     private float fixedZoom = 1f;
+    private TimeSpan played;
     private readonly bl1 keeper = new bl1();
 
     private static string MapFolder()
@@ -207,6 +210,9 @@ public class d6f : cnk
         var character = new amc(body, new dsx());
         character.h(true);
         body.SetAspect(character);
+        body.SetAspect(new a6p(body, null));
+        body.SetAspect(new ale(body));
+        body.SetAspect(new ny(body));
         body.SetAspect<j7>(new bn5(body));
         body.g |= e2b.d;
         sheet.a((b0b)body);
@@ -265,12 +271,30 @@ public class d6f : cnk
         return saves;
     }
 
-    /// <summary>The game's update: the gameplay clock runs while a game is played and the screen
-    /// is not paused.</summary>
+    /// <summary>The game's update: while a game is played and the screen is not paused, the
+    /// gameplay clock and the characters' actions run, and a travel asked for is carried out.</summary>
     public void d1(TimeSpan elapsed)
     {
         var screen = bpo.GetService<ps>();
-        if (state != null && (screen == null || !screen.ak4())) a(this, new c4i(elapsed));
+        if (state == null || (screen != null && screen.ak4())) return;
+        a(this, new c4i(elapsed));
+        played += elapsed;
+        var actions = bpo.GetService<cix>() as ix;
+        if (actions != null) actions.a(elapsed, played);
+        c();
+    }
+
+    /// <summary>Carries out the travel asked for (a0l.b): the player enters the zone, at its entry
+    /// point of the name asked for when it has one.</summary>
+    private void c()
+    {
+        c2w request = a0l.b;
+        a0l.b = null;
+        if (request == null || !arp(request.b())) return;
+        bt4 entry;
+        var body = state.v().b() as c5x;
+        var area = state.c().Waypoints.TryGetValue(request.c() ?? "", out entry) ? state.c().j().Find(x => x.Name == entry.a()) : null;
+        if (body != null && area != null) a0l.a(body, area, entry.b(), null, true);
     }
 
     /// <summary>The gameplay clock's step: the world time moves on.</summary>
@@ -286,6 +310,9 @@ public class d6f : cnk
         var body = new c5x();
         ((cae)body).q(((efk)sheet).Name);
         body.SetAspect(new amc(body, new StandAloneProvider<efk>(sheet)));
+        body.SetAspect(new a6p(body, ((efk)sheet).ab()));
+        body.SetAspect(new ale(body));
+        body.SetAspect(new ny(body));
         sheet.a((b0b)body);
         return body;
     }

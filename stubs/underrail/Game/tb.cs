@@ -4,8 +4,8 @@
  * console's lines come from standard input, read on a thread of their own and run one a frame in
  * Update through the game's console (bdg.c); the game ends when input ends. Initialize registers
  * the game's services (the game manager cnk, the workflow runner d4m, the UI's screens, resources
- * with the "Default" font, audio, text feeds, input, combat, conversations, the player service,
- * the achievement definitions), applies the window size its video settings hold and runs the
+ * with the "Default" font, audio, text feeds, input, combat, the characters' actions,
+ * conversations, the player service, the achievement definitions), applies the window size its video settings hold and runs the
  * Startup workflow (the main menu); LoadContent loads the audio bank and makes the music chooser;
  * Update runs the gameplay clock, the music (the chooser picks the song, the bank keeps it
  * playing) and the game screen's frame, sends the mouse to the controls under it (a left click
@@ -66,6 +66,7 @@ public class tb : Game
         bpo.AddService<aha>(new a96("Default"));
         bpo.AddService<d1a>(new d1a());
         bpo.AddService<d02>(new crp());
+        bpo.AddService<cix>(new ix());
         bpo.AddService<eve>(new eve());
         bpo.AddService<PlayerService>(new PlayerService());
         bpo.AddService<eil>(new eil());
