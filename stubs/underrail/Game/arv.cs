@@ -2,8 +2,8 @@
  * Stand-in for the game's type arv (not the real game): the save / load screen. It lists the saves
  * the game manager (cnk) knows, with a "new save" row first when saving; a(save) selects one and
  * the screen's button (c) loads the selected save or saves over it (the save screen then closes).
- * Each save is a row that selects it when clicked; the button is under the rows. Its version label
- * is field i.
+ * Each save is a row that selects it when clicked; the button is under the rows, beside Back, which
+ * closes the screen. Its version label is field i.
  */
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
@@ -48,6 +48,12 @@ public class arv : euz
         button.Location = new Point(20, 380);
         button.c(c);
         aox(button);
+        var back = new dak();
+        back.g("Back");
+        back.d(new esj(120, 30));
+        back.Location = new Point(160, 380);
+        back.c((sender, e) => { if (ag() != null) ag().g(this); });
+        aox(back);
     }
 
     /// <summary>Selects a save.</summary>
