@@ -26,7 +26,7 @@ namespace UnderRailWorks.Tests
                 if (Directory.Exists(Path.Combine(f.Game, "Saves"))) Directory.Delete(Path.Combine(f.Game, "Saves"), true);
                 // A click takes two frames (a line each): the lines after one give them.
                 f.Launch("", "iface.list", "iface.pack", "iface.seen", "iface.listcheck",
-                    "iface.click Load Game", "iface.seen", "iface.seen", "iface.listcheck", "iface.click Credits", "iface.seen", "iface.seen",
+                    "iface.click Load Game", "iface.seen", "iface.seen", "iface.listcheck", "iface.click Back", "iface.seen", "iface.seen", "iface.click Credits", "iface.seen", "iface.seen",
                     "iface.ask", "iface.click OK", "iface.seen", "iface.seen", "iface.asknumber", "iface.click OK", "iface.seen", "iface.seen",
                     "iface.click Options", "iface.seen", "iface.seen",
                     "works.newgame", "works.accept Hero", "works.screenof Hero", "works.screenof Hero", "iface.camera", "iface.quest",
