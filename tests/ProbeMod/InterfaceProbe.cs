@@ -1,8 +1,8 @@
 /*
  * A test mod for the interface: it works the game as a player does, through FNA's mouse and
- * keyboard (the stand-in device) and Works' API, and answers with what it sees: iface.press x y
- * and iface.click <text> presses the left button on the control showing that text (down a frame,
- * then up), iface.key <key> taps a key, and the other commands ask the API. iface.seen lists the events heard.
+ * keyboard (the stand-in device) and Works' API, and answers with what it sees: iface.click <text>
+ * presses the left button on the control showing that text (down a frame, then up), iface.key
+ * <key> taps a key, and the other commands ask the API. iface.seen lists the events heard.
  */
 using System;
 using System.Collections.Generic;
