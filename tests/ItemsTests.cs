@@ -85,8 +85,9 @@ namespace UnderRailWorks.Tests
         [Fact]
         public void I5_TheLockerIsPickedWithTheModsBonus()
         {
-            Assert.Contains("picked Lockpicking skill 0 bonus 10 success True", run.Log);
-            Assert.StartsWith("locker was locked True, opened True", run.Line("locker "));
+            // Opening it tries the lock first, and fails; picking it with the bonus opens it.
+            Assert.Contains("picked Lockpicking skill 0 bonus 0 success False; picked Lockpicking skill 0 bonus 10 success True", run.Log);
+            Assert.StartsWith("locker opened False, picked True, opened True", run.Line("locker "));
         }
 
         [Fact]

@@ -14,6 +14,7 @@ public static class ItemsProbe
 {
     static readonly List<string> seen = new List<string>();
     static ItemTooltip tip;
+    static int picks;
 
     public static void Start(WorksMod mod)
     {
@@ -24,7 +25,7 @@ public static class ItemsProbe
         ItemMoves.Moving.Add(mod, m => { seen.Add("moving " + m.Item.Name + " " + m.From + " > " + m.To); if (m.Item.Name == "Bandage") m.Cancel(); });
         ItemMoves.Splitting.Add(mod, s => seen.Add("splitting " + s.Item.Name + " " + s.Stacks));
         Equipment.Equipping.Add(mod, e => seen.Add("equipping " + e.Item.Name));
-        Locks.ModifyAttempt.Add(mod, a => a.Bonus = 10);
+        Locks.ModifyAttempt.Add(mod, a => { if (picks++ > 0) a.Bonus = 10; });
         Locks.Attempted.Add(mod, r => seen.Add("picked " + r.Kind + " skill " + r.Skill + " bonus " + r.Bonus + " success " + r.Success));
         Crafting.Attempting.Add(mod, a => seen.Add("crafting " + a.Recipe.Name));
         Loot.Add(mod, r => r.Container != null && r.Container.Name == "Locker", "weapons\\Knife", 1);
@@ -61,12 +62,12 @@ public static class ItemsProbe
             return "bag " + string.Join(", ", p.Inventory.Items.Select(i => i.Name + " x" + i.Stacks)) + "; money " + p.Inventory.Money
                 + "; weapon " + (p.Equipment[EquipSlot.PrimaryWeapon] == null ? "none" : p.Equipment[EquipSlot.PrimaryWeapon].Name);
         });
-        Commands.Add(mod, "items.locker", "items.locker: open the locker, picking its lock", a =>
+        Commands.Add(mod, "items.locker", "items.locker: open the locker (its lock tried first), pick it (with a bonus), open it", a =>
         {
             var locker = World.Containers.First(c => c.Name == "Locker");
-            bool locked = locker.Lock.IsLocked;
             bool opened = locker.Open();
-            return "locker was locked " + locked + ", opened " + opened + ", holds " + string.Join(", ", locker.Items.Select(i => i.Name));
+            bool picked = locker.Lock.TryPick(World.Player);
+            return "locker opened " + opened + ", picked " + picked + ", opened " + locker.Open() + ", holds " + string.Join(", ", locker.Items.Select(i => i.Name));
         });
         Commands.Add(mod, "items.craft", "items.craft: learn the knife and craft it from coins", a =>
         {
