@@ -207,7 +207,7 @@ namespace UnderRailWorks
             // moment. That spot is what Flow later tries to keep.
             Internal.ModIds.CheckContentId("HUD part", id);
             var pos = At(anchor, element, dx, dy);
-            AddPart(mod, id, name, element, anchor, pos.X, pos.Y);
+            AddPart(mod, id, name, element, (HudAnchor?)anchor, pos.X, pos.Y);
         }
 
         static void AddPart(WorksMod mod, string id, string name, UiElement element,

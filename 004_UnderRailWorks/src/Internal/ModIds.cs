@@ -86,9 +86,10 @@ namespace UnderRailWorks.Internal
             return "slot." + Qualified(mod, id);
         }
 
+        // "mod:" marks a mod's status among the game's (ModStatusStore finds them by it).
         internal static string StatusCode(string mod, string name)
         {
-            return "works." + Qualified(mod, name);
+            return "mod:" + Qualified(mod, name);
         }
 
         // also the name of the type emitted for the feat

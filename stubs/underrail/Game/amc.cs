@@ -2,6 +2,8 @@
  * Stand-in for the game's type amc (not the real game): the character aspect of a creature's
  * entity. It reaches the creature's sheet (efk) through a provider, knows whether the creature is
  * the player, and carries the creature's own acts: experience, death, the trap scan and attacks.
+ * It is hostile to another when either holds an attitude of unfriendly or worse toward the other's
+ * faction (the player's is asp.a), as the game state's faction definitions or its own say.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -55,11 +57,32 @@ public class amc : Ouroboros.Common.Aspects.Aspect<c5x>
         if (sheet != null) sheet.c(amount);
     }
 
-    /// <summary>Kills the creature; the blow is null for a scripted death.</summary>
+    /// <summary>The creature dies (the blow is null for a scripted death): its sheet is dead and
+    /// it leaves the fight it was in.</summary>
     public void a(cwt blow, bool quiet)
     {
         var sheet = aa();
-        if (sheet != null && !sheet.p()) sheet.a(blow, null, quiet);
+        if (sheet == null) return;
+        sheet.Dead();
+        var fight = bpo.GetService<d02>() as crp;
+        if (fight != null) fight.b(this);
+    }
+
+    /// <summary>Whether this creature and the other are hostile to each other.</summary>
+    internal bool HostileTo(amc other)
+    {
+        return other != null && other != this && (Feels(this, other) || Feels(other, this));
+    }
+
+    static bool Feels(amc one, amc other)
+    {
+        var sheet = one.aa();
+        var theirs = other.aa();
+        if (sheet == null || theirs == null) return false;
+        var game = bpo.GetService<cnk>();
+        var state = game == null ? null : game.aqu();
+        var felt = sheet.a(state == null ? null : state.ac(), other.@as() ? asp.a : theirs.bm());
+        return felt == global::h.a || felt == global::h.b;
     }
 
     /// <summary>
@@ -83,17 +106,24 @@ public class amc : Ouroboros.Common.Aspects.Aspect<c5x>
     }
 
     /// <summary>
-    /// Attacks another creature with the weapon in hand: the blow hits with a roll in each of the
-    /// weapon's damage ranges (bare hands: 1 to 3 mechanical), and the target takes it. The blow
-    /// made, or null when either side has no sheet.
+    /// Attacks another creature with the weapon in hand. Outside a fight, an attack on a hostile
+    /// one starts a fight, the attacker's turn first. The blow hits by a roll against the hit
+    /// chance (euf.a), with a roll in each of the weapon's damage ranges (bare hands: 1 to 3
+    /// mechanical), and the target takes it. The blow made, or null when either side has no sheet.
     /// </summary>
     public cwt b(amc target)
     {
         var sheet = aa();
         var other = target == null ? null : target.aa();
         if (sheet == null || other == null) return null;
+        var fight = bpo.GetService<d02>() as crp;
+        if (fight != null && !fight.ahg() && HostileTo(target))
+        {
+            fight.ahn(this, false);
+            fight.ahn(target, false);
+        }
         var weapon = sheet.u().u();
-        var blow = new cwt { b = true, q = true, i = new ap9(sheet), ai = weapon };
+        var blow = new cwt { b = dice.NextDouble() < euf.a(sheet, other, 0, 1, null).a, q = true, i = new ap9(sheet), ai = weapon };
         var ranges = weapon == null || weapon.fu() == null ? null : weapon.fu().l();
         if (ranges == null || ranges.Count == 0)
             blow.f.Add(new csk(DamageType.Mechanical, dice.Next(1, 4)));

@@ -8,10 +8,11 @@ public class blk
     private bt4 lastSeen;
     private bool seen;
 
-    public blk(amc character, bt4 lastSeen)
+    public blk(amc character, bt4 lastSeen, bool seen)
     {
         this.character = character;
         this.lastSeen = lastSeen;
+        this.seen = seen;
     }
 
     /// <summary>The character remembered.</summary>

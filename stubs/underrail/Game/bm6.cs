@@ -1,8 +1,8 @@
 /*
  * Stand-in for the game's type bm6 (not the real game): the AI aspect of an NPC: its behaviour
  * tree, its memory of targets and places, whom it has noticed, and its turn. It sees a tile of its
- * own area within its sheet's sight range (efk.ay()); its awareness poll notices every creature of
- * its area it sees.
+ * own area within its sheet's sight range (efk.ay()); its awareness poll notices and remembers every
+ * creature of its area it sees. On its turn in a fight its mind (an @or over its creature) decides.
  */
 using System;
 using System.Collections.Generic;
@@ -11,6 +11,7 @@ using System.Linq;
 public class bm6 : Ouroboros.Common.Aspects.Aspect<c5x>
 {
     el7 behaviour;
+    e1k mind;
     TimeSpan? ab;
     readonly Dictionary<string, object> memory = new Dictionary<string, object>();
     readonly HashSet<amc> noticed = new HashSet<amc>();
@@ -32,7 +33,7 @@ public class bm6 : Ouroboros.Common.Aspects.Aspect<c5x>
         return other != null && noticed.Contains(other);
     }
 
-    /// <summary>Whether the NPC sees this character now (on the tile it stands on); <paramref name="remember"/> notices it when seen.</summary>
+    /// <summary>Whether the NPC sees this character now (on the tile it stands on); <paramref name="remember"/> notices it when seen, and remembers where.</summary>
     public bool b(amc other, bool remember)
     {
         var body = other == null ? null : other.a8();
@@ -40,7 +41,9 @@ public class bm6 : Ouroboros.Common.Aspects.Aspect<c5x>
         if (area == null || area != a8().ag()) return false;
         var at = body.aj();
         var seen = a(area.b((int)Math.Round(at.X), (int)Math.Round(at.Y)));
-        if (seen && remember) noticed.Add(other);
+        if (!seen || !remember) return seen;
+        noticed.Add(other);
+        new bzv(memory).a()[((cae)body).qe()] = new blk(other, new bt4(area.Name, at), true);
         return seen;
     }
 
@@ -68,9 +71,11 @@ public class bm6 : Ouroboros.Common.Aspects.Aspect<c5x>
             b(other, true);
     }
 
-    /// <summary>The NPC's AI turn: awareness first, then its decisions.</summary>
-    void r7(eds turn)
+    /// <summary>The NPC's AI turn: awareness first, then its decisions; true when the turn is over.</summary>
+    public bool r7(eds turn)
     {
         a(turn);
+        if (mind == null) mind = new @or(a8().GetAspect<amc>());
+        return mind.avi();
     }
 }

@@ -8,6 +8,8 @@
  *   Character=<blueprint> <x> <y>  a creature made from its blueprint (vq)
  *   Container=<name> <x> <y> [<item path>[*<count>] ...]   a (solid) container holding those items
  *   Door=<name> <x> <y> [open]     a door, shut unless open
+ *   Trap=<name> <x> <y> <detect> <disarm> [<item path>]   a hidden trap (ed2) of those difficulties,
+ *                                  armed with that item
  */
 using System;
 using System.Collections.Generic;
@@ -54,6 +56,7 @@ public class c1a
             else if (key == "Character") vq.a(words[0], zone, new bt4(area.Name, at), true);
             else if (key == "Container") area.a(Container(words, at));
             else if (key == "Door") area.a(Door(words, at));
+            else if (key == "Trap") area.a(Trap(words, at));
         }
         return zone;
     }
@@ -96,6 +99,16 @@ public class c1a
         var door = new cnb(entity);
         door.d(words.Length > 3 && words[3] == "open");
         entity.SetAspect<bim>(door);
+        return entity;
+    }
+
+    /// <summary>A trap entity placed with the map: no one set it.</summary>
+    private static c5x Trap(string[] words, Vector3 at)
+    {
+        var entity = new c5x();
+        entity.q(words[0]);
+        entity.acs(at);
+        entity.SetAspect<b4h>(new ed2(entity, int.Parse(words[3]), int.Parse(words[4]), null, words.Length > 5 ? coh.Create(words[5]) : null));
         return entity;
     }
 

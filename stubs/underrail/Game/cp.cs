@@ -2,6 +2,8 @@
  * Stand-in for the game's type cp (not the real game): carries out a made-ready ability (eu7) for
  * a character: the use (an a62 of the ability, its user and its target), done at once (dea).
  * a() uses it as it is; b() first asks it whether it can be used now, and refuses (null) when not.
+ * An attack (Attack) strikes the target creature, picking a pocket (eag) is a theft attempt (rc) on
+ * it, disarming (bb3) runs the disarming activity (ds) on the trap.
  */
 public static class cp
 {
@@ -21,6 +23,11 @@ public static class cp
     static ad5 Use(eu7 ability, c5x user, object target)
     {
         var use = new a62(ability, user, target);
+        var actor = user == null ? null : user.GetAspect<amc>();
+        var other = target is c5x ? ((c5x)target).GetAspect<amc>() : null;
+        if (ability.p() is Attack && actor != null && other != null) actor.b(other);
+        else if (ability.p() is eag && actor != null && other != null) new rc(actor, other).b();
+        else if (ability.p() is bb3 && target is c5x) new ds(use, target).fr(System.TimeSpan.Zero, System.TimeSpan.Zero);
         new dea(use, ability.b9()).dt();
         return use;
     }

@@ -1,7 +1,10 @@
 /*
  * Stand-in for the game's type crp (not the real game): the combat manager. It holds the fighters'
  * records (d4n) in turn order and by sheet, whose turn it is, and starts and ends combats, turns
- * and rounds. Works finds its fields by type and its methods by name.
+ * and rounds. A fighter's turn starts with a turn passing for its status effects; the player's
+ * lasts until he ends it, another's is taken by its AI (bm6) in the combat's frame (aho). A dead
+ * fighter leaves, and the combat ends once no fighter left is hostile to another. Works finds its
+ * fields by type and its methods by name.
  */
 using System.Collections.Generic;
 
@@ -57,7 +60,7 @@ public class crp : d02
     }
 
     /// <summary>Takes a fighter out of the combat.</summary>
-    void a(amc fighter)
+    internal void a(amc fighter)
     {
         int at = h.FindIndex(e => e.b == fighter);
         if (at < 0) return;
@@ -90,12 +93,15 @@ public class crp : d02
         if (startNext) f();
     }
 
-    /// <summary>Starts the turn of the record that holds it: its points are refilled.</summary>
+    /// <summary>Starts the turn of the record that holds it: its points are refilled and a turn
+    /// passes for its status effects.</summary>
     void f()
     {
         var entry = ahe();
         if (entry == null) return;
         entry.a();
+        var sheet = entry.b == null ? null : entry.b.aa();
+        if (sheet != null) sheet.a7().b();
         if (entry.b != null && entry.b.@as()) d();
         else g();
     }
@@ -105,11 +111,9 @@ public class crp : d02
     {
     }
 
-    /// <summary>Another fighter's turn has started; without a mind of its own it ends at once.</summary>
+    /// <summary>Another fighter's turn has started; its AI takes it in the combat's frame.</summary>
     void g()
     {
-        var entry = ahe();
-        if (entry != null) ahq(entry, true, true, true, false, true);
     }
 
     /// <summary>A round has ended: every fighter has had a turn.</summary>
@@ -117,14 +121,34 @@ public class crp : d02
     {
     }
 
-    /// <summary>The combat's frame: with no one holding the turn, the first fighter's turn starts.</summary>
+    /// <summary>
+    /// The combat's frame: with no one holding the turn, the first fighter's turn starts; on
+    /// another's turn than the player's its AI acts, and without one, or once it is done, the turn
+    /// is handed on.
+    /// </summary>
     public void aho(e6d time)
     {
-        if (ahg() && ahe() == null && h.Count > 0)
+        if (!ahg() || h.Count == 0) return;
+        var entry = ahe();
+        if (entry == null)
         {
             m = 0;
             f();
+            return;
         }
+        if (entry.b == null || entry.b.@as()) return;
+        var ai = entry.b.a8() == null ? null : entry.b.a8().GetAspect<bm6>();
+        if (ai == null || ai.r7(new eds())) ahq(entry, true, true, true, false, true);
+    }
+
+    /// <summary>A fighter has died: it leaves, and the combat ends when no one left is hostile to another.</summary>
+    internal void b(amc fighter)
+    {
+        if (!ahg() || ahu(fighter.aa()) == null) return;
+        bool held = ahe() != null && ahe().b == fighter;
+        a(fighter);
+        if (!h.Exists(x => h.Exists(y => x.b.HostileTo(y.b)))) ahr();
+        else if (held) f();
     }
 
     /// <summary>

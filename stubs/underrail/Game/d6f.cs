@@ -12,6 +12,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Ouroboros.Common.Data;
 
 public class d6f : cnk
@@ -234,10 +235,19 @@ public class d6f : cnk
         if (state != null && (screen == null || !screen.ak4())) a(this, new c4i(elapsed));
     }
 
-    /// <summary>The gameplay clock's step: the world time moves on.</summary>
+    /// <summary>The gameplay clock's step: the world time moves on, and so does the time of the
+    /// status effects of every creature of the zone not in a fight (a fighter's pass by turns).</summary>
     private void a(object sender, c4i step)
     {
         state.a(step.a);
+        var fight = bpo.GetService<d02>() as crp;
+        var zone = state.c();
+        if (zone == null) return;
+        foreach (var creature in zone.j().SelectMany(x => x.d()).OfType<c5x>().Select(x => x.GetAspect<amc>()).ToList())
+        {
+            var sheet = creature == null ? null : creature.aa();
+            if (sheet != null && !sheet.p() && (fight == null || fight.ahu(sheet) == null)) sheet.a7().a(step.a.TotalMilliseconds, false);
+        }
     }
 
     /// <summary>Builds a body for a character's sheet: an entity named after it whose character

@@ -7,7 +7,8 @@
  * to the merchant and the player's bag), the monitor, the character sheet and the
  * steal window, pauses and blocks the HUD while a conversation runs, answers keys (a(object, ane):
  * Escape closes the newest window, a hotkey toggles its window) and the mouse (a(object, a3x)),
- * keeps the zoom in its limits each frame (b(e6d)), and ends the game (y()).
+ * runs each frame (b(e6d)) the combat's frame and the player's look for traps and keeps the zoom
+ * in its limits, and ends the game (y()).
  */
 using System;
 using System.Collections.Generic;
@@ -268,9 +269,30 @@ public class dka : ps
         mouse = new Point(state.X, state.Y);
     }
 
-    /// <summary>The frame's update: the zoom is kept between 1 and 2 (3 on screens wider than 1920).</summary>
+    /// <summary>The player looks for traps on the tiles of his area within his sight range.</summary>
+    private void Look()
+    {
+        var game = bpo.GetService<cnk>();
+        var sheet = game == null || game.aqu() == null ? null : game.aqu().v() as efk;
+        var body = sheet == null ? null : ((au2)sheet).b() as c5x;
+        var eyes = body == null ? null : body.GetAspect<amc>();
+        var area = body == null ? null : body.ag();
+        if (eyes == null || area == null || sheet.p()) return;
+        var at = body.aj();
+        var tiles = new List<ak1>();
+        for (int y = 0; y < area.n().d; y++)
+            for (int x = 0; x < area.n().c; x++)
+                if ((x - at.X) * (x - at.X) + (y - at.Y) * (y - at.Y) <= sheet.ay() * sheet.ay() && area.b(x, y) != null) tiles.Add(area.b(x, y));
+        eyes.a(tiles);
+    }
+
+    /// <summary>The frame's update: the combat's frame, the player's look for traps, and the zoom
+    /// kept between 1 and 2 (3 on screens wider than 1920).</summary>
     public void b(e6d time)
     {
+        var fight = bpo.GetService<d02>() as crp;
+        if (fight != null) fight.aho(time);
+        Look();
         if (zoom == null) return;
         zoom.ud(1f);
         if (hud != null && hud.a3().c > 1920) zoom.uf(3f);

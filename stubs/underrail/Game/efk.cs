@@ -152,11 +152,19 @@ public class efk : EfkSheet
         foreach (var s in abilities) s.b(s.f());
     }
 
-    /// <summary>Dies of a hit (null for none).</summary>
+    /// <summary>Dies of a hit (null for none): the sheet is dead, and so is its creature in the zone played.</summary>
     internal void a(cwt hit, cru result, bool silent)
     {
         dead = true;
+        var game = bpo.GetService<cnk>();
+        var zone = game == null ? null : game.aqw();
+        var creature = zone == null ? null : zone.j().SelectMany(x => x.d()).OfType<c5x>()
+            .Select(x => x.GetAspect<amc>()).FirstOrDefault(x => x != null && x.aa() == this);
+        if (creature != null) creature.a(hit, silent);
     }
+
+    /// <summary>Marks the sheet dead (its creature has died).</summary>
+    internal void Dead() => dead = true;
 
     /// <summary>Kills the character outright.</summary>
     public void a(efk killer, cwt hit, bool silent) => a(hit, null, silent);

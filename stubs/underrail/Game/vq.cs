@@ -2,7 +2,9 @@
  * Stand-in for the game's type vq (not the real game): makes an entity from a blueprint and puts
  * it at a place in a zone. A blueprint is a file data/meta/playfield/blueprints/locale/<path>.upeb
  * of Key=Value lines: Name (the entity's name; the file's name without it), Character=true for
- * a creature, which gets a character aspect (amc) over a sheet of its own, Dialog=<conversation>
+ * a creature, which gets a character aspect (amc) over a sheet of its own and an AI (bm6) whose
+ * behaviour can answer a noise (FulfillNoiseBackupRequest), Item=<item path>[*<count>] for a stack
+ * it carries in its bag (one line each), Dialog=<conversation>
  * for one that has a conversation of its own (a talk aspect, bn5) and Store=<store id> for a
  * merchant (dvp) keeping that store.
  */
@@ -23,6 +25,7 @@ public static class vq
         string name = Path.GetFileNameWithoutExtension(file);
         bool character = false;
         string dialog = null, store = null;
+        var carried = new System.Collections.Generic.List<string>();
         foreach (var line in File.ReadAllLines(file))
         {
             int eq = line.IndexOf('=');
@@ -32,10 +35,26 @@ public static class vq
             else if (key == "Character") character = bool.Parse(value);
             else if (key == "Dialog") dialog = value;
             else if (key == "Store") store = value;
+            else if (key == "Item") carried.Add(value);
         }
         var entity = new c5x();
         entity.q(name);
-        if (character) entity.SetAspect(new amc(entity, new StandAloneProvider<efk>(new efk(blueprint, name))));
+        if (character)
+        {
+            var sheet = new efk(blueprint, name);
+            foreach (var line in carried)
+            {
+                var item = line.Split('*');
+                var stack = coh.Create(item[0]);
+                if (stack == null) continue;
+                if (item.Length > 1) stack.agh(int.Parse(item[1]));
+                sheet.m().z3(stack, true);
+            }
+            entity.SetAspect(new amc(entity, new StandAloneProvider<efk>(sheet)));
+            var behaviour = new pd("Npc");
+            behaviour.g().Add(new c96("FulfillNoiseBackupRequest"));
+            entity.SetAspect(new bm6(entity, behaviour));
+        }
         if (dialog != null)
         {
             var talk = new bn5(entity);

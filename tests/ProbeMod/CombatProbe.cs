@@ -1,0 +1,81 @@
+/*
+ * The combat, AI and stealth test mod's commands: they count what Works' combat, AI, stealing,
+ * trap and status hooks tell as the game plays, and drive the player's side of a fight.
+ */
+using System.Collections.Generic;
+using System.Linq;
+using UnderRailWorks;
+
+public static class CombatProbe
+{
+    static readonly Dictionary<string, int> seen = new Dictionary<string, int>();
+    static double suspicion = -1;
+    static bool miss;
+
+    static void Count(string what) { seen[what] = (seen.TryGetValue(what, out var n) ? n : 0) + 1; }
+    static Character Named(string name) { return World.Characters.FirstOrDefault(c => c.Name == name); }
+
+    public static void Start(WorksMod mod)
+    {
+        var status = StatusEffects.Add(mod, "sting", "Sting", "A test status.", null);
+        var ability = Abilities.Add(mod, "jab", "Jab", "A test ability.", null, 10, 2);
+        ability.Used.Add(mod, u => Count("used"));
+        Commands.Add(mod, "combat.watch", "combat.watch: count the hooks", run =>
+        {
+            Combat.Died.Add(mod, d => Count("died " + d.Character.Name));
+            Combat.Dying.Add(mod, d => Count("dying"));
+            Combat.ModifyHitChance.Add(mod, h => { Count("chance"); if (miss) h.Chance = 0; });
+            Combat.AttackResolved.Add(mod, o => Count(o.Hit ? "hit" : "miss"));
+            Combat.Ended.Add(mod, e => Count("ended"));
+            Ai.TakingTurn.Add(mod, t => Count("turn " + t.Npc.Name));
+            Ai.ChooseTarget.Add(mod, t => { Count("choose " + t.Npc.Name); return null; });
+            Ai.IgnoresTarget.Add(mod, t => { Count("ignores"); return false; });
+            Ai.ShouldFlee.Add(mod, f => { Count("flee " + f.Fleeing); return false; });
+            Ai.Acting.Add(mod, a => Count("acting " + a.Action));
+            Stealing.ModifySuspicion.Add(mod, s => { if (suspicion >= 0) s.Suspicion = suspicion; });
+            Stealing.Stolen.Add(mod, t => Count("stolen " + t.Item.Name));
+            Stealing.Caught.Add(mod, t => Count("caught"));
+            Traps.ModifyDetection.Add(mod, s => s.Score += 10);
+            Traps.Spotted.Add(mod, s => Count("spotted"));
+            Traps.Disarming.Add(mod, d => d.Difficulty = 0);
+            Traps.DisarmAttempted.Add(mod, d => Count("disarm " + d.Outcome));
+            status.Ticked.Add(mod, t => Count(Combat.InCombat ? "tick in combat" : "tick"));
+            GameEvents.Update.Add(mod, u =>
+            {
+                var player = World.Player;
+                var rat = Named("Rat");
+                if (player == null || rat == null || rat.IsDead || !player.IsTakingTurn) return;
+                if (ability.CanUse(player)) Count("jab " + ability.UseAs(player) + " " + Combat.ActionPoints(player) + " " + ability.CanUse(player));
+                player.Attack(rat);
+                player.EndTurn();
+            });
+            return "watching";
+        });
+        Commands.Add(mod, "combat.status", "combat.status: the sting on the player", run => "sting " + status.Apply(World.Player, 10));
+        Commands.Add(mod, "combat.noise", "combat.noise: a noise where the player stands", run =>
+            "heard: " + string.Join(", ", Stealth.MakeNoise(new Microsoft.Xna.Framework.Point((int)World.Player.Position.X, (int)World.Player.Position.Y), 10).Select(c => c.Name)));
+        Commands.Add(mod, "combat.steal", "combat.steal <suspicion>: the player picks the guard's pocket", run =>
+        {
+            suspicion = double.Parse(run[0], System.Globalization.CultureInfo.InvariantCulture);
+            return "pickpocket " + Stealing.Pickpocket(World.Player, Named("Guard")) + ", coins " + World.Player.Inventory.Count("currency.sc");
+        });
+        Commands.Add(mod, "combat.trap", "combat.trap: the zone's traps, revealed to the guard and disarmed by the player", run =>
+        {
+            var trap = Traps.InZone.FirstOrDefault();
+            return "traps " + Traps.InZone.Count + (trap == null ? "" : ", revealed " + trap.Reveal(Named("Guard")) + ", disarm " + trap.Disarm(World.Player));
+        });
+        Commands.Add(mod, "combat.miss", "combat.miss <on|off>: hit chances to 0", run => { miss = run[0] == "on"; return "miss " + miss; });
+        Commands.Add(mod, "combat.attack", "combat.attack: the player attacks the rat", run =>
+        {
+            var rat = Named("Rat");
+            string done = "attack " + World.Player.Attack(rat) + ", in combat " + Combat.InCombat + ", rat health " + rat.Health;
+            rat.Health = 4;
+            return done;
+        });
+        Commands.Add(mod, "combat.guard", "combat.guard: the guard alone joins a fight", run => "joined " + Combat.Join(Named("Guard")) + ", player fighting " + Combat.IsFighting(World.Player));
+        Commands.Add(mod, "combat.kill", "combat.kill <name>: kills a character", run => { Named(run[0]).Kill(); return "killed, in combat " + Combat.InCombat; });
+        Commands.Add(mod, "combat.report", "combat.report: what was counted", run =>
+            "report: " + string.Join("; ", seen.OrderBy(x => x.Key).Select(x => x.Key + " = " + x.Value))
+            + "; in combat " + Combat.InCombat + ", round " + Combat.Round + ", rat " + (Named("Rat") == null ? "gone" : Named("Rat").IsDead ? "dead" : "alive"));
+    }
+}
