@@ -63,12 +63,14 @@ namespace UnderRailWorks.Tests
         [Fact]
         public void NpcsChooseTargetsAndAct()
         {
-            Assert.Contains("acting Attack = ", game.Fought);
+            Assert.Contains("acting Rat Attack = ", game.Fought);
             Assert.Contains("choose Rat = ", game.Fought);
             Assert.Contains("flee True = ", game.Fought);
             Assert.Contains("turn Rat = ", game.Fought);
             Assert.Contains("turn Guard = ", game.Last);
+            Assert.Contains("acting Guard Attack = ", game.Last);
             Assert.Contains("Guard remembers Hero [", game.Output);
+            Assert.Contains("target Hero", game.Output);
         }
 
         [Fact]

@@ -28,10 +28,10 @@ public static class CombatProbe
             Combat.AttackResolved.Add(mod, o => Count(o.Hit ? "hit" : "miss"));
             Combat.Ended.Add(mod, e => Count("ended"));
             Ai.TakingTurn.Add(mod, t => Count("turn " + t.Npc.Name));
-            Ai.ChooseTarget.Add(mod, t => { Count("choose " + t.Npc.Name); return null; });
+            Ai.ChooseTarget.Add(mod, t => { Count("choose " + t.Npc.Name); return t.Npc.Name == "Guard" ? World.Player : null; });
             Ai.IgnoresTarget.Add(mod, t => { Count("ignores"); return false; });
             Ai.ShouldFlee.Add(mod, f => { Count("flee " + f.Fleeing); return false; });
-            Ai.Acting.Add(mod, a => Count("acting " + a.Action));
+            Ai.Acting.Add(mod, a => Count("acting " + a.Npc.Name + " " + a.Action));
             Stealing.ModifySuspicion.Add(mod, s => { if (suspicion >= 0) s.Suspicion = suspicion; });
             Stealing.Stolen.Add(mod, t => Count("stolen " + t.Item.Name));
             Stealing.Caught.Add(mod, t => Count("caught"));
