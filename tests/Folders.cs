@@ -47,10 +47,12 @@ namespace UnderRailWorks.Tests
             }
         }
 
-        // A copy of the laid-out game, without its patched cache and its mods.
+        // A copy of the laid-out game, without its patched cache, its mods and the saves of runs by hand.
+        static readonly string[] NotCopied = { "UnderRailWorks.cache", "Mods", "Saves" };
+
         static void Copy(string from, string to)
         {
-            foreach (var dir in Directory.GetDirectories(from).Where(d => Path.GetFileName(d) != "UnderRailWorks.cache" && Path.GetFileName(d) != "Mods"))
+            foreach (var dir in Directory.GetDirectories(from).Where(d => !NotCopied.Contains(Path.GetFileName(d))))
                 Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
             Directory.CreateDirectory(to);
             foreach (var file in Directory.GetFiles(from).Where(f => !f.EndsWith(".log")))

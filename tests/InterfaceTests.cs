@@ -22,8 +22,6 @@ namespace UnderRailWorks.Tests
                 Directory.CreateDirectory(Path.Combine(f.Mods, "iface", "content"));
                 File.WriteAllText(Path.Combine(f.Mods, "iface", "content", "probe.json"), "{\"text\": {\"ui/pack_greeting\": \"Hello from a pack.\"}}");
                 f.Environment["UNDERRAILWORKS_TEST"] = "1";
-                // The run's save is "Save 1": no saves of runs by hand in the laid-out game.
-                if (Directory.Exists(Path.Combine(f.Game, "Saves"))) Directory.Delete(Path.Combine(f.Game, "Saves"), true);
                 // A click takes two frames (a line each): the lines after one give them.
                 f.Launch("", "iface.list", "iface.pack", "iface.seen", "iface.listcheck",
                     "iface.click Load Game", "iface.seen", "iface.seen", "iface.listcheck", "iface.click Back", "iface.seen", "iface.seen", "iface.click Credits", "iface.seen", "iface.seen",
