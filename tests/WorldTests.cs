@@ -29,11 +29,14 @@ namespace UnderRailWorks.Tests
                     "world.party off",
                     // W1: a walk in the street.
                     "world.walk player 4 4", "world.where", "wait:40", "world.where",
-                    // W5: the exit back to the yard, the yard's pack, its edge after a second there.
-                    "world.use world.exit.door", "world.wait", "world.where", "world.export street", "world.export nowhere",
+                    // W5: a bag left in the street, the exit back to the yard, the street's pack, the yard's edge after a second there.
+                    "world.drop", "world.use world.exit.door", "world.wait", "world.where", "world.export street", "world.export nowhere",
                     "wait:70", "world.walk player 10 8", "wait:40", "world.where",
                     // W1: in a fight, a walk on the player's turn costs points; the rat waits.
-                    "world.fight", "wait:40", "world.points" };
+                    "world.fight", "wait:40", "world.points",
+                    // W5: another new game has no street stored until the pack is imported; then the bag lies there.
+                    "world.quit", "wait:5", "works.newgame", "works.accept Hero", "wait:5", "world.export street",
+                    "world.import", "world.travel street FromYard", "world.wait", "world.bags" };
                 f.Launch("", lines.SelectMany(l => l.StartsWith("wait:") ? Enumerable.Repeat("world.wait", int.Parse(l.Substring(5))) : new[] { l }).ToArray());
                 Output = f.Output;
                 Log = f.WorksLog;
@@ -79,11 +82,12 @@ namespace UnderRailWorks.Tests
         }
 
         [Fact]
-        public void W5_ExitsMoveThePlayerAndAZoneExports()
+        public void W5_ExitsMoveThePlayerAndAZoneExportsAndImports()
         {
             Assert.Contains("use: True\nHero at 10,5 in yard\nexport: street\nexport: none", run.Output.Replace("\r", ""));
             Assert.Contains("walk Hero: True\nHero at 1,4 in street\nrat moves", run.Output.Replace("\r", ""));
-            Assert.Equal(3, Regex.Matches(run.Log, "leaving (yard for street|street for yard)").Count);
+            Assert.Equal(4, Regex.Matches(run.Log, "leaving (yard for street|street for yard)").Count);
+            Assert.Contains("accepted\nexport: none\nimport: True\ntravel: True\nbags: DroppedItem Bandage*2", run.Output.Replace("\r", ""));
         }
     }
 }

@@ -11,6 +11,7 @@ using UnderRailWorks;
 public static class WorldProbe
 {
     static bool willBonus;
+    static byte[] kept;
 
     static Character Named(string name)
     {
@@ -100,10 +101,17 @@ public static class WorldProbe
             return "exits made";
         });
         Commands.Add(mod, "world.use", "world.use <placement>: the player uses what a placement put there", run => "use: " + World.Use(World.Player, run[0]));
-        Commands.Add(mod, "world.export", "world.export <zone>: the zone's pack", run =>
+        Commands.Add(mod, "world.export", "world.export <zone>: the zone's pack, kept for world.import", run =>
         {
             var pack = Zones.Export(run[0]);
+            if (pack != null) kept = pack;
             return pack == null ? "export: none" : "export: " + Zones.ZoneOf(pack);
         });
+        Commands.Add(mod, "world.import", "world.import: the pack world.export kept", run => "import: " + Zones.Import(kept));
+        Commands.Add(mod, "world.drop", "world.drop: a bag with two bandages at 3,3", run =>
+            "drop: " + Containers.LootBagAt(3, 3, Guid.NewGuid().ToString()).Add("consumables\\Bandage", 2));
+        Commands.Add(mod, "world.bags", "world.bags: the zone's containers and what they hold", run => "bags: " + string.Join("; ",
+            World.Containers.Select(c => c.Name + " " + string.Join(",", c.Items.Select(i => i.Name + "*" + i.Stacks)))));
+        Commands.Add(mod, "world.quit", "world.quit: to the main menu", run => "quit: " + Session.QuitToMainMenu());
     }
 }

@@ -3,7 +3,8 @@
  * yp(key, zone, leaving) stores a zone under a key (leaving says the zone is left for good), and
  * puts its state into the save's store (bmg) beside its first level file (<key>_L1.uzl): the zone
  * with what stands in it (<key>.uzdm) and its variables (<key>.ap), each written as the game
- * writes a save's state.
+ * writes a save's state. yq(key) reads a zone stored under a key back from the store, as entering
+ * it does.
  */
 using System.Collections.Generic;
 using System.IO;
@@ -19,6 +20,24 @@ public class bl1
         stored[key] = zone;
         a(key + ".uzdm", zone);
         a(key + ".ap", zone.h());
+    }
+
+    /// <summary>The zone stored under the key, read back from the save's store (<key>.uzdm, its
+    /// variables with it) without the player's body it held; null when the store has none.</summary>
+    public c1a yq(string key)
+    {
+        var data = bmg.b().d(Path.Combine(d5x.x, key + ".uzdm"));
+        if (data == null) return null;
+        string file = Path.GetTempFileName();
+        try
+        {
+            using (var copy = File.Create(file)) copy.Write(data.a, (int)data.b, (int)data.c);
+            var zone = CompressedSerializer.DeserializeFromBinaryFileCompressed<c1a>(file, SaveGameSerializerBinder.Instance, true);
+            foreach (var area in zone.j())
+                area.d().FindAll(x => x is c5x && ((c5x)x).o()).ForEach(x => x.an());
+            return zone;
+        }
+        finally { File.Delete(file); }
     }
 
     /// <summary>Puts what is written of the object into the save's store under the file name.</summary>

@@ -3,7 +3,7 @@
  * files by name (lower case). b() is the store; d(name) a file in it, a(name, bytes, offset,
  * length, flag) puts one in. The static a (declared as LooseFiles, named a after the build) says
  * the game keeps zone files as loose files in its folder instead; b(name) and a(name, path) ask
- * for and add a file of the store from disk.
+ * for and add a file of the store from disk; c() empties it, for a game begun or loaded.
  */
 using System.Collections.Generic;
 using System.IO;
@@ -38,6 +38,9 @@ public class bmg
         var bytes = System.IO.File.ReadAllBytes(path);
         current.a(name, bytes, 0, bytes.Length, null);
     }
+
+    /// <summary>Empties the store: a new or loaded game holds no zone files of the game before.</summary>
+    public static void c() { current.files.Clear(); }
 
     /// <summary>The file of that name, or null.</summary>
     public File d(string name)

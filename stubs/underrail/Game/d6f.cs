@@ -102,7 +102,7 @@ public class d6f : cnk
     }
 
     /// <summary>Makes the new game: from the state its screens set up, or a fresh one (a new
-    /// player sheet); the player's body is made.</summary>
+    /// player sheet), with an empty store; the player's body is made.</summary>
     public void arf()
     {
         if (!setUp)
@@ -113,6 +113,7 @@ public class d6f : cnk
         setUp = false;
         quests = null;
         zoneId = null;
+        bmg.c();
         PlayerBody();
     }
 
@@ -169,14 +170,15 @@ public class d6f : cnk
     }
 
     /// <summary>Enters a zone of the world map: its first level file is placed on a first visit,
-    /// the zone is read from its file and becomes the one being played. False when the game has
+    /// the zone is read from the save's store when it was stored there (left, or imported), else
+    /// from its file, and becomes the one being played. False when the game has
     /// no state, or the zone is not on the map or has no file.</summary>
     public bool arp(string id)
     {
         bfc row = aq0().a().Find(z => string.Equals(z.d(), id, StringComparison.OrdinalIgnoreCase));
         if (state == null || row == null) return false;
         a(row);
-        c1a zone = c1a.a(Path.Combine(MapFolder(), "locale", "static", row.d() + ".uz"));
+        c1a zone = keeper.yq(row.d()) ?? c1a.a(Path.Combine(MapFolder(), "locale", "static", row.d() + ".uz"));
         if (zone == null) return false;
         if (state.c() != null) arr(true);
         zoneId = row.d();
@@ -244,11 +246,13 @@ public class d6f : cnk
         CompressedSerializer.SerializeToBinaryFileCompressed(Path.Combine(folder, "info.dat"), entry, SaveGameSerializerBinder.Instance, NameEncodeStrategyEnum.FULL, true);
     }
 
-    /// <summary>Loads the named save: its state becomes the game being played.</summary>
+    /// <summary>Loads the named save: its state becomes the game being played, with an empty
+    /// store (a save here holds no zone files).</summary>
     public void ari(string name)
     {
         state = CompressedSerializer.DeserializeFromBinaryFileCompressed<cyt>(Path.Combine(d5x.d(name), "global.dat"), SaveGameSerializerBinder.Instance, true);
         quests = null;
+        bmg.c();
         zoneId = state.c() == null ? null : state.c().b();
         if (state.c() != null) new ehb().b4();
     }

@@ -6,7 +6,7 @@
  * delegate as the methods it calls (by token) and their targets; an object met again as a
  * reference to the first, so shared and circular references survive. Types are found again
  * through the binder; an object is written with the fields of the type its saved name reads back
- * as.
+ * as. A dictionary read back is filled again from its pairs.
  */
 using System;
 using System.Collections.Generic;
@@ -100,6 +100,18 @@ namespace Ouroboros.Common.Data
             return binder.BindToType(assembly ?? t.Assembly.FullName, name ?? t.FullName);
         }
 
+        /// <summary>
+        /// A dictionary read back is filled again from its pairs, as the formatter's read of one
+        /// does: the hashes it was written with are not the ones its keys give in this run.
+        /// </summary>
+        static void Rehash(System.Collections.IDictionary map)
+        {
+            var pairs = new List<System.Collections.DictionaryEntry>();
+            foreach (System.Collections.DictionaryEntry pair in map) pairs.Add(pair);
+            map.Clear();
+            foreach (var pair in pairs) map.Add(pair.Key, pair.Value);
+        }
+
         static object Read(BinaryReader r, SerializationBinder binder, List<object> seen)
         {
             switch (r.ReadByte())
@@ -156,6 +168,7 @@ namespace Ouroboros.Common.Data
                         var o = RuntimeHelpers.GetUninitializedObject(t);
                         seen.Add(o);
                         foreach (var f in AllFields(t)) f.SetValue(o, Read(r, binder, seen));
+                        if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Dictionary<,>)) Rehash((System.Collections.IDictionary)o);
                         return o;
                     }
             }
