@@ -11,6 +11,8 @@
  *   Door=<name> <x> <y> [open]     a door, shut unless open
  *   Lock=<difficulty> [hack]       a lock (d2b) on the container or door of the line before
  *   Loot=<item path> <chance>      an entry of the loot table (ery) of the container before
+ *   Trap=<name> <x> <y> <detect> <disarm> [<item path>]   a hidden trap (ed2) of those difficulties,
+ *                                  armed with that item
  */
 using System;
 using System.Collections.Generic;
@@ -68,6 +70,7 @@ public class c1a
             else if (key == "Waypoint") zone.Waypoints[words[0]] = new bt4(area.Name, at);
             else if (key == "Container") area.a(last = Container(words, at));
             else if (key == "Door") area.a(last = Door(words, at));
+            else if (key == "Trap") area.a(Trap(words, at));
         }
         return zone;
     }
@@ -124,6 +127,16 @@ public class c1a
         var door = new cnb(entity);
         door.d(words.Length > 3 && words[3] == "open");
         entity.SetAspect<bim>(door);
+        return entity;
+    }
+
+    /// <summary>A trap entity placed with the map: no one set it.</summary>
+    private static c5x Trap(string[] words, Vector3 at)
+    {
+        var entity = new c5x();
+        entity.q(words[0]);
+        entity.acs(at);
+        entity.SetAspect<b4h>(new ed2(entity, int.Parse(words[3]), int.Parse(words[4]), null, words.Length > 5 ? coh.Create(words[5]) : null));
         return entity;
     }
 
