@@ -21,7 +21,9 @@ namespace UnderRailWorks.Tests
             Directory.CreateDirectory(Path.Combine(F.Mods, "saves", "i18n"));
             File.WriteAllText(Path.Combine(F.Mods, "saves", "i18n", "english.json"), "{\"greeting\": \"Hello there\"}");
             F.Environment["UNDERRAILWORKS_TEST"] = "1";
-            F.Launch("", "saves.settings", "saves.click Options", "saves.wait", "saves.wait", "saves.options", "saves.rebind", "saves.rebound", "saves.goback", "saves.newgame Nobody",
+            F.Launch("", "saves.settings", "saves.click Options", "saves.wait", "saves.wait", "saves.options",
+                "saves.click Works", "saves.wait", "saves.wait", "saves.section", "saves.wait", "saves.wait", "saves.field", "saves.click Controls", "saves.wait", "saves.wait",
+                "saves.click F7", "saves.wait", "saves.wait", "saves.rebind", "saves.rebound", "saves.wait", "saves.wait", "saves.accept", "saves.goback", "saves.newgame Nobody",
                 "saves.newgame Hero", "saves.keep", "works.export", "saves.load", "saves.read", "saves.quit", "saves.newgame Again Hero");
             Output = F.Output;
             Log = F.WorksLog;
@@ -56,6 +58,7 @@ namespace UnderRailWorks.Tests
         public void WorksTabKeyRowHoldsTheBoundKeyAndAcceptKeepsIt()
         {
             Assert.Contains("options open True, key F7", run.Output);
+            Assert.Contains("tab Works, field F7", run.Output);
             Assert.Contains("after the options F8", run.Output);
             Assert.DoesNotContain("saves: edited", run.Log);
             Assert.DoesNotContain("now (none)", run.Log);

@@ -1,7 +1,7 @@
 /*
  * A test mod for settings, keys, saves and new games: each saves.* command does what a player or
- * a mod would (the game's buttons pressed, FNA's keyboard set) and prints what Works answers; the
- * game events it hears are written to its log.
+ * a mod would (the game's buttons pressed or clicked with FNA's mouse, FNA's keyboard set) and
+ * prints what Works answers; the game events it hears are written to its log.
  */
 using System;
 using System.Linq;
@@ -32,8 +32,7 @@ public static class SavesProbe
             var found = Reply("works.findtext " + want).Split('|').LastOrDefault(l => l.Contains("\"" + want + "\" at "));
             if (found == null) return "no " + want;
             var at = found.Substring(found.LastIndexOf(" at ") + 4).Trim().Split(' ');
-            foreach (var state in new[] { ButtonState.Pressed, ButtonState.Released })
-                mouse.Enqueue(new MouseState(int.Parse(at[0]), int.Parse(at[1]), 0, state, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            Click(int.Parse(at[0]), int.Parse(at[1]));
             return null;
         });
         Commands.Add(mod, "saves.wait", "a frame", run => null);
@@ -42,20 +41,37 @@ public static class SavesProbe
             mod.Settings.Set("colour", "red");
             return "settings: MaxFps=" + WorksSettings.Get("MaxFps") + " colour=" + mod.Settings.Get("colour") + " text=" + mod.T("greeting");
         });
-        // Options, opened from the main menu's Options button.
+        // Options, opened from the main menu's Options button; its Works tab, then Controls, opened by their tabs.
         Commands.Add(mod, "saves.options", "the options", run =>
             "options open " + bjn.b().aau().al().OfType<t1>().Any() + ", key " + key.Key);
-        // Options -> Controls: the mod's row's button opens the rebind dialog; F8 is pressed.
-        Commands.Add(mod, "saves.rebind", "rebind the key in Options -> Controls", run =>
+        // The Works tab: the mod's section (the last fold's caption) opened with the mouse, then its key row read.
+        Commands.Add(mod, "saves.section", "open the last section on the tab shown", run =>
         {
-            var row = Press(bjn.b().aau(), key.ModName + ": " + key.Label, "F7", true);
+            var caption = Walk(bjn.b().aau()).LastOrDefault(c => c.GetType().Name == "UiCustomControl");
+            if (caption == null) return "no section";
+            Click(caption.at().X + caption.a3().c / 2, caption.at().Y + caption.a3().d / 2);
+            return null;
+        });
+        Commands.Add(mod, "saves.field", "the tab shown and the key its key row reads", run =>
+            "tab " + string.Join(",", Walk(bjn.b().aau()).OfType<cvh>().Select(p => p.ai()))
+            + ", field " + string.Join(",", Walk(bjn.b().aau()).OfType<clf>().Select(f => f.s())));
+        // Options -> Controls: the mod's row's button has opened the rebind dialog; F8 is pressed.
+        Commands.Add(mod, "saves.rebind", "the rebind dialog's key, then F8 pressed", run =>
+        {
+            var row = Walk(bjn.b().aaw()).OfType<clf>().Select(f => f.s().ToString()).FirstOrDefault();
             Keyboard.SetState(new KeyboardState(Keys.F8));
             return "row " + row;
         });
-        Commands.Add(mod, "saves.rebound", "accept the rebind dialog, then the options", run =>
+        Commands.Add(mod, "saves.rebound", "F8 let go; the rebind dialog's Accept clicked", run =>
         {
             Keyboard.SetState(new KeyboardState());
-            Press(bjn.b().aaw(), null, "Accept");
+            var accept = Walk(bjn.b().aaw()).OfType<dak>().LastOrDefault(b => b.ai() == "Accept");
+            if (accept == null) return "no dialog";
+            Click(accept.at().X + accept.a3().c / 2, accept.at().Y + accept.a3().d / 2);
+            return null;
+        });
+        Commands.Add(mod, "saves.accept", "accept the options", run =>
+        {
             var rebound = key.Key;
             OptionsScreen.Close(true);
             return "key " + rebound + ", after the options " + key.Key;
@@ -98,6 +114,13 @@ public static class SavesProbe
         Commands.Add(mod, "saves.quit", "quit to the main menu", run => "quit " + Session.QuitToMainMenu());
     }
 
+    // A left click there: the button down for a frame, then up.
+    static void Click(int x, int y)
+    {
+        foreach (var state in new[] { ButtonState.Pressed, ButtonState.Released })
+            mouse.Enqueue(new MouseState(x, y, 0, state, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+    }
+
     // What a console line prints.
     static string Reply(string line)
     {
@@ -134,8 +157,7 @@ public static class SavesProbe
     static System.Collections.Generic.IEnumerable<euz> Walk(euz root)
     {
         yield return root;
-        var pages = root as dpg;
-        foreach (var child in root.al().ToList().Concat(pages == null ? new euz[0] : pages.n().Cast<euz>()))
+        foreach (var child in root.al().ToList())
             foreach (var c in Walk(child)) yield return c;
     }
 }

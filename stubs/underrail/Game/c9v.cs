@@ -40,7 +40,7 @@ public class c9v : euz
     {
         var page = new cvh();
         page.g("Rules");
-        page.d(new esj(900, 600));
+        tabs.d(new esj(900, 630));
         tabs.n().Add(page);
         aox(tabs);
         aj = page;

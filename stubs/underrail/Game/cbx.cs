@@ -18,12 +18,15 @@ public class cbx : euz
     public cbx(Hotkey slot)
     {
         b = slot;
+        d(new esj(240, 70));
         c.a(d1o.a(slot));
         aox(c);
         accept.g("Accept");
         cancel.g("Cancel");
         accept.Location = new Point(0, 40);
         cancel.Location = new Point(120, 40);
+        accept.d(new esj(100, 30));
+        cancel.d(new esj(100, 30));
         accept.c((sender, e) => { a(bpo.GetServiceOrThrow<cnk>().aq1()); Close(); });
         cancel.c((sender, e) => Close());
         aox(accept);

@@ -25,7 +25,7 @@ public class t1 : euz
     public t1()
     {
         d(new esj(800, 600));
-        u.d(new esj(800, 40));
+        u.d(new esj(800, 540));
         aox(u);
         ac.g("Accept");
         cancel.g("Cancel");
@@ -43,13 +43,9 @@ public class t1 : euz
     {
         var page = new cvh();
         page.g("General");
-        page.Location = new Point(0, 40);
-        page.d(new esj(800, 500));
         u.n().Add(page);
         var controls = new cvh();
         controls.g("Controls");
-        controls.Location = new Point(0, 40);
-        controls.d(new esj(800, 500));
         var keys = new ar4();
         keys.Location = new Point(e, Top);
         keys.a(new esj(760, 480));
