@@ -7,8 +7,9 @@
  * to the merchant and the player's bag), the monitor, the character sheet and the
  * steal window, pauses and blocks the HUD while a conversation runs, answers keys (a(object, ane):
  * Escape closes the newest window or opens the escape menu (cef), a hotkey toggles its window; a
- * window closed on its own is forgotten) and the mouse (a(object, a3x)),
- * keeps the zoom in its limits each frame (b(e6d)), and ends the game (y()).
+ * window closed on its own is forgotten) and the mouse (a(object, a3x)), runs each frame (b(e6d))
+ * the combat's frame and the player's look for traps and keeps the zoom in its limits, and ends
+ * the game (y()).
  */
 using System;
 using System.Collections.Generic;
@@ -272,9 +273,30 @@ public class dka : ps
         mouse = new Point(state.X, state.Y);
     }
 
-    /// <summary>The frame's update: the zoom is kept between 1 and 2 (3 on screens wider than 1920).</summary>
+    /// <summary>The player looks for traps on the tiles of his area within his sight range.</summary>
+    private void Look()
+    {
+        var game = bpo.GetService<cnk>();
+        var sheet = game == null || game.aqu() == null ? null : game.aqu().v() as efk;
+        var body = sheet == null ? null : ((au2)sheet).b() as c5x;
+        var eyes = body == null ? null : body.GetAspect<amc>();
+        var area = body == null ? null : body.ag();
+        if (eyes == null || area == null || sheet.p()) return;
+        var at = body.aj();
+        var tiles = new List<ak1>();
+        for (int y = 0; y < area.n().d; y++)
+            for (int x = 0; x < area.n().c; x++)
+                if ((x - at.X) * (x - at.X) + (y - at.Y) * (y - at.Y) <= sheet.ay() * sheet.ay() && area.b(x, y) != null) tiles.Add(area.b(x, y));
+        eyes.a(tiles);
+    }
+
+    /// <summary>The frame's update: the combat's frame, the player's look for traps, and the zoom
+    /// kept between 1 and 2 (3 on screens wider than 1920).</summary>
     public void b(e6d time)
     {
+        var fight = bpo.GetService<d02>() as crp;
+        if (fight != null) fight.aho(time);
+        Look();
         if (zoom == null) return;
         zoom.ud(1f);
         if (hud != null && hud.a3().c > 1920) zoom.uf(3f);
@@ -320,7 +342,8 @@ public class dka : ps
         return state == null ? null : state.v();
     }
 
-    /// <summary>The window control of a kind; a plain window for the kinds without one of their own.</summary>
+    /// <summary>The window control of a kind (the character sheet titled with the character's name);
+    /// a plain window for the kinds without one of their own.</summary>
     private static euz Make(string kind)
     {
         switch (kind)
@@ -336,6 +359,10 @@ public class dka : ps
             case "barter": return new b6o();
             case "container": return new c15();
             case "menu": return new cef();
+            case "character":
+                var sheet = new a9t();
+                sheet.g(Sheet() == null ? null : Sheet().a0());
+                return sheet;
             default: return new a9t();
         }
     }

@@ -3,7 +3,9 @@
  * it at a place in a zone. A blueprint is a file data/meta/playfield/blueprints/locale/<path>.upeb
  * of Key=Value lines: Name (the entity's name; the file's name without it), Character=true for
  * a creature, which gets a character aspect (amc) over a sheet of its own, a body naming its
- * blueprint (a6p) and walks (ale, taking orders through ny), Dialog=<conversation>
+ * blueprint (a6p), walks (ale, taking orders through ny) and an AI (bm6) whose behaviour can
+ * answer a noise (FulfillNoiseBackupRequest), Item=<item path>[*<count>] for a stack it carries
+ * in its bag (one line each), Dialog=<conversation>
  * for one that has a conversation of its own (a talk aspect, bn5) and Store=<store id> for a
  * merchant (dvp) keeping that store.
  */
@@ -24,6 +26,7 @@ public static class vq
         string name = Path.GetFileNameWithoutExtension(file);
         bool character = false;
         string dialog = null, store = null;
+        var carried = new System.Collections.Generic.List<string>();
         foreach (var line in File.ReadAllLines(file))
         {
             int eq = line.IndexOf('=');
@@ -33,15 +36,28 @@ public static class vq
             else if (key == "Character") character = bool.Parse(value);
             else if (key == "Dialog") dialog = value;
             else if (key == "Store") store = value;
+            else if (key == "Item") carried.Add(value);
         }
         var entity = new c5x();
         entity.q(name);
         if (character)
         {
-            entity.SetAspect(new amc(entity, new StandAloneProvider<efk>(new efk(blueprint, name))));
+            var sheet = new efk(blueprint, name);
+            foreach (var line in carried)
+            {
+                var item = line.Split('*');
+                var stack = coh.Create(item[0]);
+                if (stack == null) continue;
+                if (item.Length > 1) stack.agh(int.Parse(item[1]));
+                sheet.m().z3(stack, true);
+            }
+            entity.SetAspect(new amc(entity, new StandAloneProvider<efk>(sheet)));
             entity.SetAspect(new a6p(entity, blueprint));
             entity.SetAspect(new ale(entity));
             entity.SetAspect(new ny(entity));
+            var behaviour = new pd("Npc");
+            behaviour.g().Add(new c96("FulfillNoiseBackupRequest"));
+            entity.SetAspect(new bm6(entity, behaviour));
         }
         if (dialog != null)
         {
