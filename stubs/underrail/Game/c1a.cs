@@ -4,10 +4,15 @@
  * after the file: one "Key=Value" a line (blank lines and lines starting with # are skipped):
  *   Area=<name> <width> <height>   an area of that many tiles; what follows stands in it
  *   Entry=<x> <y>                  where the player enters (in the first area)
+ *   Waypoint=<name> <x> <y>        a named entry point (in this area) where travel may arrive
  *   Ground=<x> <y> <width> <height>   the ground on those tiles (the tiles one can stand on)
  *   Character=<blueprint> <x> <y>  a creature made from its blueprint (vq)
  *   Container=<name> <x> <y> [<item path>[*<count>] ...]   a (solid) container holding those items
  *   Door=<name> <x> <y> [open]     a door, shut unless open
+ *   Lock=<difficulty> [hack]       a lock (d2b) on the container or door of the line before
+ *   Loot=<item path> <chance>      an entry of the loot table (ery) of the container before
+ *   Trap=<name> <x> <y> <detect> <disarm> [<item path>]   a hidden trap (ed2) of those difficulties,
+ *                                  armed with that item
  */
 using System;
 using System.Collections.Generic;
@@ -15,6 +20,7 @@ using System.Globalization;
 using System.IO;
 using Microsoft.Xna.Framework;
 using Ouroboros.Common.Data;
+using TimelapseVertigo.Playfield.Locale;
 
 public class c1a
 {
@@ -27,12 +33,16 @@ public class c1a
     /// <summary>Where the player enters the zone, in its first area.</summary>
     public Vector3 Entry { get; set; }
 
+    /// <summary>The named entry points: where travel to the zone arrives.</summary>
+    public readonly Dictionary<string, bt4> Waypoints = new Dictionary<string, bt4>(StringComparer.OrdinalIgnoreCase);
+
     /// <summary>Loads the zone in a file (see the header); null when there is no such file.</summary>
     public static c1a a(string file)
     {
         if (!File.Exists(file)) return null;
         var zone = new c1a(Path.GetFileNameWithoutExtension(file));
         aud area = null;
+        c5x last = null;
         foreach (string raw in File.ReadAllLines(file))
         {
             string line = raw.Trim();
@@ -46,14 +56,21 @@ public class c1a
                 zone.areas.Add(area);
                 continue;
             }
+            if (key == "Lock" || key == "Loot")
+            {
+                Aspect(last, key, words);
+                continue;
+            }
             int first = key == "Entry" || key == "Ground" ? 0 : 1;
             var at = new Vector3(float.Parse(words[first], CultureInfo.InvariantCulture),
                 float.Parse(words[first + 1], CultureInfo.InvariantCulture), 0);
             if (key == "Entry") zone.Entry = at;
             else if (key == "Ground") Ground(area, (int)at.X, (int)at.Y, int.Parse(words[2]), int.Parse(words[3]));
             else if (key == "Character") vq.a(words[0], zone, new bt4(area.Name, at), true);
-            else if (key == "Container") area.a(Container(words, at));
-            else if (key == "Door") area.a(Door(words, at));
+            else if (key == "Waypoint") zone.Waypoints[words[0]] = new bt4(area.Name, at);
+            else if (key == "Container") area.a(last = Container(words, at));
+            else if (key == "Door") area.a(last = Door(words, at));
+            else if (key == "Trap") area.a(Trap(words, at));
         }
         return zone;
     }
@@ -87,6 +104,20 @@ public class c1a
         return entity;
     }
 
+    /// <summary>A lock on the object, or an entry of its loot table (rolled when it is first opened).</summary>
+    private static void Aspect(c5x entity, string key, string[] words)
+    {
+        if (key == "Lock")
+        {
+            var kind = words.Length > 1 && words[1] == "hack" ? LockType.Hack : LockType.Lockpick;
+            entity.SetAspect(new d2b(entity, kind, int.Parse(words[0]), true, null, d1c.Normal));
+            return;
+        }
+        var loot = entity.GetAspect<ery>();
+        if (loot == null) entity.SetAspect(loot = new ery(entity, new c9y()));
+        loot.f().a(words[0], double.Parse(words[1], CultureInfo.InvariantCulture));
+    }
+
     /// <summary>A door entity, open when its line says so.</summary>
     private static c5x Door(string[] words, Vector3 at)
     {
@@ -96,6 +127,16 @@ public class c1a
         var door = new cnb(entity);
         door.d(words.Length > 3 && words[3] == "open");
         entity.SetAspect<bim>(door);
+        return entity;
+    }
+
+    /// <summary>A trap entity placed with the map: no one set it.</summary>
+    private static c5x Trap(string[] words, Vector3 at)
+    {
+        var entity = new c5x();
+        entity.q(words[0]);
+        entity.acs(at);
+        entity.SetAspect<b4h>(new ed2(entity, int.Parse(words[3]), int.Parse(words[4]), null, words.Length > 5 ? coh.Create(words[5]) : null));
         return entity;
     }
 

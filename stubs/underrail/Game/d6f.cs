@@ -3,15 +3,19 @@
  * It keeps the state of the game being played (cyt) and its quest controller, the player's
  * settings, the world map and the zone being played. It saves a game into its folder (info.dat,
  * the save's header, and global.dat, the state), loads one back, lists and deletes saves, starts
- * a new game's state (with a new player sheet), enters zones (the player's body, made on his
- * first zone with a talk aspect, stands at the zone's entry point), runs the gameplay clock,
- * exports the player's character and leaves the game (b()). Zone files live in
- * data/maps/locale/static (<id>.uz), a zone's first level in data/maps (<id>_L1.uzl) and the world
- * map in data/maps/worldmap.txt, one "id=shown name" a line; a new game starts in its first zone.
+ * a new game's state for the new game's screens (are), makes the new game from it once its
+ * character is accepted (arf, the player's body made, with a talk aspect), enters zones (the
+ * player's body stands at the zone's entry point; entering one, or loading a game, is the
+ * player's arrival, ehb.b4), runs the gameplay clock and the characters' actions, carries out
+ * the travel asked for (a0l), exports the player's character and leaves the game (b()). Zone
+ * files live in data/maps/locale/static (<id>.uz), a zone's first level in data/maps
+ * (<id>_L1.uzl) and the world map in data/maps/worldmap.txt, one "id=shown name" a line; a new
+ * game starts in its first zone.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Ouroboros.Common.Data;
 
 public class d6f : cnk
@@ -21,7 +25,9 @@ public class d6f : cnk
     private ls settings;
     private dse map;
     private string zoneId;
+    private bool setUp;
     private float fixedZoom = 1f;
+    private TimeSpan played;
     private readonly bl1 keeper = new bl1();
 
     private static string MapFolder()
@@ -77,17 +83,45 @@ public class d6f : cnk
         return state != null && state.v() != null;
     }
 
-    public void arf()
+    /// <summary>
+    /// A new game's state for the new game's screens (rules, character creation) to fill: a new
+    /// player sheet. The game itself is made from it (arf) once the character is accepted.
+    /// </summary>
+    public void are()
     {
         state = new cyt();
         state.a(new e3q(null, "Player"));
         quests = null;
         zoneId = null;
+        setUp = true;
+    }
+
+    /// <summary>Whether the state is a new game's that its screens set up (are) and arf has not made into the game yet.</summary>
+    public bool ard()
+    {
+        return setUp;
+    }
+
+    /// <summary>Makes the new game: from the state its screens set up, or a fresh one (a new
+    /// player sheet), with an empty store; the player's body is made.</summary>
+    public void arf()
+    {
+        if (!setUp)
+        {
+            state = new cyt();
+            state.a(new e3q(null, "Player"));
+        }
+        setUp = false;
+        quests = null;
+        zoneId = null;
+        bmg.c();
+        PlayerBody();
     }
 
     /// <summary>Leaves the game being played: no state remains.</summary>
     public void b()
     {
+        setUp = false;
         state = null;
         quests = null;
         zoneId = null;
@@ -137,14 +171,15 @@ public class d6f : cnk
     }
 
     /// <summary>Enters a zone of the world map: its first level file is placed on a first visit,
-    /// the zone is read from its file and becomes the one being played. False when the game has
+    /// the zone is read from the save's store when it was stored there (left, or imported), else
+    /// from its file, and becomes the one being played. False when the game has
     /// no state, or the zone is not on the map or has no file.</summary>
     public bool arp(string id)
     {
         bfc row = aq0().a().Find(z => string.Equals(z.d(), id, StringComparison.OrdinalIgnoreCase));
         if (state == null || row == null) return false;
         a(row);
-        c1a zone = c1a.a(Path.Combine(MapFolder(), "locale", "static", row.d() + ".uz"));
+        c1a zone = keeper.yq(row.d()) ?? c1a.a(Path.Combine(MapFolder(), "locale", "static", row.d() + ".uz"));
         if (zone == null) return false;
         if (state.c() != null) arr(true);
         zoneId = row.d();
@@ -158,23 +193,33 @@ public class d6f : cnk
     /// at the zone's entry point in its first area.</summary>
     private void a(c1a zone)
     {
-        au2 sheet = state.v();
-        if (sheet == null || zone.j().Count == 0) return;
-        var body = sheet.b() as c5x;
-        if (body == null)
-        {
-            body = new c5x();
-            ((cae)body).q(((efk)sheet).Name);
-            var character = new amc(body, new dsx());
-            character.h(true);
-            body.SetAspect(character);
-            body.SetAspect<j7>(new bn5(body));
-            body.g |= e2b.d;
-            sheet.a((b0b)body);
-        }
+        if (state.v() == null || zone.j().Count == 0) return;
+        var body = PlayerBody();
         body.an();
         body.acs(zone.Entry);
         zone.j()[0].a(body);
+    }
+
+    /// <summary>The player's body, made the first time, as the player's (with a talk aspect);
+    /// null without a player sheet.</summary>
+    private c5x PlayerBody()
+    {
+        au2 sheet = state.v();
+        if (sheet == null) return null;
+        var body = sheet.b() as c5x;
+        if (body != null) return body;
+        body = new c5x();
+        ((cae)body).q(((efk)sheet).Name);
+        var character = new amc(body, new dsx());
+        character.h(true);
+        body.SetAspect(character);
+        body.SetAspect(new a6p(body, null));
+        body.SetAspect(new ale(body));
+        body.SetAspect(new ny(body));
+        body.SetAspect<j7>(new bn5(body));
+        body.g |= e2b.d;
+        sheet.a((b0b)body);
+        return body;
     }
 
     /// <summary>Stores the zone being played with the zones left behind.</summary>
@@ -189,8 +234,10 @@ public class d6f : cnk
         CompressedSerializer.SerializeToBinaryFileCompressed(Path.Combine(d5x.d(name), "global.dat"), state, SaveGameSerializerBinder.Instance, NameEncodeStrategyEnum.FULL, true);
     }
 
+    /// <summary>Saves the game under a name; the next frame is taken as the save's picture (tb.ll()).</summary>
     public void arg(string name, bool auto, bool keepPrevious)
     {
+        tb.ll();
         string folder = d5x.d(name);
         if (!keepPrevious && Directory.Exists(folder)) Directory.Delete(folder, true);
         Directory.CreateDirectory(folder);
@@ -200,12 +247,15 @@ public class d6f : cnk
         CompressedSerializer.SerializeToBinaryFileCompressed(Path.Combine(folder, "info.dat"), entry, SaveGameSerializerBinder.Instance, NameEncodeStrategyEnum.FULL, true);
     }
 
-    /// <summary>Loads the named save: its state becomes the game being played.</summary>
+    /// <summary>Loads the named save: its state becomes the game being played, with an empty
+    /// store (a save here holds no zone files).</summary>
     public void ari(string name)
     {
         state = CompressedSerializer.DeserializeFromBinaryFileCompressed<cyt>(Path.Combine(d5x.d(name), "global.dat"), SaveGameSerializerBinder.Instance, true);
         quests = null;
+        bmg.c();
         zoneId = state.c() == null ? null : state.c().b();
+        if (state.c() != null) new ehb().b4();
     }
 
     public void arn(string name)
@@ -226,18 +276,45 @@ public class d6f : cnk
         return saves;
     }
 
-    /// <summary>The game's update: the gameplay clock runs while a game is played and the screen
-    /// is not paused.</summary>
+    /// <summary>The game's update: while a game is played and the screen is not paused, the
+    /// gameplay clock and the characters' actions run, and a travel asked for is carried out.</summary>
     public void d1(TimeSpan elapsed)
     {
         var screen = bpo.GetService<ps>();
-        if (state != null && (screen == null || !screen.ak4())) a(this, new c4i(elapsed));
+        if (state == null || (screen != null && screen.ak4())) return;
+        a(this, new c4i(elapsed));
+        played += elapsed;
+        var actions = bpo.GetService<cix>() as ix;
+        if (actions != null) actions.a(elapsed, played);
+        c();
     }
 
-    /// <summary>The gameplay clock's step: the world time moves on.</summary>
+    /// <summary>Carries out the travel asked for (a0l.b): the player enters the zone, at its entry
+    /// point of the name asked for when it has one.</summary>
+    private void c()
+    {
+        c2w request = a0l.b;
+        a0l.b = null;
+        if (request == null || !arp(request.b())) return;
+        bt4 entry;
+        var body = state.v().b() as c5x;
+        var area = state.c().Waypoints.TryGetValue(request.c() ?? "", out entry) ? state.c().j().Find(x => x.Name == entry.a()) : null;
+        if (body != null && area != null) a0l.a(body, area, entry.b(), null, true);
+    }
+
+    /// <summary>The gameplay clock's step: the world time moves on, and so does the time of the
+    /// status effects of every creature of the zone not in a fight (a fighter's pass by turns).</summary>
     private void a(object sender, c4i step)
     {
         state.a(step.a);
+        var fight = bpo.GetService<d02>() as crp;
+        var zone = state.c();
+        if (zone == null) return;
+        foreach (var creature in zone.j().SelectMany(x => x.d()).OfType<c5x>().Select(x => x.GetAspect<amc>()).ToList())
+        {
+            var sheet = creature == null ? null : creature.aa();
+            if (sheet != null && !sheet.p() && (fight == null || fight.ahu(sheet) == null)) sheet.a7().a(step.a.TotalMilliseconds, false);
+        }
     }
 
     /// <summary>Builds a body for a character's sheet: an entity named after it whose character
@@ -247,6 +324,9 @@ public class d6f : cnk
         var body = new c5x();
         ((cae)body).q(((efk)sheet).Name);
         body.SetAspect(new amc(body, new StandAloneProvider<efk>(sheet)));
+        body.SetAspect(new a6p(body, ((efk)sheet).ab()));
+        body.SetAspect(new ale(body));
+        body.SetAspect(new ny(body));
         sheet.a((b0b)body);
         return body;
     }

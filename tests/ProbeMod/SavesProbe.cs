@@ -1,0 +1,163 @@
+/*
+ * A test mod for settings, keys, saves and new games: each saves.* command does what a player or
+ * a mod would (the game's buttons pressed or clicked with FNA's mouse, FNA's keyboard set) and
+ * prints what Works answers; the game events it hears are written to its log.
+ */
+using System;
+using System.Linq;
+using Microsoft.Xna.Framework.Input;
+using UnderRailWorks;
+
+public static class SavesProbe
+{
+    static Keybind key;
+    static readonly System.Collections.Generic.Queue<MouseState> mouse = new System.Collections.Generic.Queue<MouseState>();
+
+    public static void Start(WorksMod mod)
+    {
+        key = Keybinds.Add(mod, "toggle", "Toggle", Keys.F7);
+        Keybinds.Changed.Add(mod, c => mod.Log.Write("changed " + c.OldKey + " -> " + c.Key));
+        SettingsPage.Add(mod, page => page.KeyField(key, "Toggle key"), null, (k, e) => mod.Log.Write("edited " + k + "=" + e.Get(k)));
+        GameEvents.NewGame.Add(mod, g => mod.Log.Write("new game, player " + (World.Player == null ? "none" : World.Player.Name)));
+        GameEvents.GameLoaded.Add(mod, g => mod.Log.Write("loaded " + g.Save));
+        GameEvents.ZoneSettled.Add(mod, z => mod.Log.Write("settled in " + z.Zone));
+        CharacterCreation.Accepting.Add(mod, c => { if (c.Name == "Nobody") c.Cancel(); });
+        CharacterCreation.Imported.Add(mod, i => mod.Log.Write("imported " + i.Name));
+
+        // The mouse takes one state a frame: a click is the left button down for a frame, then up.
+        GameEvents.Update.Add(mod, u => { if (mouse.Count > 0) Mouse.SetState(mouse.Dequeue()); });
+        Commands.Add(mod, "saves.click", "saves.click <text>: click the middle of the control showing that text", run =>
+        {
+            var want = string.Join(" ", run);
+            var found = Reply("works.findtext " + want).Split('|').LastOrDefault(l => l.Contains("\"" + want + "\" at "));
+            if (found == null) return "no " + want;
+            var at = found.Substring(found.LastIndexOf(" at ") + 4).Trim().Split(' ');
+            Click(int.Parse(at[0]), int.Parse(at[1]));
+            return null;
+        });
+        Commands.Add(mod, "saves.wait", "a frame", run => null);
+        Commands.Add(mod, "saves.settings", "settings of Works and the mod, a text", run =>
+        {
+            mod.Settings.Set("colour", "red");
+            return "settings: MaxFps=" + WorksSettings.Get("MaxFps") + " colour=" + mod.Settings.Get("colour") + " text=" + mod.T("greeting");
+        });
+        // Options, opened from the main menu's Options button; its Works tab, then Controls, opened by their tabs.
+        Commands.Add(mod, "saves.options", "the options", run =>
+            "options open " + bjn.b().aau().al().OfType<t1>().Any() + ", key " + key.Key);
+        // The Works tab: the mod's section (the last fold's caption) opened with the mouse, then its key row read.
+        Commands.Add(mod, "saves.section", "open the last section on the tab shown", run =>
+        {
+            var caption = Walk(bjn.b().aau()).LastOrDefault(c => c.GetType().Name == "UiCustomControl");
+            if (caption == null) return "no section";
+            Click(caption.at().X + caption.a3().c / 2, caption.at().Y + caption.a3().d / 2);
+            return null;
+        });
+        Commands.Add(mod, "saves.field", "the tab shown and the key its key row reads", run =>
+            "tab " + string.Join(",", Walk(bjn.b().aau()).OfType<cvh>().Select(p => p.ai()))
+            + ", field " + string.Join(",", Walk(bjn.b().aau()).OfType<clf>().Select(f => f.s())));
+        // Options -> Controls: the mod's row's button has opened the rebind dialog; F8 is pressed.
+        Commands.Add(mod, "saves.rebind", "the rebind dialog's key, then F8 pressed", run =>
+        {
+            var row = Walk(bjn.b().aaw()).OfType<clf>().Select(f => f.s().ToString()).FirstOrDefault();
+            Keyboard.SetState(new KeyboardState(Keys.F8));
+            return "row " + row;
+        });
+        Commands.Add(mod, "saves.rebound", "F8 let go; the rebind dialog's Accept clicked", run =>
+        {
+            Keyboard.SetState(new KeyboardState());
+            var accept = Walk(bjn.b().aaw()).OfType<dak>().LastOrDefault(b => b.ai() == "Accept");
+            if (accept == null) return "no dialog";
+            Click(accept.at().X + accept.a3().c / 2, accept.at().Y + accept.a3().d / 2);
+            return null;
+        });
+        Commands.Add(mod, "saves.accept", "accept the options", run =>
+        {
+            var rebound = key.Key;
+            OptionsScreen.Close(true);
+            return "key " + rebound + ", after the options " + key.Key;
+        });
+        // The main menu's New Game: the rules accepted, the character named and accepted.
+        Commands.Add(mod, "saves.newgame", "a new game from the main menu", run =>
+        {
+            if (!Session.StartNewGame()) return "not on the main menu";
+            Press(bjn.b().aau(), null, "Accept");
+            var made = CharacterCreation.Current;
+            if (made == null) return "no character creation";
+            var feats = string.Join(",", made.FeatsAvailable);
+            if (run.Count > 1) Import(run[1]);
+            CharacterCreation.Current.Name = run[0];
+            Press(bjn.b().aau(), null, "Accept");
+            return "feats " + feats + "; player " + (World.Player == null ? "none" : World.Player.Name);
+        });
+        Commands.Add(mod, "saves.goback", "character creation with Go back, left by it", run =>
+        {
+            Session.OpenCharacterCreation("Go back");
+            Press(bjn.b().aau(), null, "Go back");
+            return "back, on the main menu: " + (bjn.b().aau() is a8k);
+        });
+        Commands.Add(mod, "saves.keep", "mod data, the house, a save", run =>
+        {
+            SaveData.Of(mod).Set("visits", 3);
+            SaveData.CharacterOf(mod).Set("origin", "probe");
+            PlayerHouse.SetElement("MainFloorDebris", "cleared");
+            Variables.Global.Set("probe_var", 7);
+            return "kept, renovated " + PlayerHouse.Renovated(HouseFloor.Main) + ", saved " + SaveGames.SaveNow("probe1");
+        });
+        Commands.Add(mod, "saves.load", "load the save", run =>
+        {
+            SaveData.Of(mod).Set("visits", 0);
+            return "load " + SaveGames.Load("probe1");
+        });
+        Commands.Add(mod, "saves.read", "what the save brought back", run =>
+            "visits " + SaveData.Of(mod).Get<int>("visits") + ", var " + Variables.Global.Get<int>("probe_var") + ", renovated "
+            + PlayerHouse.Renovated(HouseFloor.Main) + ", clock " + (GameClock.WorldTime > TimeSpan.Zero) + ", in " + World.ZoneId);
+        Commands.Add(mod, "saves.quit", "quit to the main menu", run => "quit " + Session.QuitToMainMenu());
+    }
+
+    // A left click there: the button down for a frame, then up.
+    static void Click(int x, int y)
+    {
+        foreach (var state in new[] { ButtonState.Pressed, ButtonState.Released })
+            mouse.Enqueue(new MouseState(x, y, 0, state, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+    }
+
+    // What a console line prints.
+    static string Reply(string line)
+    {
+        var was = Console.Out;
+        var said = new System.IO.StringWriter();
+        Console.SetOut(said);
+        try { Commands.Execute(line); }
+        finally { Console.SetOut(was); }
+        return said.ToString();
+    }
+
+    // Creation's Import: the character file list opens, the named file is picked and accepted.
+    static void Import(string name)
+    {
+        Press(bjn.b().aau(), null, "Import");
+        Press(bjn.b().aaw(), null, name);
+        Press(bjn.b().aaw(), null, "Accept");
+    }
+
+    // Presses the last button with this text (after the row labelled so, when given) under root;
+    // the text of the row's button, or null.
+    static string Press(euz root, string row, string text, bool startsWith = false)
+    {
+        var all = Walk(root).ToList();
+        var from = row == null ? 0 : all.FindIndex(c => c.ai() == row);
+        if (from < 0) return null;
+        var button = all.Skip(from).OfType<dak>().Where(b => b.ai() != null && (startsWith ? b.ai().StartsWith(text) : b.ai() == text));
+        var pressed = row == null ? button.LastOrDefault() : button.FirstOrDefault();
+        if (pressed == null) return null;
+        pressed.ae(null);
+        return pressed.ai();
+    }
+
+    static System.Collections.Generic.IEnumerable<euz> Walk(euz root)
+    {
+        yield return root;
+        foreach (var child in root.al().ToList())
+            foreach (var c in Walk(child)) yield return c;
+    }
+}
