@@ -1,7 +1,8 @@
 /*
- * Works' own code, mended where use found it wrong: one run of the laid-out game with the test mod
- * FixesProbe (and a second game hosting an online lobby beside it), a small local server standing
- * in for GitHub's releases, then a second start for the update check's cache.
+ * Works' own code, mended where use found it wrong, and the mod jobs M2, M4, M7, M9, M10: one run
+ * of the laid-out game with the test mod FixesProbe (and a second game hosting an online lobby
+ * beside it), a small local server standing in for GitHub's releases, then a second start for the
+ * update check's cache.
  */
 using System;
 using System.IO;
@@ -18,7 +19,7 @@ namespace UnderRailWorks.Tests
     public sealed class WorksFixesRun : IDisposable
     {
         internal readonly Folders Game = new Folders(true), Host = new Folders(true);
-        public readonly string Output, Log, Again, HostOutput;
+        public readonly string Output, Log, ModsIni, Again, HostOutput;
         public int Asked, AskedAgain;
         readonly HttpListener server = new HttpListener();
         readonly string store = Path.Combine(Path.GetTempPath(), "urw-store-" + Guid.NewGuid().ToString("N"));
@@ -49,13 +50,18 @@ namespace UnderRailWorks.Tests
                 f.Environment["UNDERRAILWORKS_TEST"] = "1";
                 f.Environment["UNDERRAILWORKS_TEST_STORE"] = store;
             }
-            // Two copies of one mod: the second is refused.
+            // Two copies of one mod: the second is refused. A second mod from the probe's DLL
+            // started by its entry, and a third by its WorksMod class (so it can be reloaded).
             foreach (var copy in new[] { "dup1", "dup2" }) Game.Mod(copy, "{\"id\": \"dup\", \"works\": \"0.0.1\"}");
+            Game.Mod("fixes2", "{\"id\": \"fixes2\", \"works\": \"0.0.1\", \"version\": \"1.0.0\", \"entry\": \"FixesProbe.Other\"}");
+            Game.Mod("reloady", "{\"id\": \"reloady\", \"works\": \"0.0.1\"}");
+            foreach (var mod in new[] { "fixes2", "reloady" }) File.Copy(Game.ProbeMod, Path.Combine(Game.Mods, mod, "ProbeMod.dll"));
             // The other game hosts a lobby, waits for this one to join and say so, and leaves.
             var host = Task.Run(() => Host.Launch("", "works.online host", "works.online", "fixes.online waitword", "works.online leave"));
             Game.Launch("",
                 "fixes.press Mods", "fixes.newmod newone", "fixes.press Refresh", "fixes.press Accept", "works.mods",
-                "fixes.profile p1", "fixes.updates",
+                "fixes.profile p1", "fixes.updates", "works.mod off newone", "works.reload reloady", "fixes.order", "fixes.api", "fixes.hooks",
+                "fixes.boom", "fixes.boom", "fixes.boom", "fixes.boom", "fixes.boom", "fixes.boom", "fixes.boom", "fixes.boom", "fixes.boom", "fixes.boom",
                 "fixes.online join", "works.online", "works.online", "fixes.online send", "fixes.online waitgone", "works.online", "fixes.online waitgone",
                 "works.newgame", "works.accept Hero", "fixes.ability", "works.mods",
                 "works.give consumables\\Bandage 1", "works.give consumables\\Bandage 2", "fixes.put consumables\\Bandage",
@@ -63,6 +69,7 @@ namespace UnderRailWorks.Tests
             host.Wait();
             Output = Game.Output;
             Log = Game.WorksLog;
+            ModsIni = File.ReadAllText(Path.Combine(Game.Mods, "mods.ini"));
             HostOutput = Host.Output;
             AskedAgain = Asked;
             Game.Launch("", "fixes.updates");
@@ -153,6 +160,44 @@ namespace UnderRailWorks.Tests
             Assert.Equal(2, run.AskedAgain);
             Assert.Contains("updates: fixes 2.0.0", run.Again);
             Assert.Equal(run.AskedAgain, run.Asked);
+        }
+
+        [Fact]
+        public void M2_ModsIniKeepsAModSwitchedOffAndTheProfileInUse()
+        {
+            Assert.Contains("newone=0", run.ModsIni);
+            Assert.Contains("@profile=p1", run.ModsIni);
+        }
+
+        [Fact]
+        public void M4_ReloadLoadsAModsCodeAgainAndTellsTheOthers()
+        {
+            Assert.Contains("works.reload: reloaded reloady 1.0.0", run.Output);
+            Assert.Contains("fixes: reloaded reloady", run.Log);
+        }
+
+        [Fact]
+        public void M7_AThrowingHandlerIsBlamedOnItsModAndSwitchedOff()
+        {
+            Assert.Contains("mods: fixes2: Commands.Running failed: InvalidOperationException: boom", run.Log);
+            Assert.Contains("fixes2: its Commands.Running handler failed 10 times in a row and was switched off", run.Log);
+            Assert.Contains("fixes2 1.0.0: loaded, 10 errors", run.Output);
+        }
+
+        [Fact]
+        public void M9_AnotherModsApiAndEventAreReached()
+        {
+            Assert.Contains("api: 42 8 running ", run.Output);
+            Assert.Contains("fixes2@1.0.0", run.Output);
+            Assert.Contains("fixes2: heard hi", run.Log);
+        }
+
+        [Fact]
+        public void M10_HooksRunInTheirOrderAndOnlyForTheirMaker()
+        {
+            Assert.Contains("hooks: 12 late False", run.Output);
+            Assert.True(run.Log.IndexOf("fixes2: order: fixes2") < run.Log.IndexOf("fixes: order: fixes"));
+            Assert.True(run.Log.IndexOf("fixes2: order: fixes2") > 0);
         }
     }
 }

@@ -2,7 +2,8 @@
  * A test mod for the fixes of Works' own code: its fixes.* commands add an ability and a HUD box,
  * give the player a mod feat and save and load, save a profile, put items in a container, join
  * another game's lobby, read the update check's answers and click the Mods screen's buttons,
- * each answering with what Works' API then says.
+ * each answering with what Works' API then says. Other starts a second mod from the same DLL, for
+ * the cross-mod API, hook order and a handler's errors.
  */
 using System;
 using System.IO;
@@ -22,6 +23,32 @@ public static class FixesProbe
         feat = Feats.Add(mod, "grit", "Grit", "A probe's feat.");
         Inventory.ItemAdded.Add(mod, e => mod.Log.Write("item added: " + e.Item.Name + " x" + e.Item.Stacks));
         Containers.ItemPut.Add(mod, e => mod.Log.Write("item put: " + e.Item.Name + " x" + e.Item.Stacks));
+        Mods.Reloaded.Add(mod, r => mod.Log.Write("reloaded " + r.Id));
+        Commands.Running.Add(mod, line => { if (line.Line == "fixes.order") mod.Log.Write("order: fixes"); }, HookOrder.Last);
+        Commands.Add(mod, "fixes.order", "fixes.order: the console-line handlers log their order", run => "order");
+        Commands.Add(mod, "fixes.api", "fixes.api: call fixes2's API, raise its event", run =>
+        {
+            var twice = Mods.Api<IFixesApi>("fixes2");
+            Mods.Raise("fixes.ping", "hi");
+            return "api: " + (twice == null ? "none" : twice.Twice(21).ToString()) + " " + Mods.Call("fixes2", "Twice", 4) + " running " + string.Join(",", Mods.Running());
+        });
+        // A hook of this mod's own: a value passed along handlers in their order, a replace hook
+        // that stops at the first handler answering, and runs asked by no mod refused.
+        Commands.Add(mod, "fixes.hooks", "fixes.hooks: run hooks of this mod's own", run =>
+        {
+            var value = new Hook<Action<HookValue<int>>>(mod, "fixes.value");
+            value.Add(mod, v => v.Value *= 2, HookOrder.Late);
+            value.Add(mod, v => v.Value += 1, HookOrder.Early);
+            var v5 = new HookValue<int>("n", 5);
+            value.Run(mod, h => h(v5));
+            value.Run(null, h => h(v5));
+            var replace = new ReplaceHook<Func<string>>(mod, "fixes.replace");
+            replace.Add(mod, () => "early", HookOrder.Early);
+            replace.Add(mod, () => "late", HookOrder.Late);
+            string said = null;
+            replace.Run(mod, h => (said = h()) != null);
+            return "hooks: " + v5.Value + " " + said + " " + replace.Run(null, h => true);
+        });
         Commands.Add(mod, "fixes.ability", "fixes.ability: add an ability and a HUD box", run =>
         {
             Abilities.Add(mod, "zap", "Zap", "A probe's ability.", null);
@@ -93,8 +120,26 @@ public static class FixesProbe
         });
     }
 
+    // A second mod from the same DLL (in a load context of its own): an API, a named event, and
+    // console-line handlers, one first in order and one that throws.
+    public static void Other(WorksMod mod)
+    {
+        mod.Log.Write("other started");
+        Mods.Provide(mod, new FixesApi());
+        Mods.Event("fixes.ping").Add(mod, d => mod.Log.Write("heard " + d));
+        Commands.Running.Add(mod, line =>
+        {
+            if (line.Line == "fixes.order") mod.Log.Write("order: fixes2");
+            if (line.Line == "fixes.boom") throw new InvalidOperationException("boom");
+        }, HookOrder.First);
+    }
+
     static System.Collections.Generic.IEnumerable<euz> Controls(euz c)
     {
         return c == null ? Enumerable.Empty<euz>() : new[] { c }.Concat(c.al().ToList().SelectMany(Controls));
     }
 }
+
+public interface IFixesApi { int Twice(int n); }
+
+public class FixesApi { public int Twice(int n) { return n * 2; } }
