@@ -2,7 +2,9 @@
  * Stand-in for the game's CompressedSerializer (not the real game): writes an object graph to a
  * gzip-compressed file and reads it back. Every object is written as its type's name and its
  * instance fields (the base classes' included); strings, primitives, enums, decimal, DateTime and
- * Guid as text, and types by their full names; arrays (of any rank) element by element; a
+ * Guid as text, and types by their full names; a game type that serializes itself (ISerializable)
+ * as the values its GetObjectData gives, read back through its serialization constructor; arrays
+ * (of any rank) element by element; a
  * delegate as the methods it calls (by token) and their targets; an object met again as a
  * reference to the first, so shared and circular references survive. Types are found again
  * through the binder; an object is written with the fields of the type its saved name reads back
@@ -22,7 +24,7 @@ namespace Ouroboros.Common.Data
 {
     public static class CompressedSerializer
     {
-        const byte Null = 0, Ref = 1, Text = 2, Array = 3, Object = 4, Call = 5;
+        const byte Null = 0, Ref = 1, Text = 2, Array = 3, Object = 4, Call = 5, Custom = 6;
         const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
         public static void SerializeToBinaryFileCompressed(string filePath, object graph, SerializationBinder binder, NameEncodeStrategyEnum names, bool writeDataModelVersion)
@@ -80,6 +82,14 @@ namespace Ouroboros.Common.Data
                 w.Write(Array); w.Write(t.GetElementType().AssemblyQualifiedName); w.Write(a.Rank);
                 for (int i = 0; i < a.Rank; i++) w.Write(a.GetLength(i));
                 foreach (var e in a) Write(w, e, binder, seen);
+                return;
+            }
+            if (o is ISerializable custom && t.Assembly == typeof(CompressedSerializer).Assembly)
+            {
+                var info = new SerializationInfo(t, new FormatterConverter());
+                custom.GetObjectData(info, new StreamingContext(StreamingContextStates.All));
+                w.Write(Custom); be3.a(w, t, binder); w.Write(info.MemberCount);
+                foreach (SerializationEntry e in info) { w.Write(e.Name); Write(w, e.Value, binder, seen); }
                 return;
             }
             w.Write(Object); be3.a(w, t, binder);
@@ -148,6 +158,18 @@ namespace Ouroboros.Common.Data
                         }
                         seen[at] = d;
                         return d;
+                    }
+                case Custom:
+                    {
+                        var assembly = r.ReadString();
+                        var t = binder.BindToType(assembly, r.ReadString());
+                        var o = RuntimeHelpers.GetUninitializedObject(t);
+                        seen.Add(o);
+                        var info = new SerializationInfo(t, new FormatterConverter());
+                        for (int n = r.ReadInt32(); n > 0; n--) { var name = r.ReadString(); info.AddValue(name, Read(r, binder, seen)); }
+                        t.GetConstructor(Fields, null, new[] { typeof(SerializationInfo), typeof(StreamingContext) }, null)
+                            .Invoke(o, new object[] { info, new StreamingContext(StreamingContextStates.All) });
+                        return o;
                     }
                 default:
                     {
