@@ -1,7 +1,8 @@
 /*
- * Drawing, sound, assets and online play, used from the game's start: one run of the laid-out game
- * at 3840x2160 and a 200% interface, with a mod that carries a PNG (a texture pack), a WAV and two
- * OGGs and the probe commands of tests/ProbeMod/DrawSoundProbe.cs (R1-R5, O1, O2).
+ * Drawing, sound, assets and online play, used from the game's start: one run of the laid-out
+ * game (a GOG copy) at 3840x2160 and a 200% interface, with a mod that carries a PNG (a texture
+ * pack), a WAV and two OGGs and the probe commands of tests/ProbeMod/DrawSoundProbe.cs (R1-R5,
+ * O1, O2).
  */
 using System;
 using System.IO;
@@ -34,6 +35,8 @@ namespace UnderRailWorks.Tests
             var ini = Path.Combine(f.Works, "config", "UnderRailWorks.ini");
             File.WriteAllText(ini, File.ReadAllText(ini).Replace("Width=native", "Width=3840").Replace("Height=native", "Height=2160").Replace("UiScale=auto", "UiScale=200"));
             File.Delete(Path.Combine(f.Game, "config.dat"));
+            // A GOG copy of the game: no SteamHelper.dll beside it.
+            File.Delete(Path.Combine(f.Game, "SteamHelper.dll"));
             f.Environment["UNDERRAILWORKS_TEST"] = "1";
             f.Environment["UNDERRAILWORKS_TEST_STORE"] = Path.Combine(f.Game, "store");
             f.Launch("", "works.newgame", "works.accept Hero", "works.drawtrace", "drawsound.host", "drawsound.cursor", "drawsound.body",
@@ -97,9 +100,10 @@ namespace UnderRailWorks.Tests
         }
 
         [Fact]
-        public void GamesAchievementGoesThroughTheHelper()
+        public void GogGamesAchievementGoesThroughTheHelper()
         {
-            Assert.Contains("helper: SetAchievement NEW_GAME -> 1", run.Log);
+            Assert.Contains("helper: GalaxyInit -> 1", run.Log);
+            Assert.Contains("helper: GalaxySetAchievement NEW_GAME -> 1", run.Log);
         }
     }
 }
