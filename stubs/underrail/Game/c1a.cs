@@ -4,12 +4,15 @@
  * after the file: one "Key=Value" a line (blank lines and lines starting with # are skipped):
  *   Area=<name> <width> <height>   an area of that many tiles; what follows stands in it
  *   Entry=<x> <y>                  where the player enters (in the first area)
+ *   Waypoint=<name> <x> <y>        a named entry point (in this area) where travel may arrive
  *   Ground=<x> <y> <width> <height>   the ground on those tiles (the tiles one can stand on)
  *   Character=<blueprint> <x> <y>  a creature made from its blueprint (vq)
  *   Container=<name> <x> <y> [<item path>[*<count>] ...]   a (solid) container holding those items
  *   Door=<name> <x> <y> [open]     a door, shut unless open
  *   Lock=<difficulty> [hack]       a lock (d2b) on the container or door of the line before
  *   Loot=<item path> <chance>      an entry of the loot table (ery) of the container before
+ *   Trap=<name> <x> <y> <detect> <disarm> [<item path>]   a hidden trap (ed2) of those difficulties,
+ *                                  armed with that item
  */
 using System;
 using System.Collections.Generic;
@@ -29,6 +32,9 @@ public class c1a
 
     /// <summary>Where the player enters the zone, in its first area.</summary>
     public Vector3 Entry { get; set; }
+
+    /// <summary>The named entry points: where travel to the zone arrives.</summary>
+    public readonly Dictionary<string, bt4> Waypoints = new Dictionary<string, bt4>(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Loads the zone in a file (see the header); null when there is no such file.</summary>
     public static c1a a(string file)
@@ -61,8 +67,10 @@ public class c1a
             if (key == "Entry") zone.Entry = at;
             else if (key == "Ground") Ground(area, (int)at.X, (int)at.Y, int.Parse(words[2]), int.Parse(words[3]));
             else if (key == "Character") vq.a(words[0], zone, new bt4(area.Name, at), true);
+            else if (key == "Waypoint") zone.Waypoints[words[0]] = new bt4(area.Name, at);
             else if (key == "Container") area.a(last = Container(words, at));
             else if (key == "Door") area.a(last = Door(words, at));
+            else if (key == "Trap") area.a(Trap(words, at));
         }
         return zone;
     }
@@ -119,6 +127,16 @@ public class c1a
         var door = new cnb(entity);
         door.d(words.Length > 3 && words[3] == "open");
         entity.SetAspect<bim>(door);
+        return entity;
+    }
+
+    /// <summary>A trap entity placed with the map: no one set it.</summary>
+    private static c5x Trap(string[] words, Vector3 at)
+    {
+        var entity = new c5x();
+        entity.q(words[0]);
+        entity.acs(at);
+        entity.SetAspect<b4h>(new ed2(entity, int.Parse(words[3]), int.Parse(words[4]), null, words.Length > 5 ? coh.Create(words[5]) : null));
         return entity;
     }
 
