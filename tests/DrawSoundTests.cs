@@ -6,6 +6,7 @@
  */
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace UnderRailWorks.Tests
@@ -33,7 +34,8 @@ namespace UnderRailWorks.Tests
             Directory.CreateDirectory(Path.Combine(mod, "textures"));
             File.WriteAllBytes(Path.Combine(mod, "textures", "cursor.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAACCAYAAABytg0kAAAAEUlEQVR4nGP4z8DwH4QZYAwAR8oH+WdZbrcAAAAASUVORK5CYII="));
             var ini = Path.Combine(f.Works, "config", "UnderRailWorks.ini");
-            File.WriteAllText(ini, File.ReadAllText(ini).Replace("Width=native", "Width=3840").Replace("Height=native", "Height=2160").Replace("UiScale=auto", "UiScale=200"));
+            File.WriteAllLines(ini, File.ReadAllLines(ini).Where(l => !l.StartsWith("Width=") && !l.StartsWith("Height=") && !l.StartsWith("UiScale="))
+                .Concat(new[] { "Width=3840", "Height=2160", "UiScale=200" }));
             File.Delete(Path.Combine(f.Game, "config.dat"));
             // A GOG copy of the game: no SteamHelper.dll beside it.
             File.Delete(Path.Combine(f.Game, "SteamHelper.dll"));
