@@ -1,8 +1,8 @@
 /*
  * Drawing, sound, assets and online play, used from the game's start: one run of the laid-out
  * game (a GOG copy) at 3840x2160 and a 200% interface, with a mod that carries a PNG (a texture
- * pack), a WAV and two OGGs and the probe commands of tests/ProbeMod/DrawSoundProbe.cs (R1-R5,
- * O1, O2).
+ * pack), a body sprite laid over the game's (its data), a WAV and two OGGs and the probe
+ * commands of tests/ProbeMod/DrawSoundProbe.cs (R1-R5, O1, O2).
  */
 using System;
 using System.IO;
@@ -33,6 +33,17 @@ namespace UnderRailWorks.Tests
             File.WriteAllBytes(Path.Combine(mod, "beep.wav"), wav.ToArray());
             Directory.CreateDirectory(Path.Combine(mod, "textures"));
             File.WriteAllBytes(Path.Combine(mod, "textures", "cursor.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAACCAYAAABytg0kAAAAEUlEQVR4nGP4z8DwH4QZYAwAR8oH+WdZbrcAAAAASUVORK5CYII="));
+            // The mod's data lays its own body sprite over the game's (8x16): an XNB Texture2D, 6x10,
+            // white with a see-through top-left corner.
+            var xnb = new MemoryStream();
+            using (var w = new BinaryWriter(xnb))
+            {
+                w.Write("XNBw".ToCharArray()); w.Write((byte)5); w.Write((byte)0); w.Write(0);
+                w.Write((byte)1); w.Write("Microsoft.Xna.Framework.Content.Texture2DReader"); w.Write(0); w.Write((byte)0); w.Write((byte)1);
+                w.Write(0); w.Write(6); w.Write(10); w.Write(1); w.Write(240); w.Write(new byte[4]); w.Write(Enumerable.Repeat((byte)255, 236).ToArray());
+            }
+            Directory.CreateDirectory(Path.Combine(mod, "data", "world"));
+            File.WriteAllBytes(Path.Combine(mod, "data", "world", "body.xnb"), xnb.ToArray());
             var ini = Path.Combine(f.Works, "config", "UnderRailWorks.ini");
             File.WriteAllLines(ini, File.ReadAllLines(ini).Where(l => !l.StartsWith("Width=") && !l.StartsWith("Height=") && !l.StartsWith("UiScale="))
                 .Concat(new[] { "Width=3840", "Height=2160", "UiScale=200" }));
@@ -41,7 +52,7 @@ namespace UnderRailWorks.Tests
             File.Delete(Path.Combine(f.Game, "SteamHelper.dll"));
             f.Environment["UNDERRAILWORKS_TEST"] = "1";
             f.Environment["UNDERRAILWORKS_TEST_STORE"] = Path.Combine(f.Game, "store");
-            f.Launch("", "works.newgame", "works.accept Hero", "works.drawtrace", "drawsound.host", "drawsound.cursor", "drawsound.body",
+            f.Launch("", "works.newgame", "works.accept Hero", "works.drawtrace", "drawsound.host", "drawsound.cursor", "drawsound.pictures", "drawsound.body",
                 "drawsound.sound", "drawsound.song tune", "drawsound.send", "drawsound.save", "drawsound.shots", "works.gamecode check", "works.health");
             Output = f.Output;
             Log = f.WorksLog;
@@ -61,6 +72,14 @@ namespace UnderRailWorks.Tests
         public void TexturePackPictureStandsInForTheGamesCursor()
         {
             Assert.Contains("cursor 2x2, the game's 4x4", run.Output);
+        }
+
+        [Fact]
+        public void GamePicturesAreListedExportedAndOverlaidByAModsData()
+        {
+            Assert.Contains(@"pictures cursor, loading, world\body; cursor exported True as 4x4", run.Output);
+            Assert.Contains(@"data: data\world\body.xnb from drawsound", run.Log.Replace('/', '\\'));
+            Assert.Contains("sprite 6x10", run.Output);
         }
 
         [Fact]

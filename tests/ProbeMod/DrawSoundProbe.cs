@@ -45,11 +45,20 @@ public static class DrawSoundProbe
             var own = Assets.Game("cursor");
             return "cursor " + shown.Width + "x" + shown.Height + ", the game's " + own.Width + "x" + own.Height;
         });
+        Commands.Add(mod, "drawsound.pictures", "the game's pictures, and its cursor written to a PNG", run =>
+        {
+            var png = System.IO.Path.Combine(mod.Info.Folder, "cursor-export.png");
+            var exported = Assets.Export("cursor", png);
+            Texture2D written;
+            using (var file = System.IO.File.OpenRead(png)) written = Texture2D.FromStream(null, file);
+            return "pictures " + string.Join(", ", Assets.GameTextures) + "; cursor exported " + exported + " as " + written.Width + "x" + written.Height;
+        });
         Commands.Add(mod, "drawsound.body", "the player's body layer", run =>
         {
             var b = body.Bounds;
             return "body " + b.Width + "x" + b.Height + " drawable " + body.Drawable + ", solid in the middle " + body.IsSolidAt(b.Center)
-                + ", at the corner " + body.IsSolidAt(new Point(b.X, b.Y)) + ", overlap with itself " + body.SolidOverlap(body, 2);
+                + ", at the corner " + body.IsSolidAt(new Point(b.X, b.Y)) + ", overlap with itself " + body.SolidOverlap(body, 2)
+                + ", sprite " + body.Source.Width + "x" + body.Source.Height;
         });
         Commands.Add(mod, "drawsound.save", "saves, with the save's picture", run => "saved " + SaveGames.SaveNow("drawsound"));
         Commands.Add(mod, "drawsound.shots", "the save pictures drawn", run => "save pictures " + string.Join(", ", shots));

@@ -1,26 +1,27 @@
 /*
  * Stand-in for the game's type cne (not the real game): the game's resources: what it loaded, by
  * name (the first dictionary field, Works' asset store reads and writes it). GetResource<T>(name)
- * gives a loaded one, a picture (Texture2D) being loaded from data/<name>.png the first time
- * (GetResource<T>(name, fallback) gives the fallback instead of failing); a(name, resource) keeps
- * one the game made itself (its fonts);
+ * gives a loaded one, one not loaded yet being read the first time by the game's content manager
+ * (a picture from data/<name>.xnb; GetResource<T>(name, fallback) gives the fallback when there
+ * is no such file); a(name, resource) keeps one the game made itself (its fonts);
  * u0(texture) is a texture's hit mask, one bit a pixel, set where the pixel is not see-through.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 
 public class cne
 {
     private readonly Dictionary<string, object> loaded = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<Texture2D, ecg> masks = new Dictionary<Texture2D, ecg>();
-    private readonly GraphicsDevice device;
+    private readonly ContentManager content;
 
-    public cne(GraphicsDevice device)
+    public cne(ContentManager content)
     {
-        this.device = device;
+        this.content = content;
     }
 
     /// <summary>Keeps a resource under its name.</summary>
@@ -34,19 +35,16 @@ public class cne
     {
         object found;
         if (loaded.TryGetValue(name, out found)) return (T)found;
-        var file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name.Replace('\\', Path.DirectorySeparatorChar) + ".png");
-        if (typeof(T) != typeof(Texture2D) || !File.Exists(file)) throw new FileNotFoundException("no resource " + name, file);
-        Texture2D texture;
-        using (var stream = File.OpenRead(file)) texture = Texture2D.FromStream(device, stream);
-        loaded[name] = texture;
-        return (T)(object)texture;
+        var resource = content.Load<T>(name);
+        loaded[name] = resource;
+        return resource;
     }
 
     /// <summary>The resource of that name, or the fallback when there is none.</summary>
     public T GetResource<T>(string name, T fallback) where T : class
     {
         try { return GetResource<T>(name); }
-        catch (FileNotFoundException) { return fallback; }
+        catch (IOException) { return fallback; }
     }
 
     /// <summary>The texture's hit mask.</summary>

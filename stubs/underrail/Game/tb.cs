@@ -61,7 +61,8 @@ public class tb : Game
         bpo.AddService<d4m>(new GameFlow());
         bjn.a = new bcm();
         bpo.AddService<bcm>(bjn.a);
-        bpo.AddService<cne>(new cne(GraphicsDevice));
+        Content.RootDirectory = "data";
+        bpo.AddService<cne>(new cne(Content));
         bpo.AddService<dd7>(new b6d());
         bpo.AddService<aha>(new a96("Default"));
         bpo.AddService<d1a>(new d1a());
