@@ -16,15 +16,7 @@ public static class InterfaceProbe
     static readonly List<string> seen = new List<string>();
     static UiElement menu;
     static UiList list;
-    static readonly Queue<MouseState> mouse = new Queue<MouseState>();
     static bool keyUp;
-
-    // A press at a point: the button goes down there for a frame, then up.
-    static void Press(int x, int y)
-    {
-        foreach (var state in new[] { ButtonState.Pressed, ButtonState.Released })
-            mouse.Enqueue(new MouseState(x, y, 0, state, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
-    }
 
     static Character Named(string name) { return World.Characters.FirstOrDefault(c => c.Name == name); }
 
@@ -43,20 +35,15 @@ public static class InterfaceProbe
         // The mouse takes one state a frame, after the game's; a key goes up once the game saw it down.
         GameEvents.Update.Add(mod, u =>
         {
-            if (mouse.Count > 0) Mouse.SetState(mouse.Dequeue());
+            ProbeMouse.Frame();
             if (keyUp) Keyboard.SetState(new KeyboardState());
             keyUp = false;
         });
 
         Commands.Add(mod, "iface.click", "iface.click <text>: press the middle of the control showing that text", a =>
         {
-            string want = string.Join(" ", a), found = null;
-            foreach (var line in Reply("works.findtext " + want).Split('|'))
-                if (line.Contains("\"" + want + "\" at ")) found = line;
-            if (found == null) return "no " + want;
-            var at = found.Substring(found.LastIndexOf(" at ") + 4).Trim().Split(' ');
-            Press(int.Parse(at[0]), int.Parse(at[1]));
-            return "clicked " + want;
+            var want = string.Join(" ", a);
+            return ProbeMouse.Click(want) ? "clicked " + want : "no " + want;
         });
         Commands.Add(mod, "iface.key", "iface.key <key>", a =>
         {
@@ -70,7 +57,7 @@ public static class InterfaceProbe
             list.Items = new List<string> { "first", "second", "third" };
             Ui.Add(menu, list.View, 500, 100);
             var b = list.View.Bounds;
-            Press(b.X + 20, b.Y + 2 + 30);
+            ProbeMouse.Click(b.X + 20, b.Y + 2 + 30);
             return "list";
         });
         Commands.Add(mod, "iface.listcheck", "iface.listcheck", a => "hot=" + Ui.IsHot(list.View) + " list=" + list.Selection);
@@ -112,16 +99,5 @@ public static class InterfaceProbe
         });
         Commands.Add(mod, "iface.pack", "iface.pack: the text the mod's content pack gives", a => "pack text: " + Text.Get("ui/pack_greeting"));
         Commands.Add(mod, "iface.seen", "iface.seen", a => "seen: " + string.Join("; ", seen));
-    }
-
-    // What a console line answers: what it printed.
-    static string Reply(string line)
-    {
-        var was = Console.Out;
-        var said = new System.IO.StringWriter();
-        Console.SetOut(said);
-        try { Commands.Execute(line); }
-        finally { Console.SetOut(was); }
-        return said.ToString();
     }
 }

@@ -11,7 +11,6 @@ using UnderRailWorks;
 public static class SavesProbe
 {
     static Keybind key;
-    static readonly System.Collections.Generic.Queue<MouseState> mouse = new System.Collections.Generic.Queue<MouseState>();
 
     public static void Start(WorksMod mod)
     {
@@ -25,15 +24,11 @@ public static class SavesProbe
         CharacterCreation.Imported.Add(mod, i => mod.Log.Write("imported " + i.Name));
 
         // The mouse takes one state a frame: a click is the left button down for a frame, then up.
-        GameEvents.Update.Add(mod, u => { if (mouse.Count > 0) Mouse.SetState(mouse.Dequeue()); });
+        GameEvents.Update.Add(mod, u => ProbeMouse.Frame());
         Commands.Add(mod, "saves.click", "saves.click <text>: click the middle of the control showing that text", run =>
         {
             var want = string.Join(" ", run);
-            var found = Reply("works.findtext " + want).Split('|').LastOrDefault(l => l.Contains("\"" + want + "\" at "));
-            if (found == null) return "no " + want;
-            var at = found.Substring(found.LastIndexOf(" at ") + 4).Trim().Split(' ');
-            Click(int.Parse(at[0]), int.Parse(at[1]));
-            return null;
+            return ProbeMouse.Click(want) ? null : "no " + want;
         });
         Commands.Add(mod, "saves.wait", "a frame", run => null);
         Commands.Add(mod, "saves.settings", "settings of Works and the mod, a text", run =>
@@ -49,7 +44,7 @@ public static class SavesProbe
         {
             var caption = Walk(bjn.b().aau()).LastOrDefault(c => c.GetType().Name == "UiCustomControl");
             if (caption == null) return "no section";
-            Click(caption.at().X + caption.a3().c / 2, caption.at().Y + caption.a3().d / 2);
+            ProbeMouse.Click(caption.at().X + caption.a3().c / 2, caption.at().Y + caption.a3().d / 2);
             return null;
         });
         Commands.Add(mod, "saves.field", "the tab shown and the key its key row reads", run =>
@@ -67,7 +62,7 @@ public static class SavesProbe
             Keyboard.SetState(new KeyboardState());
             var accept = Walk(bjn.b().aaw()).OfType<dak>().LastOrDefault(b => b.ai() == "Accept");
             if (accept == null) return "no dialog";
-            Click(accept.at().X + accept.a3().c / 2, accept.at().Y + accept.a3().d / 2);
+            ProbeMouse.Click(accept.at().X + accept.a3().c / 2, accept.at().Y + accept.a3().d / 2);
             return null;
         });
         Commands.Add(mod, "saves.accept", "accept the options", run =>
@@ -112,24 +107,6 @@ public static class SavesProbe
             "visits " + SaveData.Of(mod).Get<int>("visits") + ", var " + Variables.Global.Get<int>("probe_var") + ", renovated "
             + PlayerHouse.Renovated(HouseFloor.Main) + ", clock " + (GameClock.WorldTime > TimeSpan.Zero) + ", in " + World.ZoneId);
         Commands.Add(mod, "saves.quit", "quit to the main menu", run => "quit " + Session.QuitToMainMenu());
-    }
-
-    // A left click there: the button down for a frame, then up.
-    static void Click(int x, int y)
-    {
-        foreach (var state in new[] { ButtonState.Pressed, ButtonState.Released })
-            mouse.Enqueue(new MouseState(x, y, 0, state, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
-    }
-
-    // What a console line prints.
-    static string Reply(string line)
-    {
-        var was = Console.Out;
-        var said = new System.IO.StringWriter();
-        Console.SetOut(said);
-        try { Commands.Execute(line); }
-        finally { Console.SetOut(was); }
-        return said.ToString();
     }
 
     // Creation's Import: the character file list opens, the named file is picked and accepted.
