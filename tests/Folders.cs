@@ -108,10 +108,15 @@ namespace UnderRailWorks.Tests
             foreach (var setting in Environment) start.Environment[setting.Key] = setting.Value;
             using (var process = Process.Start(start))
             {
+                // Both outputs are read as they come, so a full pipe never stops the game; a game
+                // that hangs is ended after five minutes.
+                var output = process.StandardOutput.ReadToEndAsync();
+                var errors = process.StandardError.ReadToEndAsync();
                 foreach (var line in typed) process.StandardInput.WriteLine(line);
                 process.StandardInput.Close();
-                Output = process.StandardOutput.ReadToEnd();
+                if (!process.WaitForExit(300000)) process.Kill(true);
                 process.WaitForExit();
+                Output = output.Result;
                 return process.ExitCode;
             }
         }
