@@ -2,7 +2,8 @@
  * Drawing, sound, assets and online play, used from the game's start: one run of the laid-out
  * game (a GOG copy) at 3840x2160 and a 200% interface, with a mod that carries a PNG (a texture
  * pack), a body sprite laid over the game's (its data), a WAV and two OGGs and the probe
- * commands of tests/ProbeMod/DrawSoundProbe.cs (R1-R5, O1, O2).
+ * commands of tests/ProbeMod/DrawSoundProbe.cs (R1-R5, O1, O2): late in the run it also lights,
+ * marks, routes and dumps the world's drawing.
  */
 using System;
 using System.IO;
@@ -53,7 +54,8 @@ namespace UnderRailWorks.Tests
             f.Environment["UNDERRAILWORKS_TEST"] = "1";
             f.Environment["UNDERRAILWORKS_TEST_STORE"] = Path.Combine(f.Game, "store");
             f.Launch("", "works.newgame", "works.accept Hero", "works.drawtrace", "drawsound.host", "drawsound.cursor", "drawsound.pictures", "drawsound.body",
-                "drawsound.sound", "drawsound.song tune", "drawsound.send", "drawsound.save", "drawsound.shots", "works.gamecode check", "works.health");
+                "drawsound.sound", "drawsound.song tune", "drawsound.send", "drawsound.save", "drawsound.shots",
+                "drawsound.light", "works.view", "works.view", "drawsound.lit", "works.drawstats", "works.gamecode check", "works.health");
             Output = f.Output;
             Log = f.WorksLog;
             Trace = File.ReadAllText(Path.Combine(f.Works, "drawtrace.txt"));
@@ -96,6 +98,17 @@ namespace UnderRailWorks.Tests
         {
             Assert.Matches(@"body [1-9]\d*x[1-9]\d* drawable True, solid in the middle True, at the corner False, overlap with itself [1-9]", run.Output);
             Assert.Matches(@"Character of Hero at 2,2 screen \d+,\d+ [1-9]\d*x[1-9]\d*\r?\n", run.Trace);
+        }
+
+        [Fact]
+        public void ModLightsTileMarksLayerRoutesAndDumpsReachTheWorldsDrawing()
+        {
+            Assert.Matches(@"lighting asked (\d+) times in \1 frames, strength 0.5; ambient \{R:128 G:128 B:128 A:255\} given as \{R:191 G:191 B:191 A:255\}, "
+                + @"the player's light now \{R:255 G:0 B:0 A:255\}; the player's tile drawn [1-9]\d* times; dump drawsound-world.png 3840x2160", run.Output);
+            Assert.Matches(@"layers coloured: [1-9]\d*, by drawsound [1-9]", run.Output);
+            Assert.Matches(@"layers routed: [1-9]\d* hidden, [1-9]\d* copied, 0 split; since the start hidden by drawsound [1-9]\d*, copied by drawsound [1-9]", run.Output);
+            Assert.Matches(@"post-processing: [1-9]\d* frames, 1 passes drawn by 1 handler\(s\)", run.Output);
+            Assert.Matches(@"tile marks: [1-9]\d* drawn", run.Output);
         }
 
         [Fact]

@@ -28,6 +28,7 @@ namespace UnderRailWorks.Tests
                     "iface.ask", "iface.click OK", "iface.seen", "iface.seen", "iface.asknumber", "iface.click OK", "iface.seen", "iface.seen",
                     "iface.click Options", "iface.seen", "iface.seen",
                     "works.newgame", "works.accept Hero", "works.screenof Hero", "works.screenof Hero", "iface.camera", "iface.quest",
+                    "iface.hold", "iface.held", "iface.held", "iface.type", "iface.seen", "iface.typing", "iface.follow", "iface.seen", "iface.followed",
                     "iface.key Escape", "works.findtext Probe", "iface.click Probe Row", "iface.seen", "iface.seen",
                     "iface.key Escape", "iface.click Probe Action", "iface.seen", "iface.seen",
                     "iface.key Escape", "iface.click Save", "iface.seen", "iface.seen", "iface.click New save", "iface.seen", "iface.seen",
@@ -82,6 +83,16 @@ namespace UnderRailWorks.Tests
         public void U5_TheCameraStandsWhereItIsPut()
         {
             Assert.Contains("camera 3,4 then 6,4 guard 6,4", output);
+        }
+
+        [Fact]
+        public void U5_KeysMouseWheelHighlightTypingAndFollowingAreRead()
+        {
+            Assert.Contains("outlined before False, zoom 1, mouse to 960,540", output);
+            Assert.Contains("K down True pressed True, mouse 960,540, zoom 1.1, outlined True, highlight True\nK down True pressed False,", output);
+            Assert.Contains("typing before False", output);
+            Assert.Contains("typing True", output);
+            Assert.Contains("camera at 5,6, guard at 5,6", output);
         }
 
         [Fact]

@@ -16,6 +16,10 @@ public static class DrawSoundProbe
     static string song;
     static Layer body;
     static readonly SortedSet<string> shots = new SortedSet<string>();
+    static bool routing, dumping;
+    static int lightings, frames, marked;
+    static Color? heard;
+    static string dump;
 
     public static void Start(WorksMod mod)
     {
@@ -24,8 +28,28 @@ public static class DrawSoundProbe
         Sound.Replace(mod, "click", "beep.wav");
         Sound.Add(mod, "beep", "beep.wav");
         Music.Choosing.Add(mod, c => { if (song != null) c.Song = song; });
-        WorldDraw.LayerDrawing.Add(mod, r => { if (r.Layer.Kind == LayerKind.Character) body = r.Layer; });
-        WorldDraw.PostProcess.Add(mod, p => { if (p.ForSaveScreenshot) shots.Add(p.Width + "x" + p.Height); return false; });
+        WorldDraw.LayerDrawing.Add(mod, r =>
+        {
+            if (r.Layer.Kind == LayerKind.Character) body = r.Layer;
+            if (!routing) return;
+            // The guard turns blue and is copied into a picture of the mod's, and the scenery is hidden.
+            if (r.Layer.Kind == LayerKind.Character && !r.Layer.Entity.Character.IsPlayer)
+            {
+                r.Layer.SetTint(new Color(0, 0, 255));
+                r.AlsoInto(WorldDraw.Picture(mod, "guard"));
+            }
+            if (r.Layer.Kind == LayerKind.Scenery) r.Hide();
+        });
+        WorldDraw.PostProcess.Add(mod, p =>
+        {
+            if (p.ForSaveScreenshot) shots.Add(p.Width + "x" + p.Height);
+            if (!dumping || p.ForSaveScreenshot) return false;
+            dump = WorldDraw.Dump(mod, p.Input, "world");
+            dumping = false;
+            p.CopyInput();
+            return true;
+        });
+        GameEvents.Update.Add(mod, u => frames++);
         Online.Hosted.Add(mod, l => Commands.Print("hosted a game"));
         Online.Received.Add(mod, m => Commands.Print("received " + Encoding.UTF8.GetString(m.Data)));
         Commands.Add(mod, "drawsound.sound", "a mod's sound started, paused, resumed and stopped", run =>
@@ -62,6 +86,27 @@ public static class DrawSoundProbe
         });
         Commands.Add(mod, "drawsound.save", "saves, with the save's picture", run => "saved " + SaveGames.SaveNow("drawsound"));
         Commands.Add(mod, "drawsound.shots", "the save pictures drawn", run => "save pictures " + string.Join(", ", shots));
+        Commands.Add(mod, "drawsound.light", "the game's lighting halved, the player's light made red, the guard blue, the scenery hidden, the player's tile marked and the next world picture dumped", run =>
+        {
+            Lights.GameLighting(mod, () => { lightings++; return 0.5f; });
+            Lights.Modify.Add(mod, l => { if (l.InSight && l.Object.Character != null && l.Object.Character.IsPlayer) { heard = l.Color; l.Color = Color.Red; } });
+            var at = World.Player.Position;
+            new TileMarks(mod).Set(new Point((int)at.X, (int)at.Y), new Color(255, 255, 0));
+            WorldDraw.TileExtrasDrawn.Add(mod, e => { if (e.Tile.Location == new Point((int)at.X, (int)at.Y)) marked++; });
+            routing = dumping = true;
+            frames = 0;
+            return "lights asked";
+        });
+        Commands.Add(mod, "drawsound.lit", "what the lighting, the marks and the dump gave", run =>
+        {
+            var player = World.Player;
+            var light = ((dka)bpo.GetService<ps>()).akw().a((b0b)player.GameObject, true);
+            Texture2D png = null;
+            if (dump != null) using (var file = System.IO.File.OpenRead(dump)) png = Texture2D.FromStream(null, file);
+            return "lighting asked " + lightings + " times in " + frames + " frames, strength " + Lights.GameStrength + "; ambient " + Lights.Ambient(player.Area)
+                + " given as " + heard + ", the player's light now " + light + "; the player's tile drawn " + marked + " times"
+                + "; dump " + System.IO.Path.GetFileName(dump) + (png == null ? "" : " " + png.Width + "x" + png.Height);
+        });
         Commands.Add(mod, "drawsound.host", "hosts an online game", run => "hosting " + Online.Host(2));
         Commands.Add(mod, "drawsound.send", "sends itself a message", run => "sent " + Online.Send(Online.MyId, Encoding.UTF8.GetBytes("hello")));
     }

@@ -16,7 +16,8 @@ public static class InterfaceProbe
     static readonly List<string> seen = new List<string>();
     static UiElement menu;
     static UiList list;
-    static bool keyUp;
+    static bool keyUp, highlight, outlined;
+    static UiTextBox box;
 
     static Character Named(string name) { return World.Characters.FirstOrDefault(c => c.Name == name); }
 
@@ -40,6 +41,53 @@ public static class InterfaceProbe
             keyUp = false;
         });
 
+        Highlight.Request(mod, () => highlight);
+        WorldDraw.LayerDrawing.Add(mod, r => { var c = r.Layer.Entity.Character; if (c != null && c.IsPlayer) outlined = r.Layer.Owner.HasOutline; });
+        Commands.Add(mod, "iface.hold", "iface.hold: K held, the mouse on the world view's middle, the wheel turned up a step; the highlight asked for", a =>
+        {
+            var view = ((dka)bpo.GetService<ps>()).akw();
+            var at = view.at();
+            var size = view.a3();
+            var outline = "outlined before " + outlined;
+            Keyboard.SetState(new KeyboardState(Keys.K));
+            Mouse.SetState(new MouseState(at.X + size.c / 2, at.Y + size.d / 2, 120, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            highlight = true;
+            return outline + ", zoom " + Camera.Zoom + ", mouse to " + (at.X + size.c / 2) + "," + (at.Y + size.d / 2);
+        });
+        Commands.Add(mod, "iface.held", "iface.held: the keys and mouse as Input reads them, the zoom and the player's outline", a =>
+            "K down " + Input.Down(Keys.K) + " pressed " + Input.Pressed(Keys.K) + ", mouse " + Input.Mouse.X + "," + Input.Mouse.Y
+            + ", zoom " + Camera.Zoom + ", outlined " + outlined + ", highlight " + Highlight.IsOn);
+        Commands.Add(mod, "iface.type", "iface.type: K let go, a text box on the HUD focused and T typed", a =>
+        {
+            highlight = false;
+            var was = Input.Typing;
+            box = Ui.TextBox(100);
+            Ui.Add(Hud.Root, box, 10, 10);
+            box.Focus();
+            Keyboard.SetState(new KeyboardState(Keys.T));
+            keyUp = true;
+            return "typing before " + was;
+        });
+        Commands.Add(mod, "iface.typing", "iface.typing: whether Input says a text box has focus; the box taken away", a =>
+        {
+            var typing = Input.Typing;
+            Ui.Remove(box);
+            return "typing " + typing;
+        });
+        Commands.Add(mod, "iface.follow", "iface.follow: the camera follows the guard, who then steps to 5,6", a =>
+        {
+            var guard = Named("Guard");
+            Camera.Follow(guard);
+            guard.TeleportTo(5, 6);
+            return "following";
+        });
+        Commands.Add(mod, "iface.followed", "iface.followed: where the camera is and the guard is", a =>
+        {
+            var guard = Named("Guard");
+            var at = Camera.Center.Value;
+            Camera.Follow(null);
+            return "camera at " + at.X + "," + at.Y + ", guard at " + guard.Position.X + "," + guard.Position.Y;
+        });
         Commands.Add(mod, "iface.click", "iface.click <text>: press the middle of the control showing that text", a =>
         {
             var want = string.Join(" ", a);

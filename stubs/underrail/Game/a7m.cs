@@ -6,13 +6,15 @@
  * each shader's layers with its effect) and the overlays (vo). It keeps its half size and the
  * batch states a world pass begins with, and owns the world's batch (drl), whose projection it
  * sets for the screen each world pass. A thing standing up (not a floor or the ground) is drawn
- * with the sprite world\body of the game's resources. The stand-in draws nothing: its batch and
+ * with the sprite world\body of the game's resources; a creature in the view the player uses gets
+ * its outline from the highlight marks (eg0). The stand-in draws nothing: its batch and
  * device only record.
  */
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
 
 public class a7m : dnn, bkx
 {
@@ -31,6 +33,9 @@ public class a7m : dnn, bkx
 
     /// <summary>The layer set each thing drawn is drawn with.</summary>
     readonly Dictionary<b0b, bym> sets = new Dictionary<b0b, bym>();
+
+    /// <summary>The highlight marks: they give a creature its outline in the view the player uses.</summary>
+    readonly eg0 marks = new eg0();
 
     /// <summary>Works out the view's half size again after it was moved or resized.</summary>
     public void f()
@@ -83,12 +88,19 @@ public class a7m : dnn, bkx
     }
 
     /// <summary>Draws what stands on one tile: each thing's layers; a layer with a shader waits in
-    /// that shader's list for the outline pass.</summary>
+    /// that shader's list for the outline pass. In the view the player uses a creature's outline is
+    /// made again each frame (the keys held now).</summary>
     public void b(cp9 context, ak1 tile)
     {
         foreach (var thing in tile.g())
         {
-            foreach (var layer in Set(thing).c())
+            var set = Set(thing);
+            if (this is mv && thing is c5x)
+            {
+                set.c().RemoveAll(l => l.a == "Outline");
+                marks.a(set, (mv)this, Keyboard.GetState());
+            }
+            foreach (var layer in set.c())
             {
                 if (layer.u == null)
                 {

@@ -6,6 +6,7 @@
  *   Entry=<x> <y>                  where the player enters (in the first area)
  *   Waypoint=<name> <x> <y>        a named entry point (in this area) where travel may arrive
  *   Ground=<x> <y> <width> <height>   the ground on those tiles (the tiles one can stand on)
+ *   Light=<r> <g> <b>              the area's ambient light (white without one)
  *   Character=<blueprint> <x> <y>  a creature made from its blueprint (vq)
  *   Container=<name> <x> <y> [<item path>[*<count>] ...]   a (solid) container holding those items
  *   Door=<name> <x> <y> [open]     a door, shut unless open
@@ -54,6 +55,11 @@ public class c1a
             {
                 area = new aud(zone, words[0], int.Parse(words[1]), int.Parse(words[2]));
                 zone.areas.Add(area);
+                continue;
+            }
+            if (key == "Light")
+            {
+                area.a(new Color(int.Parse(words[0]), int.Parse(words[1]), int.Parse(words[2])), area.h(), area.k());
                 continue;
             }
             if (key == "Lock" || key == "Loot")

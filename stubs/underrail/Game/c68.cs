@@ -1,13 +1,13 @@
 /*
- * Stand-in for the game's type c68 (not the real game): a text box: its font, where its text
- * sits, its longest text, the extra characters it accepts m(), and the look it copies from the
- * theme (public fields e texture, f offset, g size, written by name).
+ * Stand-in for the game's type c68 (not the real game): a text box (a text entry box, t3): its
+ * font, where its text sits, its longest text, the extra characters it accepts m(), and the look it
+ * copies from the theme (public fields e texture, f offset, g size, written by name).
  */
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
-public class c68 : euz
+public class c68 : t3
 {
     public Texture2D e;
     public Point f;

@@ -11,8 +11,13 @@ public class d1a
     /// <summary>The control with the keyboard focus, or null.</summary>
     public euz aa7() { return focused; }
 
-    /// <summary>Gives the keyboard focus to a control (null: to none).</summary>
-    public void aa4(euz control) { focused = control; }
+    /// <summary>Gives the keyboard focus to a control (null: to none); the control that had it loses it.</summary>
+    public void aa4(euz control)
+    {
+        if (focused != null) focused.bh(false);
+        focused = control;
+        if (control != null) control.bh(true);
+    }
 
     /// <summary>The control a drag started from, or null while nothing is dragged.</summary>
     public euz aa8() { return dragged; }

@@ -133,6 +133,9 @@ public class euz
     /// <summary>Whether the control has the keyboard focus.</summary>
     public bool bg() { return focused; }
 
+    /// <summary>Takes or loses the keyboard focus (the input service, d1a, tells it).</summary>
+    internal void bh(bool value) { focused = value; }
+
     /// <summary>Whether the mouse is over the control.</summary>
     public bool et() { return mouseOver; }
 
@@ -228,9 +231,10 @@ public class euz
     private static List<euz> over = new List<euz>();
     private static euz pressedOn;
     private static bool leftWasDown;
+    private static int wheelWas;
 
     /// <summary>Sends the mouse to the controls of the layers (frontmost first): the first layer
-    /// with a control under the mouse takes it.</summary>
+    /// with a control under the mouse takes it; a turn of the wheel goes to the innermost.</summary>
     public static void a(euz[] layers, MouseState mouse)
     {
         var now = new List<euz>();
@@ -254,6 +258,9 @@ public class euz
             pressedOn = null;
         }
         leftWasDown = down;
+        int turned = mouse.ScrollWheelValue - wheelWas;
+        wheelWas = mouse.ScrollWheelValue;
+        if (turned != 0 && target != null && target.ab != null) target.ab(target, new b25((eoo)0, turned));
     }
 
     /// <summary>Whether the mouse is on this control: if so, it and the frontmost of its shown
