@@ -29,6 +29,7 @@ namespace UnderRailWorks.Tests
                     "iface.click Options", "iface.seen", "iface.seen",
                     "works.newgame", "works.accept Hero", "works.screenof Hero", "works.screenof Hero", "iface.camera", "iface.quest",
                     "iface.hold", "iface.held", "iface.held", "iface.type", "iface.seen", "iface.typing", "iface.follow", "iface.seen", "iface.followed",
+                    "iface.monitor", "iface.monitorclose", "iface.seen",
                     "iface.key Escape", "works.findtext Probe", "iface.click Probe Row", "iface.seen", "iface.seen",
                     "iface.key Escape", "iface.click Probe Action", "iface.seen", "iface.seen",
                     "iface.key Escape", "iface.click Save", "iface.seen", "iface.seen", "iface.click New save", "iface.seen", "iface.seen",
@@ -86,13 +87,15 @@ namespace UnderRailWorks.Tests
         }
 
         [Fact]
-        public void U5_KeysMouseWheelHighlightTypingAndFollowingAreRead()
+        public void U5_KeysMouseWheelHighlightTypingFollowingAndMonitorsReachMods()
         {
             Assert.Contains("outlined before False, zoom 1, mouse to 960,540", output);
             Assert.Contains("K down True pressed True, mouse 960,540, zoom 1.1, outlined True, highlight True\nK down True pressed False,", output);
             Assert.Contains("typing before False", output);
             Assert.Contains("typing True", output);
             Assert.Contains("camera at 5,6, guard at 5,6", output);
+            Assert.Contains("monitor shown 1", output);
+            Assert.Contains("monitor opened for Hero; monitor closed for Hero", output);
         }
 
         [Fact]

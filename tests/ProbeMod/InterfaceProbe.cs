@@ -88,6 +88,10 @@ public static class InterfaceProbe
             Camera.Follow(null);
             return "camera at " + at.X + "," + at.Y + ", guard at " + guard.Position.X + "," + guard.Position.Y;
         });
+        Monitors.ViewChanged.Add(mod, v => seen.Add("monitor " + (v.Started ? "opened" : "closed") + " for " + v.Character.Name));
+        Commands.Add(mod, "iface.monitor", "iface.monitor: the yard's monitor shown to the player", a =>
+            "monitor shown " + World.ObjectIds.Select(World.ObjectById).Count(o => o != null && Monitors.Show(o)));
+        Commands.Add(mod, "iface.monitorclose", "iface.monitorclose: the monitor's window closed", a => { Monitors.Close(); return "monitor closed"; });
         Commands.Add(mod, "iface.click", "iface.click <text>: press the middle of the control showing that text", a =>
         {
             var want = string.Join(" ", a);

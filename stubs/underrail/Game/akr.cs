@@ -4,4 +4,7 @@
  */
 public class akr : bim
 {
+    public akr() { }
+
+    public akr(c5x owner) : base(owner) { }
 }

@@ -10,6 +10,7 @@
  *   Character=<blueprint> <x> <y>  a creature made from its blueprint (vq)
  *   Container=<name> <x> <y> [<item path>[*<count>] ...]   a (solid) container holding those items
  *   Door=<name> <x> <y> [open]     a door, shut unless open
+ *   Monitor=<name> <x> <y>         a security monitor (akr), whose window shows what it sees
  *   Lock=<difficulty> [hack]       a lock (d2b) on the container or door of the line before
  *   Loot=<item path> <chance>      an entry of the loot table (ery) of the container before
  *   Trap=<name> <x> <y> <detect> <disarm> [<item path>]   a hidden trap (ed2) of those difficulties,
@@ -76,6 +77,7 @@ public class c1a
             else if (key == "Waypoint") zone.Waypoints[words[0]] = new bt4(area.Name, at);
             else if (key == "Container") area.a(last = Container(words, at));
             else if (key == "Door") area.a(last = Door(words, at));
+            else if (key == "Monitor") area.a(Monitor(words, at));
             else if (key == "Trap") area.a(Trap(words, at));
         }
         return zone;
@@ -133,6 +135,16 @@ public class c1a
         var door = new cnb(entity);
         door.d(words.Length > 3 && words[3] == "open");
         entity.SetAspect<bim>(door);
+        return entity;
+    }
+
+    /// <summary>A security monitor entity.</summary>
+    private static c5x Monitor(string[] words, Vector3 at)
+    {
+        var entity = new c5x();
+        entity.q(words[0]);
+        entity.acs(at);
+        entity.SetAspect<bim>(new akr(entity));
         return entity;
     }
 

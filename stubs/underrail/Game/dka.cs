@@ -4,12 +4,12 @@
  * windows as controls on the HUD, one per kind. It starts conversations (amu by name: read and put
  * into the language played in; amv with a conversation) through its dialogue controller (field of
  * type zq), opens the loot window through its loot controller (field of type aiq), barter (bound
- * to the merchant and the player's bag), the monitor, the character sheet and the
- * steal window, pauses and blocks the HUD while a conversation runs, answers keys (a(object, ane):
- * Escape closes the newest window or opens the escape menu (cef), a hotkey toggles its window; a
- * window closed on its own is forgotten) and the mouse (a(object, a3x)), runs each frame (b(e6d))
- * the combat's frame and the player's look for traps and keeps the zoom in its limits, and ends
- * the game (y()).
+ * to the merchant and the player's bag), the monitor (its screen, bx4, told who opened it and when
+ * it closes), the character sheet and the steal window, pauses and blocks the HUD while a
+ * conversation runs, answers keys (a(object, ane): Escape closes the newest window or opens the
+ * escape menu (cef), a hotkey toggles its window; a window closed on its own is forgotten) and the
+ * mouse (a(object, a3x)), runs each frame (b(e6d)) the combat's frame and the player's look for
+ * traps and keeps the zoom in its limits, and ends the game (y()).
  */
 using System;
 using System.Collections.Generic;
@@ -40,6 +40,10 @@ public class dka : ps
     private bool blocked;
     private bool combatPanel;
     private akr monitor;
+
+    /// <summary>The monitor window's screen, told who looks at a monitor and when the window closes.</summary>
+    private readonly bx4 m_screen = new bx4();
+    private c5x watcher;
     private Point mouse;
 
     public dka(ci3 hud, a7m view, c5m zoom)
@@ -193,14 +197,19 @@ public class dka : ps
     public void a(c5x character, akr shown)
     {
         monitor = shown;
+        watcher = character;
         Open("monitor");
+        m_screen.cr(new nq(character, shown));
     }
 
     /// <summary>Shows another monitor; null closes the monitor window.</summary>
     public void anb(akr shown)
     {
+        var was = monitor;
         monitor = shown;
-        if (shown == null) Close("monitor");
+        if (shown != null) return;
+        Close("monitor");
+        if (was != null && watcher != null) m_screen.cr(new ehk(watcher, was));
     }
 
     public void alv() { Open("inventory"); }
