@@ -424,7 +424,7 @@ namespace UnderRailWorks
         /// Items.Exists knows it. A code such as "knife" is looked up, ignoring case, in a table
         /// from code to path. Returns null when nothing matches.
         /// </summary>
-        private static string ItemPath(string item)
+        internal static string ItemPath(string item)
         {
             if (string.IsNullOrEmpty(item)) return null;
             if (item.IndexOf('\\') >= 0 || item.IndexOf('/') >= 0)

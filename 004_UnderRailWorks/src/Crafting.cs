@@ -292,8 +292,9 @@ namespace UnderRailWorks
             ModRecipe r = null;
             r = AddRecipe(mod, id, name, category, c =>
             {
-                // A Count below 1 is raised to 1; an unknown Result is logged and null returned.
-                var it = Items.Create(r.Result, Math.Max(1, r.Count));
+                // A Count below 1 is raised to 1; Result is a code (or a path), made through its
+                // path; an unknown Result is logged and null returned.
+                var it = Items.Create(ContentPacks.ItemPath(r.Result) ?? r.Result, Math.Max(1, r.Count));
                 if (it == null) Log.Write("recipes: " + r.Id + ": no item " + r.Result);
                 return it;
             }, slots);
