@@ -3,7 +3,9 @@
  * start with the content probe (tests/ProbeMod/ContentProbe.cs): the pack's rat stands in the yard,
  * the guard's dialog carries the pack's option, which starts the pack's quest, whose trigger gives
  * the pack's item, whose trigger applies the pack's status; the guard sells and the locker holds
- * the pack's entries, the pack's recipe crafts, and a bad file's errors are the mod's.
+ * the pack's entries, the pack's recipe crafts, the mod's own words (section, condition, effect,
+ * trigger event) work in its pack, works.content lists what the pack changed, and a bad file's
+ * errors are the mod's.
  */
 using System.IO;
 using Xunit;
@@ -12,7 +14,7 @@ namespace UnderRailWorks.Tests
 {
     public sealed class ContentPackRun
     {
-        public readonly string Output, Log;
+        public readonly string Output, Log, Index;
 
         const string World = @"{
   ""text"": { ""ui/cp_hello"": ""Hello from the pack."" },
@@ -26,7 +28,9 @@ namespace UnderRailWorks.Tests
   ""triggers"": [
     { ""on"": ""zoneEntered"", ""zone"": ""yard"", ""do"": [ { ""setFlag"": ""entered"" } ] },
     { ""on"": ""questChanged"", ""quest"": ""rats"", ""state"": ""Active"", ""do"": [ { ""give"": ""works.cpack.blade"" } ] },
+    { ""on"": ""cpack.poke"", ""if"": { ""cpack.odd"": true }, ""do"": [ { ""cpack.note"": ""poked"" } ] },
     { ""on"": ""itemAdded"", ""item"": ""works.cpack.blade"", ""once"": true, ""id"": ""sturdy"", ""do"": [ { ""effect"": ""sturdy"", ""turns"": 5 } ] } ],
+  ""cpack.notes"": [ { ""text"": ""a note"" } ],
   ""statuses"": [ { ""id"": ""sturdy"", ""name"": ""Sturdy"", ""icon"": ""sturdy"", ""bonuses"": [ { ""ability"": ""Strength"", ""by"": 2 } ] } ]
 }";
 
@@ -58,9 +62,10 @@ namespace UnderRailWorks.Tests
                 f.Environment["UNDERRAILWORKS_TEST"] = "1";
                 f.Launch("", "works.newgame", "works.accept Hero", "works.give currency\\StygianCoin 5", "cp.world",
                     "cp.talk Pack Rat", "cp.choose 0", "cp.talk Guard", "cp.choose 1", "cp.lines", "cp.world", "cp.items",
-                    "cp.trade", "cp.locker", "cp.craft");
+                    "cp.trade", "cp.locker", "cp.craft", "cp.poke", "cp.poke", "works.content");
                 Output = f.Output;
                 Log = f.WorksLog;
+                Index = File.ReadAllText(Path.Combine(f.Works, "UnderRailWorks-content.txt"));
             }
         }
     }
@@ -100,12 +105,22 @@ namespace UnderRailWorks.Tests
         }
 
         [Fact]
+        public void D4_AModsOwnSectionsConditionsEffectsAndTriggersAreThePacksAndTheIndexListsItsContent()
+        {
+            // The first poke finds one note (odd) and adds another; the second finds two.
+            Assert.Contains("notes a note, poked", run.Output);
+            Assert.DoesNotContain("poked, poked", run.Output);
+            Assert.Contains("weapons\\ThrowingKnife = weapons.throwingknife (Edited Knife)", run.Index);
+            Assert.Contains("[status effects] codes for StatusEffects.Apply\nmod:cpack.sturdy", run.Index.Replace("\r", ""));
+        }
+
+        [Fact]
         public void D4_ABadPacksErrorsAreTheModsAndTheRestLoads()
         {
             Assert.Contains("error: mods: cpack: content pack content/bad.json: item 1 (\"nobase\"): missing \"base\"", run.Log);
             Assert.Contains("error: mods: cpack: content pack content/bad.json: unknown section \"gadgets\"", run.Log);
             Assert.Contains("error: mods: cpack: content pack content/bad.json: no item \"weapons\\NoSuchGun\"", run.Log);
-            Assert.Contains("content: cpack/content/world.json: 9 entries", run.Log);
+            Assert.Contains("content: cpack/content/world.json: 11 entries", run.Log);
         }
     }
 }

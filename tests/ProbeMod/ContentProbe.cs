@@ -1,7 +1,8 @@
 /*
  * The content probe (ContentPackTests): cp.* commands that look at what the mod's content pack
  * (content/*.json, written by the test) put into the game, and act as the player would to reach
- * the rest: talk to the guard and answer, trade with him, pick the locker, craft.
+ * the rest: talk to the guard and answer, trade with him, pick the locker, craft,
+ * and fire the mod's own trigger event.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -9,12 +10,23 @@ using UnderRailWorks;
 
 public static class ContentProbe
 {
-    static readonly List<string> lines = new List<string>();
+    static readonly List<string> lines = new List<string>(), notes = new List<string>();
+    static readonly List<PackTrigger> pokes = new List<PackTrigger>();
 
     public static void Start(WorksMod mod)
     {
         Dialogs.LineShown.Add(mod, l => lines.Add(l.Text + " [" + string.Join("/", l.Options.Select(o => o.Text)) + "]"));
         Locks.ModifyAttempt.Add(mod, a => a.Bonus = 100);
+        // The pack's own words: a section, a condition, an effect and a trigger event of the mod's.
+        ContentPack.AddSection(mod, "cpack.notes", s => s.Each("note", n => notes.Add(n.Text("text"))));
+        ContentPack.AddCondition(mod, "cpack.odd", a => () => notes.Count % 2 == 1);
+        ContentPack.AddEffect(mod, "cpack.note", a => () => notes.Add(a.Text("cpack.note")));
+        ContentPack.AddTrigger(mod, "cpack.poke", t => pokes.Add(t));
+        Commands.Add(mod, "cp.poke", "cp.poke: fire the mod's trigger event", a =>
+        {
+            pokes.ForEach(t => t.Fire());
+            return "notes " + string.Join(", ", notes);
+        });
         Commands.Add(mod, "cp.world", "cp.world: the zone, who is in it, the pack's flags, quest and text", a =>
             "zone " + World.ZoneId + "; here " + string.Join(", ", World.Characters.Select(c => c.Name)) +
             "; entered " + Variables.Global.Get("cpack.entered", false) +
