@@ -46,7 +46,7 @@ namespace UnderRailWorks.Tests
         {
             Assert.DoesNotContain("still here", run.Output);
             Assert.Contains("echo: from execute (console.echo)", run.Output);
-            Assert.Contains("listed: 3", run.Output);
+            Assert.Contains("listed: 4", run.Output);
         }
 
         [Fact]

@@ -130,6 +130,22 @@ namespace UnderRailWorks.Tests
         }
 
         [Fact]
+        public void CrashesAreToldNamingTheModWhoseCodeFailed()
+        {
+            using (var f = new Folders(true))
+            {
+                f.Environment["UNDERRAILWORKS_TEST_CRASH"] = "1";
+                Assert.Equal(1, f.Launch());
+                Assert.Contains("UnderRail stopped with an error: InvalidOperationException: test: a crash at the game's start", f.LauncherLog);
+                f.Environment.Remove("UNDERRAILWORKS_TEST_CRASH");
+                f.Mod("console", "{\"id\": \"console\", \"works\": \"0.0.1\", \"entry\": \"ConsoleProbe.Start\"}");
+                File.Copy(f.ProbeMod, Path.Combine(f.Mods, "console", "ProbeMod.dll"));
+                Assert.NotEqual(0, f.Launch("", "console.crash"));
+                Assert.Contains("UnderRail stopped with an error: InvalidOperationException: mod thread broke (from console's code", f.LauncherLog);
+            }
+        }
+
+        [Fact]
         public void ConsoleListsCommandsAndGivesUsage()
         {
             using (var f = new Folders(true))

@@ -1,6 +1,7 @@
 /*
  * The console API from a mod (C1): a Running handler that rewrites and cancels lines, a command
- * that echoes its words, one removed again, one that sends a line on with Execute, one that fails.
+ * that echoes its words, one removed again, one that sends a line on with Execute, one that fails,
+ * one whose thread crashes the game.
  */
 using System;
 using System.Linq;
@@ -24,5 +25,13 @@ public static class ConsoleProbe
             return "listed: " + Commands.All.Count(c => c.Mod == mod.Id);
         });
         Commands.Add(mod, "console.boom", "console.boom", run => { throw new InvalidOperationException("boom"); });
+        // An exception on a thread of the mod's own that nothing catches: the game stops.
+        Commands.Add(mod, "console.crash", "console.crash", run =>
+        {
+            var thread = new System.Threading.Thread(() => { throw new InvalidOperationException("mod thread broke"); });
+            thread.Start();
+            thread.Join();
+            return null;
+        });
     }
 }
