@@ -59,9 +59,10 @@ public class e3q : Player
         blueprints.Add(new e3r(blueprintType));
     }
 
-    /// <summary>Levels up: the level the sheet has become grants its points.</summary>
+    /// <summary>Levels up: the sheet goes up a level, which grants its points.</summary>
     public void k()
     {
+        SetLevel(q() + 1);
         a();
     }
 

@@ -28,7 +28,7 @@ public class efk : EfkSheet
     readonly nw defense;
     readonly br5 effects;
     readonly dcu weapons;
-    readonly FeatCollection feats = new FeatCollection();
+    readonly FeatCollection feats;
     readonly StatCollection<to> abilities;
     readonly PropertyCollection variables = new PropertyCollection();
     readonly Dictionary<string, h> attitudes = new Dictionary<string, h>();
@@ -47,6 +47,7 @@ public class efk : EfkSheet
         defense = new nw(this, 100f);
         effects = new br5(this);
         weapons = new dcu(this);
+        feats = new FeatCollection(this);
         abilities = new StatCollection<to>(this, new to[] { new d3m("Strength", 5), new cwu("Dexterity", 5), new dqg("Agility", 5),
             new axa("Constitution", 5), new eav("Perception", 5), new axr("Will", 5), new av8("Intelligence", 5) }, s => s.d());
         skills = new StatCollection<csn>(this, SkillTypes.Select(t => (csn)Activator.CreateInstance(t)), s => s.fh());
@@ -165,15 +166,15 @@ public class efk : EfkSheet
         }
     }
 
-    /// <summary>Dies of a hit (null for none): the sheet is dead, and so is its creature in the zone played.</summary>
+    /// <summary>Dies of a hit (null for none): its creature in the zone played dies (and the sheet with it); a sheet with none is dead.</summary>
     internal void a(cwt hit, cru result, bool silent)
     {
-        dead = true;
         var game = bpo.GetService<cnk>();
         var zone = game == null ? null : game.aqw();
         var creature = zone == null ? null : zone.j().SelectMany(x => x.d()).OfType<c5x>()
             .Select(x => x.GetAspect<amc>()).FirstOrDefault(x => x != null && x.aa() == this);
         if (creature != null) creature.a(hit, silent);
+        else dead = true;
     }
 
     /// <summary>Marks the sheet dead (its creature has died).</summary>
