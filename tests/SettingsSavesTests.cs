@@ -21,10 +21,10 @@ namespace UnderRailWorks.Tests
             Directory.CreateDirectory(Path.Combine(F.Mods, "saves", "i18n"));
             File.WriteAllText(Path.Combine(F.Mods, "saves", "i18n", "english.json"), "{\"greeting\": \"Hello there\"}");
             F.Environment["UNDERRAILWORKS_TEST"] = "1";
-            F.Launch("", "saves.settings", "saves.click Options", "saves.wait", "saves.wait", "saves.options",
+            F.Launch("", "saves.settings", "saves.expansions", "saves.click Options", "saves.wait", "saves.wait", "saves.options",
                 "saves.click Works", "saves.wait", "saves.wait", "saves.section", "saves.wait", "saves.wait", "saves.field", "saves.click Controls", "saves.wait", "saves.wait",
                 "saves.click F7", "saves.wait", "saves.wait", "saves.rebind", "saves.rebound", "saves.wait", "saves.wait", "saves.accept", "saves.goback", "saves.newgame Nobody",
-                "saves.newgame Hero", "saves.keep", "works.export", "saves.load", "saves.read", "saves.quit", "saves.newgame Again Hero");
+                "saves.newgame Hero", "saves.clock", "saves.wait", "saves.wait", "saves.wait", "saves.clock", "saves.keep", "works.export", "saves.load", "saves.read", "saves.quit", "saves.newgame Again Hero");
             Output = F.Output;
             Log = F.WorksLog;
         }
@@ -122,6 +122,16 @@ namespace UnderRailWorks.Tests
         {
             Assert.Contains("renovated True, saved", run.Output);
             Assert.Contains("var 7, renovated True, clock True", run.Output);
+        }
+
+        [Fact] // G6
+        public void ExpansionsSwitchOffAndOnAndGameTimeAdvances()
+        {
+            Assert.Contains("installed xpbl,xphw, off True xpbl heavy duty False, all on True xpbl,xphw", run.Output);
+            Assert.Contains("saves: expansions xpbl,xphw -> xpbl", run.Log);
+            Assert.Contains("saves: expansions xpbl -> xpbl,xphw", run.Log);
+            Assert.Contains("zone var 3, global 0, clock 00:00:00.0", run.Output);
+            Assert.Matches("zone var 3, global 0, clock 00:00:00\\.0[5-9]\\d*, advanced 00:00:00\\.0[5-9]", run.Output);
         }
     }
 }

@@ -22,7 +22,7 @@ namespace UnderRailWorks.Tests
                 File.Copy(f.ProbeMod, Path.Combine(f.Mods, "world", "ProbeMod.dll"));
                 f.Environment["UNDERRAILWORKS_TEST"] = "1";
                 var lines = new[] {
-                    "works.newgame", "works.accept Hero", "world.sheet", "world.rules", "world.exits",
+                    "works.newgame", "world.tab", "works.accept Hero", "world.sheet", "world.rules", "world.levels", "world.exits", "world.members",
                     // W4: the guard, 4 tiles off, holds the party back; within 3 it lets it go.
                     "world.party on", "world.travel street FromYard", "world.wait", "world.where",
                     "world.walk Guard 3 3", "wait:40", "world.where Guard", "world.travel street FromYard", "world.wait", "world.where",
@@ -69,6 +69,19 @@ namespace UnderRailWorks.Tests
         }
 
         [Fact]
+        public void W2_ModStatsLevelsFeatsAndEffectsAsTheGameDoesThem()
+        {
+            Assert.Contains("tabs: Abilities,Skills,Other,", run.Output);
+            Assert.Contains("grit 7, scavenging 11; can level True/True at 50 xp of 50, gain True, level 2, skill points +7, feat points +2;"
+                + " agility 5, sharp again: Refused, perception 5", run.Output);
+            Assert.Contains("world: gained Nimble", run.Log);
+            Assert.Contains("world: level points at 2: skill 40", run.Log);
+            Assert.Contains("world: lost Nimble", run.Log);
+            Assert.Contains("world: applied Sharp", run.Log);
+            Assert.Contains("world: removed Sharp", run.Log);
+        }
+
+        [Fact]
         public void W3_TravelMovesThePlayerToTheEntry()
         {
             Assert.Contains("travel: True\nHero at 1,4 in street", run.Output.Replace("\r", ""));
@@ -79,6 +92,13 @@ namespace UnderRailWorks.Tests
         {
             Assert.Contains("party: Hero, Guard\ntravel: True\nHero at 2,2 in yard", run.Output.Replace("\r", ""));
             Assert.Contains("Guard at 3,3 in yard", run.Output);
+        }
+
+        [Fact]
+        public void W4_AMembersColourActingAndSafeguards()
+        {
+            Assert.Contains("colour True, Guard plays, player Guard, after none, safeguards False, killed by a script, spared True", run.Output);
+            Assert.Contains("party: a script would have killed Guard (a party member): spared", run.Log);
         }
 
         [Fact]

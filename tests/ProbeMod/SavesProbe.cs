@@ -11,6 +11,7 @@ using UnderRailWorks;
 public static class SavesProbe
 {
     static Keybind key;
+    static TimeSpan advanced;
 
     public static void Start(WorksMod mod)
     {
@@ -106,6 +107,22 @@ public static class SavesProbe
         Commands.Add(mod, "saves.read", "what the save brought back", run =>
             "visits " + SaveData.Of(mod).Get<int>("visits") + ", var " + Variables.Global.Get<int>("probe_var") + ", renovated "
             + PlayerHouse.Renovated(HouseFloor.Main) + ", clock " + (GameClock.WorldTime > TimeSpan.Zero) + ", in " + World.ZoneId);
+        // G6: expansions switched on the main menu; a zone variable and the clock in a game.
+        GameEvents.ExpansionsChanged.Add(mod, e => mod.Log.Write("expansions " + string.Join(",", e.Before) + " -> " + string.Join(",", e.Active)));
+        GameEvents.GameTimeAdvanced.Add(mod, t => advanced += t.Elapsed);
+        Commands.Add(mod, "saves.expansions", "installed expansions, one switched off, all back on", run =>
+        {
+            var installed = string.Join(",", Expansions.Installed);
+            var off = Expansions.SwitchOff(mod, new[] { "xphw" }) + " " + string.Join(",", Expansions.Active) + " heavy duty " + Expansions.HeavyDuty;
+            return "installed " + installed + ", off " + off + ", all on " + Expansions.AllOn(mod) + " " + string.Join(",", Expansions.Active);
+        });
+        Commands.Add(mod, "saves.clock", "a zone variable, and the time passed since the last ask", run =>
+        {
+            Variables.Zone.Set("probe_zone", 3);
+            var said = "zone var " + Variables.Zone.Get<int>("probe_zone") + ", global " + Variables.Global.Get<int>("probe_zone") + ", clock " + GameClock.WorldTime + ", advanced " + advanced;
+            advanced = TimeSpan.Zero;
+            return said;
+        });
         Commands.Add(mod, "saves.quit", "quit to the main menu", run => "quit " + Session.QuitToMainMenu());
     }
 

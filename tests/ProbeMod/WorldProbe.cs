@@ -18,6 +18,13 @@ public static class WorldProbe
         return World.Characters.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
     }
 
+    static System.Collections.Generic.IEnumerable<euz> Walk(euz root)
+    {
+        yield return root;
+        foreach (var child in root.al().ToList())
+            foreach (var c in Walk(child)) yield return c;
+    }
+
     static string Where(Character c)
     {
         return c.Name + " at " + (int)c.Position.X + "," + (int)c.Position.Y + " in " + World.ZoneId;
@@ -31,6 +38,37 @@ public static class WorldProbe
         var sharp = StatusEffects.Add(mod, "sharp", "Sharp", "Perception +1", null, StatBonus.Ability("Perception", 1));
         Stats.Modify.Add(mod, r => { if (willBonus) r.Add(StatBonus.Ability("Will", 3)); });
         Zones.Leaving.Add(mod, e => mod.Log.Write("leaving " + e.From + " for " + e.To));
+        // W2: a mod ability and skill; what the progression, feat and status hooks hear.
+        var grit = CustomStats.AddBaseAbility(mod, "grit", "Grit", "Toughness", 7);
+        var scav = CustomStats.AddSkill(mod, "scav", "Scavenging", "Finding", new System.Collections.Generic.Dictionary<string, float> { { "Grit", 1 } });
+        Progression.ModifyXpNeeded.Add(mod, x => x.Needed = 50);
+        Progression.ModifyXp.Add(mod, x => { if (x.Reason == "probe") x.Amount *= 2; });
+        Progression.XpGained.Add(mod, x => mod.Log.Write("xp gained " + x.Amount));
+        Progression.ModifyLevelPoints.Add(mod, x => { x.Feat += 1; mod.Log.Write("level points at " + x.Level + ": skill " + x.Skill); });
+        feat.Gained.Add(mod, c => mod.Log.Write("gained " + c.Feat.Name));
+        feat.Lost.Add(mod, c => mod.Log.Write("lost " + c.Feat.Name));
+        StatusEffects.Applying.Add(mod, a => { mod.Log.Write("applying " + a.Name); if (a.Name == "Sharp" && a.Stacks > 1) a.Cancel(); });
+        StatusEffects.Applied.Add(mod, a => mod.Log.Write("applied " + a.Name));
+        StatusEffects.Removed.Add(mod, a => mod.Log.Write("removed " + a.Name));
+        Commands.Add(mod, "world.tab", "world.tab: the creation screen's mod stats page", run =>
+            "tabs: " + string.Join(",", Walk(bjn.b().aau()).OfType<dak>().Select(t => t.ai())));
+        Commands.Add(mod, "world.levels", "world.levels: mod stats, a level from experience, a feat and an effect taken off", run =>
+        {
+            var p = World.Player;
+            scav.Base = 10;
+            CharacterRules.SkillPointsPerLevel = 7;
+            int points = p.SkillPoints, feats = p.FeatPoints, xp = p.Xp;
+            var can = p.CanLevelUp;
+            p.GiveXp(25, "probe");
+            var level = "can level " + can + "/" + p.CanLevelUp + " at " + (p.Xp - xp) + " xp of " + Progression.XpFor(p.Level + 1)
+                + ", gain " + p.GainLevel() + ", level " + p.Level + ", skill points +" + (p.SkillPoints - points) + ", feat points +" + (p.FeatPoints - feats);
+            Feats.Remove(p, feat.Key);
+            var twice = sharp.Apply(p, 3, 2);
+            sharp.Remove(p);
+            Stats.Refresh(p);
+            return "grit " + grit.Value + ", scavenging " + scav.Value + "; " + level + "; agility " + p.Ability("Agility")
+                + ", sharp again: " + twice + ", perception " + p.Ability("Perception");
+        });
         Commands.Add(mod, "world.wait", "world.wait: a frame passes", run => null);
         Commands.Add(mod, "world.where", "world.where [name]: where the player (or a character) stands", run =>
         {
@@ -75,6 +113,24 @@ public static class WorldProbe
             Stats.Refresh(p);
             return "feat at strength 5: " + before + ", at 6: " + after + "; agility " + p.Ability("Agility")
                 + ", perception " + p.Ability("Perception") + ", will " + p.Ability("Will") + ", stealth " + p.Skill("Stealth");
+        });
+        // W4: the guard one of the party: its colour, acting as it, a safeguard sparing it from a script's kill.
+        Commands.Add(mod, "world.members", "world.members: the guard in the party for a moment", run =>
+        {
+            var guard = Named("Guard");
+            Party.Add(mod, guard);
+            Party.SetColor(mod, guard, Color.Red);
+            string acting = null;
+            Party.As(guard, () => acting = Party.Acting.Name + " plays, player " + World.Player.Name);
+            Party.SetRule(mod, PartyRule.Safeguards, true);
+            guard.Kill();
+            var spared = !guard.IsDead;
+            Party.SetRule(mod, PartyRule.Safeguards, false);
+            var colour = guard.OutlineColor == Color.Red;
+            Party.SetColor(mod, guard, null);
+            Party.Remove(guard);
+            return "colour " + colour + ", " + acting + ", after " + (Party.Acting == null ? "none" : Party.Acting.Name)
+                + ", safeguards " + Party.Safeguards + ", killed by a script, spared " + spared;
         });
         // W3: travel to another zone's waypoint.
         Commands.Add(mod, "world.travel", "world.travel <zone> <entry>", run => "travel: " + World.Travel(run[0], run[1]));
