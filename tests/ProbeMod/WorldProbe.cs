@@ -123,7 +123,9 @@ public static class WorldProbe
             string acting = null;
             Party.As(guard, () => acting = Party.Acting.Name + " plays, player " + World.Player.Name);
             Party.SetRule(mod, PartyRule.Safeguards, true);
-            guard.Kill();
+            // A script's death command: the guard's creature in the zone dies, with no blow.
+            bpo.GetService<cnk>().aqw().j().SelectMany(a => a.d()).OfType<c5x>().Select(x => x.GetAspect<amc>())
+                .First(x => x != null && x.aa() != null && x.aa().a0() == "Guard").a((cwt)null, false);
             var spared = !guard.IsDead;
             Party.SetRule(mod, PartyRule.Safeguards, false);
             var colour = guard.OutlineColor == Color.Red;

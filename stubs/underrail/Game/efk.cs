@@ -166,15 +166,15 @@ public class efk : EfkSheet
         }
     }
 
-    /// <summary>Dies of a hit (null for none): its creature in the zone played dies (and the sheet with it); a sheet with none is dead.</summary>
+    /// <summary>Dies of a hit (null for none): the sheet is dead, and so is its creature in the zone played.</summary>
     internal void a(cwt hit, cru result, bool silent)
     {
+        dead = true;
         var game = bpo.GetService<cnk>();
         var zone = game == null ? null : game.aqw();
         var creature = zone == null ? null : zone.j().SelectMany(x => x.d()).OfType<c5x>()
             .Select(x => x.GetAspect<amc>()).FirstOrDefault(x => x != null && x.aa() == this);
         if (creature != null) creature.a(hit, silent);
-        else dead = true;
     }
 
     /// <summary>Marks the sheet dead (its creature has died).</summary>
