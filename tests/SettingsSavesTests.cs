@@ -5,6 +5,7 @@
  */
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace UnderRailWorks.Tests
@@ -21,13 +22,28 @@ namespace UnderRailWorks.Tests
             Directory.CreateDirectory(Path.Combine(F.Mods, "saves", "i18n"));
             File.WriteAllText(Path.Combine(F.Mods, "saves", "i18n", "english.json"), "{\"greeting\": \"Hello there\"}");
             F.Environment["UNDERRAILWORKS_TEST"] = "1";
-            F.Launch("", "saves.settings", "saves.click Options", "saves.wait", "saves.wait", "saves.options",
+            var ini = Path.Combine(F.Works, "config", "UnderRailWorks.ini");
+            File.WriteAllText(ini, File.ReadAllText(ini).Replace("FrameRateFix=0", "FrameRateFix=1"));
+            F.Launch("", new[] { "saves.settings", "saves.click Options", "saves.wait", "saves.wait", "saves.options",
                 "saves.click Works", "saves.wait", "saves.wait", "saves.section", "saves.wait", "saves.wait", "saves.field", "saves.click Controls", "saves.wait", "saves.wait",
-                "saves.click F7", "saves.wait", "saves.wait", "saves.rebind", "saves.rebound", "saves.wait", "saves.wait", "saves.accept", "saves.goback", "saves.newgame Nobody",
-                "saves.newgame Hero", "saves.keep", "works.export", "saves.load", "saves.read", "saves.quit", "saves.newgame Again Hero");
+                "saves.click F7", "saves.wait", "saves.wait", "saves.rebind", "saves.rebound", "saves.wait", "saves.wait", "saves.accept" }
+                .Concat(WorksTab).Concat(new[] { "saves.goback", "saves.newgame Nobody",
+                "saves.newgame Hero", "saves.keep", "works.export", "saves.load", "saves.read", "saves.quit", "saves.newgame Again Hero" }).ToArray());
             Output = F.Output;
             Log = F.WorksLog;
         }
+
+        // Options -> General: the resolution's long list scrolled and a mode chosen; Options -> Works:
+        // interface scale, frame cap, half-pixel and save screenshots changed, accepted and kept; then
+        // a scale and frame cap change reverted, and a scale change left to time out.
+        static readonly string[] Wait = { "saves.wait", "saves.wait" };
+        static string[] Click(params string[] texts) { return texts.SelectMany(t => new[] { "saves.click " + t }.Concat(Wait)).ToArray(); }
+        static readonly string[] WorksTab = Click("Options", "1920 x 1080").Concat(new[] { "saves.list", "saves.wheel 1920 x 1080" }).Concat(Wait)
+            .Concat(new[] { "saves.list", "saves.unwheel" }).Concat(Click("2496 x 768", "Works")).Concat(new[] { "saves.section first" }).Concat(Wait)
+            .Concat(Click("Auto", "200%", "Unlimited", "60 FPS")).Concat(new[] { "saves.tick Half-pixel fix" }).Concat(Wait)
+            .Concat(Enumerable.Repeat(new[] { "saves.wheel", "saves.wait" }, 10).SelectMany(w => w)).Concat(new[] { "saves.unwheel", "saves.tick 1080p save screenshots" }).Concat(Wait)
+            .Concat(Click("Accept", "Keep", "Options", "Works", "200%", "Auto", "60 FPS", "Unlimited", "Accept", "Revert", "Options", "Works", "200%", "300%", "Accept"))
+            .Concat(Enumerable.Repeat("saves.wait", 920)).ToArray();
 
         public string Config(string name) { return File.ReadAllText(Path.Combine(F.Works, "config", name)); }
 
@@ -62,6 +78,38 @@ namespace UnderRailWorks.Tests
             Assert.Contains("after the options F8", run.Output);
             Assert.DoesNotContain("saves: edited", run.Log);
             Assert.DoesNotContain("now (none)", run.Log);
+        }
+
+        [Fact] // S3
+        public void WorksTabRowsChangedWithTheMouseAreWrittenAndTakeEffect()
+        {
+            foreach (var set in new[] { "UiScale=200", "MaxFps=60", "HalfPixelFix=0", "SaveScreenshots=0" }) Assert.Contains("options: " + set, run.Log);
+            Assert.Contains("frame rate: fixed at 60 per second", run.Log);
+            Assert.Contains("interface: 200% scale, 1920x1080 area at 0,0 on 1920x1080, laid out for 960x540", run.Log);
+            Assert.DoesNotContain("half-pixel offset taken out", run.Log);
+            foreach (var set in new[] { "UiScale=200", "HalfPixelFix=0", "SaveScreenshots=0" }) Assert.Contains("\n" + set, run.Config("UnderRailWorks.ini"));
+        }
+
+        [Fact] // S3
+        public void InterfaceChangeIsKeptOnKeepAndPutBackOnRevertOrTimeout()
+        {
+            var kept = run.Log.IndexOf("options: interface settings kept");
+            var reverted = run.Log.IndexOf("options: interface settings reverted");
+            Assert.True(kept > 0 && reverted > kept);
+            Assert.True(run.Log.IndexOf("options: interface settings reverted", reverted + 1) > run.Log.IndexOf("options: UiScale=300"));
+            Assert.Contains("frame rate: no fixed timestep", run.Log);
+            Assert.Contains("\nUiScale=200", run.Config("UnderRailWorks.ini"));
+        }
+
+        [Fact] // R4
+        public void ResolutionListHoldsTheMonitorsModesScrollsAndKeepsTheChoice()
+        {
+            Assert.Contains("30 display modes reported", run.Log);
+            Assert.Contains("dropdown opened: 36 rows, box y 44, limit y 540, fits 20", run.Log);
+            Assert.Contains("list 20 rows, 1408 x 768 to 2496 x 768", run.Output);
+            Assert.Contains("list 20 rows, 1472 x 768 to 2560 x 768", run.Output);
+            Assert.Contains("resolution changed in game -> 2496x768", run.Log);
+            Assert.Contains("\nWidth=2496", run.Config("UnderRailWorks.ini"));
         }
 
         [Fact] // S4

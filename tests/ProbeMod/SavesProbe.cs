@@ -5,15 +5,20 @@
  */
 using System;
 using System.Linq;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using UnderRailWorks;
 
 public static class SavesProbe
 {
     static Keybind key;
+    static int wheel;
 
     public static void Start(WorksMod mod)
     {
+        // A monitor of many modes, so the resolution drop-down is long.
+        GraphicsAdapter.DefaultAdapter = new GraphicsAdapter(GraphicsAdapter.DefaultAdapter.CurrentDisplayMode,
+            Enumerable.Range(0, 30).Select(i => new DisplayMode(1024 + 64 * i, 768)).ToList());
         key = Keybinds.Add(mod, "toggle", "Toggle", Keys.F7);
         Keybinds.Changed.Add(mod, c => mod.Log.Write("changed " + c.OldKey + " -> " + c.Key));
         SettingsPage.Add(mod, page => page.KeyField(key, "Toggle key"), null, (k, e) => mod.Log.Write("edited " + k + "=" + e.Get(k)));
@@ -40,12 +45,48 @@ public static class SavesProbe
         Commands.Add(mod, "saves.options", "the options", run =>
             "options open " + bjn.b().aau().al().OfType<t1>().Any() + ", key " + key.Key);
         // The Works tab: the mod's section (the last fold's caption) opened with the mouse, then its key row read.
-        Commands.Add(mod, "saves.section", "open the last section on the tab shown", run =>
+        Commands.Add(mod, "saves.section", "saves.section [first]: open the last (or first) section on the tab shown", run =>
         {
-            var caption = Walk(bjn.b().aau()).LastOrDefault(c => c.GetType().Name == "UiCustomControl");
+            var captions = Walk(bjn.b().aau()).Where(c => c.GetType().Name == "UiCustomControl");
+            var caption = run.Count > 0 ? captions.FirstOrDefault() : captions.LastOrDefault();
             if (caption == null) return "no section";
             ProbeMouse.Click(caption.at().X + caption.a3().c / 2, caption.at().Y + caption.a3().d / 2);
             return null;
+        });
+        // A tick box of the options clicked: the one on the row of that label.
+        Commands.Add(mod, "saves.tick", "saves.tick <label>: click the tick box of that row", run =>
+        {
+            var label = string.Join(" ", run);
+            var all = Walk(bjn.b().aau()).ToList();
+            var tick = all.Skip(all.FindIndex(c => c.ai() == label) + 1).OfType<cao>().FirstOrDefault();
+            if (tick == null) return "no " + label;
+            ProbeMouse.Click(tick.at().X + tick.a3().c / 2, tick.at().Y + tick.a3().d / 2);
+            return null;
+        });
+        // The wheel turned down over the control showing that text, or the options page's scroll bar.
+        Commands.Add(mod, "saves.wheel", "saves.wheel [text]: the wheel turned down over that control or the options page's bar", run =>
+        {
+            var at = new[] { "780", "300" };
+            var found = ProbeMouse.Reply("works.findtext " + string.Join(" ", run)).Split('|').LastOrDefault(l => l.Contains(" at "));
+            if (run.Count > 0 && found != null) at = found.Substring(found.LastIndexOf(" at ") + 4).Trim().Split(' ');
+            // A turn of a player's wheel, never within Works' few milliseconds of the last (the game may run uncapped).
+            System.Threading.Thread.Sleep(10);
+            wheel -= 120;
+            Mouse.SetState(new MouseState(int.Parse(at[0]), int.Parse(at[1]), wheel, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            return null;
+        });
+        // The wheel back where it was, with the mouse off the options.
+        Commands.Add(mod, "saves.unwheel", "the wheel back at 0, off the options", run =>
+        {
+            wheel = 0;
+            Mouse.SetState(new MouseState(1000, 700, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            return null;
+        });
+        // The open drop-down's rows shown: how many, the first and the last.
+        Commands.Add(mod, "saves.list", "the rows the open drop-down shows", run =>
+        {
+            var rows = Walk(bjn.b().aau()).OfType<aw9>().SelectMany(b => b.al().OfType<zt>()).Select(r => r.ai()).ToList();
+            return "list " + rows.Count + " rows, " + rows.FirstOrDefault() + " to " + rows.LastOrDefault();
         });
         Commands.Add(mod, "saves.field", "the tab shown and the key its key row reads", run =>
             "tab " + string.Join(",", Walk(bjn.b().aau()).OfType<cvh>().Select(p => p.ai()))

@@ -2,7 +2,8 @@
  * Stand-in for the game's type aw9 (not the real game): a drop-down box. Its header (a dak) shows
  * the value chosen; a() opens the list of values (one zt row each, its tag the value) below the
  * header, b() closes it again. The closed size (its one esj field) and the gap between header and
- * rows (its one int field) are what Works reads by type.
+ * rows (its one int field) are what Works reads by type. A click on the header opens or closes the
+ * list; a click on a row chooses its value and closes it.
  */
 using System;
 using System.Collections;
@@ -23,6 +24,9 @@ public class aw9 : euz
 
     public aw9(Array values, object chosen, Func<object, string> describe)
     {
+        d(new esj(200, 25));
+        header.d(a3());
+        header.c((sender, e) => { if (open) b(); else a(); });
         aox(header);
         a(values, describe);
         if (chosen != null) b(chosen);

@@ -10,7 +10,6 @@ public class bdl : c5h
     private readonly cao first = new cao();
     private readonly cao last = new cao();
     private bool vertical;
-    private EventHandler<c1> changed;
 
     public bdl()
     {
@@ -28,5 +27,5 @@ public class bdl : c5h
     public cao e() { return last; }
 
     /// <summary>Adds a handler told when the value changes.</summary>
-    public void f(EventHandler<c1> handler) { changed += handler; }
+    public new void f(EventHandler<c1> handler) { base.f(handler); }
 }

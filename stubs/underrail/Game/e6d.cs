@@ -1,6 +1,6 @@
 /*
  * Stand-in for the game's type e6d (not the real game): the time of one frame, handed to every
- * draw and update call.
+ * draw and update call (a()).
  */
 using Microsoft.Xna.Framework;
 
@@ -9,4 +9,6 @@ public class e6d
     private readonly GameTime time;
 
     public e6d(GameTime time) { this.time = time; }
+
+    public GameTime a() { return time; }
 }

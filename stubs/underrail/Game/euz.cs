@@ -7,7 +7,8 @@
  * the control's bounds through the device's scissor and asks each child to draw. The mouse goes
  * to the controls under it (a(layers, mouse), each frame): the frontmost shown control that takes
  * it and the controls it sits in are entered (ik) and left (nr) as the mouse comes and goes; a
- * left press on a control and its release there click it (iw).
+ * left press on a control and its release there click it (iw), and a turn of the wheel goes to the
+ * control under the mouse (ab).
  */
 using System;
 using System.Collections.Generic;
@@ -228,6 +229,7 @@ public class euz
     private static List<euz> over = new List<euz>();
     private static euz pressedOn;
     private static bool leftWasDown;
+    private static int wheelWas;
 
     /// <summary>Sends the mouse to the controls of the layers (frontmost first): the first layer
     /// with a control under the mouse takes it.</summary>
@@ -254,6 +256,9 @@ public class euz
             pressedOn = null;
         }
         leftWasDown = down;
+        int turn = mouse.ScrollWheelValue - wheelWas;
+        wheelWas = mouse.ScrollWheelValue;
+        if (turn != 0 && target != null && target.ab != null) target.ab(target, new b25((eoo)0, turn));
     }
 
     /// <summary>Whether the mouse is on this control: if so, it and the frontmost of its shown

@@ -1,8 +1,10 @@
 /*
  * Stand-in for the game's type t1 (not the real game): the options dialog. Its tab strip (u)
  * holds the pages; rows are laid on the current page (s) from its left edge (e) at the running y (r): a
- * label, then the control. Sliders are kept by key (a9). h() builds the dialog's own tabs (General, and Controls with the key binding panel); the
- * accept button (ac) applies the settings (d()) and closes it, cancel closes it.
+ * label, then the control. Sliders are kept by key (a9). h() builds the dialog's own tabs (General, with the
+ * resolution's drop-down over the display modes (efw), and Controls with the key binding panel); the
+ * accept button (ac) takes the settings from the dialog (d()), has the game manager save and apply
+ * them (cnk.arb) and closes it, cancel closes it. A tick box ticks and unticks as it is clicked.
  */
 using System;
 using System.Collections.Generic;
@@ -21,6 +23,7 @@ public class t1 : euz
     dak ac = new dak();
     dak cancel = new dak();
     Dictionary<string, oz> a9 = new Dictionary<string, oz>();
+    aw9 resolution;
 
     public t1()
     {
@@ -31,6 +34,8 @@ public class t1 : euz
         cancel.g("Cancel");
         ac.Location = new Point(500, 550);
         cancel.Location = new Point(650, 550);
+        ac.d(new esj(120, 30));
+        cancel.d(new esj(120, 30));
         ac.c(a);
         cancel.c(b);
         aox(ac);
@@ -44,6 +49,11 @@ public class t1 : euz
         var page = new cvh();
         page.g("General");
         u.n().Add(page);
+        s = page;
+        g();
+        var settings = bpo.GetService<cnk>().aq1();
+        resolution = new aw9(efw.a().ToArray(), efw.a(settings.g().a), null);
+        a("Resolution", resolution, null, false, true, 0, false);
         var controls = new cvh();
         controls.g("Controls");
         var keys = new ar4();
@@ -52,13 +62,14 @@ public class t1 : euz
         controls.aox(keys);
         u.n().Add(controls);
         s = page;
-        g();
     }
 
     /// <summary>Accepts: the settings are applied and the dialog closes.</summary>
     public void a(object sender, b25 args)
     {
         d();
+        var game = bpo.GetService<cnk>();
+        game.arb(game.aq1());
         Close();
     }
 
@@ -68,9 +79,11 @@ public class t1 : euz
         Close();
     }
 
-    /// <summary>Applies the settings the dialog shows; the stand-in's own tab holds none.</summary>
+    /// <summary>Takes the settings the dialog shows: the resolution chosen.</summary>
     void d()
     {
+        var mode = resolution.l() as egd;
+        if (mode != null) bpo.GetService<cnk>().aq1().g().a = mode.d;
     }
 
     void Close()
@@ -171,6 +184,8 @@ public class t1 : euz
     {
         var box = new cao();
         box.h(value);
+        box.d(new esj(RowHeight(), RowHeight()));
+        box.c((sender, e) => box.h(!box.ae()));
         return box;
     }
 
