@@ -1,8 +1,11 @@
 /*
  * Stand-in for the game's type bnr (not the real game): a message box: a title, a text, buttons
- * (cpk) and whom it tells the tag of the button pressed (eyp). a(..) makes one and puts it on
- * the parent given, or on the screen shown.
+ * (cpk) and whom it tells the tag of the button pressed (eyp). a(..) makes one, centred on the
+ * parent given or on the screen shown, its buttons one a row (35 pixels each) at its foot: a press
+ * tells the button's tag and closes the box.
  */
+using Microsoft.Xna.Framework;
+
 public class bnr : euz
 {
     private readonly string title;
@@ -34,7 +37,26 @@ public class bnr : euz
         var box = new bnr(title, text, acceptTag, cancelTag, countdown, buttons, reply);
         box.d(size);
         var on = parent ?? (bjn.b() == null ? null : bjn.b().aau());
-        if (on != null) on.aox(box);
+        for (int i = 0; i < (buttons == null ? 0 : buttons.Length); i++)
+        {
+            var pick = buttons[i];
+            var button = new dak();
+            button.g(pick.b());
+            button.o(pick.c());
+            button.d(new esj(size.c - 40, 30));
+            button.Location = new Point(20, size.d - 10 - (buttons.Length - i) * 35);
+            button.c((sender, e) =>
+            {
+                if (box.ag() != null) box.ag().g(box);
+                if (reply != null) reply.g0(pick.a());
+            });
+            box.aox(button);
+        }
+        if (on != null)
+        {
+            box.Location = new Point((on.a3().c - size.c) / 2, (on.a3().d - size.d) / 2);
+            on.aox(box);
+        }
         return box;
     }
 }
