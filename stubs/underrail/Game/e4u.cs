@@ -9,8 +9,8 @@ using Microsoft.Xna.Framework;
 
 public class e4u : euz
 {
-    public c68 b = new c68();
-    public dak c = new dak();
+    private c68 b = new c68();
+    private dak c = new dak();
     private EventHandler answered;
     private bool focused;
 
