@@ -2,7 +2,8 @@
  * Stand-in for the game's type cef (not the real game): the escape menu. a() builds its six rows
  * (Resume, Save, Load, Export character, Options, Quit) through a(int, string), which makes one
  * button row with a text at a slot: a child of the menu, one row's pitch below the row before
- * it. Resume closes the menu; Save and Load close it and open the save / load screen in its place.
+ * it. Resume closes the menu; Save and Load close it and open the save / load screen in its place;
+ * Quit closes it and quits to the main menu.
  */
 using Microsoft.Xna.Framework;
 using TimelapseVertigo.UI;
@@ -27,6 +28,7 @@ public class cef : amm
         rows[0].c((sender, e) => z());
         rows[1].c((sender, e) => Open(SavedGameManipulationMode.Save));
         rows[2].c((sender, e) => Open(SavedGameManipulationMode.Load));
+        rows[5].c((sender, e) => { z(); bpo.GetServiceOrThrow<d4m>().avp(dla.a(TimelapseVertigo.Common.TimelapseWorkflows.QuitToMainMenu)); });
     }
 
     /// <summary>Makes a button row with a text at a slot.</summary>
