@@ -1,10 +1,10 @@
 /*
  * Stand-in for the game's type bnr (not the real game): a message box: a title, a text, buttons
- * (cpk) and whom it tells the tag of the button pressed (eyp). a(..) makes one and puts it on
- * the parent given, or on the screen shown. A button pressed tells its tag and closes the box; a
- * box with a countdown tells the cancel tag and closes when it runs out.
+ * (cpk) and whom it tells the tag of the button pressed (eyp). a(..) makes one, centred on the
+ * parent given or on the screen shown, its buttons one a row (35 pixels each) at its foot: a press
+ * tells the button's tag and closes the box. A box with a countdown tells the cancel tag and closes
+ * when the game's time has run it out.
  */
-using System;
 using Microsoft.Xna.Framework;
 
 public class bnr : euz
@@ -26,36 +26,17 @@ public class bnr : euz
         this.countdown = countdown;
         this.buttons = buttons;
         this.reply = reply;
-        g(title);
-        for (int i = 0; buttons != null && i < buttons.Length; i++)
-        {
-            var button = new dak();
-            var tag = buttons[i].a();
-            button.g(buttons[i].b());
-            button.o(buttons[i].c());
-            button.d(new esj(120, 25));
-            button.Location = new Point(20 + i * 140, 200);
-            button.c((sender, e) => Answer(tag));
-            aox(button);
-        }
     }
 
-    /// <summary>Tells the tag and closes the box.</summary>
-    private void Answer(string tag)
-    {
-        var parent = ag();
-        if (parent == null) return;
-        parent.g(this);
-        if (reply != null) reply.g0(tag);
-    }
-
-    /// <summary>Draws the box; a countdown runs with the game's time.</summary>
+    /// <summary>Draws the box; its countdown runs with the game's time.</summary>
     public override void iv(e6d time, cp9 context)
     {
         base.iv(time, context);
         if (countdown <= 0) return;
         countdown -= time.a().ElapsedGameTime.TotalMilliseconds;
-        if (countdown <= 0) Answer(cancelTag);
+        if (countdown > 0 || ag() == null) return;
+        ag().g(this);
+        if (reply != null) reply.g0(cancelTag);
     }
 
     /// <summary>Shows a message box: its size, whom it answers, title and text ({0} the seconds
@@ -68,7 +49,26 @@ public class bnr : euz
         var box = new bnr(title, text, acceptTag, cancelTag, countdown, buttons, reply);
         box.d(size);
         var on = parent ?? (bjn.b() == null ? null : bjn.b().aau());
-        if (on != null) on.aox(box);
+        for (int i = 0; i < (buttons == null ? 0 : buttons.Length); i++)
+        {
+            var pick = buttons[i];
+            var button = new dak();
+            button.g(pick.b());
+            button.o(pick.c());
+            button.d(new esj(size.c - 40, 30));
+            button.Location = new Point(20, size.d - 10 - (buttons.Length - i) * 35);
+            button.c((sender, e) =>
+            {
+                if (box.ag() != null) box.ag().g(box);
+                if (reply != null) reply.g0(pick.a());
+            });
+            box.aox(button);
+        }
+        if (on != null)
+        {
+            box.Location = new Point((on.a3().c - size.c) / 2, (on.a3().d - size.d) / 2);
+            on.aox(box);
+        }
         return box;
     }
 }

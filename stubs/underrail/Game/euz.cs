@@ -7,8 +7,7 @@
  * the control's bounds through the device's scissor and asks each child to draw. The mouse goes
  * to the controls under it (a(layers, mouse), each frame): the frontmost shown control that takes
  * it and the controls it sits in are entered (ik) and left (nr) as the mouse comes and goes; a
- * left press on a control and its release there click it (iw), and a turn of the wheel goes to the
- * control under the mouse (ab).
+ * left press on a control and its release there click it (iw).
  */
 using System;
 using System.Collections.Generic;
@@ -134,6 +133,9 @@ public class euz
     /// <summary>Whether the control has the keyboard focus.</summary>
     public bool bg() { return focused; }
 
+    /// <summary>Takes or loses the keyboard focus (the input service, d1a, tells it).</summary>
+    internal void bh(bool value) { focused = value; }
+
     /// <summary>Whether the mouse is over the control.</summary>
     public bool et() { return mouseOver; }
 
@@ -232,7 +234,7 @@ public class euz
     private static int wheelWas;
 
     /// <summary>Sends the mouse to the controls of the layers (frontmost first): the first layer
-    /// with a control under the mouse takes it.</summary>
+    /// with a control under the mouse takes it; a turn of the wheel goes to the innermost.</summary>
     public static void a(euz[] layers, MouseState mouse)
     {
         var now = new List<euz>();
@@ -256,9 +258,9 @@ public class euz
             pressedOn = null;
         }
         leftWasDown = down;
-        int turn = mouse.ScrollWheelValue - wheelWas;
+        int turned = mouse.ScrollWheelValue - wheelWas;
         wheelWas = mouse.ScrollWheelValue;
-        if (turn != 0 && target != null && target.ab != null) target.ab(target, new b25((eoo)0, turn));
+        if (turned != 0 && target != null && target.ab != null) target.ab(target, new b25((eoo)0, turned));
     }
 
     /// <summary>Whether the mouse is on this control: if so, it and the frontmost of its shown
