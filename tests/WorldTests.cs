@@ -28,10 +28,10 @@ namespace UnderRailWorks.Tests
                     "world.walk Guard 3 3", "wait:40", "world.where Guard", "world.travel street FromYard", "world.wait", "world.where",
                     "world.party off",
                     // W1: a walk in the street.
-                    "world.walk player 4 4", "world.where", "wait:40", "world.where",
+                    "world.walked player 4 4", "wait:40", "world.where",
                     // W5: a bag left in the street, the exit back to the yard, the street's pack, the yard's edge after a second there.
                     "world.drop", "world.use world.exit.door", "world.wait", "world.where", "world.export street", "world.export nowhere",
-                    "wait:70", "world.walk player 10 8", "wait:40", "world.where",
+                    "world.sleep 1100", "world.walk player 10 8", "wait:40", "world.where",
                     // W1: in a fight, a walk on the player's turn costs points; the rat waits.
                     "world.fight", "wait:40", "world.points",
                     // W5: another new game has no street stored until the pack is imported; then the bag lies there.

@@ -70,6 +70,9 @@ public static class WorldProbe
                 + ", sharp again: " + twice + ", perception " + p.Ability("Perception");
         });
         Commands.Add(mod, "world.wait", "world.wait: a frame passes", run => null);
+        // An edge exit lets the player leave a second (on the clock) after the zone loaded: the
+        // frame holds the game that long, since frames that catch up can pass a second quicker.
+        Commands.Add(mod, "world.sleep", "world.sleep <ms>: the game stands that long", run => { System.Threading.Thread.Sleep(int.Parse(run[0])); return null; });
         Commands.Add(mod, "world.where", "world.where [name]: where the player (or a character) stands", run =>
         {
             var c = run.Count > 0 ? Named(run[0]) : World.Player;
@@ -87,6 +90,12 @@ public static class WorldProbe
         {
             var c = run[0] == "player" ? World.Player : Named(run[0]);
             return "walk " + c.Name + ": " + c.WalkTo(int.Parse(run[1]), int.Parse(run[2]));
+        });
+        // The same, and where it stands in that frame (the walk has only begun).
+        Commands.Add(mod, "world.walked", "world.walked <name|player> <x> <y>: walks there; where it stands as it sets off", run =>
+        {
+            var c = run[0] == "player" ? World.Player : Named(run[0]);
+            return "walk " + c.Name + ": " + c.WalkTo(int.Parse(run[1]), int.Parse(run[2])) + "\n" + Where(c);
         });
         // In a fight with a rat: the player walks on his turn for points, the rat waits for its own.
         Commands.Add(mod, "world.fight", "world.fight: a rat and the player fight; the player walks on his turn", run =>
