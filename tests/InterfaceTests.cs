@@ -36,7 +36,8 @@ namespace UnderRailWorks.Tests
                     "iface.click Save", "iface.seen", "iface.seen", "iface.key Escape", "iface.click Load", "iface.seen", "iface.seen",
                     "iface.click Save 1", "iface.seen", "iface.seen", "iface.click Load", "iface.seen", "iface.seen",
                     "iface.windows", "iface.openwindows", "works.findtext Hero",
-                    "iface.talk", "iface.talkstate", "iface.close", "iface.talkstate", "iface.dialog", "iface.seen");
+                    "iface.talk", "iface.talkstate", "iface.close", "iface.talkstate", "iface.dialog", "iface.seen",
+                    "iface.close", "iface.patched", "iface.choose Show the probe.", "iface.override", "iface.quests", "iface.notify", "iface.script", "iface.seen");
                 Output = f.Output;
             }
         }
@@ -113,6 +114,15 @@ namespace UnderRailWorks.Tests
         }
 
         [Fact]
+        public void D1_TheGuardsPatchedTalkOffersTheAddedOptionAndAnOverrideStandsIn()
+        {
+            Assert.Contains("starting characters\\guard with Guard; line Halt, probe. [Who are you?/Nothing. Farewell./Show the probe.]", output);
+            Assert.Contains("chose True", output);
+            Assert.Contains("probe outcome; line So you found the probe. []", output);
+            Assert.Contains("override True, line Hello from the probe.", output);
+        }
+
+        [Fact]
         public void D2_ClosingAScriptedTalkEndsIt()
         {
             Assert.Contains("open=True shown=True hud=False\nclosed True\nopen=False", output);
@@ -123,6 +133,17 @@ namespace UnderRailWorks.Tests
         public void D3_QuestsAndTextChange()
         {
             Assert.Contains("quest Active then Completed, text Probe word", output);
+        }
+
+        [Fact]
+        public void D3_QuestChangesFeedLinesWordsOverThePlayerAndScriptsReachMods()
+        {
+            Assert.Contains("failed True Failed, advanced Completed Active", output);
+            Assert.Contains("quest iface.probe_fail Active->Failed; quest iface.probe_one Active->Completed; quest iface.probe_two NotStarted->Active", output);
+            Assert.Contains("feed added True, chat 1 combat 2, over the player 1", output);
+            Assert.Contains("feed Combat: Probe combat.", output);
+            Assert.Contains("script True True, none False", output);
+            Assert.Contains("script probe_script by Hero on Guard n=2", output);
         }
 
         [Fact]

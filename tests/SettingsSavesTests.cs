@@ -24,7 +24,8 @@ namespace UnderRailWorks.Tests
             F.Launch("", "saves.settings", "saves.click Options", "saves.wait", "saves.wait", "saves.options",
                 "saves.click Works", "saves.wait", "saves.wait", "saves.section", "saves.wait", "saves.wait", "saves.field", "saves.click Controls", "saves.wait", "saves.wait",
                 "saves.click F7", "saves.wait", "saves.wait", "saves.rebind", "saves.rebound", "saves.wait", "saves.wait", "saves.accept", "saves.goback", "saves.newgame Nobody",
-                "saves.newgame Hero", "saves.keep", "works.export", "saves.load", "saves.read", "saves.quit", "saves.newgame Again Hero");
+                "saves.newgame Hero", "saves.marker", "saves.keep", "works.export", "saves.load", "saves.read",
+                "saves.damage", "saves.load", "saves.recovered", "saves.quit", "saves.newgame Again Hero");
             Output = F.Output;
             Log = F.WorksLog;
         }
@@ -82,6 +83,16 @@ namespace UnderRailWorks.Tests
         public void ModSaveDataComesBackWithTheSave()
         {
             Assert.Contains("visits 3", run.Output);
+        }
+
+        [Fact] // G1
+        public void BrokenModDataFileIsKeptAsideAndTheCopyInsideTheSaveRestoresIt()
+        {
+            Assert.Contains("markers here 1", run.Output);
+            Assert.Contains("damaged, markers 0", run.Output);
+            Assert.Contains("origin probe, visits 3, markers Probe camp, bad True", run.Output);
+            Assert.Contains("mod data for 2 mods restored from the copy inside the save", run.Log);
+            Assert.Contains("saves: markers changed", run.Log);
         }
 
         [Fact] // G2

@@ -7,6 +7,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using UnderRailWorks;
@@ -18,6 +19,7 @@ public static class InterfaceProbe
     static UiList list;
     static bool keyUp, highlight, outlined;
     static UiTextBox box;
+    static TalkLine shown;
 
     static Character Named(string name) { return World.Characters.FirstOrDefault(c => c.Name == name); }
 
@@ -149,6 +151,67 @@ public static class InterfaceProbe
             Text.Set(mod, "ui", "probe_word", "Probe word");
             return "quest " + was + " then " + Quests.State(id) + ", text " + Text.Get("ui/probe_word");
         });
+        // The guard's stock line and option reworded, and an option of the probe's under his greeting.
+        Dialogs.Patch(mod, "characters/guard", p =>
+        {
+            var greet = p.StockLines.First(l => l.Name == "greet");
+            greet.Text = "Halt, probe.";
+            greet.Options.First(o => o.Text == "Nothing. Bye.").Text = "Nothing. Farewell.";
+            p.Line("probed", "So you found the probe.", Outcome.Code(() => seen.Add("probe outcome")));
+            p.AddOption("greet", "Show the probe.", "probed");
+        });
+        Dialogs.LineShown.Add(mod, l => shown = l);
+        Dialogs.Starting.Add(mod, s => seen.Add("starting " + s.Name + " with " + (s.With == null ? "nobody" : s.With.Name)));
+        Commands.Add(mod, "iface.patched", "iface.patched: the player talks to the guard, his patched greeting heard", a =>
+        {
+            var guard = Named("Guard");
+            World.Player.TeleportTo((int)guard.Position.X - 1, (int)guard.Position.Y);
+            return "talk " + TalkAs.Talk(World.Player, guard, l => { }, () => seen.Add("talk ended"));
+        });
+        Commands.Add(mod, "iface.choose", "iface.choose <text>: the option of the talk shown with that text chosen", a =>
+        {
+            var line = shown;
+            var option = line == null ? null : line.Options.FirstOrDefault(o => o.Text == string.Join(" ", a));
+            return "chose " + (option != null && TalkAs.Choose(option.Index));
+        });
+        Commands.Add(mod, "iface.override", "iface.override: the probe's talk stands in for the guard's own, then is taken off", a =>
+        {
+            var guard = Named("Guard");
+            TalkAs.CloseShown();
+            Dialogs.Override(mod, guard, "chat");
+            shown = null;
+            var started = Dialogs.StartOwn(guard) + ", line " + (shown == null ? "none" : shown.Text);
+            TalkAs.CloseShown();
+            Dialogs.Override(mod, guard, null);
+            return "override " + started;
+        });
+        Quests.Changed.Add(mod, c => seen.Add("quest " + c.Quest + " " + c.Before + "->" + c.State));
+        Commands.Add(mod, "iface.quests", "iface.quests: a quest failed, one advanced to the next", a =>
+        {
+            var ids = new[] { "probe_fail", "probe_one", "probe_two" }.Select(q => Quests.Add(mod, q, "Probe", "A probe quest.")).ToList();
+            Quests.Start(ids[0], false);
+            Quests.Start(ids[1], false);
+            var failed = Quests.Fail(ids[0], false);
+            Quests.Advance(ids[1], ids[2], false);
+            return "failed " + failed + " " + Quests.State(ids[0]) + ", advanced " + Quests.State(ids[1]) + " " + Quests.State(ids[2]);
+        });
+        Notify.FeedLineAdded.Add(mod, f => seen.Add("feed " + string.Join(",", f.Line.Feeds) + ": " + f.Line.Text));
+        Commands.Add(mod, "iface.notify", "iface.notify: a log line, words over the player, a feed line, and a combat line the game posts", a =>
+        {
+            Notify.Log("Probe log.");
+            Notify.OverPlayer("Probe over.");
+            var line = new FeedLine { Feeds = new[] { "Combat" } };
+            line.Rows.Add(new List<FeedRun> { new FeedRun("Probe feed.", Color.White) });
+            var added = Notify.AddFeedLine(line);
+            Combat.Log("Probe combat.", null, World.Player);
+            var feeds = (Dictionary<string, List<ecs>>)typeof(a96).GetField("feeds", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bpo.GetService<aha>());
+            return "feed added " + added + ", chat " + feeds["Chat"].Count + " combat " + feeds["Combat"].Count
+                + ", over the player " + bmj.b.Count(f => f.Value is d53);
+        });
+        Scripts.Add(mod, "probe_script", c => seen.Add("script " + c.Name + " by " + c.Initiator.Name + " on " + c.Target.Name + " n=" + c.Args["n"]));
+        Commands.Add(mod, "iface.script", "iface.script: the probe's script run on the guard", a =>
+            "script " + Scripts.Exists("probe_script") + " " + Scripts.Run("probe_script", World.Player, Named("Guard"), new Dictionary<string, object> { { "n", 2 } })
+            + ", none " + Scripts.Run("probe_none", World.Player, null));
         Commands.Add(mod, "iface.pack", "iface.pack: the text the mod's content pack gives", a => "pack text: " + Text.Get("ui/pack_greeting"));
         Commands.Add(mod, "iface.seen", "iface.seen", a => "seen: " + string.Join("; ", seen));
     }

@@ -4,6 +4,7 @@
  * prints what Works answers; the game events it hears are written to its log.
  */
 using System;
+using System.IO;
 using System.Linq;
 using Microsoft.Xna.Framework.Input;
 using UnderRailWorks;
@@ -106,6 +107,24 @@ public static class SavesProbe
         Commands.Add(mod, "saves.read", "what the save brought back", run =>
             "visits " + SaveData.Of(mod).Get<int>("visits") + ", var " + Variables.Global.Get<int>("probe_var") + ", renovated "
             + PlayerHouse.Renovated(HouseFloor.Main) + ", clock " + (GameClock.WorldTime > TimeSpan.Zero) + ", in " + World.ZoneId);
+        Markers.Changed.Add(mod, m => mod.Log.Write("markers changed"));
+        Commands.Add(mod, "saves.marker", "a marker of the mod's where the player stands", run =>
+        {
+            Markers.Add(mod, "camp", World.ZoneId, null, 2, 3, "Probe camp");
+            return "markers here " + Markers.Here.Count;
+        });
+        // The save's UnderRailWorks.json broken and the character's data changed: a load has them
+        // back from the copy inside the save.
+        Commands.Add(mod, "saves.damage", "the mods' data file of the save broken", run =>
+        {
+            SaveData.CharacterOf(mod).Set("origin", "changed");
+            Markers.Remove(mod, "camp");
+            File.WriteAllText(Path.Combine(d5x.d("probe1"), "UnderRailWorks.json"), "{\"mods\": ");
+            return "damaged, markers " + Markers.Of(mod).Count;
+        });
+        Commands.Add(mod, "saves.recovered", "what came back after the broken file", run =>
+            "origin " + SaveData.CharacterOf(mod).Get<string>("origin") + ", visits " + SaveData.Of(mod).Get<int>("visits")
+            + ", markers " + string.Join(",", Markers.Of(mod).Select(m => m.Label)) + ", bad " + File.Exists(Path.Combine(d5x.d("probe1"), "UnderRailWorks.json.bad")));
         Commands.Add(mod, "saves.quit", "quit to the main menu", run => "quit " + Session.QuitToMainMenu());
     }
 
