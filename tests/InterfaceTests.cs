@@ -30,6 +30,10 @@ namespace UnderRailWorks.Tests
                     "works.newgame", "works.accept Hero", "works.screenof Hero", "works.screenof Hero", "iface.camera", "iface.quest",
                     "iface.hold", "iface.held", "iface.held", "iface.type", "iface.seen", "iface.typing", "iface.follow", "iface.seen", "iface.followed",
                     "iface.monitor", "iface.monitorclose", "iface.seen",
+                    "works.give weapons\\Knife", "iface.widgets", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen",
+                    "iface.typeinto", "iface.seen", "iface.seen", "iface.widgetcheck",
+                    "iface.window", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.windowat", "iface.key Escape", "iface.seen", "iface.seen", "iface.reopen",
+                    "iface.confirm", "iface.click Aye", "iface.seen", "iface.seen", "iface.choose", "iface.click Green", "iface.seen", "iface.seen",
                     "iface.key Escape", "works.findtext Probe", "iface.click Probe Row", "iface.seen", "iface.seen",
                     "iface.key Escape", "iface.click Probe Action", "iface.seen", "iface.seen",
                     "iface.key Escape", "iface.click Save", "iface.seen", "iface.seen", "iface.click New save", "iface.seen", "iface.seen",
@@ -61,6 +65,22 @@ namespace UnderRailWorks.Tests
         {
             Assert.Contains("asked Bob", output);
             Assert.Contains("number 4", output);
+        }
+
+        [Fact]
+        public void U1_TheMouseWorksButtonsTicksTextSlidersChoicesCellsAndDragging()
+        {
+            Assert.Contains("widgets, slot put True", output);
+            Assert.Contains("ticked True, box a, slider 10, choice 1, square at 400,100, slot Knife", output);
+            Assert.Contains("; button clicked; slid 6; slid 10; chose 1; dragged; typed a", output);
+        }
+
+        [Fact]
+        public void U2_AWindowDraggedByItsTitleShutsWithEscapeAndReopensWhereItWasAndPopupsAreClicked()
+        {
+            Assert.Matches("window moved [1-9][0-9]*,60", output);
+            Assert.Matches(@"window closed at (\d+,\d+)(.|\n)*window at \1\n", output);
+            Assert.Contains("yes; chose button 1", output);
         }
 
         [Fact]

@@ -18,6 +18,39 @@ public static class InterfaceProbe
     static UiList list;
     static bool keyUp, highlight, outlined;
     static UiTextBox box;
+    // Presses, moves and lets go that drag with the mouse, one a frame, and the widgets they work.
+    static readonly Queue<MouseState> drags = new Queue<MouseState>();
+    static UiTickBox tick;
+    static UiSlider slider;
+    static UiChoice choice;
+    static UiElement button, dragged, slotted;
+    static UiWindow window;
+    static Point opened;
+
+    // A click on the element's middle: the mouse there, down, up.
+    static void Press(UiElement e)
+    {
+        var b = e.Bounds;
+        foreach (var down in new[] { false, true, false })
+            drags.Enqueue(State(b.X + b.Width / 2, b.Y + b.Height / 2, down));
+    }
+
+    // Pressed at x across the element's middle, moved to x2 in two steps, let go.
+    static void Drag(UiElement e, int x, int x2)
+    {
+        var b = e.Bounds;
+        var y = b.Y + b.Height / 2;
+        drags.Enqueue(State(b.X + x, y, false));
+        drags.Enqueue(State(b.X + x, y, true));
+        drags.Enqueue(State(b.X + (x + x2) / 2, y, true));
+        drags.Enqueue(State(b.X + x2, y, true));
+        drags.Enqueue(State(b.X + x2, y, false));
+    }
+
+    static MouseState State(int x, int y, bool down)
+    {
+        return new MouseState(x, y, 0, down ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
+    }
 
     static Character Named(string name) { return World.Characters.FirstOrDefault(c => c.Name == name); }
 
@@ -37,6 +70,7 @@ public static class InterfaceProbe
         GameEvents.Update.Add(mod, u =>
         {
             ProbeMouse.Frame();
+            if (drags.Count > 0) Mouse.SetState(drags.Dequeue());
             if (keyUp) Keyboard.SetState(new KeyboardState());
             keyUp = false;
         });
@@ -150,6 +184,76 @@ public static class InterfaceProbe
             return "quest " + was + " then " + Quests.State(id) + ", text " + Text.Get("ui/probe_word");
         });
         Commands.Add(mod, "iface.pack", "iface.pack: the text the mod's content pack gives", a => "pack text: " + Text.Get("ui/pack_greeting"));
+        var slot = EquipmentSlots.Add(mod, "charm", "Charm");
+        Commands.Add(mod, "iface.widgets", "iface.widgets: a button, a tick box, a text box, a slider, a choice, an item cell holding a knife and a draggable square on the HUD; the mouse works them", a =>
+        {
+            var root = Hud.Root;
+            button = Ui.Button("Probe Button", () => seen.Add("button clicked"));
+            Ui.Add(root, button, 10, 100);
+            tick = Ui.TickBox(false);
+            Ui.Add(root, tick, 10, 150);
+            box = Ui.TextBox(100);
+            Ui.Add(root, box, 10, 200);
+            box.Changed.Add(mod, t => seen.Add("typed " + t.Text));
+            slider = Ui.Slider(200, 0, 10, 0);
+            Ui.Add(root, slider.View, 10, 250);
+            slider.Changed.Add(mod, c => seen.Add("slid " + slider.Value));
+            choice = Ui.Choice(150, new List<string> { "red", "green", "blue" });
+            Ui.Add(root, choice.View, 10, 300);
+            choice.Changed.Add(mod, c => seen.Add("chose " + c.Index));
+            dragged = Ui.Custom(40, 40, c => c.Fill(c.Bounds, Color.Orange));
+            Ui.Add(root, dragged, 300, 100);
+            Ui.Draggable(dragged).Moved.Add(mod, m => seen.Add("dragged"));
+            var knife = World.Player.Inventory.Items.FirstOrDefault(i => i.Name == "Knife");
+            slotted = Ui.ItemSlot(slot, World.Player);
+            Ui.Add(root, slotted, 300, 200);
+            Press(button);
+            Press(tick);
+            Drag(slider.View, 2, slider.View.Width - 2);
+            Press(choice.View);
+            Drag(dragged, 20, 120);
+            Press(box);
+            return "widgets, slot put " + slot.Put(World.Player, knife);
+        });
+        Commands.Add(mod, "iface.typeinto", "iface.typeinto: A typed into the focused box, then a click on the square takes the focus away", a =>
+        {
+            Keyboard.SetState(new KeyboardState(Keys.A));
+            keyUp = true;
+            Press(dragged);
+            return "typing " + Input.Typing;
+        });
+        Commands.Add(mod, "iface.widgetcheck", "iface.widgetcheck: what the widgets hold; they are taken away", a =>
+        {
+            var said = "ticked " + tick.Checked + ", box " + box.Text + ", slider " + slider.Value + ", choice " + choice.Index
+                + ", square at " + dragged.X + "," + dragged.Y + ", slot " + (slot.Get(World.Player) == null ? "empty" : slot.Get(World.Player).Name);
+            foreach (var e in new[] { button, tick, box, slider.View, choice.View, dragged, slotted }) Ui.Remove(e);
+            return said;
+        });
+        Commands.Add(mod, "iface.window", "iface.window: the probe's window opened (where it was left), then dragged by its title 100 right and 60 down", a =>
+        {
+            window = Ui.Window(mod, "probe", "Probe Window", 300, 200);
+            window.Closed.Add(mod, c => seen.Add("window closed at " + c.Window.X + "," + c.Window.Y));
+            var at = window.X + "," + window.Y;
+            var title = window.Y + window.TitleHeight / 2;
+            drags.Enqueue(State(window.X + 30, title, true));
+            drags.Enqueue(State(window.X + 80, title + 30, true));
+            drags.Enqueue(State(window.X + 130, title + 60, true));
+            drags.Enqueue(State(window.X + 130, title + 60, false));
+            opened = new Point(window.X, window.Y);
+            return "window at " + at;
+        });
+        Commands.Add(mod, "iface.reopen", "iface.reopen: the probe's window opened again, where it is, and closed", a =>
+        {
+            window = Ui.Window(mod, "probe", "Probe Window", 300, 200);
+            var at = "window at " + window.X + "," + window.Y;
+            window.Close();
+            return at;
+        });
+        Commands.Add(mod, "iface.windowat", "iface.windowat: how far the window moved since it opened", a => "window moved " + (window.X - opened.X) + "," + (window.Y - opened.Y));
+        Commands.Add(mod, "iface.confirm", "iface.confirm: a yes or no", a =>
+            "confirm " + Ui.Confirm(mod, "Sure?", "Really?", () => seen.Add("yes"), "Aye", "Nay", () => seen.Add("no")));
+        Commands.Add(mod, "iface.choose", "iface.choose: a choice of three", a =>
+            "choose " + Ui.Choose(mod, "Colour", "Which?", i => seen.Add("chose button " + i), "Red", "Green", "Blue"));
         Commands.Add(mod, "iface.seen", "iface.seen", a => "seen: " + string.Join("; ", seen));
     }
 }

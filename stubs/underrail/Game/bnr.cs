@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game's type bnr (not the real game): a message box: a title, a text, buttons
  * (cpk) and whom it tells the tag of the button pressed (eyp). a(..) makes one and puts it on
- * the parent given, or on the screen shown.
+ * the parent given, or on the screen shown, its buttons stacked along its bottom (35 a button); a
+ * click on one takes the box down and tells the tag.
  */
 public class bnr : euz
 {
@@ -33,6 +34,21 @@ public class bnr : euz
     {
         var box = new bnr(title, text, acceptTag, cancelTag, countdown, buttons, reply);
         box.d(size);
+        for (int i = 0; i < buttons.Length; i++)
+        {
+            var choice = buttons[i];
+            var button = new zt();
+            button.g(choice.b());
+            button.ze(choice.c());
+            button.d(new esj(size.c - 20, 30));
+            button.Location = new Microsoft.Xna.Framework.Point(10, size.d - 18 - (buttons.Length - i) * 35);
+            button.c((sender, click) =>
+            {
+                if (box.ag() != null) box.ag().g(box);
+                if (reply != null) reply.g0(choice.a());
+            });
+            box.aox(button);
+        }
         var on = parent ?? (bjn.b() == null ? null : bjn.b().aau());
         if (on != null) on.aox(box);
         return box;

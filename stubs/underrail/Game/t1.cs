@@ -166,11 +166,13 @@ public class t1 : euz
         a(label, slider, null, false, false, 0, last);
     }
 
-    /// <summary>A tick box, ticked or not.</summary>
+    /// <summary>A tick box, ticked or not; a click ticks or unticks it.</summary>
     cao b(bool value)
     {
         var box = new cao();
         box.h(value);
+        box.d(new esj(24, 24));
+        box.c((sender, click) => box.h(!box.ae()));
         return box;
     }
 

@@ -9,7 +9,7 @@
  * Startup workflow (the main menu); LoadContent loads the audio bank and makes the music chooser;
  * Update runs the gameplay clock, the music (the chooser picks the song, the bank keeps it
  * playing) and the game screen's frame, sends the mouse to the controls under it (a left click
- * goes to the game screen too) and a key going down to the game screen; Draw draws
+ * goes to the game screen too) and a key going down to the game screen (and to a focused text box); Draw draws
  * the loading picture or the screens shown, and a screenshot into x when ll() asks. The window
  * is placed through the Windows Forms form behind its handle (lh, li, lj, lk), and lg gives the
  * handle; Works' patcher sends those through FnaWindow.
@@ -102,9 +102,14 @@ public class tb : Game
         if (screen != null && mouse.LeftButton == Microsoft.Xna.Framework.Input.ButtonState.Pressed && pressed.LeftButton != Microsoft.Xna.Framework.Input.ButtonState.Pressed) screen.a(this, new a3x());
         pressed = mouse;
         var keyboard = Keyboard.GetState();
-        if (screen != null)
-            foreach (Microsoft.Xna.Framework.Input.Keys key in Enum.GetValues(typeof(Microsoft.Xna.Framework.Input.Keys)))
-                if (keyboard.IsKeyDown(key) && !keys.IsKeyDown(key)) screen.a(this, new ane(key));
+        var focus = bpo.GetService<d1a>() == null ? null : bpo.GetService<d1a>().aa7() as t3;
+        bool shift = keyboard.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.LeftShift) || keyboard.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.RightShift);
+        foreach (Microsoft.Xna.Framework.Input.Keys key in Enum.GetValues(typeof(Microsoft.Xna.Framework.Input.Keys)))
+            if (keyboard.IsKeyDown(key) && !keys.IsKeyDown(key))
+            {
+                if (focus != null) focus.Typed(key, shift);
+                if (screen != null) screen.a(this, new ane(key));
+            }
         keys = keyboard;
         if (inputEnded && typed.IsEmpty)
         {
