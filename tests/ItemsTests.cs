@@ -1,7 +1,8 @@
 /*
  * Items, gear, trade (I1-I8), in one run of the game from its start with the items probe
  * (tests/ProbeMod/ItemsProbe.cs): the player uses and throws items, drags them about the
- * inventory window with the mouse, splits a stack, picks the locker, crafts and trades, and the
+ * inventory window with the mouse, splits a stack, picks the locker, crafts and trades, loots the
+ * crate with the mouse and leaves bags on the ground, and the
  * probe's handlers see the game's own actions and change them.
  */
 using System;
@@ -28,7 +29,8 @@ namespace UnderRailWorks.Tests
                 "items.mouse Throwing Knife down", "items.mouse ground down", "items.mouse ground up",
                 "items.moveas bag:consumables.bandage|25|5 slot:2", "items.places",
                 "items.mouse Bandage shift", "items.mouse Bandage up", "items.mouse ok down", "items.mouse ok up", "items.bag",
-                "items.locker", "items.craft", "items.bag", "items.trade", "items.log");
+                "items.locker", "items.craft", "items.bag", "items.trade",
+                "items.crate", "items.loot Stygian Coin down", "items.loot Stygian Coin up", "items.loot Bandage down", "items.loot Bandage up", "items.crateleft", "items.ground", "items.log");
             Lines = f.Output.Split('\n').Select(l => l.Trim()).ToArray();
         }
 
@@ -88,6 +90,17 @@ namespace UnderRailWorks.Tests
             // Opening it tries the lock first, and fails; picking it with the bonus opens it.
             Assert.Contains("picked Lockpicking skill 0 bonus 0 success False; picked Lockpicking skill 0 bonus 10 success True", run.Log);
             Assert.StartsWith("locker opened False, picked True, opened True", run.Line("locker "));
+        }
+
+        [Fact]
+        public void I5_TheCratesWindowOpensOnUseItsItemsAreTakenWithTheMouseAndBagsGoOnTheGround()
+        {
+            Assert.Equal("crate used True, shown True, holds Stygian Coin, Bandage", run.Line("crate used "));
+            // The coins' taking is cancelled, so they stay in the crate; the bandages come to the bag.
+            Assert.Contains("opening Crate for Hero; opened Crate first True; taking Stygian Coin by Hero; taking Bandage by Hero; taken Bandage from Crate", run.Log);
+            Assert.Equal("crate holds Stygian Coin x25; bandages in the bag 7", run.Line("crate holds "));
+            Assert.Equal("dropped Knife loot bag True; bag 0b0e0f00-0000-4000-8000-000000000001 loot bag True at 3,3 holds Bandage, put True", run.Line("dropped "));
+            Assert.Contains("put Bandage into the bag", run.Log);
         }
 
         [Fact]

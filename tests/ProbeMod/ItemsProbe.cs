@@ -2,7 +2,8 @@
  * The items probe (ItemsTests): handlers on the item, move, lock, craft and loot hooks that note
  * what the game does and change some of it, and items.* commands that act as the player would:
  * use and throw, open the inventory, move the mouse over its cells and drag, split (clicking the
- * popup's OK), pick the locker, craft, trade. items.log prints what the handlers saw.
+ * popup's OK), pick the locker, craft, trade, use the crate and take from its window with the
+ * mouse, drop on the ground and make a loot bag. items.log prints what the handlers saw.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -83,6 +84,39 @@ public static class ItemsProbe
             var guard = World.Characters.First(c => c.Name == "Guard");
             return "trade " + Trade.Open(guard) + " " + Trade.IsOpen + ", closed " + Trade.Close();
         });
+        Containers.Opening.Add(mod, o => { if (o.Container.Name == "Crate") seen.Add("opening Crate for " + o.Character.Name); });
+        Containers.Opened.Add(mod, o => { if (o.Container.Name == "Crate") seen.Add("opened Crate first " + o.FirstTime); });
+        Containers.ItemTaking.Add(mod, t => { seen.Add("taking " + t.Item.Name + " by " + t.Character.Name); if (t.Item.Name == "Stygian Coin") t.Cancel(); });
+        Containers.ItemTaken.Add(mod, t => seen.Add("taken " + t.Item.Name + " from " + t.Container.Name));
+        Commands.Add(mod, "items.crate", "items.crate: the player uses the crate", a =>
+        {
+            var crate = World.Containers.First(c => c.Name == "Crate");
+            return "crate used " + crate.Open() + ", shown " + (Container.Shown == crate) + ", holds " + string.Join(", ", crate.Items.Select(i => i.Name));
+        });
+        Commands.Add(mod, "items.loot", "items.loot <item> <down|up>: the mouse on the loot window's cell for that item", a =>
+        {
+            var text = string.Join(" ", a.Take(a.Count - 1));
+            var window = bjn.b().aau().al().OfType<c15>().LastOrDefault();
+            var cell = window == null ? null : window.al().FirstOrDefault(c => c.ai() == text);
+            if (cell == null) return "no " + text;
+            Mouse.SetState(new MouseState(cell.at().X + cell.a3().c / 2, cell.at().Y + cell.a3().d / 2, 0, a[a.Count - 1] == "down" ? ButtonState.Pressed : ButtonState.Released,
+                ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            return "mouse at " + text;
+        });
+        Commands.Add(mod, "items.crateleft", "items.crateleft: what the crate holds, and the bandages in the bag", a =>
+            "crate holds " + string.Join(", ", World.Containers.First(c => c.Name == "Crate").Items.Select(i => i.Name + " x" + i.Stacks))
+            + "; bandages in the bag " + World.Player.Inventory.Items.Where(i => i.Name == "Bandage").Sum(i => i.Stacks));
+        Commands.Add(mod, "items.ground", "items.ground: the knife dropped on the ground; a loot bag made at 3,3 and a bandage put in it", a =>
+        {
+            var p = World.Player;
+            var knife = p.Inventory.Items.First(i => i.Name == "Knife");
+            var dropped = Containers.DropOnGround(p, knife);
+            var bag = Containers.LootBagAt(3, 3, "0b0e0f00-0000-4000-8000-000000000001");
+            var put = bag == null ? null : bag.Put(Of("Bandage"), p);
+            return "dropped " + (dropped == null ? "nothing" : string.Join(", ", dropped.Items.Select(i => i.Name)) + " loot bag " + dropped.IsLootBag)
+                + "; bag " + (bag == null ? "none" : bag.EntityId + " loot bag " + bag.IsLootBag + " at " + bag.Position.X + "," + bag.Position.Y + " holds " + string.Join(", ", bag.Items.Select(i => i.Name)) + ", put " + (put != null));
+        });
+        Containers.ItemPut.Add(mod, t => seen.Add("put " + t.Item.Name + " into the bag"));
         Commands.Add(mod, "items.log", "items.log: what the handlers saw", a => "log: " + string.Join("; ", seen));
     }
 

@@ -2,7 +2,8 @@
  * Stand-in for the game's type c7j (not the real game): a container's use aspect. It holds the
  * container's bag (air), who owns it (ait), whether it has been searched (d), and the open (mz),
  * take (kj, then kl) and put (kk) steps Works hooks by name. A locked container (d2b) is picked by
- * the one using it before it opens; its loot (ery), if any, is rolled when it is first opened.
+ * the one using it before it opens; its loot (ery), if any, is rolled when it is first opened; opened
+ * for the player, the loot window (c15) shows it.
  */
 public class c7j : bim
 {
@@ -32,12 +33,17 @@ public class c7j : bim
         return true;
     }
 
-    /// <summary>Opens the container for a character (null: the game); the reason is for the log.</summary>
+    /// <summary>Opens the container for a character (null: the game); the reason is for the log.
+    /// Opened for the player, it shows in the loot window.</summary>
     public void mz(c5x opener, string reason)
     {
         var loot = searched ? null : a8().GetAspect<ery>();
         if (loot != null) loot.mx();
         searched = true;
+        var screen = bpo.GetService<ps>() as dka;
+        var body = opener == null ? null : opener.GetAspect<amc>();
+        var game = bpo.GetService<cnk>();
+        if (screen != null && body != null && game != null && game.aqu() != null && body.aa() == game.aqu().v()) screen.a(opener, this);
     }
 
     /// <summary>Takes an item out of the bag for a taker (an amc, or anything else for the player).</summary>

@@ -163,6 +163,8 @@ public class dka : ps
         anc();
         m_loot.a(box);
         Open("container");
+        var window = windows.Find(w => w.Key == "container").Value as c15;
+        if (window != null) window.a(box, opener);
     }
 
     /// <summary>Opens the character sheet on a character.</summary>

@@ -1,6 +1,7 @@
 /*
- * Stand-in for the game's type et5 (not the real game): puts a container on a tile of the zone
- * being played: an entity of that name with a container aspect (c7j) holding the items, owned by
+ * Stand-in for the game's type et5 (not the real game): puts a loot bag on a tile of the zone
+ * being played: an entity of that name with a container aspect (c7j) holding the items and the
+ * properties aspect (a3f) that says it is a loot bag (IsLootbag), owned by
  * the owner's kind (none without one). The three switches are the game's; they change nothing here.
  */
 using System.Collections.Generic;
@@ -21,6 +22,9 @@ public static class et5
         container.a(owner == null ? ctz.NoOwner : ctz.Owned);
         foreach (var item in items) container.air().z3(item, true);
         entity.SetAspect<bim>(container);
+        var properties = new a3f(entity);
+        properties.a()["IsLootbag"] = true;
+        entity.SetAspect(properties);
         entity.acs(new Microsoft.Xna.Framework.Vector3(tile.n().X, tile.n().Y, 0));
         area.a(entity);
         return entity;
