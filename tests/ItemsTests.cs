@@ -30,7 +30,7 @@ namespace UnderRailWorks.Tests
                 "items.moveas bag:consumables.bandage|25|5 slot:2", "items.places",
                 "items.mouse Bandage shift", "items.mouse Bandage up", "items.mouse ok down", "items.mouse ok up", "items.bag",
                 "items.locker", "items.craft", "items.bag", "items.trade",
-                "items.crate", "items.loot Stygian Coin down", "items.loot Stygian Coin up", "items.loot Bandage down", "items.loot Bandage up", "items.crateleft", "items.ground", "items.log");
+                "items.crate", "items.loot Stygian Coin down", "items.loot Stygian Coin up", "items.loot Bandage down", "items.loot Bandage up", "items.crateleft", "items.owner", "items.ground", "items.log");
             Lines = f.Output.Split('\n').Select(l => l.Trim()).ToArray();
         }
 
@@ -93,12 +93,14 @@ namespace UnderRailWorks.Tests
         }
 
         [Fact]
-        public void I5_TheCratesWindowOpensOnUseItsItemsAreTakenWithTheMouseAndBagsGoOnTheGround()
+        public void I5_TheCrateIsLootedWithTheMouseTheLockerIsTheGuardsAndBagsGoOnTheGround()
         {
             Assert.Equal("crate used True, shown True, holds Stygian Coin, Bandage", run.Line("crate used "));
             // The coins' taking is cancelled, so they stay in the crate; the bandages come to the bag.
             Assert.Contains("opening Crate for Hero; opened Crate first True; taking Stygian Coin by Hero; taking Bandage by Hero; taken Bandage from Crate", run.Log);
             Assert.Equal("crate holds Stygian Coin x25; bandages in the bag 7", run.Line("crate holds "));
+            // The locker is the guard's: the player taking from it is a theft the guard would see.
+            Assert.Equal("locker owned True, the player's False, the guard's True, witnesses Guard; crate owned False, witnesses 0", run.Line("locker owned "));
             Assert.Equal("dropped Knife loot bag True; bag 0b0e0f00-0000-4000-8000-000000000001 loot bag True at 3,3 holds Bandage, put True", run.Line("dropped "));
             Assert.Contains("put Bandage into the bag", run.Log);
         }

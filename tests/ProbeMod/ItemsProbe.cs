@@ -3,7 +3,7 @@
  * what the game does and change some of it, and items.* commands that act as the player would:
  * use and throw, open the inventory, move the mouse over its cells and drag, split (clicking the
  * popup's OK), pick the locker, craft, trade, use the crate and take from its window with the
- * mouse, drop on the ground and make a loot bag. items.log prints what the handlers saw.
+ * mouse, ask whose the locker is, drop on the ground and make a loot bag. items.log prints what the handlers saw.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -102,6 +102,15 @@ public static class ItemsProbe
             Mouse.SetState(new MouseState(cell.at().X + cell.a3().c / 2, cell.at().Y + cell.a3().d / 2, 0, a[a.Count - 1] == "down" ? ButtonState.Pressed : ButtonState.Released,
                 ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
             return "mouse at " + text;
+        });
+        Commands.Add(mod, "items.owner", "items.owner: whose the locker and the crate are, and who would see the player take from them", a =>
+        {
+            var guard = World.Characters.First(c => c.Name == "Guard");
+            var locker = World.Containers.First(c => c.Name == "Locker");
+            var crate = World.Containers.First(c => c.Name == "Crate");
+            return "locker owned " + locker.IsOwned + ", the player's " + locker.IsOwner(World.Player) + ", the guard's " + locker.IsOwner(guard)
+                + ", witnesses " + string.Join(", ", locker.Witnesses(World.Player).Select(c => c.Name))
+                + "; crate owned " + crate.IsOwned + ", witnesses " + crate.Witnesses(World.Player).Count;
         });
         Commands.Add(mod, "items.crateleft", "items.crateleft: what the crate holds, and the bandages in the bag", a =>
             "crate holds " + string.Join(", ", World.Containers.First(c => c.Name == "Crate").Items.Select(i => i.Name + " x" + i.Stacks))

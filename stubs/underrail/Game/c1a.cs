@@ -13,6 +13,8 @@
  *   Monitor=<name> <x> <y>         a security monitor (akr), whose window shows what it sees
  *   Lock=<difficulty> [hack]       a lock (d2b) on the container or door of the line before
  *   Loot=<item path> <chance>      an entry of the loot table (ery) of the container before
+ *   Owner=<character id>           the container before is that character's (c3g): taking from it
+ *                                  is stealing
  *   Trap=<name> <x> <y> <detect> <disarm> [<item path>]   a hidden trap (ed2) of those difficulties,
  *                                  armed with that item
  */
@@ -63,7 +65,7 @@ public class c1a
                 area.a(new Color(int.Parse(words[0]), int.Parse(words[1]), int.Parse(words[2])), area.h(), area.k());
                 continue;
             }
-            if (key == "Lock" || key == "Loot")
+            if (key == "Lock" || key == "Loot" || key == "Owner")
             {
                 Aspect(last, key, words);
                 continue;
@@ -112,9 +114,19 @@ public class c1a
         return entity;
     }
 
-    /// <summary>A lock on the object, or an entry of its loot table (rolled when it is first opened).</summary>
+    /// <summary>A lock on the object, an entry of its loot table (rolled when it is first opened), or
+    /// its owner.</summary>
     private static void Aspect(c5x entity, string key, string[] words)
     {
+        if (key == "Owner")
+        {
+            var box = entity.GetAspect<bim>() as c7j;
+            if (box != null) box.a(ctz.Owned);
+            var owned = new c3g(entity, c2n.OwnersOnly);
+            owned.g().Add(words[0]);
+            entity.SetAspect(owned);
+            return;
+        }
         if (key == "Lock")
         {
             var kind = words.Length > 1 && words[1] == "hack" ? LockType.Hack : LockType.Lockpick;
