@@ -31,7 +31,7 @@ namespace UnderRailWorks.Tests
                     "iface.hold", "iface.held", "iface.held", "iface.type", "iface.seen", "iface.typing", "iface.follow", "iface.seen", "iface.followed",
                     "iface.monitor", "iface.monitorclose", "iface.seen",
                     "works.give weapons\\Knife", "iface.widgets", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen",
-                    "iface.typeinto", "iface.seen", "iface.seen", "iface.widgetcheck",
+                    "iface.typeinto", "iface.seen", "iface.seen", "iface.slotclick", "iface.seen", "iface.seen", "iface.seen", "iface.widgetcheck",
                     "iface.window", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.seen", "iface.windowat", "iface.key Escape", "iface.seen", "iface.seen", "iface.reopen",
                     "iface.confirm", "iface.click Aye", "iface.seen", "iface.seen", "iface.choose", "iface.click Green", "iface.seen", "iface.seen",
                     "iface.key Escape", "works.findtext Probe", "iface.click Probe Row", "iface.seen", "iface.seen",
@@ -71,7 +71,9 @@ namespace UnderRailWorks.Tests
         public void U1_TheMouseWorksButtonsTicksTextSlidersChoicesCellsAndDragging()
         {
             Assert.Contains("widgets, slot put True", output);
-            Assert.Contains("ticked True, box a, slider 10, choice 1, square at 400,100, slot Knife", output);
+            // The knife put in the mod's slot shows in its cell; a Control-click sends it back to the bag.
+            Assert.Contains("slot held Knife", output);
+            Assert.Contains("ticked True, box a, slider 10, choice 1, square at 400,100, slot empty, knives in the bag 1", output);
             Assert.Contains("; button clicked; slid 6; slid 10; chose 1; dragged; typed a", output);
         }
 

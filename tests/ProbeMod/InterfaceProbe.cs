@@ -222,10 +222,19 @@ public static class InterfaceProbe
             Press(dragged);
             return "typing " + Input.Typing;
         });
+        Commands.Add(mod, "iface.slotclick", "iface.slotclick: Control held and the item cell clicked, which sends its item back to the bag", a =>
+        {
+            var held = slot.Get(World.Player);
+            Keyboard.SetState(new KeyboardState(Keys.LeftControl));
+            Press(slotted);
+            return "slot held " + (held == null ? "nothing" : held.Name);
+        });
         Commands.Add(mod, "iface.widgetcheck", "iface.widgetcheck: what the widgets hold; they are taken away", a =>
         {
+            Keyboard.SetState(new KeyboardState());
             var said = "ticked " + tick.Checked + ", box " + box.Text + ", slider " + slider.Value + ", choice " + choice.Index
-                + ", square at " + dragged.X + "," + dragged.Y + ", slot " + (slot.Get(World.Player) == null ? "empty" : slot.Get(World.Player).Name);
+                + ", square at " + dragged.X + "," + dragged.Y + ", slot " + (slot.Get(World.Player) == null ? "empty" : slot.Get(World.Player).Name)
+                + ", knives in the bag " + World.Player.Inventory.Items.Count(i => i.Name == "Knife");
             foreach (var e in new[] { button, tick, box, slider.View, choice.View, dragged, slotted }) Ui.Remove(e);
             return said;
         });
