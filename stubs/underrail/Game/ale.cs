@@ -5,7 +5,7 @@
  * where the creature stands, straight toward the tile, stopping within the distance asked. The
  * walk is the order the creature carries out (ny) and the game's action scheduler (the cix
  * service) runs it; a new order ends the walk before it. Through an exit, the creature that
- * arrives walks into the exit's trigger.
+ * arrives walks into the exit's trigger; up to a usable thing, it uses the thing once there.
  */
 using System;
 using System.Collections.Generic;
@@ -15,6 +15,7 @@ public class ale : Ouroboros.Common.Aspects.Aspect<c5x>
 {
     private ak1 destination;
     private ya exit;
+    private c5x used;
     private double within;
 
     public ale(c5x owner) : base(owner) { }
@@ -42,8 +43,8 @@ public class ale : Ouroboros.Common.Aspects.Aspect<c5x>
         return tile;
     }
 
-    /// <summary>Orders a walk up to a thing, to stop within reach of it; the tile walked to, or
-    /// null when the thing stands on none.</summary>
+    /// <summary>Orders a walk up to a thing, to stop within reach of it and use it; the tile walked
+    /// to, or null when the thing stands on none.</summary>
     public ak1 b(c5x target, float reach, int speed, bool adjacent, object then)
     {
         aud area = target == null ? null : target.ag();
@@ -53,7 +54,9 @@ public class ale : Ouroboros.Common.Aspects.Aspect<c5x>
         destination = tile;
         within = adjacent ? 1 : reach;
         exit = null;
+        used = target;
         Walk();
+        used = null;
         return tile;
     }
 
@@ -74,6 +77,7 @@ public class ale : Ouroboros.Common.Aspects.Aspect<c5x>
             steps.Add(new bpr(body.GetAspect<a6p>(), new Vector3(x, y, at.Z)));
         }
         if (exit != null) steps.Add(new ExitStep(this, exit));
+        if (used != null && used.GetAspect<bim>() != null) steps.Add(new UseStep(body, used.GetAspect<bim>()));
         var walk = new em1(new qy(steps), orders);
         if (orders != null) orders.a(walk);
         var scheduler = bpo.GetService<cix>();
@@ -95,6 +99,25 @@ public class ale : Ouroboros.Common.Aspects.Aspect<c5x>
         public override dc4 n(TimeSpan elapsed, TimeSpan total)
         {
             trigger.e(mover.a8());
+            return dc4.Success;
+        }
+    }
+
+    /// <summary>The last step up to a usable thing: the creature uses it.</summary>
+    private sealed class UseStep : auv
+    {
+        private readonly c5x user;
+        private readonly bim thing;
+
+        public UseStep(c5x user, bim thing)
+        {
+            this.user = user;
+            this.thing = thing;
+        }
+
+        public override dc4 n(TimeSpan elapsed, TimeSpan total)
+        {
+            thing.a(user, null, user.o(), false);
             return dc4.Success;
         }
     }
