@@ -12,6 +12,7 @@ public class aud
     private readonly ak1[,] tiles;
     private readonly List<b0b> entities = new List<b0b>();
     private readonly List<ya> triggers = new List<ya>();
+    private bool started;
     private Color ambient = Color.White;
     private Color darkest = Color.Black;
     private Color brightest = Color.White;
@@ -75,7 +76,8 @@ public class aud
         return entities.Find(e => e.qe() == id);
     }
 
-    /// <summary>Takes an entity in: it stands in this area, on the tile under it.</summary>
+    /// <summary>Takes an entity in: it stands in this area, on the tile under it, and starts when
+    /// the area has.</summary>
     public void a(b0b entity)
     {
         if (!entities.Contains(entity)) entities.Add(entity);
@@ -83,11 +85,13 @@ public class aud
         var at = entity.aj();
         var tile = b((int)Math.Floor(at.X), (int)Math.Floor(at.Y));
         if (tile != null && !tile.g().Contains(entity)) tile.g().Add(entity);
+        if (started) entity.bc(false);
     }
 
     /// <summary>Starts the area: each entity in it starts.</summary>
     public void bc(bool withArea)
     {
+        started = true;
         foreach (var entity in entities.ToArray())
         {
             entity.bc(withArea);

@@ -4,10 +4,10 @@
  * settings, the world map and the zone being played. It saves a game into its folder (info.dat,
  * the save's header, and global.dat, the state), loads one back, lists and deletes saves, starts
  * a new game's state for the new game's screens (are), makes the new game from it once its
- * character is accepted (arf, the player's body made, with a talk aspect), enters zones (the
+ * character is accepted (arf, the player's body made, with a talk and a speech aspect), enters zones (the
  * player's body stands at the zone's entry point; entering one, or loading a game, is the
  * player's arrival, ehb.b4), runs the gameplay clock and the characters' actions, carries out
- * the travel asked for (a0l), exports the player's character and leaves the game (b()). Zone
+ * the travel asked for (a0l), starts the zone's areas as it enters or loads one, exports the player's character and leaves the game (b()). Zone
  * files live in data/maps/locale/static (<id>.uz), a zone's first level in data/maps
  * (<id>_L1.uzl) and the world map in data/maps/worldmap.txt, one "id=shown name" a line; a new
  * game starts in its first zone.
@@ -185,6 +185,7 @@ public class d6f : cnk
         zoneId = row.d();
         state.a(zone);
         a(zone);
+        foreach (var area in zone.j()) area.bc(true);
         new ehb().b4();
         return true;
     }
@@ -216,6 +217,7 @@ public class d6f : cnk
         body.SetAspect(new a6p(body, null));
         body.SetAspect(new ale(body));
         body.SetAspect(new ny(body));
+        body.SetAspect(new c0s(body));
         body.SetAspect<j7>(new bn5(body));
         body.g |= e2b.d;
         sheet.a((b0b)body);
@@ -255,7 +257,9 @@ public class d6f : cnk
         quests = null;
         bmg.c();
         zoneId = state.c() == null ? null : state.c().b();
-        if (state.c() != null) new ehb().b4();
+        if (state.c() == null) return;
+        foreach (var area in state.c().j()) area.bc(true);
+        new ehb().b4();
     }
 
     public void arn(string name)
@@ -327,6 +331,7 @@ public class d6f : cnk
         body.SetAspect(new a6p(body, ((efk)sheet).ab()));
         body.SetAspect(new ale(body));
         body.SetAspect(new ny(body));
+        body.SetAspect(new c0s(body));
         sheet.a((b0b)body);
         return body;
     }

@@ -3,7 +3,7 @@
  * it at a place in a zone. A blueprint is a file data/meta/playfield/blueprints/locale/<path>.upeb
  * of Key=Value lines: Name (the entity's name; the file's name without it), Character=true for
  * a creature, which gets a character aspect (amc) over a sheet of its own, a body naming its
- * blueprint (a6p), walks (ale, taking orders through ny) and an AI (bm6) whose behaviour can
+ * blueprint (a6p), walks (ale, taking orders through ny), speaks (c0s) and an AI (bm6) whose behaviour can
  * answer a noise (FulfillNoiseBackupRequest), Item=<item path>[*<count>] for a stack it carries
  * in its bag (one line each), Dialog=<conversation>
  * for one that has a conversation of its own (a talk aspect, bn5) and Store=<store id> for a
@@ -55,6 +55,7 @@ public static class vq
             entity.SetAspect(new a6p(entity, blueprint));
             entity.SetAspect(new ale(entity));
             entity.SetAspect(new ny(entity));
+            entity.SetAspect(new c0s(entity));
             var behaviour = new pd("Npc");
             behaviour.g().Add(new c96("FulfillNoiseBackupRequest"));
             entity.SetAspect(new bm6(entity, behaviour));
