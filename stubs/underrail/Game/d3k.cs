@@ -1,8 +1,8 @@
 /*
  * Stand-in for the game's type d3k (not the real game): the reload ability. a(sheet, creature)
- * reloads the firearm in hand with the first stack of ammunition in the bag (the stack leaves the
- * bag for the weapon) and answers the action; null when there is no firearm in hand or no
- * ammunition.
+ * reloads the firearm in hand with the first stack of ammunition in the bag: the reload activity
+ * (nh) moves the stack from the bag into the weapon. It answers the action; null when there is no
+ * firearm in hand or no ammunition, or the reload did not happen.
  */
 using System.Linq;
 
@@ -13,8 +13,7 @@ public class d3k : c3n
         var weapon = sheet.u().u() as Firearm;
         var ammo = sheet.m().z2().FirstOrDefault(x => x.agj() is AmmoDefinition);
         if (weapon == null || ammo == null) return null;
-        sheet.m().z5(ammo);
-        weapon.Ammunition.Add(ammo);
-        return new ad5(new av(new d3k(), weapon), creature.a8(), weapon);
+        var action = new ad5(new av(new d3k(), ammo), creature.a8(), weapon);
+        return new nh(action, weapon, 0).b() == dc4.Success ? action : null;
     }
 }
