@@ -3,7 +3,8 @@
  * records (d4n) in turn order and by sheet, whose turn it is, and starts and ends combats, turns
  * and rounds. A fighter's turn starts with a turn passing for its status effects; the player's
  * lasts until he ends it, another's is taken by its AI (bm6) in the combat's frame (aho). A dead
- * fighter leaves, and the combat ends once no fighter left is hostile to another. Works finds its
+ * fighter leaves, and the combat ends once no fighter left is hostile to another. Each round
+ * moves the game's turn clock on a turn. Works finds its
  * fields by type and its methods by name.
  */
 using System.Collections.Generic;
@@ -116,9 +117,12 @@ public class crp : d02
     {
     }
 
-    /// <summary>A round has ended: every fighter has had a turn.</summary>
+    /// <summary>A round has ended: every fighter has had a turn, and the turn clock moves on a
+    /// turn (five seconds).</summary>
     void c()
     {
+        var game = bpo.GetService<cnk>();
+        if (game != null && game.aqu() != null) game.aqu().b(System.TimeSpan.FromSeconds(5));
     }
 
     /// <summary>
