@@ -109,7 +109,8 @@ public class amc : Ouroboros.Common.Aspects.Aspect<c5x>
     /// Attacks another creature with the weapon in hand. Outside a fight, an attack on a hostile
     /// one starts a fight, the attacker's turn first. The blow hits by a roll against the hit
     /// chance (euf.a), with a roll in each of the weapon's damage ranges (bare hands: 1 to 3
-    /// mechanical), and the target takes it. The blow made, or null when either side has no sheet.
+    /// mechanical), naming the round loaded, and the target takes it. The blow made, or null when
+    /// either side has no sheet.
     /// </summary>
     public cwt b(amc target)
     {
@@ -124,6 +125,7 @@ public class amc : Ouroboros.Common.Aspects.Aspect<c5x>
         }
         var weapon = sheet.u().u();
         var blow = new cwt { b = dice.NextDouble() < euf.a(sheet, other, 0, 1, null).a, q = true, i = new ap9(sheet), ai = weapon };
+        if (weapon != null && weapon.a() != null) blow.x = weapon.a().agj().a5();
         var ranges = weapon == null || weapon.fu() == null ? null : weapon.fu().l();
         if (ranges == null || ranges.Count == 0)
             blow.f.Add(new csk(DamageType.Mechanical, dice.Next(1, 4)));

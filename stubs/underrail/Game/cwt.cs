@@ -1,7 +1,7 @@
 /*
  * Stand-in for the game's type cwt (not the real game): a blow on its way to a character: whether
  * it hit (b) and was critical (e), its damage parts (f), who dealt it (i), the weapon item (ai)
- * and ammunition (x) it came from, and whether the target's resistances apply (q).
+ * and ammunition (x, empty for none) it came from, and whether the target's resistances apply (q).
  */
 using System.Collections.Generic;
 
@@ -25,6 +25,6 @@ public class cwt
     /// <summary>The weapon item it came from, or null.</summary>
     public coh ai;
 
-    /// <summary>The ammunition it was fired with, or null.</summary>
-    public string x;
+    /// <summary>The ammunition it was fired with (its item code), empty for none.</summary>
+    public string x = "";
 }
