@@ -118,9 +118,11 @@ public class d6f : cnk
         PlayerBody();
     }
 
-    /// <summary>Leaves the game being played: no state remains.</summary>
+    /// <summary>Leaves the game being played: no state remains, and a fight under way ends.</summary>
     public void b()
     {
+        var fight = bpo.GetService<d02>() as crp;
+        if (fight != null && fight.ahg()) fight.ahr();
         setUp = false;
         state = null;
         quests = null;
