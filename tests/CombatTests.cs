@@ -1,7 +1,8 @@
 /*
  * Combat, abilities, AI and stealth (F1-F4), played from the game's start with a test mod
  * (tests/ProbeMod/CombatProbe.cs): a fight with a hostile rat, a fight of the guard alone, a mod
- * ability, a status effect, a noise, picking the guard's pocket and the zone's trap.
+ * ability, a status effect, a noise, picking the guard's pocket and the zone's trap, and the turn,
+ * damage, reload and weapon switch events.
  */
 using System;
 using System.IO;
@@ -20,9 +21,9 @@ namespace UnderRailWorks.Tests
             folders.Mod("combat", "{\"id\": \"combat\", \"works\": \"0.0.1\", \"entry\": \"CombatProbe.Start\"}");
             File.Copy(folders.ProbeMod, Path.Combine(folders.Mods, "combat", "ProbeMod.dll"));
             var wait = Enumerable.Repeat("", 60);
-            var typed = new[] { "works.newgame", "works.accept Hero", "combat.watch", "works.spawn characters\\Rat hostile", "combat.status",
+            var typed = new[] { "works.newgame", "works.accept Hero", "combat.watch", "combat.events", "combat.gun", "works.spawn characters\\Rat hostile", "combat.status",
                 "combat.noise", "combat.steal 0", "combat.steal 1", "combat.trap", "combat.miss on", "combat.attack", "combat.miss off" }
-                .Concat(wait).Concat(new[] { "combat.report", "combat.guard" }).Concat(wait.Take(10))
+                .Concat(wait).Concat(new[] { "combat.report", "combat.hero", "combat.guard" }).Concat(wait.Take(10))
                 .Concat(new[] { "works.memory Guard", "combat.kill Guard", "combat.report" });
             folders.Environment["UNDERRAILWORKS_TEST"] = "1";
             Assert.Equal(0, folders.Launch("", typed.ToArray()));
@@ -57,7 +58,22 @@ namespace UnderRailWorks.Tests
         public void AModAbilitySpendsPointsAndCoolsDown()
         {
             Assert.Contains("jab  40 False = 1;", game.Fought);
-            Assert.Contains("used = 1;", game.Fought);
+            // Its cooldown of two turns runs out as rounds pass: used again in the third round, not the second.
+            Assert.Contains("jab again in round 3:  40 False = 1;", game.Fought);
+            Assert.DoesNotContain("jab again in round 2", game.Fought);
+            Assert.Matches("used = [2-9];", game.Fought);
+        }
+
+        [Fact]
+        public void CombatEventsFireOnTheGamesActionsAndTheirChangesCount()
+        {
+            Assert.Contains("switch True True, True False; reload True, rounds in the bag 0", game.Output);
+            foreach (var counted in new[] { "reloaded = 1; reloading Pistol with Round = 1;", "switching to primary = 1; switching to secondary = 1;",
+                "round 1 ended = 1; round 2 ended = 1;", "started = 1;", "turn ends Hero = ", "turn ends Rat = ", "turn of Hero ap 50 = ",
+                "resolved Hero hit, lost 0 = ", "resolved Rat missed = " })
+                Assert.Contains(counted, game.Fought);
+            Assert.Contains("hero health 100 of 100", game.Output);
+            Assert.Contains("turn of Guard ap 57 = ", game.Last);
         }
 
         [Fact]

@@ -36,7 +36,9 @@ namespace UnderRailWorks.Tests
                     "world.fight", "wait:40", "world.points",
                     // W5: another new game has no street stored until the pack is imported; then the bag lies there.
                     "world.quit", "wait:5", "works.newgame", "works.accept Hero", "wait:5", "world.export street",
-                    "world.import", "world.travel street FromYard", "world.wait", "world.bags" };
+                    "world.import", "world.travel street FromYard", "world.wait", "world.bags",
+                    // W1, W3: a character from the player's file; the player speaks and uses the bag, it follows him.
+                    "world.acts", "wait:40", "world.seen" };
                 f.Launch("", lines.SelectMany(l => l.StartsWith("wait:") ? Enumerable.Repeat("world.wait", int.Parse(l.Substring(5))) : new[] { l }).ToArray());
                 Output = f.Output;
                 Log = f.WorksLog;
@@ -59,6 +61,22 @@ namespace UnderRailWorks.Tests
             Assert.Contains("walk Hero: True\nHero at 1,4 in street\nHero at 4,4 in street", run.Output.Replace("\r", ""));
             Assert.Contains("rat moves: False, player walks: True, ap 50", run.Output);
             Assert.Contains("ap 47", run.Output);
+        }
+
+        [Fact]
+        public void W1_CharacterActionsTakeEffectAndSpawnsAreTold()
+        {
+            Assert.Contains("sheet: strength 5, export True, replace True, strength 9; hostile True, then False; merchant of guard, talks True; says Hello; use True", run.Output);
+            Assert.Contains("spawned Guard with the zone; spawned Hero with the zone;", run.Output);
+            Assert.Contains("; spawned Rat;", run.Output);
+            Assert.Contains("; spawned Hero; used Container", run.Output);
+        }
+
+        [Fact]
+        public void W3_ObjectUsesAreToldAndAFollowerFollows()
+        {
+            Assert.Contains("used Fixture by Hero", run.Output);
+            Assert.Contains("used Container by Hero; follower close", run.Output);
         }
 
         [Fact]

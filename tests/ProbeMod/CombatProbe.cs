@@ -45,7 +45,9 @@ public static class CombatProbe
                 var player = World.Player;
                 var rat = Named("Rat");
                 if (player == null || rat == null || rat.IsDead || !player.IsTakingTurn) return;
-                if (ability.CanUse(player)) Count("jab " + ability.UseAs(player) + " " + Combat.ActionPoints(player) + " " + ability.CanUse(player));
+                // The first use, then each later one with the round it came in, once the cooldown ran out.
+                if (ability.CanUse(player)) Count((seen.Keys.Any(k => k.StartsWith("jab ")) ? "jab again in round " + Combat.Round + ": " : "jab ")
+                    + ability.UseAs(player) + " " + Combat.ActionPoints(player) + " " + ability.CanUse(player));
                 player.Attack(rat);
                 player.EndTurn();
             });
@@ -74,6 +76,33 @@ public static class CombatProbe
         });
         Commands.Add(mod, "combat.guard", "combat.guard: the guard alone joins a fight", run => "joined " + Combat.Join(Named("Guard")) + ", player fighting " + Combat.IsFighting(World.Player));
         Commands.Add(mod, "combat.kill", "combat.kill <name>: kills a character", run => { Named(run[0]).Kill(); return "killed, in combat " + Combat.InCombat; });
+        // The turn, damage, reload and switch events; in the first two rounds the player misses and
+        // the others hit, the player takes no damage and the guard gets 7 more action points.
+        Commands.Add(mod, "combat.events", "combat.events: count and change the turn, damage, reload and switch events", run =>
+        {
+            Combat.Started.Add(mod, s => Count("started"));
+            Combat.TurnStarted.Add(mod, t => Count("turn of " + t.Character.Name + " ap " + Combat.ActionPoints(t.Character)));
+            Combat.TurnEnding.Add(mod, t => Count("turn ends " + t.Character.Name));
+            Combat.RoundEnded.Add(mod, r => Count("round " + r.Round + " ended"));
+            Combat.ModifyTurnPoints.Add(mod, t => { if (t.Character.Name == "Guard") t.ActionPoints += 7; });
+            Combat.ModifyHitChance.Add(mod, h => { if (Combat.Round < 3) h.Chance = h.Attacker.IsPlayer ? 0 : 1; });
+            Combat.ModifyIncomingDamage.Add(mod, d => { if (d.Target.IsPlayer) foreach (var part in d.Parts) part.Amount = 0; });
+            Combat.AttackResolved.Add(mod, o => Count("resolved " + o.Target.Name + (o.Hit ? " hit, lost " + o.HealthLost : " missed")));
+            Combat.Reloading.Add(mod, r => Count("reloading " + r.Weapon.Name + " with " + r.Ammo.Name));
+            Combat.Reloaded.Add(mod, r => Count("reloaded"));
+            Combat.WeaponSwitching.Add(mod, w => Count("switching to " + (w.ToSecondary ? "secondary" : "primary")));
+            return "events";
+        });
+        Commands.Add(mod, "combat.gun", "combat.gun: the player takes a pistol and rounds, switches weapons twice and reloads", run =>
+        {
+            var p = World.Player;
+            p.Inventory.Add("weapons\\Pistol", 1);
+            p.Inventory.Add("ammo\\Round", 5);
+            p.Equipment.Equip(p.Inventory.Items.First(i => i.Name == "Pistol"));
+            string switched = p.SwitchWeapons() + " " + p.UsingSecondaryWeapon + ", " + p.SwitchWeapons() + " " + p.UsingSecondaryWeapon;
+            return "switch " + switched + "; reload " + p.Reload() + ", rounds in the bag " + p.Inventory.Count("ammo.round");
+        });
+        Commands.Add(mod, "combat.hero", "combat.hero: the player's health", run => "hero health " + World.Player.Health + " of " + World.Player.MaxHealth);
         Commands.Add(mod, "combat.report", "combat.report: what was counted", run =>
             "report: " + string.Join("; ", seen.OrderBy(x => x.Key).Select(x => x.Key + " = " + x.Value))
             + "; in combat " + Combat.InCombat + ", round " + Combat.Round + ", rat " + (Named("Rat") == null ? "gone" : Named("Rat").IsDead ? "dead" : "alive"));

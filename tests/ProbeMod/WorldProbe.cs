@@ -12,6 +12,7 @@ public static class WorldProbe
 {
     static bool willBonus;
     static byte[] kept;
+    static readonly System.Collections.Generic.List<string> seen = new System.Collections.Generic.List<string>();
 
     static Character Named(string name)
     {
@@ -31,6 +32,8 @@ public static class WorldProbe
         var sharp = StatusEffects.Add(mod, "sharp", "Sharp", "Perception +1", null, StatBonus.Ability("Perception", 1));
         Stats.Modify.Add(mod, r => { if (willBonus) r.Add(StatBonus.Ability("Will", 3)); });
         Zones.Leaving.Add(mod, e => mod.Log.Write("leaving " + e.From + " for " + e.To));
+        Characters.Spawned.Add(mod, e => seen.Add("spawned " + e.Character.Name + (e.WithZone ? " with the zone" : "")));
+        World.ObjectUsed.Add(mod, e => seen.Add("used " + e.Kind + " by " + e.Character.Name));
         Commands.Add(mod, "world.wait", "world.wait: a frame passes", run => null);
         Commands.Add(mod, "world.where", "world.where [name]: where the player (or a character) stands", run =>
         {
@@ -112,6 +115,32 @@ public static class WorldProbe
             "drop: " + Containers.LootBagAt(3, 3, Guid.NewGuid().ToString()).Add("consumables\\Bandage", 2));
         Commands.Add(mod, "world.bags", "world.bags: the zone's containers and what they hold", run => "bags: " + string.Join("; ",
             World.Containers.Select(c => c.Name + " " + string.Join(",", c.Items.Select(i => i.Name + "*" + i.Stacks)))));
+        // W1, W3: a character from the player's file, given his later sheet, sides, trades and
+        // follows; the player speaks and goes to use the bag.
+        Commands.Add(mod, "world.acts", "world.acts: the player's and a character's actions", run =>
+        {
+            var p = World.Player;
+            var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "world-" + Guid.NewGuid().ToString("N"));
+            p.ExportTo(file + "-a.ucf");
+            var c = World.SpawnFromCharacterFile(file + "-a.ucf", 8, 6);
+            p.SetBaseAbility("Strength", 9);
+            string sheet = "sheet: strength " + c.Ability("Strength") + ", export " + p.ExportTo(file + "-b.ucf") + ", replace " + c.ReplaceSheet(file + "-b.ucf") + ", strength " + c.Ability("Strength");
+            c.SetSide(Side.Hostile);
+            string sides = "hostile " + c.IsHostile;
+            c.SetSide(Side.Neutral);
+            var store = c.MakeMerchant("guard");
+            c.Follow(p, 1);
+            var said = p.Say("Hello") ? ((c5x)p.GameObject).GetAspect<c0s>() : null;
+            var lines = said == null ? null : typeof(c0s).GetField("lines", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(said) as System.Collections.Generic.List<string>;
+            return sheet + "; " + sides + ", then " + c.IsHostile + "; merchant of " + (store == null ? "none" : store.StoreName) + ", talks " + c.CanTalk
+                + "; says " + (lines == null ? "nothing" : string.Join("/", lines)) + "; use " + p.UseObject(World.Containers.First().EntityId);
+        });
+        Commands.Add(mod, "world.seen", "world.seen: what the spawn and use events told, and how far the follower is", run =>
+        {
+            var c = World.Characters.First(x => x.Name == "Hero" && !x.IsPlayer);
+            var gap = Math.Max(Math.Abs(c.Position.X - World.Player.Position.X), Math.Abs(c.Position.Y - World.Player.Position.Y));
+            return string.Join("; ", seen) + "; follower " + (gap <= 2 ? "close" : "away at " + c.Position);
+        });
         Commands.Add(mod, "world.quit", "world.quit: to the main menu", run => "quit: " + Session.QuitToMainMenu());
     }
 }
