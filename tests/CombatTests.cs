@@ -2,7 +2,7 @@
  * Combat, abilities, AI and stealth (F1-F4), played from the game's start with a test mod
  * (tests/ProbeMod/CombatProbe.cs): a fight with a hostile rat, a fight of the guard alone, a mod
  * ability, a status effect, a noise, picking the guard's pocket and the zone's trap, and the turn,
- * damage, reload and weapon switch events.
+ * damage, reload and weapon switch events, a mirror and a freeze.
  */
 using System;
 using System.IO;
@@ -21,9 +21,10 @@ namespace UnderRailWorks.Tests
             folders.Mod("combat", "{\"id\": \"combat\", \"works\": \"0.0.1\", \"entry\": \"CombatProbe.Start\"}");
             File.Copy(folders.ProbeMod, Path.Combine(folders.Mods, "combat", "ProbeMod.dll"));
             var wait = Enumerable.Repeat("", 60);
-            var typed = new[] { "works.newgame", "works.accept Hero", "combat.watch", "combat.events", "combat.gun", "works.spawn characters\\Rat hostile", "combat.status",
+            var typed = new[] { "works.newgame", "works.accept Hero", "combat.watch", "combat.events", "combat.gun", "combat.mirror", "works.spawn characters\\Rat hostile", "combat.status",
                 "combat.noise", "combat.steal 0", "combat.steal 1", "combat.trap", "combat.miss on", "combat.attack", "combat.miss off" }
                 .Concat(wait).Concat(new[] { "combat.report", "combat.hero", "combat.guard" }).Concat(wait.Take(10))
+                .Concat(new[] { "combat.freeze on" }).Concat(wait.Take(10)).Concat(new[] { "combat.freeze off" })
                 .Concat(new[] { "works.memory Guard", "combat.kill Guard", "combat.report" });
             folders.Environment["UNDERRAILWORKS_TEST"] = "1";
             Assert.Equal(0, folders.Launch("", typed.ToArray()));
@@ -74,6 +75,15 @@ namespace UnderRailWorks.Tests
                 Assert.Contains(counted, game.Fought);
             Assert.Contains("hero health 100 of 100", game.Output);
             Assert.Contains("turn of Guard ap 57 = ", game.Last);
+        }
+
+        [Fact]
+        public void AMirrorRefusesAndShowsAFightAndAFrozenFightStandsStill()
+        {
+            Assert.Contains("mirror: teleport False, applied True; shown True, round 4, turn of Guard ap 20, hero ap 30; cleared True", game.Output);
+            var frozen = System.Text.RegularExpressions.Regex.Match(game.Output, "frozen True, guard turns (\\d+)");
+            Assert.True(frozen.Success && frozen.Groups[1].Value != "0");
+            Assert.Contains("frozen False, guard turns " + frozen.Groups[1].Value, game.Output);
         }
 
         [Fact]

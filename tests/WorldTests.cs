@@ -34,6 +34,8 @@ namespace UnderRailWorks.Tests
                     "wait:70", "world.walk player 10 8", "wait:40", "world.where",
                     // W1: in a fight, a walk on the player's turn costs points; the rat waits.
                     "world.fight", "wait:40", "world.points",
+                    // W1: the rat, taken under control, holds its turn until it is ended for it.
+                    "world.control", "wait:10", "world.turn",
                     // W5: another new game has no street stored until the pack is imported; then the bag lies there.
                     "world.quit", "wait:5", "works.newgame", "works.accept Hero", "wait:5", "world.export street",
                     "world.import", "world.travel street FromYard", "world.wait", "world.bags",
@@ -64,12 +66,13 @@ namespace UnderRailWorks.Tests
         }
 
         [Fact]
-        public void W1_CharacterActionsTakeEffectAndSpawnsAreTold()
+        public void W1_CharacterActionsTakeEffectSpawnsAreToldAndAControlledOneWaits()
         {
             Assert.Contains("sheet: strength 5, export True, replace True, strength 9; hostile True, then False; merchant of guard, talks True; says Hello; use True", run.Output);
             Assert.Contains("spawned Guard with the zone; spawned Hero with the zone;", run.Output);
             Assert.Contains("; spawned Rat;", run.Output);
             Assert.Contains("; spawned Hero; used Container", run.Output);
+            Assert.Contains("control: True, end True\nturn of Rat, ended True, turn of Hero", run.Output.Replace("\r", ""));
         }
 
         [Fact]

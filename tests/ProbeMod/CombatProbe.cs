@@ -103,6 +103,28 @@ public static class CombatProbe
             return "switch " + switched + "; reload " + p.Reload() + ", rounds in the bag " + p.Inventory.Count("ammo.round");
         });
         Commands.Add(mod, "combat.hero", "combat.hero: the player's health", run => "hero health " + World.Player.Health + " of " + World.Player.MaxHealth);
+        // A mirror refuses changes outside Apply and shows the combat it is given; a frozen game's
+        // fight stands still.
+        Commands.Add(mod, "combat.mirror", "combat.mirror: a mirror's refusal, an applied change and a shown combat of the player and the guard", run =>
+        {
+            var p = World.Player;
+            Simulation.SetMirror(mod, true);
+            bool refused = p.TeleportTo(3, 3), applied = false;
+            Simulation.Apply(() => applied = p.TeleportTo(2, 2));
+            var view = new CombatView { Active = true, Round = 4, Current = 1 };
+            view.Fighters.Add(new CombatFighter { Character = p, ActionPoints = 30 });
+            view.Fighters.Add(new CombatFighter { Character = Named("Guard"), ActionPoints = 20 });
+            Simulation.ShowCombat(view);
+            string shown = "shown " + Combat.InCombat + ", round " + Combat.Round + ", turn of " + Combat.Current.Name + " ap " + Combat.ActionPoints(Combat.Current) + ", hero ap " + Combat.ActionPoints(p);
+            Simulation.ShowCombat(new CombatView());
+            Simulation.SetMirror(mod, false);
+            return "mirror: teleport " + refused + ", applied " + applied + "; " + shown + "; cleared " + !Combat.InCombat;
+        });
+        Commands.Add(mod, "combat.freeze", "combat.freeze on|off: the game frozen; the guard's turns so far", run =>
+        {
+            Simulation.SetFrozen(mod, run[0] == "on");
+            return "frozen " + Simulation.Frozen + ", guard turns " + (seen.TryGetValue("turn Guard", out var n) ? n : 0);
+        });
         Commands.Add(mod, "combat.report", "combat.report: what was counted", run =>
             "report: " + string.Join("; ", seen.OrderBy(x => x.Key).Select(x => x.Key + " = " + x.Value))
             + "; in combat " + Combat.InCombat + ", round " + Combat.Round + ", rat " + (Named("Rat") == null ? "gone" : Named("Rat").IsDead ? "dead" : "alive"));

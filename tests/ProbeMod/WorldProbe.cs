@@ -62,6 +62,14 @@ public static class WorldProbe
             Combat.Join(rat);
             return "rat moves: " + rat.MoveTo(7, 6) + ", player walks: " + p.WalkTo((int)p.Position.X + 3, (int)p.Position.Y) + ", ap " + Combat.ActionPoints(p);
         });
+        // W1: the rat under the player's control holds its turn, its AI idle, until it is ended for it.
+        Commands.Add(mod, "world.control", "world.control: the rat taken; the player ends his turn", run =>
+            "control: " + CharacterControl.Take(mod, Named("Rat")) + ", end " + World.Player.EndTurn());
+        Commands.Add(mod, "world.turn", "world.turn: whose turn it is; the rat's is ended for it", run =>
+        {
+            var now = Combat.Current.Name;
+            return "turn of " + now + ", ended " + Named("Rat").EndTurn() + ", turn of " + Combat.Current.Name;
+        });
         Commands.Add(mod, "world.points", "world.points: the player's action points", run => "ap " + Combat.ActionPoints(World.Player));
         // W2: a feat's requirement and bonus, a status effect's bonus and a Stats.Modify bonus count.
         Commands.Add(mod, "world.rules", "world.rules: a feat, a status effect and a bonus on the player", run =>
