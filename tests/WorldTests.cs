@@ -22,7 +22,7 @@ namespace UnderRailWorks.Tests
                 File.Copy(f.ProbeMod, Path.Combine(f.Mods, "world", "ProbeMod.dll"));
                 f.Environment["UNDERRAILWORKS_TEST"] = "1";
                 var lines = new[] {
-                    "works.newgame", "works.accept Hero", "world.sheet", "world.rules", "world.exits",
+                    "works.newgame", "works.accept Hero", "world.sheet", "world.rules", "world.exits", "world.talk",
                     // W4: the guard, 4 tiles off, holds the party back; within 3 it lets it go.
                     "world.party on", "world.travel street FromYard", "world.wait", "world.where",
                     "world.walk Guard 3 3", "wait:40", "world.where Guard", "world.travel street FromYard", "world.wait", "world.where",
@@ -68,10 +68,12 @@ namespace UnderRailWorks.Tests
         [Fact]
         public void W1_CharacterActionsTakeEffectSpawnsAreToldAndAControlledOneWaits()
         {
-            Assert.Contains("sheet: strength 5, export True, replace True, strength 9; hostile True, then False; merchant of guard, talks True; says Hello; use True", run.Output);
+            Assert.Contains("sheet: strength 5, export True, replace True, strength 9; hostile True, then False; merchant of guard, talks True; says Hello; ability True; use True", run.Output);
             Assert.Contains("spawned Guard with the zone; spawned Hero with the zone;", run.Output);
             Assert.Contains("; spawned Rat;", run.Output);
-            Assert.Contains("; spawned Hero; used Container", run.Output);
+            Assert.Contains("talk True, closed True", run.Output);
+            Assert.Contains("; dialog characters\\guard;", run.Output);
+            Assert.Contains("; spawned Hero; attack on Hero resolved; used Container", run.Output);
             Assert.Contains("control: True, end True\nturn of Rat, ended True, turn of Hero", run.Output.Replace("\r", ""));
         }
 

@@ -34,6 +34,8 @@ public static class WorldProbe
         Zones.Leaving.Add(mod, e => mod.Log.Write("leaving " + e.From + " for " + e.To));
         Characters.Spawned.Add(mod, e => seen.Add("spawned " + e.Character.Name + (e.WithZone ? " with the zone" : "")));
         World.ObjectUsed.Add(mod, e => seen.Add("used " + e.Kind + " by " + e.Character.Name));
+        Combat.AttackResolved.Add(mod, o => seen.Add("attack on " + o.Target.Name + " resolved"));
+        Dialogs.Started.Add(mod, d => seen.Add("dialog " + d.Name));
         Commands.Add(mod, "world.wait", "world.wait: a frame passes", run => null);
         Commands.Add(mod, "world.where", "world.where [name]: where the player (or a character) stands", run =>
         {
@@ -124,7 +126,7 @@ public static class WorldProbe
         Commands.Add(mod, "world.bags", "world.bags: the zone's containers and what they hold", run => "bags: " + string.Join("; ",
             World.Containers.Select(c => c.Name + " " + string.Join(",", c.Items.Select(i => i.Name + "*" + i.Stacks)))));
         // W1, W3: a character from the player's file, given his later sheet, sides, trades and
-        // follows; the player speaks and goes to use the bag.
+        // follows; the player speaks, attacks it with the game's attack ability and goes to use the bag.
         Commands.Add(mod, "world.acts", "world.acts: the player's and a character's actions", run =>
         {
             var p = World.Player;
@@ -141,7 +143,7 @@ public static class WorldProbe
             var said = p.Say("Hello") ? ((c5x)p.GameObject).GetAspect<c0s>() : null;
             var lines = said == null ? null : typeof(c0s).GetField("lines", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(said) as System.Collections.Generic.List<string>;
             return sheet + "; " + sides + ", then " + c.IsHostile + "; merchant of " + (store == null ? "none" : store.StoreName) + ", talks " + c.CanTalk
-                + "; says " + (lines == null ? "nothing" : string.Join("/", lines)) + "; use " + p.UseObject(World.Containers.First().EntityId);
+                + "; says " + (lines == null ? "nothing" : string.Join("/", lines)) + "; ability " + p.UseAbility("Attack", null, c) + "; use " + p.UseObject(World.Containers.First().EntityId);
         });
         Commands.Add(mod, "world.seen", "world.seen: what the spawn and use events told, and how far the follower is", run =>
         {
@@ -149,6 +151,8 @@ public static class WorldProbe
             var gap = Math.Max(Math.Abs(c.Position.X - World.Player.Position.X), Math.Abs(c.Position.Y - World.Player.Position.Y));
             return string.Join("; ", seen) + "; follower " + (gap <= 2 ? "close" : "away at " + c.Position);
         });
+        Commands.Add(mod, "world.talk", "world.talk: the player talks to the guard", run =>
+            "talk " + World.Player.TalkTo(Named("Guard")) + ", closed " + TalkAs.CloseShown());
         Commands.Add(mod, "world.quit", "world.quit: to the main menu", run => "quit: " + Session.QuitToMainMenu());
     }
 }
