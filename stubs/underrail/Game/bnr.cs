@@ -2,7 +2,8 @@
  * Stand-in for the game's type bnr (not the real game): a message box: a title, a text, buttons
  * (cpk) and whom it tells the tag of the button pressed (eyp). a(..) makes one, centred on the
  * parent given or on the screen shown, its buttons one a row (35 pixels each) at its foot: a press
- * tells the button's tag and closes the box.
+ * tells the button's tag and closes the box. A box with a countdown tells the cancel tag and closes
+ * when the game's time has run it out.
  */
 using Microsoft.Xna.Framework;
 
@@ -12,7 +13,7 @@ public class bnr : euz
     private readonly string text;
     private readonly string acceptTag;
     private readonly string cancelTag;
-    private readonly int countdown;
+    private double countdown;
     private readonly cpk[] buttons;
     private readonly eyp reply;
 
@@ -25,6 +26,17 @@ public class bnr : euz
         this.countdown = countdown;
         this.buttons = buttons;
         this.reply = reply;
+    }
+
+    /// <summary>Draws the box; its countdown runs with the game's time.</summary>
+    public override void iv(e6d time, cp9 context)
+    {
+        base.iv(time, context);
+        if (countdown <= 0) return;
+        countdown -= time.a().ElapsedGameTime.TotalMilliseconds;
+        if (countdown > 0 || ag() == null) return;
+        ag().g(this);
+        if (reply != null) reply.g0(cancelTag);
     }
 
     /// <summary>Shows a message box: its size, whom it answers, title and text ({0} the seconds
