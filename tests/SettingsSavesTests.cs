@@ -24,11 +24,11 @@ namespace UnderRailWorks.Tests
             F.Environment["UNDERRAILWORKS_TEST"] = "1";
             var ini = Path.Combine(F.Works, "config", "UnderRailWorks.ini");
             File.WriteAllText(ini, File.ReadAllText(ini).Replace("FrameRateFix=0", "FrameRateFix=1"));
-            F.Launch("", new[] { "saves.settings", "saves.click Options", "saves.wait", "saves.wait", "saves.options",
+            F.Launch("", new[] { "saves.settings", "saves.expansions", "saves.click Options", "saves.wait", "saves.wait", "saves.options",
                 "saves.click Works", "saves.wait", "saves.wait", "saves.section", "saves.wait", "saves.wait", "saves.field", "saves.click Controls", "saves.wait", "saves.wait",
                 "saves.click F7", "saves.wait", "saves.wait", "saves.rebind", "saves.rebound", "saves.wait", "saves.wait", "saves.accept" }
                 .Concat(WorksTab).Concat(new[] { "saves.goback", "saves.newgame Nobody",
-                "saves.newgame Hero", "saves.keep", "works.export", "saves.load", "saves.read", "saves.quit", "saves.newgame Again Hero" }).ToArray());
+                "saves.newgame Hero", "saves.clock", "saves.wait", "saves.wait", "saves.wait", "saves.clock", "saves.keep", "works.export", "saves.load", "saves.read", "saves.quit", "saves.newgame Again Hero" }).ToArray());
             Output = F.Output;
             Log = F.WorksLog;
         }
@@ -170,6 +170,16 @@ namespace UnderRailWorks.Tests
         {
             Assert.Contains("renovated True, saved", run.Output);
             Assert.Contains("var 7, renovated True, clock True", run.Output);
+        }
+
+        [Fact] // G6
+        public void ExpansionsSwitchOffAndOnAndGameTimeAdvances()
+        {
+            Assert.Contains("installed xpbl,xphw, off True xpbl heavy duty False, all on True xpbl,xphw", run.Output);
+            Assert.Contains("saves: expansions xpbl,xphw -> xpbl", run.Log);
+            Assert.Contains("saves: expansions xpbl -> xpbl,xphw", run.Log);
+            Assert.Contains("zone var 3, global 0, clock 00:00:00.0", run.Output);
+            Assert.Matches("zone var 3, global 0, clock 00:00:00\\.0[5-9]\\d*, advanced 00:00:00\\.0[5-9]", run.Output);
         }
     }
 }

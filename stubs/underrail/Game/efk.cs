@@ -28,7 +28,7 @@ public class efk : EfkSheet
     readonly nw defense;
     readonly br5 effects;
     readonly dcu weapons;
-    readonly FeatCollection feats = new FeatCollection();
+    readonly FeatCollection feats;
     readonly StatCollection<to> abilities;
     readonly PropertyCollection variables = new PropertyCollection();
     readonly Dictionary<string, h> attitudes = new Dictionary<string, h>();
@@ -47,6 +47,7 @@ public class efk : EfkSheet
         defense = new nw(this, 100f);
         effects = new br5(this);
         weapons = new dcu(this);
+        feats = new FeatCollection(this);
         abilities = new StatCollection<to>(this, new to[] { new d3m("Strength", 5), new cwu("Dexterity", 5), new dqg("Agility", 5),
             new axa("Constitution", 5), new eav("Perception", 5), new axr("Will", 5), new av8("Intelligence", 5) }, s => s.d());
         skills = new StatCollection<csn>(this, SkillTypes.Select(t => (csn)Activator.CreateInstance(t)), s => s.fh());
