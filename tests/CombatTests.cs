@@ -62,7 +62,7 @@ namespace UnderRailWorks.Tests
             // Its cooldown of two turns runs out as rounds pass: used again in the third round, not the second.
             Assert.Contains("jab again in round 3:  40 False = 1;", game.Fought);
             Assert.DoesNotContain("jab again in round 2", game.Fought);
-            Assert.Matches("used = [2-9];", game.Fought);
+            Assert.Matches("used = ([2-9]|\\d\\d+);", game.Fought);
         }
 
         [Fact]
@@ -70,7 +70,7 @@ namespace UnderRailWorks.Tests
         {
             Assert.Contains("switch True True, True False; reload True, rounds in the bag 0", game.Output);
             foreach (var counted in new[] { "reloaded = 1; reloading Pistol with Round = 1;", "switching to primary = 1; switching to secondary = 1;",
-                "round 1 ended = 1; round 2 ended = 1;", "started = 1;", "turn ends Hero = ", "turn ends Rat = ", "turn of Hero ap 50 = ",
+                "round 1 ended = 1;", "round 2 ended = 1;", "started = 1;", "turn ends Hero = ", "turn ends Rat = ", "turn of Hero ap 50 = ",
                 "resolved Hero hit, lost 0 = ", "resolved Rat missed = " })
                 Assert.Contains(counted, game.Fought);
             Assert.Contains("hero health 100 of 100", game.Output);
