@@ -22,7 +22,7 @@ namespace UnderRailWorks.Tests
                 File.Copy(f.ProbeMod, Path.Combine(f.Mods, "world", "ProbeMod.dll"));
                 f.Environment["UNDERRAILWORKS_TEST"] = "1";
                 var lines = new[] {
-                    "works.newgame", "world.tab", "works.accept Hero", "world.sheet", "world.rules", "world.levels", "world.exits", "world.members",
+                    "works.newgame", "world.tab", "works.accept Hero", "world.sheet", "world.rules", "world.levels", "world.exits", "world.members", "world.talk",
                     // W4: the guard, 4 tiles off, holds the party back; within 3 it lets it go.
                     "world.party on", "world.travel street FromYard", "world.wait", "world.where",
                     "world.walk Guard 3 3", "wait:40", "world.where Guard", "world.travel street FromYard", "world.wait", "world.where",
@@ -34,9 +34,13 @@ namespace UnderRailWorks.Tests
                     "world.sleep 1100", "world.walk player 10 8", "wait:40", "world.where",
                     // W1: in a fight, a walk on the player's turn costs points; the rat waits.
                     "world.fight", "wait:40", "world.points",
+                    // W1: the rat, taken under control, holds its turn until it is ended for it.
+                    "world.control", "wait:10", "world.turn",
                     // W5: another new game has no street stored until the pack is imported; then the bag lies there.
                     "world.quit", "wait:5", "works.newgame", "works.accept Hero", "wait:5", "world.export street",
-                    "world.import", "world.travel street FromYard", "world.wait", "world.bags" };
+                    "world.import", "world.travel street FromYard", "world.wait", "world.bags",
+                    // W1, W3: a character from the player's file; the player speaks and uses the bag, it follows him.
+                    "world.acts", "wait:40", "world.seen" };
                 f.Launch("", lines.SelectMany(l => l.StartsWith("wait:") ? Enumerable.Repeat("world.wait", int.Parse(l.Substring(5))) : new[] { l }).ToArray());
                 Output = f.Output;
                 Log = f.WorksLog;
@@ -59,6 +63,25 @@ namespace UnderRailWorks.Tests
             Assert.Contains("walk Hero: True\nHero at 1,4 in street\nHero at 4,4 in street", run.Output.Replace("\r", ""));
             Assert.Contains("rat moves: False, player walks: True, ap 50", run.Output);
             Assert.Contains("ap 47", run.Output);
+        }
+
+        [Fact]
+        public void W1_CharacterActionsTakeEffectSpawnsAreToldAndAControlledOneWaits()
+        {
+            Assert.Contains("sheet: strength 5, export True, replace True, strength 9; hostile True, then False; merchant of guard, talks True; says Hello; ability True; use True", run.Output);
+            Assert.Contains("spawned Guard with the zone; spawned Hero with the zone;", run.Output);
+            Assert.Contains("; spawned Rat;", run.Output);
+            Assert.Contains("talk True, closed True", run.Output);
+            Assert.Contains("; dialog characters\\guard;", run.Output);
+            Assert.Contains("; spawned Hero; attack on Hero resolved; used Container", run.Output);
+            Assert.Contains("control: True, end True\nturn of Rat, ended True, turn of Hero", run.Output.Replace("\r", ""));
+        }
+
+        [Fact]
+        public void W3_ObjectUsesAreToldAndAFollowerFollows()
+        {
+            Assert.Contains("used Fixture by Hero", run.Output);
+            Assert.Contains("used Container by Hero; follower close", run.Output);
         }
 
         [Fact]
