@@ -47,15 +47,16 @@ namespace UnderRailWorks.Tests
             }
         }
 
-        // A copy of the laid-out game, without its patched cache, its mods and the saves of runs by hand.
-        static readonly string[] NotCopied = { "UnderRailWorks.cache", "Mods", "Saves" };
+        // A copy of the laid-out game, without its patched cache, its mods, and the saves and game
+        // settings of runs by hand.
+        static readonly string[] NotCopied = { "UnderRailWorks.cache", "Mods", "Saves", "config.dat" };
 
         static void Copy(string from, string to)
         {
             foreach (var dir in Directory.GetDirectories(from).Where(d => !NotCopied.Contains(Path.GetFileName(d))))
                 Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
             Directory.CreateDirectory(to);
-            foreach (var file in Directory.GetFiles(from).Where(f => !f.EndsWith(".log")))
+            foreach (var file in Directory.GetFiles(from).Where(f => !f.EndsWith(".log") && !NotCopied.Contains(Path.GetFileName(f))))
                 File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
         }
 

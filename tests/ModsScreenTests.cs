@@ -36,7 +36,7 @@ namespace UnderRailWorks.Tests
             Game.Mod("gamma", "{\"id\": \"gamma\", \"works\": \"0.0.1\"}");
             // The screen's cards are written to the log at its debug level.
             var ini = Path.Combine(Game.Works, "config", "UnderRailWorks.ini");
-            File.WriteAllText(ini, File.ReadAllText(ini).Replace("Log=info", "Log=debug"));
+            File.AppendAllText(ini, "\nLog=debug\n");
             Game.Environment["UNDERRAILWORKS_TEST"] = "1";
             var lines = new List<string> { "mods.button", "mods.seen", "mods.seen" };
             // The notice of beta's trouble opens the screen.

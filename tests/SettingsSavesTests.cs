@@ -23,7 +23,7 @@ namespace UnderRailWorks.Tests
             File.WriteAllText(Path.Combine(F.Mods, "saves", "i18n", "english.json"), "{\"greeting\": \"Hello there\"}");
             F.Environment["UNDERRAILWORKS_TEST"] = "1";
             var ini = Path.Combine(F.Works, "config", "UnderRailWorks.ini");
-            File.WriteAllText(ini, File.ReadAllText(ini).Replace("FrameRateFix=0", "FrameRateFix=1"));
+            File.AppendAllText(ini, "\nFrameRateFix=1\n");
             F.Launch("", new[] { "saves.settings", "saves.expansions", "saves.click Options", "saves.wait", "saves.wait", "saves.options",
                 "saves.click Works", "saves.wait", "saves.wait", "saves.section", "saves.wait", "saves.wait", "saves.field", "saves.click Controls", "saves.wait", "saves.wait",
                 "saves.click F7", "saves.wait", "saves.wait", "saves.rebind", "saves.rebound", "saves.wait", "saves.wait", "saves.accept" }
