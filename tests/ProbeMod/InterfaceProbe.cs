@@ -20,8 +20,7 @@ public static class InterfaceProbe
     static bool keyUp, highlight, outlined;
     static UiTextBox box;
     static TalkLine shown;
-    // Presses, moves and lets go that drag with the mouse, one a frame, and the widgets they work.
-    static readonly Queue<MouseState> drags = new Queue<MouseState>();
+    // The widgets the mouse works.
     static UiTickBox tick;
     static UiSlider slider;
     static UiChoice choice;
@@ -34,7 +33,7 @@ public static class InterfaceProbe
     {
         var b = e.Bounds;
         foreach (var down in new[] { false, true, false })
-            drags.Enqueue(State(b.X + b.Width / 2, b.Y + b.Height / 2, down));
+            ProbeMouse.Then(b.X + b.Width / 2, b.Y + b.Height / 2, down);
     }
 
     // Pressed at x across the element's middle, moved to x2 in two steps, let go.
@@ -42,17 +41,13 @@ public static class InterfaceProbe
     {
         var b = e.Bounds;
         var y = b.Y + b.Height / 2;
-        drags.Enqueue(State(b.X + x, y, false));
-        drags.Enqueue(State(b.X + x, y, true));
-        drags.Enqueue(State(b.X + (x + x2) / 2, y, true));
-        drags.Enqueue(State(b.X + x2, y, true));
-        drags.Enqueue(State(b.X + x2, y, false));
+        ProbeMouse.Then(b.X + x, y, false);
+        ProbeMouse.Then(b.X + x, y, true);
+        ProbeMouse.Then(b.X + (x + x2) / 2, y, true);
+        ProbeMouse.Then(b.X + x2, y, true);
+        ProbeMouse.Then(b.X + x2, y, false);
     }
 
-    static MouseState State(int x, int y, bool down)
-    {
-        return new MouseState(x, y, 0, down ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
-    }
 
     static Character Named(string name) { return World.Characters.FirstOrDefault(c => c.Name == name); }
 
@@ -72,7 +67,6 @@ public static class InterfaceProbe
         GameEvents.Update.Add(mod, u =>
         {
             ProbeMouse.Frame();
-            if (drags.Count > 0) Mouse.SetState(drags.Dequeue());
             if (keyUp) Keyboard.SetState(new KeyboardState());
             keyUp = false;
         });
@@ -307,10 +301,10 @@ public static class InterfaceProbe
             window.Closed.Add(mod, c => seen.Add("window closed at " + c.Window.X + "," + c.Window.Y));
             var at = window.X + "," + window.Y;
             var title = window.Y + window.TitleHeight / 2;
-            drags.Enqueue(State(window.X + 30, title, true));
-            drags.Enqueue(State(window.X + 80, title + 30, true));
-            drags.Enqueue(State(window.X + 130, title + 60, true));
-            drags.Enqueue(State(window.X + 130, title + 60, false));
+            ProbeMouse.Then(window.X + 30, title, true);
+            ProbeMouse.Then(window.X + 80, title + 30, true);
+            ProbeMouse.Then(window.X + 130, title + 60, true);
+            ProbeMouse.Then(window.X + 130, title + 60, false);
             opened = new Point(window.X, window.Y);
             return "window at " + at;
         });

@@ -19,11 +19,17 @@ public static class ProbeMouse
         if (mouse.Count > 0) Mouse.SetState(mouse.Dequeue());
     }
 
+    // The mouse at a point for a frame, its left button down or up.
+    public static void Then(int x, int y, bool down)
+    {
+        mouse.Enqueue(new MouseState(x, y, 0, down ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+    }
+
     // A left click there: the button down for a frame, then up.
     public static void Click(int x, int y)
     {
-        foreach (var state in new[] { ButtonState.Pressed, ButtonState.Released })
-            mouse.Enqueue(new MouseState(x, y, 0, state, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+        Then(x, y, true);
+        Then(x, y, false);
     }
 
     // A click on the middle of the (last listed) control showing that text; false when none does.
