@@ -40,7 +40,7 @@ namespace UnderRailWorks.Tests
                     "iface.click Save", "iface.seen", "iface.seen", "iface.key Escape", "iface.click Load", "iface.seen", "iface.seen",
                     "iface.click Save 1", "iface.seen", "iface.seen", "iface.click Load", "iface.seen", "iface.seen",
                     "iface.windows", "iface.openwindows", "works.findtext Hero",
-                    "iface.talk", "iface.talkstate", "iface.close", "iface.talkstate", "iface.dialog", "iface.seen",
+                    "iface.talk", "iface.talkstate", "iface.close", "iface.talkstate", "iface.closeas", "iface.dialog", "iface.seen",
                     "iface.close", "iface.patched", "iface.option Show the probe.", "iface.override", "iface.quests", "iface.notify", "iface.script", "iface.seen");
                 Output = f.Output;
             }
@@ -149,6 +149,8 @@ namespace UnderRailWorks.Tests
         {
             Assert.Contains("open=True shown=True hud=False\nclosed True\nopen=False", output);
             Assert.Contains("dialog ended characters\\guard; talk ended", output);
+            Assert.Contains("talk True, closed open=False", output);
+            Assert.DoesNotContain("closed talk ended", output);
         }
 
         [Fact]

@@ -173,8 +173,9 @@ namespace UnderRailWorks {
         public static void Close() {
             var run = Internal.TalkHooks.Active;
             // Only the active run's controller is closed. A run that is still walking or pending,
-            // or one without a controller, is left untouched.
-            if (run != null && run.Controller != null) { ((LocaleSubInterfaceController<d49, e89>)run.Controller).ad(); }
+            // or one without a controller, is left untouched. Its callbacks are dropped first, so
+            // the game's close (TalkHooks.Closed) calls none of them.
+            if (run != null && run.Controller != null) { run.OnLine = null; run.OnEnd = null; ((LocaleSubInterfaceController<d49, e89>)run.Controller).ad(); }
         }
 
         /// <summary>

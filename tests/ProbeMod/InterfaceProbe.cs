@@ -165,6 +165,12 @@ public static class InterfaceProbe
         });
         Commands.Add(mod, "iface.talkstate", "iface.talkstate", a => "open=" + TalkAs.IsOpen + " shown=" + TalkAs.IsShown + " hud=" + Hud.Visible);
         Commands.Add(mod, "iface.close", "iface.close: close the talk shown", a => "closed " + TalkAs.CloseShown());
+        Commands.Add(mod, "iface.closeas", "iface.closeas: the player, still beside the guard, talks to him and the mod closes it", a =>
+        {
+            var talk = TalkAs.Talk(World.Player, Named("Guard"), l => { }, () => seen.Add("closed talk ended"));
+            TalkAs.Close();
+            return "talk " + talk + ", closed open=" + TalkAs.IsOpen;
+        });
         Dialogs.Add(mod, "chat", b => b.Line("hi", "Hello from the probe.").Option("Bye.", null));
         Dialogs.Started.Add(mod, d => seen.Add("dialog started " + d.Name));
         Dialogs.Ended.Add(mod, d => seen.Add("dialog ended " + d.Name));
