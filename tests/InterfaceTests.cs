@@ -106,7 +106,7 @@ namespace UnderRailWorks.Tests
         [Fact]
         public void U5_TheCameraStandsWhereItIsPut()
         {
-            Assert.Contains("camera 3,4 then 6,4 guard 6,4", output);
+            Assert.Contains("camera 3,4 then 6,4 guard 6,4, tile 64x32, mark 64x32", output);
         }
 
         [Fact]

@@ -148,7 +148,8 @@ public static class Camera
             ? 1f : Convert.ToSingle(ZoomField.GetValue(View));
     }
 
-    // Tile size in pixels unzoomed, both 0 outside a zone.
+    // Tile size in pixels unzoomed, both 0 outside a zone: twice the view's half tile, the field
+    // TileMarks reads too.
     private static Vector2 Tile()
     {
         var grid = View as a7m;
@@ -157,7 +158,7 @@ public static class Camera
         var ts = TileField.GetValue(grid);
         // Any other value gives zero, which makes TileWidth and TileHeight zero too.
         return ts is esj s
-            ? new Vector2(UnderRailWorks.Internal.UnderrailDropdownScroll.W(s), UnderRailWorks.Internal.UnderrailDropdownScroll.H(s))
+            ? 2 * new Vector2(UnderRailWorks.Internal.UnderrailDropdownScroll.W(s), UnderRailWorks.Internal.UnderrailDropdownScroll.H(s))
             : Vector2.Zero;
     }
 

@@ -148,14 +148,15 @@ public static class InterfaceProbe
         Commands.Add(mod, "iface.windows", "iface.windows: open the inventory, the notes and the character sheet", a =>
             "open " + Windows.Open(Window.Inventory) + " " + Windows.Open(Window.Notes) + " " + Windows.Open(Window.CharacterSheet));
         Commands.Add(mod, "iface.openwindows", "iface.openwindows", a => "windows: " + string.Join(",", Windows.OpenWindows.Select(w => w.Kind)));
-        Commands.Add(mod, "iface.camera", "iface.camera: centre on (3,4), then on the guard", a =>
+        Commands.Add(mod, "iface.camera", "iface.camera: centre on (3,4), then on the guard; the tile's size and a tile mark's", a =>
         {
+            var mark = World.TileBounds(new Point(3, 4)).Value;
             Camera.Center = new Vector2(3, 4);
             var first = Camera.Center;
             var guard = Named("Guard");
             Camera.CenterOn(guard);
             return "camera " + first.Value.X + "," + first.Value.Y + " then " + Camera.Center.Value.X + "," + Camera.Center.Value.Y
-                + " guard " + guard.Position.X + "," + guard.Position.Y;
+                + " guard " + guard.Position.X + "," + guard.Position.Y + ", tile " + Camera.TileWidth + "x" + Camera.TileHeight + ", mark " + mark.Width + "x" + mark.Height;
         });
         Commands.Add(mod, "iface.talk", "iface.talk: the player beside the guard talks to him", a =>
         {

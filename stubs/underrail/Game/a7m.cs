@@ -3,7 +3,7 @@
  * shown in. Its draw (iv) runs the world pass (every tile of the area shown, row by row: what
  * stands there, each thing's layers in the thing's light; a layer with a shader waits in that
  * shader's list, field x; each layer drawn into its thing's box, m), the outline pass (b(cp9):
- * each shader's layers with its effect) and the overlays (vo). It keeps its half size and the
+ * each shader's layers with its effect) and the overlays (vo). It keeps its own and its tile's half size and the
  * batch states a world pass begins with, and owns the world's batch (drl), whose projection it
  * sets for the screen each world pass. A thing standing up (not a floor or the ground) is drawn
  * with the sprite world\body of the game's resources; a creature in the view the player uses gets
@@ -21,7 +21,10 @@ public class a7m : dnn, bkx
     static RasterizerState aq = new RasterizerState { ScissorTestEnable = true };
 
     Dictionary<string, List<a2f>> x = new Dictionary<string, List<a2f>>();
-    esj @as;
+    /// <summary>Half its tile, a 64x32 diamond at zoom 1: 32 across and 16 down.</summary>
+    esj @as = new esj(32, 16);
+    /// <summary>Half the view's own size: its centre.</summary>
+    esj half;
     SpriteSortMode sort;
     BlendState blend;
     SamplerState sampler;
@@ -40,7 +43,7 @@ public class a7m : dnn, bkx
     /// <summary>Works out the view's half size again after it was moved or resized.</summary>
     public void f()
     {
-        @as = new esj(a3().c / 2, a3().d / 2);
+        half = new esj(a3().c / 2, a3().d / 2);
     }
 
     /// <summary>Starts the world batch with these states.</summary>
@@ -215,7 +218,7 @@ public class a7m : dnn, bkx
         var place = thing.aj();
         var foot = vq(place.X, place.Y, place.Z);
         int width = (int)(64 * y), height = (int)(64 * y);
-        return new Rectangle(origin.X + @as.c + (int)foot.X - width / 2, origin.Y + @as.d + (int)foot.Y - height, width, height);
+        return new Rectangle(origin.X + half.c + (int)foot.X - width / 2, origin.Y + half.d + (int)foot.Y - height, width, height);
     }
 
     /// <summary>Where a tile's floor is drawn on the view: the view's centre, moved by where the
@@ -224,6 +227,6 @@ public class a7m : dnn, bkx
     {
         var origin = at();
         var from = vq(tileX, tileY, 0f);
-        return new Vector2(origin.X + @as.c + from.X, origin.Y + @as.d + from.Y);
+        return new Vector2(origin.X + half.c + from.X, origin.Y + half.d + from.Y);
     }
 }
