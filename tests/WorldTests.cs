@@ -40,7 +40,9 @@ namespace UnderRailWorks.Tests
                     "world.quit", "wait:5", "works.newgame", "works.accept Hero", "wait:5", "world.export street",
                     "world.import", "world.travel street FromYard", "world.wait", "world.bags",
                     // W1, W3: a character from the player's file; the player speaks and uses the bag, it follows him.
-                    "world.acts", "wait:40", "world.seen" };
+                    "world.acts", "wait:40", "world.seen",
+                    // W3: a travel to no zone leaves the player where he is, the street not announced again.
+                    "world.travel nowhere Entry", "wait:3" };
                 f.Launch("", lines.SelectMany(l => l.StartsWith("wait:") ? Enumerable.Repeat("world.wait", int.Parse(l.Substring(5))) : new[] { l }).ToArray());
                 Output = f.Output;
                 Log = f.WorksLog;
@@ -108,6 +110,9 @@ namespace UnderRailWorks.Tests
         public void W3_TravelMovesThePlayerToTheEntry()
         {
             Assert.Contains("travel: True\nHero at 1,4 in street", run.Output.Replace("\r", ""));
+            var nowhere = run.Log.IndexOf("leaving street for nowhere");
+            Assert.True(nowhere > 0);
+            Assert.DoesNotContain("zone loaded", run.Log.Substring(nowhere));
         }
 
         [Fact]

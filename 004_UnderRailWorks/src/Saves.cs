@@ -67,7 +67,8 @@ namespace UnderRailWorks
             harmony.Patch(Game("d6f").GetMethod("arf", all),
                 postfix: set("NewGameCreated"));
 
-            // The zone load is game code: arp announces the zone that is ready.
+            // The zone load is game code: arp enters the zone and is true when it did; only a zone
+            // entered is announced.
             harmony.Patch(
                 Game("d6f").GetMethod("arp", all),
                 postfix: set("ZoneLoadedHook"));
@@ -268,9 +269,9 @@ namespace UnderRailWorks
         /// </summary>
         private static bool zonePending;
 
-        private static void ZoneLoadedHook()
+        private static void ZoneLoadedHook(bool __result)
         {
-            zonePending = true;
+            if (__result) zonePending = true;
         }
 
         /// <summary>Called from Bootstrap.Tick: tells the mods about a zone once
