@@ -56,8 +56,8 @@ namespace UnderRailWorks.Tests
             Game.Mod("fixes2", "{\"id\": \"fixes2\", \"works\": \"0.0.1\", \"version\": \"1.0.0\", \"entry\": \"FixesProbe.Other\"}");
             Game.Mod("reloady", "{\"id\": \"reloady\", \"works\": \"0.0.1\"}");
             foreach (var mod in new[] { "fixes2", "reloady" }) File.Copy(Game.ProbeMod, Path.Combine(Game.Mods, mod, "ProbeMod.dll"));
-            // The other game hosts a lobby, waits for this one to join and say so, and leaves.
-            var host = Task.Run(() => Host.Launch("", "works.online host", "works.online", "fixes.online waitword", "works.online leave"));
+            // The other game hosts a lobby, waits for this one to join and say so, tells who joined, and leaves.
+            var host = Task.Run(() => Host.Launch("", "works.online host", "works.online", "fixes.online waitword", "fixes.online joined", "works.online leave"));
             Game.Launch("",
                 "fixes.press Mods", "fixes.newmod newone", "fixes.press Refresh", "fixes.press Accept", "works.mods",
                 "fixes.profile p1", "fixes.updates", "works.mod off newone", "works.reload reloady", "fixes.order", "fixes.api", "fixes.hooks",
@@ -129,6 +129,7 @@ namespace UnderRailWorks.Tests
         public void GuestLeavesTheLobbyWhenItsHostLeaves()
         {
             Assert.Contains("left", run.HostOutput);
+            Assert.Matches(@"joined Tester \d{3}\b", run.HostOutput);
             var online = Lines.Where(l => l.StartsWith("online: ")).ToArray();
             Assert.DoesNotContain("no lobby", online[0]);
             Assert.Equal("online: no lobby, host none", online.Last());

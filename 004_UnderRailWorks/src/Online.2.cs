@@ -286,7 +286,7 @@ namespace UnderRailWorks
 					lobby = ((ulong)DateTime.UtcNow.Ticks).ToString(); owner = me;
 					Directory.CreateDirectory(MembersOf(root, lobby));
 					File.WriteAllText(Path.Combine(Path.Combine(Lobbies(root), lobby), "owner"), me);
-					File.WriteAllText(Path.Combine(MembersOf(root, lobby), me), myName);
+					Member(root);
 					known = new HashSet<string> { me };
 					pendingEvents.Add("hosted," + lobby);
 					return "1";
@@ -295,7 +295,7 @@ namespace UnderRailWorks
 					string file = Path.Combine(Path.Combine(Lobbies(root), rest), "owner");
 					if (!File.Exists(file)) { pendingEvents.Add("failed,join," + B64("that game no longer exists")); return "1"; }
 					lobby = rest; owner = File.ReadAllText(file).Trim();
-					File.WriteAllText(Path.Combine(MembersOf(root, lobby), me), myName);
+					Member(root);
 					known = new HashSet<string>(Directory.GetFiles(MembersOf(root, lobby)).Select(Path.GetFileName));
 					pendingEvents.Add("entered," + lobby + "," + owner);
 					return "1";
@@ -333,6 +333,8 @@ namespace UnderRailWorks
 			return "?";
 		}
 		private static string Read(string f) { try { return File.ReadAllText(f); } catch { return string.Empty; } }
+		/// Our member file, written aside in the lobby's folder and moved into place whole, so a poll never reads a name not yet written.
+		private static void Member(string root) { string aside = Path.Combine(Path.Combine(Lobbies(root), lobby), me + ".tmp"); File.WriteAllText(aside, myName); File.Move(aside, Path.Combine(MembersOf(root, lobby), me), true); }
 		private static void Leave(string root)
 		{
 			if (lobby == null) return;

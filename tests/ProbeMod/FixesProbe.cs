@@ -16,6 +16,7 @@ public static class FixesProbe
 {
     static ModFeat feat;
     static bool heard;
+    static string joined = "";
 
     public static void Start(WorksMod mod)
     {
@@ -78,9 +79,11 @@ public static class FixesProbe
             return held == null ? "not put" : "put: " + held.Name + " x" + held.Stacks;
         });
         Online.Received.Add(mod, m => heard = true);
+        Online.MemberJoined.Add(mod, m => joined += ", joined " + m.Player.Name);
         // The other game's lobby, joined once it is there; "send" tells its host we are in it, and
-        // the host's "waitword" waits for that word (received, or still in the test store's folder) before it leaves.
-        Commands.Add(mod, "fixes.online", "fixes.online join|send|waitword|waitgone: the test store's lobbies", run =>
+        // the host's "waitword" waits for that word (received, or still in the test store's folder) before it leaves;
+        // each answer tells the names MemberJoined gave.
+        Commands.Add(mod, "fixes.online", "fixes.online join|send|waitword|waitgone|joined: the test store's lobbies", run =>
         {
             var until = DateTime.UtcNow.AddSeconds(60);
             var inbox = Path.Combine(Environment.GetEnvironmentVariable("UNDERRAILWORKS_TEST_STORE") ?? ".", "inbox", Online.MyId ?? "-");
@@ -90,7 +93,7 @@ public static class FixesProbe
             while (!done() && DateTime.UtcNow < until) Thread.Sleep(100);
             if (run[0] == "join") return Online.Join(Online.FriendsHosting().First().Lobby) ? "joining" : "can't join";
             if (run[0] == "send" && Online.LobbyOwner != null) Online.Send(Online.LobbyOwner, new byte[] { 1 });
-            return "online: " + (Online.Lobby ?? "no lobby") + ", host " + (Online.LobbyOwner ?? "none");
+            return "online: " + (Online.Lobby ?? "no lobby") + ", host " + (Online.LobbyOwner ?? "none") + joined;
         });
         Commands.Add(mod, "fixes.updates", "fixes.updates: the updates the check found (waits for it)", run =>
         {
