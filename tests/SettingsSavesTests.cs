@@ -157,7 +157,10 @@ namespace UnderRailWorks.Tests
             Assert.Contains("saves: new game, player Hero", run.Log);
             Assert.DoesNotContain("new game, player Nobody", run.Log);
             Assert.DoesNotContain("new game, player none", run.Log);
-            var loaded = run.Log.IndexOf("saves: loaded probe1");
+            // ZoneLoaded, then the frame after ZoneSettled, on a first visit and after a load.
+            var first = run.Log.IndexOf("saves: zone loaded: yard (first visit)");
+            Assert.True(first > 0 && run.Log.IndexOf("saves: settled in yard") == run.Log.IndexOf("saves: settled in yard (first visit)", first));
+            var loaded = run.Log.IndexOf("saves: zone loaded: yard", run.Log.IndexOf("saves: loaded probe1"));
             Assert.True(loaded > 0 && run.Log.IndexOf("saves: settled in yard", loaded) > 0);
         }
 

@@ -26,7 +26,7 @@ public static class SavesProbe
         SettingsPage.Add(mod, page => page.KeyField(key, "Toggle key"), null, (k, e) => mod.Log.Write("edited " + k + "=" + e.Get(k)));
         GameEvents.NewGame.Add(mod, g => mod.Log.Write("new game, player " + (World.Player == null ? "none" : World.Player.Name)));
         GameEvents.GameLoaded.Add(mod, g => mod.Log.Write("loaded " + g.Save));
-        GameEvents.ZoneSettled.Add(mod, z => mod.Log.Write("settled in " + z.Zone));
+        GameEvents.ZoneSettled.Add(mod, z => mod.Log.Write("settled in " + z.Zone + (z.FirstVisit ? " (first visit)" : "")));
         CharacterCreation.Accepting.Add(mod, c => { if (c.Name == "Nobody") c.Cancel(); });
         CharacterCreation.Imported.Add(mod, i => mod.Log.Write("imported " + i.Name));
 

@@ -5,8 +5,8 @@
  * the save's header, and global.dat, the state), loads one back, lists and deletes saves, starts
  * a new game's state for the new game's screens (are), makes the new game from it once its
  * character is accepted (arf, the player's body made, with a talk and a speech aspect), enters zones (the
- * player's body stands at the zone's entry point; entering one, or loading a game, is the
- * player's arrival, ehb.b4), runs the gameplay clock and the characters' actions, carries out
+ * player's body stands at the zone's entry point; the frame after entering one, or loading a game,
+ * the player arrives, ehb.b4, from tb.Update), runs the gameplay clock and the characters' actions, carries out
  * the travel asked for (a0l), starts the zone's areas as it enters or loads one, exports the player's character and leaves the game (b()). Zone
  * files live in data/maps/locale/static (<id>.uz), a zone's first level in data/maps
  * (<id>_L1.uzl) and the world map in data/maps/worldmap.txt, one "id=shown name" a line; a new
@@ -29,6 +29,7 @@ public class d6f : cnk
     private float fixedZoom = 1f;
     private TimeSpan played;
     private readonly bl1 keeper = new bl1();
+    private ehb arrival;
 
     private static string MapFolder()
     {
@@ -188,7 +189,7 @@ public class d6f : cnk
         state.a(zone);
         a(zone);
         foreach (var area in zone.j()) area.bc(true);
-        new ehb().b4();
+        arrival = new ehb();
         return true;
     }
 
@@ -261,7 +262,14 @@ public class d6f : cnk
         zoneId = state.c() == null ? null : state.c().b();
         if (state.c() == null) return;
         foreach (var area in state.c().j()) area.bc(true);
-        new ehb().b4();
+        arrival = new ehb();
+    }
+
+    /// <summary>The player's arrival in the zone entered or loaded the frame before (ehb.b4), once.</summary>
+    public void Arrive()
+    {
+        if (arrival != null) arrival.b4();
+        arrival = null;
     }
 
     public void arn(string name)

@@ -7,7 +7,7 @@
  * with the "Default" font, audio, text feeds, input, combat, the characters' actions,
  * conversations, the player service, the achievement definitions), applies the window size its video settings hold and runs the
  * Startup workflow (the main menu); LoadContent loads the audio bank and makes the music chooser;
- * Update runs the gameplay clock, the music (the chooser picks the song, the bank keeps it
+ * Update has the player arrive in a zone entered the frame before (d6f.Arrive), then runs the gameplay clock, the music (the chooser picks the song, the bank keeps it
  * playing) and the game screen's frame, sends the mouse to the controls under it (a left click
  * goes to the game screen too) and a key going down to the game screen (and to a focused text box); Draw draws
  * the loading picture or the screens shown, and a screenshot into x when ll() asks. The window
@@ -89,6 +89,7 @@ public class tb : Game
 
     protected override void Update(GameTime gameTime)
     {
+        ((d6f)bpo.GetService<cnk>()).Arrive();
         string line;
         if (typed.TryDequeue(out line)) bdg.c(line);
         ((d6f)bpo.GetService<cnk>()).d1(gameTime.ElapsedGameTime);
