@@ -68,7 +68,7 @@ namespace UnderRailWorks.Tests
         [Fact]
         public void W1_CharacterActionsTakeEffectSpawnsAreToldAndAControlledOneWaits()
         {
-            Assert.Contains("sheet: strength 5, export True, replace True, strength 9; hostile True, then False; merchant of guard, talks True; says Hello; ability True; use True", run.Output);
+            Assert.Contains("sheet: strength 5, export True, replace True, strength 9; hostile True Hostile, then False; merchant of guard, talks True; says Hello; ability True; use True", run.Output);
             Assert.Contains("spawned Guard with the zone; spawned Hero with the zone;", run.Output);
             Assert.Contains("; spawned Rat;", run.Output);
             Assert.Contains("talk True, closed True", run.Output);

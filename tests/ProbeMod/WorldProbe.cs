@@ -203,7 +203,7 @@ public static class WorldProbe
             p.SetBaseAbility("Strength", 9);
             string sheet = "sheet: strength " + c.Ability("Strength") + ", export " + p.ExportTo(file + "-b.ucf") + ", replace " + c.ReplaceSheet(file + "-b.ucf") + ", strength " + c.Ability("Strength");
             c.SetSide(Side.Hostile);
-            string sides = "hostile " + c.IsHostile;
+            string sides = "hostile " + c.IsHostile + " " + c.AttitudeTo(p);
             c.SetSide(Side.Neutral);
             var store = c.MakeMerchant("guard");
             c.Follow(p, 1);

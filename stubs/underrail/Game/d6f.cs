@@ -92,6 +92,7 @@ public class d6f : cnk
     {
         state = new cyt();
         state.a(new e3q(null, "Player"));
+        state.v().e(asp.a);
         quests = null;
         zoneId = null;
         setUp = true;
@@ -111,6 +112,7 @@ public class d6f : cnk
         {
             state = new cyt();
             state.a(new e3q(null, "Player"));
+            state.v().e(asp.a);
         }
         setUp = false;
         quests = null;
