@@ -20,6 +20,8 @@ namespace UnderRailWorks.Tests
             {
                 f.Mod("world", "{\"id\": \"world\", \"works\": \"0.0.1\", \"entry\": \"WorldProbe.Start\"}");
                 File.Copy(f.ProbeMod, Path.Combine(f.Mods, "world", "ProbeMod.dll"));
+                Directory.CreateDirectory(Path.Combine(f.Mods, "world", "data", "Maps"));
+                File.WriteAllText(Path.Combine(f.Mods, "world", "data", "Maps", "cave.uz"), "Area=Cave 4 4\nGround=0 0 4 4\nEntry=1 1\n");
                 f.Environment["UNDERRAILWORKS_TEST"] = "1";
                 var lines = new[] {
                     "works.newgame", "world.tab", "works.accept Hero", "world.sheet", "world.rules", "world.levels", "world.exits", "world.members", "world.talk",
@@ -40,7 +42,9 @@ namespace UnderRailWorks.Tests
                     "world.quit", "wait:5", "works.newgame", "works.accept Hero", "wait:5", "world.export street",
                     "world.import", "world.travel street FromYard", "world.wait", "world.bags",
                     // W1, W3: a character from the player's file; the player speaks and uses the bag, it follows him.
-                    "world.acts", "wait:40", "world.seen" };
+                    "world.acts", "wait:40", "world.seen",
+                    // W5: the mod's cave, under the id Zones.Add gave, holds the exit placed there.
+                    "world.travel world.cave In", "world.wait", "world.where", "world.use world.exit.cave", "world.wait", "world.where" };
                 f.Launch("", lines.SelectMany(l => l.StartsWith("wait:") ? Enumerable.Repeat("world.wait", int.Parse(l.Substring(5))) : new[] { l }).ToArray());
                 Output = f.Output;
                 Log = f.WorksLog;
@@ -131,6 +135,7 @@ namespace UnderRailWorks.Tests
             Assert.Contains("walk Hero: True\nHero at 1,4 in street\nrat moves", run.Output.Replace("\r", ""));
             Assert.Equal(4, Regex.Matches(run.Log, "leaving (yard for street|street for yard)").Count);
             Assert.Contains("accepted\nexport: none\nimport: True\ntravel: True\nbags: DroppedItem Bandage*2", run.Output.Replace("\r", ""));
+            Assert.Contains("travel: True\nHero at 1,1 in world.cave\nuse: True\nHero at 10,5 in yard", run.Output.Replace("\r", ""));
         }
     }
 }

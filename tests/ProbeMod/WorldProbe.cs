@@ -173,11 +173,12 @@ public static class WorldProbe
             }
             return "party: " + string.Join(", ", Party.Members.Select(c => c.Name));
         });
-        // W5: an exit to use in the street, an edge of the yard to step on, a zone's pack.
-        Commands.Add(mod, "world.exits", "world.exits: an exit in the street back to the yard, an edge exit of the yard", run =>
+        // W5: an exit to use in the street, an edge of the yard to step on, a zone's pack, a zone of the mod's own.
+        Commands.Add(mod, "world.exits", "world.exits: an exit in the street back to the yard, an edge exit of the yard, the mod's cave with an exit to the yard", run =>
         {
             Zones.AddExit(mod, "door", "street", "Street", 5, 5, "yard", "Gate");
             Zones.AddEdgeExit(mod, "edge", "yard", "Yard", new Rectangle(0, 8, 12, 2), "street", "FromYard");
+            Zones.AddExit(mod, "cave", Zones.Add(mod, "cave", "Cave"), "Cave", 2, 2, "yard", "Gate");
             return "exits made";
         });
         Commands.Add(mod, "world.use", "world.use <placement>: the player uses what a placement put there", run => "use: " + World.Use(World.Player, run[0]));

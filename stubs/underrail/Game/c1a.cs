@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game's type c1a (not the real game): a zone (a level): its id, its areas, its
  * variables and the point where the player enters it. a(string) loads one from its file, named
- * after the file: one "Key=Value" a line (blank lines and lines starting with # are skipped):
+ * after the file (a zone entered takes its world map row's name, b(string)): one "Key=Value" a
+ * line (blank lines and lines starting with # are skipped):
  *   Area=<name> <width> <height>   an area of that many tiles; what follows stands in it
  *   Entry=<x> <y>                  where the player enters (in the first area)
  *   Waypoint=<name> <x> <y>        a named entry point (in this area) where travel may arrive
@@ -28,7 +29,7 @@ using TimelapseVertigo.Playfield.Locale;
 
 public class c1a
 {
-    private readonly string id;
+    private string id;
     private readonly List<aud> areas = new List<aud>();
     private readonly PropertyCollection variables = new PropertyCollection();
 
@@ -172,6 +173,9 @@ public class c1a
 
     /// <summary>The zone's id.</summary>
     public string b() { return id; }
+
+    /// <summary>Names the zone.</summary>
+    public void b(string value) { id = value; }
 
     /// <summary>The zone's areas.</summary>
     public List<aud> j() { return areas; }

@@ -177,7 +177,7 @@ public class d6f : cnk
 
     /// <summary>Enters a zone of the world map: its first level file is placed on a first visit,
     /// the zone is read from the save's store when it was stored there (left, or imported), else
-    /// from its file, and becomes the one being played. False when the game has
+    /// from its file, and becomes the one being played, under its row's name. False when the game has
     /// no state, or the zone is not on the map or has no file.</summary>
     public bool arp(string id)
     {
@@ -186,6 +186,7 @@ public class d6f : cnk
         a(row);
         c1a zone = keeper.yq(row.d()) ?? c1a.a(Path.Combine(MapFolder(), "locale", "static", row.d() + ".uz"));
         if (zone == null) return false;
+        zone.b(row.d());
         if (state.c() != null) arr(true);
         zoneId = row.d();
         state.a(zone);
