@@ -8,6 +8,7 @@
  * errors are the mod's.
  */
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace UnderRailWorks.Tests
@@ -62,7 +63,7 @@ namespace UnderRailWorks.Tests
                 f.Environment["UNDERRAILWORKS_TEST"] = "1";
                 f.Launch("", "works.newgame", "works.accept Hero", "works.give currency\\StygianCoin 5", "cp.world",
                     "cp.talk Pack Rat", "cp.choose 0", "cp.talk Guard", "cp.choose 1", "cp.lines", "cp.world", "cp.items",
-                    "cp.trade", "cp.locker", "cp.craft", "cp.poke", "cp.poke", "works.content");
+                    "cp.trade", "cp.locker", "cp.craft", "cp.poke", "cp.poke", "works.content", "cp.reload", "", "", "", "cp.world");
                 Output = f.Output;
                 Log = f.WorksLog;
                 Index = File.ReadAllText(Path.Combine(f.Works, "UnderRailWorks-content.txt"));
@@ -81,6 +82,8 @@ namespace UnderRailWorks.Tests
         {
             Assert.Contains("world: placed cpack.rat in yard/Yard at 3,6", run.Log);
             Assert.Contains("zone yard; here Guard, Hero, Pack Rat; entered True; talked False; quest NotStarted; text Hello from the pack.", run.Output);
+            // After a save and a load the pack's rat stands there once.
+            Assert.Single(Regex.Matches(run.Output.Substring(run.Output.IndexOf("saved True, load True")), "Pack Rat"));
             Assert.Contains("A rat that talks. [Odd.]", run.Output);
             Assert.Contains("Halt. State your business. [Who are you?/Any work?] | Rats. Kill them. []", run.Output);
         }

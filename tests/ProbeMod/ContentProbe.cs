@@ -27,6 +27,7 @@ public static class ContentProbe
             pokes.ForEach(t => t.Fire());
             return "notes " + string.Join(", ", notes);
         });
+        Commands.Add(mod, "cp.reload", "cp.reload: a save, loaded back", a => "saved " + SaveGames.SaveNow("cpack") + ", load " + SaveGames.Load("cpack"));
         Commands.Add(mod, "cp.world", "cp.world: the zone, who is in it, the pack's flags, quest and text", a =>
             "zone " + World.ZoneId + "; here " + string.Join(", ", World.Characters.Select(c => c.Name)) +
             "; entered " + Variables.Global.Get("cpack.entered", false) +

@@ -3,7 +3,8 @@
  * files by name (lower case). b() is the store; d(name) a file in it, a(name, bytes, offset,
  * length, flag) puts one in. The static a (declared as LooseFiles, named a after the build) says
  * the game keeps zone files as loose files in its folder instead; b(name) and a(name, path) ask
- * for and add a file of the store from disk; c() empties it, for a game begun or loaded.
+ * for and add a file of the store from disk; c() empties it, for a game begun or loaded. A save
+ * writes the store's files into its folder (Write) and a load reads them back from there (Read).
  */
 using System.Collections.Generic;
 using System.IO;
@@ -41,6 +42,26 @@ public class bmg
 
     /// <summary>Empties the store: a new or loaded game holds no zone files of the game before.</summary>
     public static void c() { current.files.Clear(); }
+
+    /// <summary>Writes the store's files into a save's folder, each under its name.</summary>
+    public static void Write(string folder)
+    {
+        foreach (var file in current.files)
+        {
+            string path = Path.Combine(folder, file.Key);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (var copy = System.IO.File.Create(path)) copy.Write(file.Value.a, (int)file.Value.b, (int)file.Value.c);
+        }
+    }
+
+    /// <summary>Empties the store and reads back the files a save's folder holds of it.</summary>
+    public static void Read(string folder)
+    {
+        c();
+        string zones = Path.Combine(folder, d5x.x);
+        if (!Directory.Exists(zones)) return;
+        foreach (string path in Directory.GetFiles(zones)) a(Path.Combine(d5x.x, Path.GetFileName(path)), path);
+    }
 
     /// <summary>The file of that name, or null.</summary>
     public File d(string name)

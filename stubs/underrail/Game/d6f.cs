@@ -2,8 +2,9 @@
  * Stand-in for the game's type d6f (not the real game): the game manager behind the cnk service.
  * It keeps the state of the game being played (cyt) and its quest controller, the player's
  * settings, the world map and the zone being played. It saves a game into its folder (info.dat,
- * the save's header, and global.dat, the state), loads one back, lists and deletes saves, starts
- * a new game's state for the new game's screens (are), makes the new game from it once its
+ * the save's header, global.dat, the state, and the save's store, where the zone being played is
+ * stored as one left is), loads one back, lists and deletes saves, starts a new game's state for
+ * the new game's screens (are), makes the new game from it once its
  * character is accepted (arf, the player's body made, with a talk and a speech aspect), enters zones (the
  * player's body stands at the zone's entry point; the frame after entering one, or loading a game,
  * the player arrives, ehb.b4, from tb.Update), runs the gameplay clock and the characters' actions, carries out
@@ -251,19 +252,25 @@ public class d6f : cnk
         Directory.CreateDirectory(folder);
         arr(false);
         b(name, auto);
+        bmg.Write(folder);
         var entry = new a3r(name, DateTime.Now, state.m(), new List<string>(dk2.b()), dm9.d);
         CompressedSerializer.SerializeToBinaryFileCompressed(Path.Combine(folder, "info.dat"), entry, SaveGameSerializerBinder.Instance, NameEncodeStrategyEnum.FULL, true);
     }
 
-    /// <summary>Loads the named save: its state becomes the game being played, with an empty
-    /// store (a save here holds no zone files).</summary>
+    /// <summary>Loads the named save: its state becomes the game being played, with the save's
+    /// store; the zone being played is read back from the store, the player's body where it stood.</summary>
     public void ari(string name)
     {
         state = CompressedSerializer.DeserializeFromBinaryFileCompressed<cyt>(Path.Combine(d5x.d(name), "global.dat"), SaveGameSerializerBinder.Instance, true);
         quests = null;
-        bmg.c();
+        bmg.Read(d5x.d(name));
         zoneId = state.c() == null ? null : state.c().b();
         if (state.c() == null) return;
+        var body = state.v().b();
+        state.a(keeper.yq(zoneId));
+        var stood = state.c().j().Find(x => x.Name == body.ag().Name);
+        body.an();
+        stood.a(body);
         foreach (var area in state.c().j()) area.bc(true);
         arrival = new ehb();
     }
