@@ -2,11 +2,12 @@
  * Stand-in for the game's type d6f (not the real game): the game manager behind the cnk service.
  * It keeps the state of the game being played (cyt) and its quest controller, the player's
  * settings, the world map and the zone being played. It saves a game into its folder (info.dat,
- * the save's header, and global.dat, the state), loads one back, lists and deletes saves, starts
- * a new game's state for the new game's screens (are), makes the new game from it once its
+ * the save's header, global.dat, the state, and the save's store, where the zone being played is
+ * stored as one left is), loads one back, lists and deletes saves, starts a new game's state for
+ * the new game's screens (are), makes the new game from it once its
  * character is accepted (arf, the player's body made, with a talk and a speech aspect), enters zones (the
- * player's body stands at the zone's entry point; entering one, or loading a game, is the
- * player's arrival, ehb.b4), runs the gameplay clock and the characters' actions, carries out
+ * player's body stands at the zone's entry point; the frame after entering one, or loading a game,
+ * the player arrives, ehb.b4, from tb.Update), runs the gameplay clock and the characters' actions, carries out
  * the travel asked for (a0l), starts the zone's areas as it enters or loads one, exports the player's character and leaves the game (b()). Zone
  * files live in data/maps/locale/static (<id>.uz), a zone's first level in data/maps
  * (<id>_L1.uzl) and the world map in data/maps/worldmap.txt, one "id=shown name" a line; a new
@@ -29,6 +30,7 @@ public class d6f : cnk
     private float fixedZoom = 1f;
     private TimeSpan played;
     private readonly bl1 keeper = new bl1();
+    private ehb arrival;
 
     private static string MapFolder()
     {
@@ -91,6 +93,7 @@ public class d6f : cnk
     {
         state = new cyt();
         state.a(new e3q(null, "Player"));
+        state.v().e(asp.a);
         quests = null;
         zoneId = null;
         setUp = true;
@@ -110,6 +113,7 @@ public class d6f : cnk
         {
             state = new cyt();
             state.a(new e3q(null, "Player"));
+            state.v().e(asp.a);
         }
         setUp = false;
         quests = null;
@@ -174,7 +178,7 @@ public class d6f : cnk
 
     /// <summary>Enters a zone of the world map: its first level file is placed on a first visit,
     /// the zone is read from the save's store when it was stored there (left, or imported), else
-    /// from its file, and becomes the one being played. False when the game has
+    /// from its file, and becomes the one being played, under its row's name. False when the game has
     /// no state, or the zone is not on the map or has no file.</summary>
     public bool arp(string id)
     {
@@ -183,12 +187,13 @@ public class d6f : cnk
         a(row);
         c1a zone = keeper.yq(row.d()) ?? c1a.a(Path.Combine(MapFolder(), "locale", "static", row.d() + ".uz"));
         if (zone == null) return false;
+        zone.b(row.d());
         if (state.c() != null) arr(true);
         zoneId = row.d();
         state.a(zone);
         a(zone);
         foreach (var area in zone.j()) area.bc(true);
-        new ehb().b4();
+        arrival = new ehb();
         return true;
     }
 
@@ -247,21 +252,34 @@ public class d6f : cnk
         Directory.CreateDirectory(folder);
         arr(false);
         b(name, auto);
+        bmg.Write(folder);
         var entry = new a3r(name, DateTime.Now, state.m(), new List<string>(dk2.b()), dm9.d);
         CompressedSerializer.SerializeToBinaryFileCompressed(Path.Combine(folder, "info.dat"), entry, SaveGameSerializerBinder.Instance, NameEncodeStrategyEnum.FULL, true);
     }
 
-    /// <summary>Loads the named save: its state becomes the game being played, with an empty
-    /// store (a save here holds no zone files).</summary>
+    /// <summary>Loads the named save: its state becomes the game being played, with the save's
+    /// store; the zone being played is read back from the store, the player's body where it stood.</summary>
     public void ari(string name)
     {
         state = CompressedSerializer.DeserializeFromBinaryFileCompressed<cyt>(Path.Combine(d5x.d(name), "global.dat"), SaveGameSerializerBinder.Instance, true);
         quests = null;
-        bmg.c();
+        bmg.Read(d5x.d(name));
         zoneId = state.c() == null ? null : state.c().b();
         if (state.c() == null) return;
+        var body = state.v().b();
+        state.a(keeper.yq(zoneId));
+        var stood = state.c().j().Find(x => x.Name == body.ag().Name);
+        body.an();
+        stood.a(body);
         foreach (var area in state.c().j()) area.bc(true);
-        new ehb().b4();
+        arrival = new ehb();
+    }
+
+    /// <summary>The player's arrival in the zone entered or loaded the frame before (ehb.b4), once.</summary>
+    public void Arrive()
+    {
+        if (arrival != null) arrival.b4();
+        arrival = null;
     }
 
     public void arn(string name)
