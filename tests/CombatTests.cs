@@ -21,7 +21,7 @@ namespace UnderRailWorks.Tests
             folders.Mod("combat", "{\"id\": \"combat\", \"works\": \"0.0.1\", \"entry\": \"CombatProbe.Start\"}");
             File.Copy(folders.ProbeMod, Path.Combine(folders.Mods, "combat", "ProbeMod.dll"));
             var wait = Enumerable.Repeat("", 60);
-            var typed = new[] { "works.newgame", "works.accept Hero", "combat.watch", "combat.events", "combat.gun", "combat.mirror", "works.spawn characters\\Rat hostile", "combat.status",
+            var typed = new[] { "works.newgame", "works.accept Hero", "combat.bar", "combat.watch", "combat.events", "combat.gun", "combat.mirror", "works.spawn characters\\Rat hostile", "combat.status",
                 "combat.noise", "combat.steal 0", "combat.steal 1", "combat.trap", "combat.miss on", "combat.attack", "combat.miss off" }
                 .Concat(wait).Concat(new[] { "combat.report", "combat.hero", "combat.guard" }).Concat(wait.Take(10))
                 .Concat(new[] { "combat.freeze on" }).Concat(wait.Take(10)).Concat(new[] { "combat.freeze off" })
@@ -63,6 +63,9 @@ namespace UnderRailWorks.Tests
             Assert.Contains("jab again in round 3:  40 False = 1;", game.Fought);
             Assert.DoesNotContain("jab again in round 2", game.Fought);
             Assert.Matches("used = ([2-9]|\\d\\d+);", game.Fought);
+            // The bar stands at the bottom of the 1920x1080 screen, and a click on a slot uses its ability.
+            Assert.Contains("bar at 910,958", game.Output);
+            Assert.Contains("poke = 1;", game.Fought);
         }
 
         [Fact]

@@ -20,6 +20,15 @@ public static class CombatProbe
         var status = StatusEffects.Add(mod, "sting", "Sting", "A test status.", null);
         var ability = Abilities.Add(mod, "jab", "Jab", "A test ability.", null, 10, 2);
         ability.Used.Add(mod, u => Count("used"));
+        // A second ability, used by a click on its slot, the bar's last, through the stand-in's mouse.
+        Abilities.Add(mod, "poke", "Poke", "A clicked ability.", null).Used.Add(mod, u => Count("poke"));
+        GameEvents.Update.Add(mod, u => ProbeMouse.Frame());
+        Commands.Add(mod, "combat.bar", "combat.bar: a click on the ability bar's last slot", run =>
+        {
+            var bar = Hud.ModParts.First(p => p.Mod == "combat").Element.Bounds;
+            ProbeMouse.Click(bar.Right - bar.Height / 2, bar.Center.Y);
+            return "bar at " + bar.X + "," + bar.Y;
+        });
         Commands.Add(mod, "combat.watch", "combat.watch: count the hooks", run =>
         {
             Combat.Died.Add(mod, d => Count("died " + d.Character.Name));

@@ -4,7 +4,8 @@
  * (in) are made with it), the world view (m_t, made with it), whether it shows r() and a(bool) to
  * show or hide it, k() / j() to open and close the console, a() to size the world view to the
  * HUD, the zoom buttons' handlers b / c, s(frames) to shake the world view and iv() drawing it
- * (laying the world view out again when the HUD's size changed, moved while it shakes).
+ * (laying the world view out again when the HUD's size changed, moved while it shakes). It is
+ * made as large as the screen (tb.k0).
  */
 using Microsoft.Xna.Framework;
 
@@ -20,6 +21,7 @@ public class ci3 : euz
     /// <summary>The status screen over the world view, which fills it.</summary>
     public ci3(mv view)
     {
+        d(bpo.GetService<tb>().k0());
         m_t = view;
         aox(view);
         m_r = new b5r(view.ap0());

@@ -3,7 +3,7 @@
  * hooks its Update and Draw, reads its screen sizes k0/k4 and the last screenshot in field x. The
  * console's lines come from standard input, read on a thread of their own and run one a frame in
  * Update through the game's console (bdg.c); the game ends when input ends. Initialize registers
- * the game's services (the game manager cnk, the workflow runner d4m, the UI's screens, resources
+ * the game's services (the game itself, the game manager cnk, the workflow runner d4m, the UI's screens, resources
  * with the "Default" font, audio, text feeds, input, combat, the characters' actions,
  * conversations, the player service, the achievement definitions), applies the window size its video settings hold and runs the
  * Startup workflow (the main menu); LoadContent loads the audio bank and makes the music chooser;
@@ -57,6 +57,7 @@ public class tb : Game
 
     protected override void Initialize()
     {
+        bpo.AddService<tb>(this);
         bpo.AddService<cnk>(new d6f());
         bpo.AddService<d4m>(new GameFlow());
         bjn.a = new bcm();
