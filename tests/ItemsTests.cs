@@ -116,7 +116,8 @@ namespace UnderRailWorks.Tests
         [Fact]
         public void I7_TradeOpensWithTheGuard()
         {
-            Assert.Equal("trade True True, closed True", run.Line("trade "));
+            // Closing gives the offers back: the player's 5 coins to the player, the 2 bandages taken to the guard's stock.
+            Assert.Equal("trade True True, buying 2 consumables.bandage, offered True, closed True; money 10, the guard's bandages 5", run.Line("trade "));
             Assert.Contains("trading with Guard", run.Log);
         }
 

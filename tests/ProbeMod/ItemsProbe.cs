@@ -79,10 +79,11 @@ public static class ItemsProbe
             var result = Crafting.CraftAs(p, "KnifeBlueprint", new Dictionary<string, string> { { "Metal", ItemMoves.KeyOf(coins) } });
             return "blueprints " + all + "; learnt " + learnt + "; known " + string.Join(", ", Crafting.Known.Select(r => r.Name)) + "; craft " + (result ?? "done");
         });
-        Commands.Add(mod, "items.trade", "items.trade: trade with the guard", a =>
+        Commands.Add(mod, "items.trade", "items.trade: trade with the guard: 2 of his bandages taken and 5 coins offered, then the window closed", a =>
         {
             var guard = World.Characters.First(c => c.Name == "Guard");
-            return "trade " + Trade.Open(guard) + " " + Trade.IsOpen + ", closed " + Trade.Close();
+            var opened = "trade " + Trade.Open(guard) + " " + Trade.IsOpen + ", " + ProbeMouse.Reply("works.tradebuy consumables.bandage 2").Trim() + ", offered " + Trade.Offer(Of("Stygian Coin"), 5);
+            return opened + ", closed " + Trade.Close() + "; money " + World.Player.Inventory.Money + ", the guard's bandages " + guard.Merchant.Stock.Where(i => i.Code == "consumables.bandage").Sum(i => i.Stacks);
         });
         Containers.Opening.Add(mod, o => { if (o.Container.Name == "Crate") seen.Add("opening Crate for " + o.Character.Name); });
         Containers.Opened.Add(mod, o => { if (o.Container.Name == "Crate") seen.Add("opened Crate first " + o.FirstTime); });

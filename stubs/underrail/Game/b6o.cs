@@ -3,9 +3,10 @@
  * it to a merchant (dvp) and the player's bag. Its lists: e the merchant's stock, f what the
  * player takes from it, g (public) what the player offers; the recount (g(), declared under
  * another name as the field g shares it, renamed after the build) works out the deal's balance;
- * h, the Trade button, swaps the two offers when the player can pay. d() is what the merchant
- * pays of an item's value (the inverse of its markup); aeg(item) tells whether it will buy an
- * item (anything but what the window was told not to take). It is a framed window (a9t).
+ * h, the Trade button, swaps the two offers when the player can pay, and closing gives them back
+ * (Closing). d() is what the merchant pays of an item's value (the inverse of its markup);
+ * aeg(item) tells whether it will buy an item (anything but what the window was told not to take).
+ * It is a framed window (a9t).
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -57,10 +58,23 @@ public class b6o : a9t
     {
         Recount();
         if (merchant == null || customer == null || balance < 0) return;
-        foreach (var item in f.x().z2().ToList()) customer.z3(item, true);
-        foreach (var item in g.x().z2().ToList()) merchant.ap7().z3(item, true);
+        Hand(f, g);
+        balance = 0;
+    }
+
+    /// <summary>The window closes: the offers go back, what the player offered to the player's bag
+    /// and what was taken from the stock to the merchant's.</summary>
+    public void Closing()
+    {
+        if (merchant != null && customer != null) Hand(g, f);
+    }
+
+    /// <summary>One list's items into the player's bag, the other's into the merchant's stock; both emptied.</summary>
+    private void Hand(b3w toPlayer, b3w toMerchant)
+    {
+        foreach (var item in toPlayer.x().z2().ToList()) customer.z3(item, true);
+        foreach (var item in toMerchant.x().z2().ToList()) merchant.ap7().z3(item, true);
         f.x().z7();
         g.x().z7();
-        balance = 0;
     }
 }

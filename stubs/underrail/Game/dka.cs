@@ -342,6 +342,7 @@ public class dka : ps
         if (at < 0) return;
         var window = windows[at].Value;
         windows.RemoveAt(at);
+        if (window is b6o) ((b6o)window).Closing();
         hud.g(window);
     }
 
