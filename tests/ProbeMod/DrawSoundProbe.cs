@@ -18,7 +18,7 @@ public static class DrawSoundProbe
     static readonly SortedSet<string> shots = new SortedSet<string>();
     static bool routing, dumping;
     static int lightings, frames, marked;
-    static Color? heard;
+    static Color? heard, drawn;
     static string dump;
 
     public static void Start(WorksMod mod)
@@ -90,6 +90,8 @@ public static class DrawSoundProbe
         {
             Lights.GameLighting(mod, () => { lightings++; return 0.5f; });
             Lights.Modify.Add(mod, l => { if (l.InSight && l.Object.Character != null && l.Object.Character.IsPlayer) { heard = l.Color; l.Color = Color.Red; } });
+            // The light the game's own draw is given for the player, after every handler.
+            Lights.Modify.Add(mod, l => { if (l.InSight && l.Object.Character != null && l.Object.Character.IsPlayer) drawn = l.Color; }, HookOrder.Last);
             var at = World.Player.Position;
             new TileMarks(mod).Set(new Point((int)at.X, (int)at.Y), new Color(255, 255, 0));
             WorldDraw.TileExtrasDrawn.Add(mod, e => { if (e.Tile.Location == new Point((int)at.X, (int)at.Y)) marked++; });
@@ -100,11 +102,10 @@ public static class DrawSoundProbe
         Commands.Add(mod, "drawsound.lit", "what the lighting, the marks and the dump gave", run =>
         {
             var player = World.Player;
-            var light = ((dka)bpo.GetService<ps>()).akw().a((b0b)player.GameObject, true);
             Texture2D png = null;
             if (dump != null) using (var file = System.IO.File.OpenRead(dump)) png = Texture2D.FromStream(null, file);
             return "lighting asked " + lightings + " times in " + frames + " frames, strength " + Lights.GameStrength + "; ambient " + Lights.Ambient(player.Area)
-                + " given as " + heard + ", the player's light now " + light + "; the player's tile drawn " + marked + " times"
+                + " given as " + heard + ", the player's light now " + drawn + "; the player's tile drawn " + marked + " times"
                 + "; dump " + System.IO.Path.GetFileName(dump) + (png == null ? "" : " " + png.Width + "x" + png.Height);
         });
         Commands.Add(mod, "drawsound.host", "hosts an online game", run => "hosting " + Online.Host(2));

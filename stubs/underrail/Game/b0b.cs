@@ -117,4 +117,11 @@ public class b0b : cae
 
     /// <summary>Whether any of the observers sees the entity now.</summary>
     public bool c(long observer) { return (seenBy & observer) != 0; }
+
+    /// <summary>The observers see the entity now (and so have seen it), or no longer see it.</summary>
+    public void Sight(long observer, bool sees)
+    {
+        seenBy = sees ? seenBy | observer : seenBy & ~observer;
+        if (sees) discoveredBy |= observer;
+    }
 }

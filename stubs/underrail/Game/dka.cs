@@ -8,8 +8,8 @@
  * it closes), the character sheet and the steal window, pauses and blocks the HUD while a
  * conversation runs, answers keys (a(object, ane): Escape closes the newest window or opens the
  * escape menu (cef), a hotkey toggles its window; a window closed on its own is forgotten) and the
- * mouse (a(object, a3x)), runs each frame (b(e6d)) the combat's frame and the player's look for
- * traps and keeps the zoom in its limits, and ends the game (y()).
+ * mouse (a(object, a3x)), runs each frame (b(e6d)) the combat's frame and the player's look (what
+ * is in his sight, and traps) and keeps the zoom in its limits, and ends the game (y()).
  */
 using System;
 using System.Collections.Generic;
@@ -284,7 +284,8 @@ public class dka : ps
         mouse = new Point(state.X, state.Y);
     }
 
-    /// <summary>The player looks for traps on the tiles of his area within his sight range.</summary>
+    /// <summary>The player looks about: the things of his area within his sight range are in his
+    /// sight (his observer's), the others not, and he looks for traps on the tiles there.</summary>
     private void Look()
     {
         var game = bpo.GetService<cnk>();
@@ -294,6 +295,11 @@ public class dka : ps
         var area = body == null ? null : body.ag();
         if (eyes == null || area == null || sheet.p()) return;
         var at = body.aj();
+        foreach (var thing in area.d())
+        {
+            var off = thing.aj() - at;
+            thing.Sight(((au2)sheet).a().d, off.X * off.X + off.Y * off.Y <= sheet.ay() * sheet.ay());
+        }
         var tiles = new List<ak1>();
         for (int y = 0; y < area.n().d; y++)
             for (int x = 0; x < area.n().c; x++)
@@ -301,7 +307,7 @@ public class dka : ps
         eyes.a(tiles);
     }
 
-    /// <summary>The frame's update: the combat's frame, the player's look for traps, and the zoom
+    /// <summary>The frame's update: the combat's frame, the player's look (sight and traps), and the zoom
     /// kept between 1 and 2 (3 on screens wider than 1920).</summary>
     public void b(e6d time)
     {
