@@ -24,10 +24,10 @@ namespace UnderRailWorks.Tests
             F.Environment["UNDERRAILWORKS_TEST"] = "1";
             var ini = Path.Combine(F.Works, "config", "UnderRailWorks.ini");
             File.AppendAllText(ini, "\nFrameRateFix=1\n");
-            F.Launch("", new[] { "saves.settings", "saves.expansions", "saves.click Options", "saves.wait", "saves.wait", "saves.options",
+            F.Launch("", new[] { "saves.settings", "saves.window", "saves.expansions", "saves.click Options", "saves.wait", "saves.wait", "saves.options",
                 "saves.click Works", "saves.wait", "saves.wait", "saves.section", "saves.wait", "saves.wait", "saves.field", "saves.click Controls", "saves.wait", "saves.wait",
                 "saves.click F7", "saves.wait", "saves.wait", "saves.rebind", "saves.rebound", "saves.wait", "saves.wait", "saves.accept" }
-                .Concat(WorksTab).Concat(new[] { "saves.goback", "saves.newgame Nobody",
+                .Concat(WorksTab).Concat(new[] { "saves.window", "saves.goback", "saves.newgame Nobody",
                 "saves.newgame Hero", "saves.clock", "saves.wait", "saves.wait", "saves.wait", "saves.clock", "saves.marker", "saves.keep", "works.export", "saves.load", "saves.read",
                 "saves.damage", "saves.load", "saves.recovered", "saves.quit", "saves.newgame Again Hero" }).ToArray());
             Output = F.Output;
@@ -86,7 +86,7 @@ namespace UnderRailWorks.Tests
         {
             foreach (var set in new[] { "UiScale=200", "MaxFps=60", "HalfPixelFix=0", "SaveScreenshots=0" }) Assert.Contains("options: " + set, run.Log);
             Assert.Contains("frame rate: fixed at 60 per second", run.Log);
-            Assert.Contains("interface: 200% scale, 1920x1080 area at 0,0 on 1920x1080, laid out for 960x540", run.Log);
+            Assert.Contains("interface: 200% scale, 2496x768 area at 0,0 on 2496x768, laid out for 1248x384", run.Log);
             Assert.DoesNotContain("half-pixel offset taken out", run.Log);
             foreach (var set in new[] { "UiScale=200", "HalfPixelFix=0", "SaveScreenshots=0" }) Assert.Contains("\n" + set, run.Config("UnderRailWorks.ini"));
         }
@@ -111,6 +111,9 @@ namespace UnderRailWorks.Tests
             Assert.Contains("list 20 rows, 1472 x 768 to 2560 x 768", run.Output);
             Assert.Contains("resolution changed in game -> 2496x768", run.Log);
             Assert.Contains("\nWidth=2496", run.Config("UnderRailWorks.ini"));
+            // The game applies the chosen mode to its window through Works (FnaWindow): borderless at the screen's size, then not.
+            Assert.Contains("window borderless True, 1920x1080", run.Output);
+            Assert.Contains("window borderless False, 2496x768", run.Output);
         }
 
         [Fact] // S4

@@ -38,6 +38,11 @@ public static class SavesProbe
             return ProbeMouse.Click(want) ? null : "no " + want;
         });
         Commands.Add(mod, "saves.wait", "a frame", run => null);
+        Commands.Add(mod, "saves.window", "the game's window as its video settings were applied: borderless or not, its size", run =>
+        {
+            var window = bpo.GetService<tb>().Window;
+            return "window borderless " + window.IsBorderlessEXT + ", " + window.ClientBounds.Width + "x" + window.ClientBounds.Height;
+        });
         Commands.Add(mod, "saves.settings", "settings of Works and the mod, a text", run =>
         {
             mod.Settings.Set("colour", "red");

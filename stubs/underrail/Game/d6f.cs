@@ -63,10 +63,11 @@ public class d6f : cnk
         a(value);
     }
 
-    /// <summary>Applies the settings.</summary>
+    /// <summary>Applies the settings (the game applies its video settings to its window).</summary>
     public void a(ls value)
     {
         settings = value;
+        bpo.GetService<tb>().Display();
     }
 
     public void ar1(float zoom, bool apply)

@@ -3,9 +3,11 @@
  * hooks its Update and Draw, reads its screen sizes k0/k4 and the last screenshot in field x. The
  * console's lines come from standard input, read on a thread of their own and run one a frame in
  * Update through the game's console (bdg.c); the game ends when input ends. Initialize registers
- * the game's services (the game itself, the game manager cnk, the workflow runner d4m, the UI's screens, resources
- * with the "Default" font, audio, text feeds, input, combat, the characters' actions,
- * conversations, the player service, the achievement definitions), applies the window size its video settings hold and runs the
+ * the game's services (the game itself, the game manager cnk, the workflow runner d4m, the UI's
+ * screens, resources with the "Default" font, audio, text feeds, input, combat, the characters'
+ * actions, conversations, the player service, the achievement definitions), centres the window
+ * (lh), applies its video settings (Display: the back buffer's size, borderless or not, kept on
+ * the screen; again whenever the game manager applies the settings) and runs the
  * Startup workflow (the main menu); LoadContent loads the audio bank and makes the music chooser;
  * Update runs the gameplay clock, the music (the chooser picks the song, the bank keeps it
  * playing) and the game screen's frame, sends the mouse to the controls under it (a left click
@@ -72,10 +74,8 @@ public class tb : Game
         bpo.AddService<eve>(new eve());
         bpo.AddService<PlayerService>(new PlayerService());
         bpo.AddService<eil>(new eil());
-        var mode = efw.a(bpo.GetService<cnk>().aq1().g().a);
-        graphics.PreferredBackBufferWidth = mode.a;
-        graphics.PreferredBackBufferHeight = mode.b;
-        graphics.ApplyChanges();
+        lh();
+        Display();
         base.Initialize();
         enu.a();
         bpo.GetService<d4m>().avp(dla.a(TimelapseVertigo.Common.TimelapseWorkflows.Startup));
@@ -197,6 +197,19 @@ public class tb : Game
         return bpo.GetService<cne>().GetResource<Texture2D>(name, null);
     }
 
+    /// <summary>Applies the video settings: the back buffer and the window take their size, the
+    /// window is borderless when it is as large as the screen, and it is kept on the screen.</summary>
+    public void Display()
+    {
+        var mode = efw.a(bpo.GetService<cnk>().aq1().g().a);
+        graphics.PreferredBackBufferWidth = mode.a;
+        graphics.PreferredBackBufferHeight = mode.b;
+        graphics.ApplyChanges();
+        var screen = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode;
+        li(mode.a >= screen.Width && mode.b >= screen.Height);
+        lk(screen.Width, screen.Height);
+    }
+
     /// <summary>The back buffer's size.</summary>
     public esj k0() { return new esj(graphics.PreferredBackBufferWidth, graphics.PreferredBackBufferHeight); }
 
@@ -235,7 +248,7 @@ public class tb : Game
         if (form == null) return;
         var at = form.Location;
         var size = lj();
-        if (at.X + size.c > screenWidth || at.Y + size.d > screenHeight)
-            form.Location = new System.Drawing.Point(Math.Max(0, screenWidth - size.c), Math.Max(0, screenHeight - size.d));
+        var kept = new System.Drawing.Point(Math.Max(0, Math.Min(at.X, screenWidth - size.c)), Math.Max(0, Math.Min(at.Y, screenHeight - size.d)));
+        if (kept != at) form.Location = kept;
     }
 }
