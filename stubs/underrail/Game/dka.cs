@@ -295,15 +295,12 @@ public class dka : ps
         var area = body == null ? null : body.ag();
         if (eyes == null || area == null || sheet.p()) return;
         var at = body.aj();
-        foreach (var thing in area.d())
-        {
-            var off = thing.aj() - at;
-            thing.Sight(((au2)sheet).a().d, off.X * off.X + off.Y * off.Y <= sheet.ay() * sheet.ay());
-        }
+        bool Near(float x, float y) { return (x - at.X) * (x - at.X) + (y - at.Y) * (y - at.Y) <= sheet.ay() * sheet.ay(); }
+        foreach (var thing in area.d()) thing.Sight(((au2)sheet).a().d, Near(thing.aj().X, thing.aj().Y));
         var tiles = new List<ak1>();
         for (int y = 0; y < area.n().d; y++)
             for (int x = 0; x < area.n().c; x++)
-                if ((x - at.X) * (x - at.X) + (y - at.Y) * (y - at.Y) <= sheet.ay() * sheet.ay() && area.b(x, y) != null) tiles.Add(area.b(x, y));
+                if (Near(x, y) && area.b(x, y) != null) tiles.Add(area.b(x, y));
         eyes.a(tiles);
     }
 
