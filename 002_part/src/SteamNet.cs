@@ -87,6 +87,12 @@ internal static class SteamNet {
     private static ulong lobby;
     private static ulong creating;
     private static ulong joining;
+    private static ulong joiningLobby;
+    /// <summary>
+    /// Create (true) and join (false) handles dropped by Leave while still pending; PollCalls
+    /// leaves any lobby they enter, unless it is the one a pending join asks for again.
+    /// </summary>
+    private static readonly List<KeyValuePair<ulong, bool>> abandoned = new List<KeyValuePair<ulong, bool>>();
     private static uint appId;
     /// <summary>
     /// Stay null when steamclient.dll or either export can't be found. Pump then skips callbacks
@@ -387,6 +393,7 @@ internal static class SteamNet {
                 if (!ulong.TryParse(arg, out id)) return "0";
                 Leave();
                 joining = F<CallId>(matchmaking, MmJoinLobby).Invoke(matchmaking, id);
+                joiningLobby = id;
                 return joining != 0 ? "1" : "0";
             }
             case "NetLeave":
@@ -449,6 +456,10 @@ internal static class SteamNet {
     /// returns nothing once lobby is zero.
     /// </summary>
     private static void Leave() {
+        if (creating != 0) abandoned.Add(new KeyValuePair<ulong, bool>(creating, true));
+        if (joining != 0) abandoned.Add(new KeyValuePair<ulong, bool>(joining, false));
+        creating = 0;
+        joining = 0;
         if (lobby == 0) return;
         foreach (ulong member in Members()) {
             if (member == MyId()) continue;
@@ -495,14 +506,23 @@ internal static class SteamNet {
                     }
                     // Anything that couldn't go last time, in the order it came.
                     var send = F<SendPacket>(networking, NetSendP2P);
-                    // Peek first and Dequeue only after a successful send. A failed send keeps the
-                    // packet at the head for the next pass, so order is kept.
+                    // Peek first and Dequeue after the send. A refused packet stays at the head for
+                    // the next pass, so order is kept, as Steam also refuses while its own queue is
+                    // full; one refused for some 500 passes (one to id zero, say) is dropped with a
+                    // "failed" event.
                     lock (outgoing)
                         while (outgoing.Count > 0) {
                             var next = outgoing.Peek();
                             // Sent reliably.
                             if (!send(networking, next.Key, next.Value, (uint)next.Value.Length,
-                                2, 0)) break;
+                                2, 0)) {
+                                if (++refused < 500) break;
+                                outgoing.Dequeue();
+                                OnlineHost.Event("failed", "send", OnlineHost.B64("Steam refused a packet for " + next.Key));
+                                refused = 0;
+                                break;
+                            }
+                            refused = 0;
                             outgoing.Dequeue();
                         }
                 }
@@ -521,6 +541,7 @@ internal static class SteamNet {
     /// </summary>
     private static readonly Queue<KeyValuePair<ulong, byte[]>> outgoing =
         new Queue<KeyValuePair<ulong, byte[]>>();
+    private static int refused;
 
     /// <summary>
     /// Each pending handle is checked with CallDone before its result is copied. A create succeeds
@@ -532,6 +553,18 @@ internal static class SteamNet {
         bool failed;
         var done = F<CallDone>(utils, UtCallDone);
         var result = F<CallResult>(utils, UtCallResult);
+        for (int i = abandoned.Count - 1; i >= 0; i--) {
+            var a = abandoned[i];
+            if (!done.Invoke(utils, a.Key, out failed)) continue;
+            abandoned.RemoveAt(i);
+            byte[] ar = new byte[24];
+            if (!result.Invoke(utils, a.Key, ar, a.Value ? 16 : 24, ItsMatchmaking + (a.Value ? 13 : 4), out failed) || failed)
+                continue;
+            bool entered = a.Value ? BitConverter.ToInt32(ar, 0) == 1 : BitConverter.ToInt32(ar, 16) == 1;
+            ulong gone = BitConverter.ToUInt64(ar, a.Value ? 8 : 0);
+            if (entered && gone != 0 && gone != lobby && (joining == 0 || gone != joiningLobby))
+                F<VoidId>(matchmaking, MmLeaveLobby).Invoke(matchmaking, gone);
+        }
         if (creating != 0 && done.Invoke(utils, creating, out failed)) {
             byte[] r = new byte[16];
             bool ok = result.Invoke(utils, creating, r, r.Length, ItsMatchmaking + 13, out failed) && !failed
