@@ -201,7 +201,10 @@ internal static class GalaxyRunner
         // Init gets 10 seconds and other commands 2. On timeout the closure stays queued and may
         // still run later, but its reply is discarded.
         if (done.WaitOne(command == "GalaxyInit" ? 10000 : 2000))
+        {
+            done.Dispose();
             return reply;
+        }
 
         stuck = done;
         return "error timeout";
@@ -273,6 +276,8 @@ internal static class GalaxyCalls
                 if (GalaxyRunner.initialised)
                 {
                     GalaxyRunner.initialised = false;
+                    GalaxyRunner.signedIn = false;
+                    GalaxyRunner.statsReady = false;
                     GalaxyInstance.Shutdown(true);
                 }
                 return string.Empty;
