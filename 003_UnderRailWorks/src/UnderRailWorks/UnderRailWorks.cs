@@ -69,7 +69,7 @@ namespace UnderRailWorks
             var missing = new SortedSet<string>(StringComparer.Ordinal);
             refs = 0;
             string gameName = game.Assembly.Name.Name;
-            var resolver = new Resolver(game, folders.Concat(new[] { Path.GetDirectoryName(Path.GetFullPath(dll)) }));
+            using (var resolver = new Resolver(game, folders.Concat(new[] { Path.GetDirectoryName(Path.GetFullPath(dll)) })))
             using (var module = ModuleDefinition.ReadModule(dll, new ReaderParameters { AssemblyResolver = resolver, ReadingMode = ReadingMode.Deferred })) {
                 // If the mod never references the game, the list is empty and refs stays 0.
                 if (!module.AssemblyReferences.Any(r => r.Name == gameName)) return missing.ToList();
