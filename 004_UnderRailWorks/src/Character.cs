@@ -450,18 +450,20 @@ namespace UnderRailWorks
             c3n ability = type == null ? null : dgk.c(type);
             if (creature == null || ability == null || Simulation.Refuses("UseAbility")) return false;
             coh item = null;
-            // With no itemId the ability is built without an item. With one, the pool is the
-            // sheet's m().z2() items plus coh items in w().d(); an id match wins, else the first
-            // item whose grants include this very ability instance, matched by reference.
-            if (!string.IsNullOrEmpty(itemId))
+            // The pool is the sheet's m().z2() items plus coh items in w().d(); an id match wins
+            // when an itemId is given, else the first item whose grants include this very ability
+            // instance, matched by reference. With no itemId and no granting item the ability is
+            // built without an item.
+            bool named = !string.IsNullOrEmpty(itemId);
+            if (named || creature.aa() != null)
             {
                 Guid anchor;
                 Guid.TryParse(itemId, out anchor);
                 efk sheet = creature.aa();
                 var pool = sheet.m().z2().Concat(sheet.w().d().Select(s => s.pp()).OfType<coh>()).ToList();
-                item = pool.FirstOrDefault(i => i.qe() == anchor)
+                item = (named ? pool.FirstOrDefault(i => i.qe() == anchor) : null)
                     ?? pool.FirstOrDefault(i => i.agj() != null && i.agj().a2() != null && i.agj().a2().Any(u => ReferenceEquals(u.d(), ability)));
-                if (item == null) return false;
+                if (named && item == null) return false;
             }
             // A Point target needs the area; any other target type, or a Point with no area, keeps
             // aiming at this one.
