@@ -94,7 +94,7 @@ namespace UnderRailWorks
             if (!IsMirror || scope > 0) return false;
 
             // Recorded only when a mod scope is current; the set ignores repeats.
-            if (Internal.ModScope.Current != null) RefusedBy.Add(Internal.ModScope.Current);
+            if (Internal.ModScope.Current != null) lock (RefusedBy) RefusedBy.Add(Internal.ModScope.Current);
 
             // Add returns false for a kind already logged, so each kind is logged once per
             // process; the lock guards the set across threads.
