@@ -67,7 +67,7 @@ namespace UnderRailWorks
         /// which game the unused map was made for.
         /// </summary>
         private static string mapVersion;
-        private static bool loaded;
+        private static volatile bool loaded;
 
         /// <summary>
         /// This is false when the map is missing, unreadable or made for another version.
@@ -211,9 +211,8 @@ namespace UnderRailWorks
             lock (gate)
             {
                 if (loaded) return;
-                // This flag is set before reading, so a missing, mismatched or failing map is
-                // never retried in this process.
-                loaded = true;
+                // This flag is set once reading has finished, so a missing, mismatched or failing
+                // map is never retried in this process.
                 var path = WorksHome.File("UnderRailWorks-names.tsv");
                 try
                 {
@@ -292,6 +291,10 @@ namespace UnderRailWorks
                     Log.Warn("gamecode: name map unreadable: " + e.Message);
                     // A null types is what marks the map as unusable for every public member.
                     types = null;
+                }
+                finally
+                {
+                    loaded = true;
                 }
             }
         }
