@@ -345,7 +345,7 @@ namespace UnderRailWorks.Internal
 
 				amc target = pick.Entity is c5x ? ((c5x)pick.Entity).GetAspect<amc>() : null;
 
-				if (target == null || World.IsPlaced(pick.Entity))
+				if (target == null || !pick.IsInWorld)
 					return;
 
 				veto.a(target);
