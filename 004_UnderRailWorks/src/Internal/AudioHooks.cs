@@ -174,6 +174,8 @@ internal static class AudioHooks
     {
         string chosen = null;
         var current = CurrentChoice.GetValue(__instance) as bn3;
+        if (current?.a()?.StartsWith("works:", StringComparison.Ordinal) != true)
+            gameChoice = current?.a();
         if (Music.Choosing.Any)
         {
             var pick = new SongChoice
@@ -193,7 +195,11 @@ internal static class AudioHooks
             // A mod's song is dropped back for the game's own choice.
             if (current?.a() != null &&
                 current.a().StartsWith("works:", StringComparison.Ordinal))
+            {
                 CurrentChoice.SetValue(__instance, null);
+                Playing = null;
+                return true;
+            }
             // A "works:" choice was cleared above so that the game picks afresh instead of keeping
             // the mod's song.
             Playing = current?.a();
