@@ -303,7 +303,7 @@ namespace UnderRailWorks.Internal
             mod = e.Mod;
             lock (told) if (told.Add(rel)) Log.Write("data: data\\" + rel + " from " + mod);
             // Counts every read answered from a mod's file.
-            Served++;
+            System.Threading.Interlocked.Increment(ref Served);
             return e.File;
         }
 
