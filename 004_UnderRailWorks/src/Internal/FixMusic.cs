@@ -105,7 +105,7 @@ namespace UnderRailWorks.Internal
             var frames = reader.SampleRate * BufferMs / 1000 * reader.Channels;
             samples = new float[frames];
             pcm = new byte[frames * 2];
-            output = new DynamicSoundEffectInstance(reader.SampleRate, reader.Channels == 1 ? AudioChannels.Mono : AudioChannels.Stereo);
+            try { output = new DynamicSoundEffectInstance(reader.SampleRate, reader.Channels == 1 ? AudioChannels.Mono : AudioChannels.Stereo); } catch { reader.Dispose(); throw; }
             name = Path.GetFileName(file);
             Log.Write("music: opened " + name);
             lock (playing)
@@ -126,7 +126,7 @@ namespace UnderRailWorks.Internal
                     if (disposed) return 0;
                     switch (output.State)
                     {
-                        case SoundState.Playing: return 2;
+                        case SoundState.Playing: return ended && output.PendingBufferCount == 0 ? 0 : 2;
                         case SoundState.Paused: return 1;
                         default: return 0;
                     }
@@ -163,7 +163,8 @@ namespace UnderRailWorks.Internal
         {
             lock (gate)
             {
-                if (disposed || output.State == SoundState.Playing) return;
+                if (disposed || (output.State == SoundState.Playing && !(ended && output.PendingBufferCount == 0))) return;
+                if (output.State == SoundState.Playing) output.Stop();
                 // Only a stopped instance is refilled, and it is rewound first if it had played to
                 // the end. A paused one resumes from its queued buffers.
                 if (output.State == SoundState.Stopped)
