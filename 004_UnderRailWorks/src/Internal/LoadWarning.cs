@@ -69,7 +69,8 @@ namespace UnderRailWorks.Internal
             SaveField = typeof(arv).GetFields(Inst).First(f => f.FieldType == typeof(a3r));
             // The label field is looked up under either name; if neither is an avo field, Install
             // throws instead of patching with no label to place lines under.
-            VersionLabel = typeof(arv).GetField("i", Inst) ?? typeof(arv).GetField("m_i", Inst);
+            VersionLabel = new[] { typeof(arv).GetField("i", Inst), typeof(arv).GetField("m_i", Inst) }
+                .FirstOrDefault(f => f != null && f.FieldType == typeof(avo));
             if (VersionLabel == null || VersionLabel.FieldType != typeof(avo))
                 throw new MissingFieldException("arv: the version label");
             // arv.a(a3r): a save is selected.
