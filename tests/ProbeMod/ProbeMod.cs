@@ -28,3 +28,9 @@ public static class ProbeEntry
 {
     public static void Start(WorksMod mod) { mod.Log.Write("entry ran"); }
 }
+
+// A mod's own layers over WorksMod, which the check at load passes: a generic one whose method a
+// subclass overrides with the type argument, and an abstract one that leaves it to its subclass.
+abstract class ProbeLayer<T> : WorksMod { public abstract string Show(T value); }
+abstract class ProbeMiddle : ProbeLayer<int> { }
+sealed class ProbeLeaf : ProbeMiddle { public override string Show(int value) { return value.ToString(); } }

@@ -214,6 +214,7 @@ namespace UnderRailWorks.Internal
 
             // The base class chain and the UnderRailWorks interfaces.
             List<TypeDefinition> chain = new List<TypeDefinition>();
+            List<TypeReference> refs = new List<TypeReference>(); // How each class in the chain is named by the class below it.
             TypeReference baseRef = t.BaseType;
             bool gameCode = false;
             bool complete = true;
@@ -226,6 +227,7 @@ namespace UnderRailWorks.Internal
                 // other assemblies.
                 if (FromWorks(baseRef)) gameCode = true;
                 chain.Add(baseDef);
+                refs.Add(baseRef);
                 baseRef = baseDef.BaseType;
             }
 
@@ -240,9 +242,10 @@ namespace UnderRailWorks.Internal
             }
             if (!gameCode && interfaces.Count == 0) return; // Derives from and implements nothing of UnderRailWorks.
 
-            // Signatures match by name and by full parameter type names in order; return types are
-            // not compared.
-            Func<MethodDefinition, MethodDefinition, bool> same = (a, c) => a.Name == c.Name && a.Parameters.Count == c.Parameters.Count && a.Parameters.Select(p => p.ParameterType.FullName).SequenceEqual(c.Parameters.Select(p => p.ParameterType.FullName));
+            // Signatures match by name and by full parameter type names in order, with the base
+            // classes' type parameters bound to their arguments; return types are not compared.
+            Func<MethodDefinition, int> lv = x => chain.IndexOf(x.DeclaringType);
+            Func<MethodDefinition, MethodDefinition, bool> same = (a, c) => { bool bind = (a.DeclaringType == t || lv(a) >= 0) && (c.DeclaringType == t || lv(c) >= 0); return a.Name == c.Name && a.Parameters.Count == c.Parameters.Count && a.Parameters.Select(p => bind ? Bound(p.ParameterType, refs, lv(a)) : p.ParameterType.FullName).SequenceEqual(c.Parameters.Select(p => bind ? Bound(p.ParameterType, refs, lv(c)) : p.ParameterType.FullName)); };
 
             // An override of a method the base classes no longer have.
             List<MethodDefinition> own = t.Methods.ToList();
@@ -254,7 +257,7 @@ namespace UnderRailWorks.Internal
                     missing.Add(t.FullName.Replace("/", ".") + "." + m.Name + " overrides " + chain[0].FullName.Replace("/", ".") + "." + m.Name + ", which is gone");
 
             // Every abstract method up the chain and of each interface must be implemented.
-            if (gameCode) for (int i = 0; i < chain.Count; i++) foreach (MethodDefinition a in chain[i].Methods.Where(x => x.IsAbstract))
+            if (gameCode && !t.IsAbstract) for (int i = 0; i < chain.Count; i++) foreach (MethodDefinition a in chain[i].Methods.Where(x => x.IsAbstract))
             {
                 // An abstract method of chain[i] counts as implemented by the class itself or by a
                 // class nearer to it. For t : B : A with abstract A.Foo, i = 1 checks t and B.
@@ -264,6 +267,19 @@ namespace UnderRailWorks.Internal
             foreach (TypeDefinition itf in interfaces) foreach (MethodDefinition a in itf.Methods.Where(x => x.IsAbstract))
                 if (!own.Any(m => same(m, a) || m.Overrides.Any(o => o.Name == a.Name && o.DeclaringType.FullName == itf.FullName)) && !chain.Any(d => d.Methods.Any(m => same(m, a))))
                     missing.Add(itf.FullName.Replace("/", ".") + "." + a.Name + " (" + t.Name + " must implement it)");
+        }
+
+        // A parameter type's full name with the type parameters of chain class level bound to the arguments given below it.
+        private static string Bound(TypeReference type, List<TypeReference> refs, int level)
+        {
+            GenericParameter g = type as GenericParameter;
+            GenericInstanceType bound = level >= 0 ? refs[level] as GenericInstanceType : null;
+            if (g != null && g.Type == GenericParameterType.Type && bound != null && g.Position < bound.GenericArguments.Count) return Bound(bound.GenericArguments[g.Position], refs, level - 1);
+            GenericInstanceType gi = type as GenericInstanceType;
+            if (gi != null) return gi.ElementType.FullName + "<" + string.Join(",", gi.GenericArguments.Select(x => Bound(x, refs, level)).ToArray()) + ">";
+            TypeSpecification s = type as TypeSpecification;
+            if (s != null && type.FullName.StartsWith(s.ElementType.FullName)) return Bound(s.ElementType, refs, level) + type.FullName.Substring(s.ElementType.FullName.Length);
+            return type.FullName;
         }
 
         // Only what is public or protected, in public or protected types all the way out, can be used by a mod.
