@@ -109,7 +109,9 @@ namespace UnderRailWorks.Internal {
                 // logged as well.
                 lock (blamed) first = blamed.Add(owner + "|" + inside);
                 if (first) Log.Error("mods: " + owner + ": an error in its code (" + inside + ")" + (where != null ? " " + where : string.Empty) + (ex != null ? ": " + ex.GetType().Name + ": " + ex.Message : string.Empty) + " (logged once)");
-                if (told.Add(owner))
+                bool tell;
+                lock (told) tell = told.Add(owner);
+                if (tell)
                     Notify.Log("Mod " + (info == null ? owner : info.Name) + " had an error (details in UnderRailWorks.log).");
                 // The suffix for the caller's own message, naming the mod by its Name when the mod
                 // is known.
@@ -144,7 +146,9 @@ namespace UnderRailWorks.Internal {
                 // the log quiet while the count still grows.
                 if (info != null) { info.Failures++; info.LastFailure = hook + ": " + ex.GetType().Name + ": " + ex.Message; }
                 if (log) Log.Error("mods: " + mod + ": " + hook + " failed: " + ex.GetType().Name + ": " + ex.Message);
-                if (told.Add(mod))
+                bool tell;
+                lock (told) tell = told.Add(mod);
+                if (tell)
                     Notify.Log("Mod " + (info == null ? mod : info.Name) + " had an error (details in UnderRailWorks.log; the mod keeps running).");
             } catch { }
         }
