@@ -224,7 +224,7 @@ namespace UnderRailWorks.Internal
                     .Where(m => { lock (m.SwitchedOff) return m.SwitchedOff.Any(s => untold(m, s)); })
                     .Select(m => m.Name).ToList();
                 List<string> skipped = ModLoader.Mods
-                    .Where(m => m.Loaded && m.ContentErrors.Any(s => untold(m, s))).Select(m => m.Name).ToList();
+                    .Where(m => { if (!m.Loaded) return false; lock (m.ContentErrors) return m.ContentErrors.Any(s => untold(m, s)); }).Select(m => m.Name).ToList();
                 List<string> strays = ModLoader.Strays.Where(m => !told.Contains(m.Name + " (not a mod): " + m.Error)).Select(m => m.Name).ToList();
                 var whats = new List<string>();
                 if (failed.Count > 0)
