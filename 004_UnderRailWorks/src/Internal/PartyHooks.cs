@@ -525,7 +525,8 @@ namespace UnderRailWorks.Internal
 
 			// Leaving an area through a disabled exit is refused
 			MethodInfo goTo = typeof(ale).GetMethod("a", BindingFlags.Public | BindingFlags.Instance, null, new[] { typeof(ak1), typeof(ya) }, null);
-			harmony.Patch(goTo, prefix: new HarmonyMethod(typeof(PartyHooks).GetMethod("ToExit", BindingFlags.Static | BindingFlags.NonPublic)));
+			if (goTo != null) harmony.Patch(goTo, prefix: new HarmonyMethod(typeof(PartyHooks).GetMethod("ToExit", BindingFlags.Static | BindingFlags.NonPublic)));
+			else Log.Write("party: the area exit wasn't found");
 			Log.Write("party: hooks in place");
 		}
 	}
