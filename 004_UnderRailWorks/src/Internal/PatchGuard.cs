@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using HarmonyLib;
 
 namespace UnderRailWorks.Internal
@@ -29,7 +30,7 @@ namespace UnderRailWorks.Internal
 		{
 			// Counted before the lock, so every failure counts even when its line isn't written
 			// again.
-			Count++;
+			Interlocked.Increment(ref Count);
 			var origin = ModErrors.Attribute(ex, "inside Works' patch " + patch);
 			lock (logged) { if (!logged.Add(patch)) return; }
 			Log.Error("UnderRailWorks: patch " + patch + " failed" + origin + " (the game carries on as if it weren't there; logged once): " + ex);
@@ -54,25 +55,25 @@ namespace UnderRailWorks.Internal
 					// exactly.
 					if (!counts.TryGetValue(step, out count)) counts[step] = count = new Count();
 					count.Times++;
-				}
-				var origin = ModErrors.Attribute(ex, "in Works' " + step);
-				// Failures 1 to 3 are logged in full, the third with a note; from the fourth on
-				// they are only counted.
-				if (count.Times <= 3)
-				{
-					Log.Warn(step + ": failed" + origin + (count.Times == 3 ? " (3rd time: from now on counted, a line a minute)" : string.Empty) + ": " + ex);
-					count.Last = DateTime.UtcNow;
-				}
-				else
-				{
-					count.Unlogged++;
-					// A summary goes out once 60 s have passed since the last line: with the third
-					// failure at 0 s and failures 4 to 10 following, the tenth at 61 s logs "7
-					// more time(s) (10 in all".
-					if ((DateTime.UtcNow - count.Last).TotalSeconds < 60) return;
-					Log.Warn(step + ": failed " + count.Unlogged + " more time(s) (" + count.Times + " in all; last: " + ex.GetType().Name + ": " + ex.Message + ")" + origin);
-					count.Unlogged = 0;
-					count.Last = DateTime.UtcNow;
+					var origin = ModErrors.Attribute(ex, "in Works' " + step);
+					// Failures 1 to 3 are logged in full, the third with a note; from the fourth on
+					// they are only counted.
+					if (count.Times <= 3)
+					{
+						Log.Warn(step + ": failed" + origin + (count.Times == 3 ? " (3rd time: from now on counted, a line a minute)" : string.Empty) + ": " + ex);
+						count.Last = DateTime.UtcNow;
+					}
+					else
+					{
+						count.Unlogged++;
+						// A summary goes out once 60 s have passed since the last line: with the third
+						// failure at 0 s and failures 4 to 10 following, the tenth at 61 s logs "7
+						// more time(s) (10 in all".
+						if ((DateTime.UtcNow - count.Last).TotalSeconds < 60) return;
+						Log.Warn(step + ": failed " + count.Unlogged + " more time(s) (" + count.Times + " in all; last: " + ex.GetType().Name + ": " + ex.Message + ")" + origin);
+						count.Unlogged = 0;
+						count.Last = DateTime.UtcNow;
+					}
 				}
 			}
 			catch { }
