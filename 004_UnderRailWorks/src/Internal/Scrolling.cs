@@ -88,7 +88,7 @@ namespace UnderRailWorks.Internal
       // Only controls in the current view that sit outside closed folds count. With the view
       // starting at 10 and the lowest control at folded top 400 with height 30, Content is 420.
       var laid = s.Items.Where(s.InView).Select(i => new { Y = s.Y(i), Item3 = i.Item3 }).Where(x => x.Y != null).ToList();
-      s.Content = laid.Count == 0 ? 0 : laid.Max(x => x.Y.Value + x.Item3) - s.Start;
+      s.Content = laid.Count == 0 ? 0 : laid.Max(x => x.Y.Value + x.Item3) - s.FoldedStart;
     }
 
     private static int Top(euz c) => UnderrailDropdownScroll.Y(Location.GetValue(c, null));
@@ -217,7 +217,7 @@ namespace UnderRailWorks.Internal
         if (!s.InView(i)) continue;
         var laid = s.Y(i);
         if (laid == null) continue;
-        var y = laid.Value - s.Start - s.Offset;
+        var y = laid.Value - s.FoldedStart - s.Offset;
         // A control partly outside the window is left off entirely: with Room 300, a control at y
         // 280 with height 30 reaches 310 and is skipped.
         if (y < 0 || y + i.Item3 > s.Room) continue;
@@ -294,6 +294,10 @@ namespace UnderRailWorks.Internal
         return y - hidden;
       }
       public int Start => Starts[View];
+      /// <summary>
+      /// The view's top with closed folds above it taken off, matching the tops Y gives.
+      /// </summary>
+      public int FoldedStart => Y(Tuple.Create<euz, int, int>(null, Start, 0)) ?? Start;
       /// <summary>
       /// The last view runs to the end of the page.
       /// </summary>
