@@ -34,9 +34,9 @@ namespace UnderRailWorks.Internal {
 			finally {
 				context.a();
 				UiScaleFix.SetScissor(graphics, was);
-				// The clipping rasterizer is set back only when the earlier scissor didn't start
-				// at 0,0; otherwise null is passed.
-				context.a(was.X != 0 || was.Y != 0 ? Clipping : null);
+				// The clipping rasterizer is set back when the earlier scissor clipped (wasn't the
+				// whole screen); otherwise null is passed.
+				context.a(was != UiScaleFix.Unclipped() ? Clipping : null);
 			}
 		}
 	}

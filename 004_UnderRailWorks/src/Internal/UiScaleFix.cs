@@ -150,7 +150,7 @@ namespace UnderRailWorks.Internal {
         }
 
         /// <summary>The unclipped rect: the whole screen in logical units, at its origin.</summary>
-        static Rectangle Unclipped() {
+        internal static Rectangle Unclipped() {
             var a = Area;
             // Ceiling keeps the logical rect covering every pixel: a 1366-wide screen at K 1.5
             // gives 911.
