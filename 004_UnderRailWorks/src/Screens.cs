@@ -408,8 +408,8 @@ namespace UnderRailWorks.Internal
             if (!CharacterCreation.Opened.Any) return;
             try
             {
-                var cc = CharacterCreation.Current;
-                // Any popup that Current doesn't accept ends here with no event.
+                var cc = CharacterCreation.Current ?? CharacterCreation.LevelUpScreen;
+                // Any popup that neither Current nor LevelUpScreen accepts ends here with no event.
                 if (cc == null) return;
                 CharacterCreation.Opened.Run(h => h(new CreationOpened { Screen = cc }));
                 // Refreshes after all handlers have run, so sheet changes they made appear before
