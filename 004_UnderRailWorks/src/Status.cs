@@ -100,7 +100,7 @@ namespace UnderRailWorks {
       // Nothing changes if the count is already this value or the effect is not in the owner's
       // list.
       if (value == e.t() || !owner.d().Contains(e)) return;
-      efk owner2 = Owner.GetValue(owner) as efk;
+      efk owner2 = Owner == null ? null : Owner.GetValue(owner) as efk;
       // If a reflection lookup failed, only the count is set.
       if (owner2 == null || Unregister == null || Register == null) { e.c(value); return; }
       // Copied to a list before the count changes, so the unregistration uses the values that were
