@@ -400,7 +400,8 @@ namespace UnderRailWorks
             {
                 var zone = r.ReadString();
                 // The zone being played is refused before anything is written.
-                if (string.Equals(zone, World.ZoneId, StringComparison.OrdinalIgnoreCase))
+                if (string.IsNullOrEmpty(zone)
+                    || string.Equals(zone, World.ZoneId, StringComparison.OrdinalIgnoreCase))
                     return false;
                 var n = r.ReadInt32();
                 var store = bmg.b();
@@ -410,11 +411,11 @@ namespace UnderRailWorks
                     var way = r.ReadByte();
                     var len = r.ReadInt32();
                     var blob = r.ReadBytes(len);
-                    // Each name must begin with this zone's lowercased store prefix, compared
+                    // Each name must be one of this zone's lowercased store names, compared
                     // ordinally. A bad name stops the loop, but files stored on earlier passes
                     // stay in the store.
-                    if (!name.StartsWith(Item(zone, string.Empty),
-                                         StringComparison.Ordinal))
+                    if (!Parts.Any(p => string.Equals(name, Item(zone, p),
+                                                      StringComparison.Ordinal)))
                         return false;
                     // A flag of 2 becomes null, 1 becomes true, and any other value becomes false.
                     store.a(name, blob, 0, blob.Length,
