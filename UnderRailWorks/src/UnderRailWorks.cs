@@ -172,17 +172,17 @@ namespace UnderRailWorks
 			c9v screen = UiPopups.Screen() as c9v;
 			if (screen != null)
 			{
-				string text = dh9.c("Close");
-				string text2 = dh9.c("Cancel");
-				foreach (FieldInfo item in from f in typeof(c9v).GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+				string close = dh9.c("Close");
+				string cancel = dh9.c("Cancel");
+				foreach (FieldInfo field in from f in typeof(c9v).GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
 					where f.FieldType == typeof(dak)
 					select f)
 				{
-					dak button = item.GetValue(screen) as dak;
+					dak button = field.GetValue(screen) as dak;
 					if (button != null)
 					{
-						string text3 = ((euz)button).ai();
-						if (!(text3 == text) && !(text3 == text2))
+						string label = ((euz)button).ai();
+						if (!(label == close) && !(label == cancel))
 						{
 							continue;
 						}
@@ -213,24 +213,24 @@ namespace UnderRailWorks
 		/// </summary>
 		private static void ShowRules(c9v screen, NewGameRules r)
 		{
-			foreach (FieldInfo item in from f in typeof(c9v).GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+			foreach (FieldInfo listField in from f in typeof(c9v).GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
 				where f.FieldType == typeof(List<bw9>)
 				select f)
 			{
-				List<bw9> list = item.GetValue(screen) as List<bw9>;
+				List<bw9> list = listField.GetValue(screen) as List<bw9>;
 				if (list == null)
 				{
 					continue;
 				}
-				foreach (bw9 item2 in list)
+				foreach (bw9 option in list)
 				{
-					if (((euz)item2).bl() is GameDifficulty)
+					if (((euz)option).bl() is GameDifficulty)
 					{
-						((cao)item2).h((GameDifficulty)((euz)item2).bl() == r.D);
+						((cao)option).h((GameDifficulty)((euz)option).bl() == r.D);
 					}
-					else if (((euz)item2).bl() is ExperienceSystem)
+					else if (((euz)option).bl() is ExperienceSystem)
 					{
-						((cao)item2).h((ExperienceSystem)((euz)item2).bl() == r.X);
+						((cao)option).h((ExperienceSystem)((euz)option).bl() == r.X);
 					}
 				}
 			}
@@ -310,16 +310,16 @@ namespace UnderRailWorks
 			{
 				return false;
 			}
-			object obj = World.ReadFile.Invoke(null, new object[1] { characterFile });
-			au2 sheet = ((obj == null) ? null : (World.FileSheet.GetValue(obj) as au2));
+			object file = World.ReadFile.Invoke(null, new object[1] { characterFile });
+			au2 sheet = ((file == null) ? null : (World.FileSheet.GetValue(file) as au2));
 			if (sheet == null)
 			{
 				return false;
 			}
-			cnk serviceOrThrow = bpo.GetServiceOrThrow<cnk>();
-			serviceOrThrow.arf();
+			cnk session = bpo.GetServiceOrThrow<cnk>();
+			session.arf();
 			kl.a();
-			cyt gameState = serviceOrThrow.aqu();
+			cyt gameState = session.aqu();
 			gameState.a(rules.D);
 			if (rules.Custom != null)
 			{
@@ -341,8 +341,8 @@ namespace UnderRailWorks
 			get
 			{
 				cnk service = bpo.GetService<cnk>();
-				au2 obj = ((service != null && service.aqu() != null) ? service.aqu().v() : null);
-				return ((obj == null) ? null : ((e3q)obj).e().ToString());
+				au2 sheet = ((service != null && service.aqu() != null) ? service.aqu().v() : null);
+				return ((sheet == null) ? null : ((e3q)sheet).e().ToString());
 			}
 		}
 
@@ -382,8 +382,8 @@ namespace UnderRailWorks
 			}
 			try
 			{
-				object obj = World.ReadFile.Invoke(null, new object[1] { startAs });
-				au2 sheet = ((obj == null) ? null : (World.FileSheet.GetValue(obj) as au2));
+				object file = World.ReadFile.Invoke(null, new object[1] { startAs });
+				au2 sheet = ((file == null) ? null : (World.FileSheet.GetValue(file) as au2));
 				if (sheet == null)
 				{
 					Log.Write("world: " + startAs + " has no player sheet: character creation instead");
@@ -428,7 +428,7 @@ namespace UnderRailWorks
 		public static IList<string> CharacterFileProblems(string path, IEnumerable<string> expansions, bool newOnly = false)
 		{
 			List<string> list = new List<string>();
-			HashSet<string> hashSet = new HashSet<string>((from x in expansions ?? new string[0]
+			HashSet<string> installed = new HashSet<string>((from x in expansions ?? new string[0]
 				select x.ToLowerInvariant()));
 			object value;
 			try
@@ -451,10 +451,10 @@ namespace UnderRailWorks
 			}
 			if (newOnly)
 			{
-				int num = ((sheet != null) ? ((e3q)sheet).i() : 0);
-				if (((efk)sheet).q() > 1 || num > 0)
+				int xp = ((sheet != null) ? ((e3q)sheet).i() : 0);
+				if (((efk)sheet).q() > 1 || xp > 0)
 				{
-					list.Add("not a new character (level " + ((efk)sheet).q() + ", " + num + " XP): only characters made in creation can join");
+					list.Add("not a new character (level " + ((efk)sheet).q() + ", " + xp + " XP): only characters made in creation can join");
 				}
 			}
 			Version version = World.FileVersion.GetValue(value) as Version;
@@ -463,21 +463,21 @@ namespace UnderRailWorks
 				list.Add("made with a newer game version (" + version + ")");
 			}
 			Func<string, string> func = Expansions.Name;
-			foreach (ai8 item in ((efk)sheet).aj())
+			foreach (ai8 feat in ((efk)sheet).aj())
 			{
-				if (!string.IsNullOrEmpty(item.au()) && !hashSet.Contains(item.au().ToLowerInvariant()))
+				if (!string.IsNullOrEmpty(feat.au()) && !installed.Contains(feat.au().ToLowerInvariant()))
 				{
-					list.Add("the feat " + FeatName(item) + " (" + func(item.au()) + ")");
+					list.Add("the feat " + FeatName(feat) + " (" + func(feat.au()) + ")");
 				}
 			}
-			foreach (csn item2 in ((efk)sheet).bn())
+			foreach (csn skill in ((efk)sheet).bn())
 			{
-				if (!string.IsNullOrEmpty(item2.j6()) && !hashSet.Contains(item2.j6().ToLowerInvariant()) && StatPoints(item2) > 0)
+				if (!string.IsNullOrEmpty(skill.j6()) && !installed.Contains(skill.j6().ToLowerInvariant()) && StatPoints(skill) > 0)
 				{
-					list.Add("the skill " + ((object)item2).GetType().Name + " (" + func(item2.j6()) + ")");
+					list.Add("the skill " + ((object)skill).GetType().Name + " (" + func(skill.j6()) + ")");
 				}
 			}
-			if (!hashSet.Contains("xpbl"))
+			if (!installed.Contains("xpbl"))
 			{
 				if (((efk)sheet).q() > aiy.bk)
 				{
@@ -488,12 +488,12 @@ namespace UnderRailWorks
 					list.Add("specializations (Expedition)");
 				}
 			}
-			List<coh> list2 = (from i in ((efk)sheet).m().z2().Concat(((efk)sheet).w().i())
+			List<coh> missing = (from i in ((efk)sheet).m().z2().Concat(((efk)sheet).w().i())
 				where i != null && i.agj() == null
 				select i).ToList();
-			if (list2.Count > 0)
+			if (missing.Count > 0)
 			{
-				list.Add(list2.Count + " item(s) this game doesn't have");
+				list.Add(missing.Count + " item(s) this game doesn't have");
 			}
 			return list;
 		}
