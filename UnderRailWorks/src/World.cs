@@ -1172,18 +1172,18 @@ namespace UnderRailWorks
                     continue; // taken away: it stays gone until placed again
                 }
 
-                bool flag;
+                bool holds;
                 try {
                     // No condition means always. A throwing condition is logged and counts as
                     // false for this pass only; it is tried again next time.
-                    flag = p.When == null || p.When.Test();
+                    holds = p.When == null || p.When.Test();
                 }
                 catch (System.Exception ex) {
                     Log.Warn("world: " + p.Id + ": condition failed: " + ex.Message);
                     continue;
                 }
                 
-                if (!flag) {
+                if (!holds) {
                     continue;
                 }
 
@@ -1240,13 +1240,13 @@ namespace UnderRailWorks
                 // bn5 counts as none and is replaced by a new bn5.
                 if (p.Dialog != null) {
                     // The dialogue aspect is added when the character has none.
-                    var o5 = ((b0b)e).GetAspect<j7>() as bn5;
-                    if (o5 == null) {
-                        o5 = new bn5(e);
-                        ((b0b)e).SetAspect<j7>((j7)o5);
+                    var talk = ((b0b)e).GetAspect<j7>() as bn5;
+                    if (talk == null) {
+                        talk = new bn5(e);
+                        ((b0b)e).SetAspect<j7>((j7)talk);
                     }
 
-                    o5.b(p.Dialog);
+                    talk.b(p.Dialog);
                 }
 
                 // An explicit Side wins over Friendly; Friendly alone makes the character passive
@@ -1527,12 +1527,12 @@ namespace UnderRailWorks
             World.AddEntityToArea.Invoke(area.Game, new object[] { fa });
 
             // Kept track of like a placement, under the sheet's own name.
-            var body1 = Character.Of(fa);
+            var character = Character.Of(fa);
             // Adopt gives it a spawn: id and a temporary placement named "sheet:" plus the sheet's
             // Name, so Despawn, Placed and PlacementOf treat it as placed; it is not entered in
             // placementOwners.
-            Adopt(body1, "sheet:" + ((efk)sheet).Name);
-            return body1;
+            Adopt(character, "sheet:" + ((efk)sheet).Name);
+            return character;
         }
 
         /// <summary>Write a sheet to a character file, the way the game's own player export writes
@@ -1770,14 +1770,14 @@ namespace UnderRailWorks
 			}
             #endregion
 
-			float num = WorldViews.Zoom(view);
+			float zoom = WorldViews.Zoom(view);
 			Microsoft.Xna.Framework.Vector2 vector = ((dnn)view).vq(position.X, position.Y, position.Z);
 			// The point projected by vq is moved by one width and one height, each times the zoom:
 			// width 32, height 16 and zoom 2 move it by (64, 32). For a tile at Z 0 that lands on
 			// the centre of the rectangle TileBounds gives for the same tile.
 			return new System.Nullable<Microsoft.Xna.Framework.Vector2>(new 
-            Microsoft.Xna.Framework.Vector2(vector.X + width * num, 
-            vector.Y + height * num));
+            Microsoft.Xna.Framework.Vector2(vector.X + width * zoom, 
+            vector.Y + height * zoom));
         }
 
         /// <summary>The rectangle a tile covers on the screen of the current view</summary>
@@ -1794,14 +1794,14 @@ namespace UnderRailWorks
 
 			#endregion
 
-			float num = WorldViews.Zoom(view);
+			float zoom = WorldViews.Zoom(view);
             var vector = ((dnn)view).vq((float)tile.X, (float)tile.Y, 0f);
             // The rectangle starts at the projected corner, truncated to whole pixels, and spans
             // twice the width and height times the zoom, rounded up: width 32, height 16 and zoom
             // 1.5 give 96 by 48.
             return new Microsoft.Xna.Framework.Rectangle((int)vector.X, 
-                (int)vector.Y, (int)System.Math.Ceiling((double)(width * 2 * num)), 
-                (int)System.Math.Ceiling((double)(height * 2 * num)));
+                (int)vector.Y, (int)System.Math.Ceiling((double)(width * 2 * zoom)), 
+                (int)System.Math.Ceiling((double)(height * 2 * zoom)));
         }
 
         #region Player
