@@ -1086,8 +1086,8 @@ namespace UnderRailWorks
                     {
                         // The type is looked up in the assembly that declares cnk, with '/' turned
                         // into '+', the separator Type names use for nested types.
-                        Type t0 = typeof(cnk).Assembly.GetType(a[1].Replace('/', '+'), false);
-                        return t0 == null ? "no such type" : a[1] + " = " + (GameCode.NameOf(t0) ?? "?");
+                        Type type = typeof(cnk).Assembly.GetType(a[1].Replace('/', '+'), false);
+                        return type == null ? "no such type" : a[1] + " = " + (GameCode.NameOf(type) ?? "?");
                     }
                     if (a.Count > 1)
                     {

@@ -117,7 +117,7 @@ namespace UnderRailWorks
                 return;
             }
 
-            if (!MainMenu.Column(m, out var colum, out var buttons))
+            if (!MainMenu.Column(m, out var column, out var buttons))
             {
                 Log.Write("main menu: the menu's buttons weren't found; page " + Text + " not opened");
 
@@ -134,9 +134,9 @@ namespace UnderRailWorks
             }
 
             menu = m;
-            panel = colum;
-            panelSize = colum.a3();
-            panelAt = UnderrailDropdownScroll.LocationOf(colum);
+            panel = column;
+            panelSize = column.a3();
+            panelAt = UnderrailDropdownScroll.LocationOf(column);
 
             // Only buttons that pass aw() are saved, so Close re-shows exactly those.
             hidden = buttons.Where(b => ((UnderrailContainer)b).aw()).ToList();
@@ -165,7 +165,7 @@ namespace UnderRailWorks
 
                 var b = MainMenu.MakeButton(m, one, e.Text, back ? "UnderRailWorks" : Mod, click);
 
-                colum.aox((UnderrailContainer)b);
+                column.aox((UnderrailContainer)b);
                 UnderrailDropdownScroll.Move(b, UnderrailDropdownScroll.X(UnderrailDropdownScroll.LocationOf(one)), y);
 
                 shown.Add(b);
@@ -184,8 +184,8 @@ namespace UnderRailWorks
 
             if (grow > 0)
             {
-                colum.d(new Dimensions(UnderrailDropdownScroll.W(panelSize), UnderrailDropdownScroll.H(panelSize) - grow));
-                UnderrailDropdownScroll.Move(colum, UnderrailDropdownScroll.X(panelAt), UnderrailDropdownScroll.Y(panelAt) + grow);
+                column.d(new Dimensions(UnderrailDropdownScroll.W(panelSize), UnderrailDropdownScroll.H(panelSize) - grow));
+                UnderrailDropdownScroll.Move(column, UnderrailDropdownScroll.X(panelAt), UnderrailDropdownScroll.Y(panelAt) + grow);
             }
 
             // Set only after the buttons are built, so a failed Column check leaves no page

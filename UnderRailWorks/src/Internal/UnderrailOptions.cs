@@ -436,9 +436,9 @@ namespace UnderRailWorks.Internal
             if (font != null)
             {
                 // Measured text plus a margin of 40, or of SubsectionIndent when compact.
-                var text2 = (int)font.MeasureString(((euz)button).ai()).X + (compact ? SubsectionIndent : 40);
-                ((euz)button).d(new esj(compact ? text2 : Math.Max(
-                    UnderrailDropdownScroll.W(((euz)button).a3()), text2),
+                var width = (int)font.MeasureString(((euz)button).ai()).X + (compact ? SubsectionIndent : 40);
+                ((euz)button).d(new esj(compact ? width : Math.Max(
+                    UnderrailDropdownScroll.W(((euz)button).a3()), width),
                     UnderrailDropdownScroll.H(((euz)button).a3())));
             }
 
