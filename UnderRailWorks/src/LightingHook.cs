@@ -118,7 +118,7 @@ namespace UnderRailWorks
         /// </summary>
         private static System.Collections.Generic.IList<LightSource> Collect(Area area)
         {
-            var groups = new System.Collections.Generic.Dictionary<Guid, Acc>();
+            var groups = new System.Collections.Generic.Dictionary<Guid, LightGroup>();
             int W = area.Width;
             for (int y = 0, h = area.Height; y < h; y++)
             for (int x = 0; x < W; x++)
@@ -135,38 +135,38 @@ namespace UnderRailWorks
                     // Mean channel brightness in 0..1; for example, a colour of (255,128,0) gives
                     // 383/765 ≈ 0.5.
                     float strength = (colour.R + colour.G + colour.B) / (3f * 255f);
-                    Acc acc;
+                    LightGroup group;
                     // The first stamp seen for a group fixes its Darkens flag; later stamps only
                     // add to the sums.
-                    if (!groups.TryGetValue(stamped.c(), out acc))
-                        groups[stamped.c()] = acc = new Acc { Darkens = l.a() == LightType.Darken };
+                    if (!groups.TryGetValue(stamped.c(), out group))
+                        groups[stamped.c()] = group = new LightGroup { Darkens = l.a() == LightType.Darken };
                     // The 0.01 floor keeps black stamps in the centre and keeps W above zero, so
                     // the division for the centre never divides by zero.
                     double w = Math.Max(0.01, strength);
                     // Stamps at (2,3) with weight 1 and (4,3) with weight 0.5 give a centre of
                     // (4.75/1.5, 5.25/1.5) ≈ (3.17, 3.5).
-                    acc.X += (x + 0.5) * w;
-                    acc.Y += (y + 0.5) * w;
-                    acc.W += w;
-                    acc.Tiles++;
-                    acc.At.Add(new Point(x, y));
+                    group.X += (x + 0.5) * w;
+                    group.Y += (y + 0.5) * w;
+                    group.W += w;
+                    group.Tiles++;
+                    group.At.Add(new Point(x, y));
                     // Best starts at -1, so the first stamp always sets Colour, even a black one;
                     // after that, the brightest stamp's colour wins.
-                    if (strength > acc.Best) { acc.Best = strength; acc.Colour = colour; }
+                    if (strength > group.Best) { group.Best = strength; group.Colour = colour; }
                 }
             }
 
             var list = new System.Collections.Generic.List<LightSource>(groups.Count);
             foreach (var kv in groups)
             {
-                var acc = kv.Value;
-                var center = new Vector2((float)(acc.X / acc.W), (float)(acc.Y / acc.W));
+                var group = kv.Value;
+                var center = new Vector2((float)(group.X / group.W), (float)(group.Y / group.W));
                 // The radius is the farthest tile centre from the weighted centre; in the example
                 // above, (4.5,3.5) lies ≈1.33 away. A group with a single tile gets 0.
                 float reach = 0f;
-                foreach (var p in acc.At)
+                foreach (var p in group.At)
                     reach = Math.Max(reach, Vector2.Distance(center, new Vector2(p.X + 0.5f, p.Y + 0.5f)));
-                list.Add(new LightSource { Id = kv.Key, Center = center, Radius = reach, Color = acc.Colour, Darkens = acc.Darkens, Tiles = acc.Tiles });
+                list.Add(new LightSource { Id = kv.Key, Center = center, Radius = reach, Color = group.Colour, Darkens = group.Darkens, Tiles = group.Tiles });
             }
             // Read-only because the same list instance is handed out again from the cache.
             return list.AsReadOnly();
@@ -177,7 +177,7 @@ namespace UnderRailWorks
             public System.Diagnostics.Stopwatch At;
         }
 
-        private sealed class Acc
+        private sealed class LightGroup
         {
             public double X, Y, W;
             public float Best = -1f;

@@ -20,7 +20,7 @@ namespace UnderRailWorks.Internal
         /// Edits per normalized path, kept in the order they were added; Loaded runs them in that
         /// order, so a later edit sees an earlier one's result.
         /// </summary>
-        private static readonly Dictionary<string, List<Edit_>> edits = new Dictionary<string, List<Edit_>>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, List<ItemEdit>> edits = new Dictionary<string, List<ItemEdit>>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
         /// Maps a defined item path to its normalized base path and to the action that stamps the
         /// code and then runs the mod's edit.
@@ -37,7 +37,7 @@ namespace UnderRailWorks.Internal
         /// Load untouched and gets no edits in Loaded.
         /// </summary>
         [ThreadStatic] private static bool inside;
-        private sealed class Edit_ { public string Mod; public Action<ItemDefinition> Edit; }
+        private sealed class ItemEdit { public string Mod; public Action<ItemDefinition> Edit; }
 
         internal static void Install(Harmony harmony)
         {
@@ -66,8 +66,8 @@ namespace UnderRailWorks.Internal
 
         internal static void Edit(string mod, string path, Action<ItemDefinition> edit)
         {
-            if (!edits.TryGetValue(Norm(path), out var list)) edits[Norm(path)] = list = new List<Edit_>();
-            list.Add(new Edit_ { Mod = mod, Edit = edit });
+            if (!edits.TryGetValue(Norm(path), out var list)) edits[Norm(path)] = list = new List<ItemEdit>();
+            list.Add(new ItemEdit { Mod = mod, Edit = edit });
             // While this mod is reloading, the edit is only recorded and cached definitions are
             // not edited again.
             if (ModScope.Reloading == mod) return;
