@@ -272,15 +272,15 @@ internal static class CustomStatsTab
 
     internal static void Install(Harmony harmony)
     {
-        // Despite its name, the helper builds both prefixes and postfixes, finding the static
-        // non-public handler by name.
-        var prefix = new Func<string, HarmonyMethod>(n => new HarmonyMethod(typeof(CustomStatsTab).GetMethod(n, BindingFlags.Static | BindingFlags.NonPublic)));
-        harmony.Patch(typeof(iw).GetMethod("c", Declared, null, Type.EmptyTypes, null), postfix: prefix("Built"));
+        // The helper builds both prefixes and postfixes, finding the static non-public handler by
+        // name.
+        var patch = new Func<string, HarmonyMethod>(n => new HarmonyMethod(typeof(CustomStatsTab).GetMethod(n, BindingFlags.Static | BindingFlags.NonPublic)));
+        harmony.Patch(typeof(iw).GetMethod("c", Declared, null, Type.EmptyTypes, null), postfix: patch("Built"));
         // The postfix on the three-argument constructor takes the snapshot for each new instance.
-        harmony.Patch(typeof(iw).GetConstructor(new[] { typeof(e3q), typeof(a9m), typeof(bool) }), postfix: prefix("Opened"));
+        harmony.Patch(typeof(iw).GetConstructor(new[] { typeof(e3q), typeof(a9m), typeof(bool) }), postfix: patch("Opened"));
 
-        harmony.Patch(typeof(amm).GetMethod("a", Declared, null, new[] { typeof(cku) }, null), prefix: prefix("Closing"));
-        harmony.Patch(typeof(iw).GetMethod("d", Declared, null, Type.EmptyTypes, null), postfix: prefix("ImportButton"));
-        harmony.Patch(typeof(iw).GetMethod("a", Declared, null, new[] { typeof(object), typeof(b25) }, null), prefix: prefix("ImportClicked"));
+        harmony.Patch(typeof(amm).GetMethod("a", Declared, null, new[] { typeof(cku) }, null), prefix: patch("Closing"));
+        harmony.Patch(typeof(iw).GetMethod("d", Declared, null, Type.EmptyTypes, null), postfix: patch("ImportButton"));
+        harmony.Patch(typeof(iw).GetMethod("a", Declared, null, new[] { typeof(object), typeof(b25) }, null), prefix: patch("ImportClicked"));
     }
 }
