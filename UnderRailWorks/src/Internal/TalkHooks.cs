@@ -16,7 +16,7 @@ using IGameScreenManager = global::ps;
 using GameServices = global::bpo;
 using IGlobals = global::cnk;
 using StateSheet = global::au2;
-using Job = global::j7;
+using TalkAspect = global::j7;
 using FormattedText = global::ecs;
 using TextRow = global::dl6;
 using TextRun = global::bph;
@@ -56,7 +56,7 @@ namespace UnderRailWorks.Internal
             public StateSheet Saved;
             public Character Npc;
             public Character Who;
-            public Job Mine, Theirs;
+            public TalkAspect Mine, Theirs;
             /// <summary>
             /// Seconds added up by Tick since the walk began, compared against 30 and 2.
             /// </summary>
