@@ -474,7 +474,7 @@ namespace UnderRailWorks
 			{
 				if (!string.IsNullOrEmpty(skill.j6()) && !installed.Contains(skill.j6().ToLowerInvariant()) && StatPoints(skill) > 0)
 				{
-					list.Add("the skill " + ((object)skill).GetType().Name + " (" + func(skill.j6()) + ")");
+					list.Add("the skill " + skill.GetType().Name + " (" + func(skill.j6()) + ")");
 				}
 			}
 			if (!installed.Contains("xpbl"))
@@ -502,9 +502,9 @@ namespace UnderRailWorks
 		{
 			// Falls back to the runtime type name when there is no public string Name or it is
 			// empty.
-			PropertyInfo property = ((object)feat).GetType().GetProperty("Name", BindingFlags.Instance | BindingFlags.Public);
+			PropertyInfo property = feat.GetType().GetProperty("Name", BindingFlags.Instance | BindingFlags.Public);
 			string text = ((property == null) ? null : property.GetValue(feat, null) as string);
-			return string.IsNullOrEmpty(text) ? ((object)feat).GetType().Name : text;
+			return string.IsNullOrEmpty(text) ? feat.GetType().Name : text;
 		}
 
 		/// <summary>

@@ -733,7 +733,7 @@ namespace UnderRailWorks
             // Free tiles within radius 3 of the player's rounded position, sorted by Manhattan
             // distance from the exact position; the nearest is skipped, so followers start one
             // step further out.
-            var tiles = World.FreeTilesNear((int)System.Math.Round((double)at.X), (int)System.Math.Round((double)at.Y), 3)
+            var tiles = World.FreeTilesNear((int)System.Math.Round(at.X), (int)System.Math.Round(at.Y), 3)
                 .OrderBy(t => System.Math.Abs(t.X - at.X) + System.Math.Abs(t.Y - at.Y))
                 .Skip(1).ToList();
             // Followers are matched to tiles in order; when there are more followers than tiles,
@@ -949,8 +949,8 @@ namespace UnderRailWorks
                 // follower, which favours the leader's near side. Leader (10,10), follower (2,10):
                 // tile (9,10) scores 1 + 4.9 = 5.9, tile (11,10) scores 1 + 8.1 = 9.1, so (9,10)
                 // wins.
-                var tile = World.FreeTilesNear((int)System.Math.Round((double)lead.X), 
-                    (int)System.Math.Round((double)lead.Y), f.Distance)
+                var tile = World.FreeTilesNear((int)System.Math.Round(lead.X), 
+                    (int)System.Math.Round(lead.Y), f.Distance)
                     .OrderBy(t => (t.X - lead.X) * (t.X - lead.X) + (t.Y - lead.Y) * (t.Y - lead.Y) 
                         + 0.1 * ((t.X - here.X) * (t.X - here.X) + (t.Y - here.Y) * (t.Y - here.Y)))
                     .Select(t => new Microsoft.Xna.Framework.Point?(t))
@@ -1063,8 +1063,8 @@ namespace UnderRailWorks
 			// call.
 			var occupied = new HashSet<Microsoft.Xna.Framework.Point>(UnderRailWorks.World.Characters.Where(
                 (Character c) =>c.Area != null && c.Area.Name == area.Name).Select((Character c) => new Microsoft.Xna.Framework.Point(
-			(int)System.Math.Round((double)c.Position.X), 
-			(int)System.Math.Round((double)c.Position.Y))));
+			(int)System.Math.Round(c.Position.X), 
+			(int)System.Math.Round(c.Position.Y))));
 
 			// The square from -radius to radius is cut to a disc: an offset counts only when dx² +
 			// dy² ≤ radius². Radius 1 keeps 5 tiles with the corners dropped, radius 3 keeps 29
@@ -1679,7 +1679,7 @@ namespace UnderRailWorks
 			if (World.Flags == null) {
 				return;
 			}
-			e2b flags = (e2b)World.Flags.GetValue((object)e);
+			e2b flags = (e2b)World.Flags.GetValue(e);
 			World.Flags.SetValue(e, (e2b)(on ? (int)flags | 8 : (int)flags & ~8));
 		}
 
@@ -1800,8 +1800,8 @@ namespace UnderRailWorks
             // twice the width and height times the zoom, rounded up: width 32, height 16 and zoom
             // 1.5 give 96 by 48.
             return new Microsoft.Xna.Framework.Rectangle((int)vector.X, 
-                (int)vector.Y, (int)System.Math.Ceiling((double)(width * 2 * zoom)), 
-                (int)System.Math.Ceiling((double)(height * 2 * zoom)));
+                (int)vector.Y, (int)System.Math.Ceiling(width * 2 * zoom), 
+                (int)System.Math.Ceiling(height * 2 * zoom));
         }
 
         #region Player

@@ -321,7 +321,7 @@ namespace UnderRailWorks.Internal
                 FitTabs(options, tabs);
                 // The dialog's page field now points at the new page, so the rows built next land
                 // on it.
-                Page.SetValue(options, (object)page);
+                Page.SetValue(options, page);
 
                 // The page's current size is kept in clip so it can be put back once the rows are
                 // built.
