@@ -462,19 +462,18 @@ namespace UnderRailWorks
 			{
 				list.Add("made with a newer game version (" + version + ")");
 			}
-			Func<string, string> func = Expansions.Name;
 			foreach (ai8 feat in ((efk)sheet).aj())
 			{
 				if (!string.IsNullOrEmpty(feat.au()) && !installed.Contains(feat.au().ToLowerInvariant()))
 				{
-					list.Add("the feat " + FeatName(feat) + " (" + func(feat.au()) + ")");
+					list.Add("the feat " + FeatName(feat) + " (" + Expansions.Name(feat.au()) + ")");
 				}
 			}
 			foreach (csn skill in ((efk)sheet).bn())
 			{
 				if (!string.IsNullOrEmpty(skill.j6()) && !installed.Contains(skill.j6().ToLowerInvariant()) && StatPoints(skill) > 0)
 				{
-					list.Add("the skill " + skill.GetType().Name + " (" + func(skill.j6()) + ")");
+					list.Add("the skill " + skill.GetType().Name + " (" + Expansions.Name(skill.j6()) + ")");
 				}
 			}
 			if (!installed.Contains("xpbl"))
