@@ -237,11 +237,9 @@ namespace UnderRailWorks
         // The creature blueprint whose file name is the name's letters and digits, lower-cased.
         // Null when there is no such blueprint.
         internal static string BlueprintFor(string name) {
-			#region if
             if (string.IsNullOrEmpty(name)) {
                 return null;
             }
-			#endregion
 
             // Only letters and digits survive, then lower-cased: "Rat-Man 2" becomes "ratman2".
             string key = new string(name.Where(System.Char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
@@ -430,7 +428,6 @@ namespace UnderRailWorks
         }
 
         internal static bool Place(string owner, Placement p) {
-            #region if
             // The refusal comes before the argument checks, so an incomplete placement is not
             // reported while Simulation refuses.
             if (Simulation.Refuses("World.Place")) {
@@ -440,12 +437,10 @@ namespace UnderRailWorks
             if (p == null || p.Id == null || p.Zone == null || p.Blueprint == null) {
                 throw new System.ArgumentException("a placement needs Id, Zone and Blueprint");
             }
-            #endregion
 
             // A null owner becomes the empty string, which the collision message shows as another
             // mod.
             owner = owner ?? string.Empty;
-			#region if
             // Ids are compared exactly but owners ignoring case: the same mod placing an id again
             // passes and replaces it, while another owner is reported through ModProblems and the
             // first placement is kept. Owner b re-using an id held by a gets "placement x: a
@@ -458,7 +453,6 @@ namespace UnderRailWorks
                         + (claimed.Length == 0 ? "its" : claimed + "'s") + " stays", true);
                 return false;
             }
-			#endregion
 
 			// Ownership is recorded before the list changes; the list is also changed under the
 			// same lock by ForgetPlacements, DespawnPlaced, Adopt, ForgetAll and Forget.
@@ -512,7 +506,6 @@ namespace UnderRailWorks
 		/// <param name="side">its side</param>
 		/// <returns>are the character</returns>
 		public static Character Spawn(string blueprint, Area area, int x, int y, Side side, int facing = -1) {
-			#region if
 			if (Simulation.Refuses("World.Spawn")) {
                 return null;
             }
@@ -524,7 +517,6 @@ namespace UnderRailWorks
             if (zone == null || area == null || current == null || area.Game.i() != current) {
                 return null;
             }
-			#endregion
 
             // Ids come from the shared counter, which also numbers object:, adopted and travelling
             // placements; the first call in a session gives spawn:1.
@@ -849,7 +841,6 @@ namespace UnderRailWorks
         /// <summary>Make a character follow another: when it falls behind, it goes to a free tile
         /// near the leader. A null leader stops the following.</summary>
         internal static void SetFollow(Character who, Character leader, int distance, bool travels = false) {
-			#region if
 			// Without an entity there is no key to file the follow under.
 			if (who == null || who.Entity == null) {
 				return;
@@ -859,7 +850,6 @@ namespace UnderRailWorks
 				followers.Remove(who.Entity);
 				return;
 			} 
-			#endregion
 
 			// One entry per follower, keyed by its entity, so a new call replaces the old leader
 			// and distance. The distance is at least 1: 0 or -3 becomes 1. Wait starts at 0, so
@@ -1052,11 +1042,9 @@ namespace UnderRailWorks
         public static System.Collections.Generic.IList<Microsoft.Xna.Framework.Point>
         FreeTilesNear(Area area, int x, int y, int radius) {
             var free = new List<Microsoft.Xna.Framework.Point>();
-			#region if
 			if (area == null) {
                 return free;
 			}
-			#endregion
 
 			// Tiles holding a living character of the same area, by rounded position, count as
 			// taken; areas are matched by Name, and the zone's characters are read anew on every
@@ -1117,7 +1105,6 @@ namespace UnderRailWorks
         /// <summary>The placement that put an entity in its room; null for anything that was not
         /// one.</summary>
         internal static Placement PlacementOf(b0b e) {
-            #region if
             if (!(e is c5x)) {
                 return null;
             }
@@ -1125,7 +1112,6 @@ namespace UnderRailWorks
             // A linear reverse lookup over placed; the record is then found by exact id in the
             // locked list, null when it has been removed since.
             var item = placed.FirstOrDefault(x => x.Value == e);
-            #endregion
             if (item.Key == null) {
                 return null;
             }
@@ -1138,7 +1124,6 @@ namespace UnderRailWorks
         /// <summary>Put a room's placements in it: each one that is not already there, was not
         /// taken away, and whose condition holds. Called as a room is created.</summary>
         internal static void SpawnPlacements(c1a zone, string zoneId, bool zoneLoaded = false) {
-			#region if
 			if (zone == null || zoneId == null) {
                 return;
             }
@@ -1154,12 +1139,10 @@ namespace UnderRailWorks
             if (Simulation.IsMirror && !Simulation.Applying) {
                 return;
             }
-			#endregion
 
             // A snapshot of the matching placements is walked, since spawning runs conditions and
             // Setup, which may place or remove placements. Room ids match ignoring case.
             foreach (var p in placements.Where(x => string.Equals(x.Zone, zoneId, StringComparison.OrdinalIgnoreCase)).ToList()) {
-				#region if
 				// Already here means the recorded entity's ag() is set and that value's i() is
 				// this zone; an entity left in another zone does not count, and the placement
 				// spawns anew, replacing its entry in placed.
@@ -1187,7 +1170,6 @@ namespace UnderRailWorks
                     continue;
                 }
 
-				#endregion
                 try {
 					var home = new Microsoft.Xna.Framework.Vector3(p.X, p.Y, 0f);
 					object[] ctorParameters = new object[] { p.Area, 
@@ -1318,12 +1300,10 @@ namespace UnderRailWorks
                     // moves on.
                     string id = placed.First(x => x.Value == item.Key).Key;
                     Placement p = placements.FirstOrDefault(x => x.Id == id);
-                    #region if
 					// Without a record, the entity goes back as it is, with no Apply.
 					if (p != null) {
                         Apply(p, item.Key);
                     }
-					#endregion
                 }
                 catch (System.Exception ex) {
                     Log.Warn("world: putting back a placed character failed: " + ex.Message);
@@ -1336,7 +1316,6 @@ namespace UnderRailWorks
         internal static void ReapplyAll() {
             // The list is copied, so applying cannot disturb the loop.
             foreach (var item in placed.ToList()) {
-                #region if
                 // Entities not standing in a room, or with no record left, are passed over.
                 Placement p = placements.FirstOrDefault(x => x.Id == item.Key);
                 if (p != null && ((b0b)item.Value).ag() != null) {
@@ -1347,7 +1326,6 @@ namespace UnderRailWorks
                         Log.Warn("world: " + p.Id + ": " + ex.Message);
                     }
                 }
-                #endregion
             }
         }
 
@@ -1396,14 +1374,12 @@ namespace UnderRailWorks
 		/// <summary>Export the player's character, the way the game does.</summary>
 		/// <returns>whether there was a game and a player to export</returns>
 		public static bool ExportPlayer() {
-            #region if
             // False without the cnk service or a Player; otherwise arv() is called and true is
             // returned, whatever that call does.
             var gd = bpo.GetService<cnk>();
             if (gd == null || Player == null) {
                 return false;
             }    
-            #endregion
 
             gd.arv();
             return true;
@@ -1415,7 +1391,6 @@ namespace UnderRailWorks
         /// <returns>the request reached the game</returns>
         public static bool Travel(string zone, string entry) 
         {
-            #region if
 			if (Simulation.Refuses("World.Travel")) {
                 return false;
             }
@@ -1426,7 +1401,6 @@ namespace UnderRailWorks
             if (mover == null || string.IsNullOrEmpty(zone) || string.IsNullOrEmpty(entry)) {
                 return false;
             }    
-            #endregion
 
             // The request is a c2w of zone and entry, passed with the mover to a0l.a; true says
             // only that the call was made, not that the travel happened.
@@ -1460,7 +1434,6 @@ namespace UnderRailWorks
         /// <returns>the character, or null when the file can't be used</returns>
         public static Character SpawnFromCharacterFile(string path, int x, int y) 
         {
-            #region if
             if (Simulation.Refuses("SpawnFromCharacterFile")) {
                 return null;
             }
@@ -1483,7 +1456,6 @@ namespace UnderRailWorks
                 Log.Write("world: " + path + " has no player sheet");
                 return null;
             }
-            #endregion
 
             // A second body out of the same file is a second character with the same unique id.
             if (World.UidField != null 
@@ -1543,7 +1515,6 @@ namespace UnderRailWorks
         /// <exception cref="System.Exception">the sheet could not be serialized</exception>
         internal static bool WriteSheet(au2 sheet, string path, DateTime made) 
         {
-#region if
             // False without a sheet, the cnk service or its aqu().
             var gd = bpo.GetService<cnk>();
             if (sheet == null || gd == null || gd.aqu() == null) {
@@ -1566,7 +1537,6 @@ namespace UnderRailWorks
             if (!string.IsNullOrEmpty(folder)) {
                 Directory.CreateDirectory(folder);
             }
-#endregion
 
 			// The delegates in the sheet's graph are detached while it is written, and put back
 			// the moment the write is over.
@@ -1608,7 +1578,6 @@ namespace UnderRailWorks
 			// keeps its delegates.
 			while (stack.Count > 0 && seen.Count < 200_000) {
 				var o = stack.Pop();
-				#region if
 				// Strings, delegates, primitives and enums have nothing to walk into; a boxed
 				// struct passes this test and is walked like a class.
 				if (o == null || o is string || o is Delegate || o.GetType().IsPrimitive 
@@ -1664,7 +1633,6 @@ namespace UnderRailWorks
 						}
 					}
 				}
-				#endregion
 			}
 
 			return taken;
@@ -1762,13 +1730,11 @@ namespace UnderRailWorks
             a7m view = View;
             int width;
             int height;
-            #region if
             // Nothing is returned unless there is a view and TileMarks.Size reports a tile width
             // and height for it.
             if (view == null || !TileMarks.Size(view, out width, out height)) {
 				return default(System.Nullable<Microsoft.Xna.Framework.Vector2>);
 			}
-            #endregion
 
 			float zoom = WorldViews.Zoom(view);
 			Microsoft.Xna.Framework.Vector2 vector = ((dnn)view).vq(position.X, position.Y, position.Z);
@@ -1787,12 +1753,9 @@ namespace UnderRailWorks
             a7m view = View;
             int width;
             int height;
-            #region if
             if (view == null || !TileMarks.Size(view, out width, out height)) {
                 return default(System.Nullable<Microsoft.Xna.Framework.Rectangle>);
             }
-
-			#endregion
 
 			float zoom = WorldViews.Zoom(view);
             var vector = ((dnn)view).vq((float)tile.X, (float)tile.Y, 0f);
