@@ -137,7 +137,7 @@ namespace UnderRailWorks {
                 // Point.Zero stands for "no tile found", since FirstOrDefault returns it for an
                 // empty list. If no tile is found or WalkTo fails, the run is dropped and nothing
                 // is registered.
-                if (near == Microsoft.Xna.Framework.Point.Zero || !speaker.WalkTo((int)near.X, (int)near.Y)) {
+                if (near == Microsoft.Xna.Framework.Point.Zero || !speaker.WalkTo(near.X, near.Y)) {
                     return false;
                 }
                 // The run is not started here but stored in TalkHooks.Walking, which IsOpen

@@ -171,7 +171,7 @@ namespace UnderRailWorks {
 			// Only X and Y are compared, against the floor of the character's tile less 0.01, so
 			// objects on the same tile count as in front. For a character at 3.7,5.2 the limits
 			// are 2.99 and 4.99: scenery at 3,5 is in front, but scenery at 2.5,6 is not.
-			return p.X > (float)Math.Floor((double)o.X) - 0.01f && p.Y > (float)Math.Floor((double)o.Y) - 0.01f;
+			return p.X > (float)Math.Floor(o.X) - 0.01f && p.Y > (float)Math.Floor(o.Y) - 0.01f;
 		}
 
 		/// <summary>Whether this layer is in front of the character and overlaps its bounds on screen.</summary>

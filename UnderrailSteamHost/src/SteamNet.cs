@@ -169,7 +169,7 @@ internal static class SteamNet {
     private static IntPtr Stub(IntPtr target) {
         IntPtr stub;
         if (stubs.TryGetValue(target, out stub)) return stub;
-        stub = VirtualAlloc(IntPtr.Zero, (UIntPtr)16, 0x1000 | 0x2000, 0x40);
+        stub = VirtualAlloc(IntPtr.Zero, 16, 0x1000 | 0x2000, 0x40);
         // The target address is taken as a 32-bit value and spliced into the code bytes below.
         byte[] address = BitConverter.GetBytes(target.ToInt32());
         byte[] code = { 0x58, 0x59, 0x50, 0xB8, address[0], address[1], address[2], address[3], 0xFF, 0xE0 };

@@ -489,7 +489,7 @@ namespace UnderRailWorks.Internal {
             var checks = Enumerable.Range(2, Math.Max(0, list.Count - 2)).Where(k => {
                 var m = list[k].operand as MethodInfo;
                 var keyboard = list[k - 1].operand as MethodInfo;
-                return m != null && m.Name == "IsKeyDown" && keyboard != null && keyboard.DeclaringType == typeof(d1o) && list[k - 2].LoadsConstant((long)reverse);
+                return m != null && m.Name == "IsKeyDown" && keyboard != null && keyboard.DeclaringType == typeof(d1o) && list[k - 2].LoadsConstant(reverse);
             }).ToList();
             Expect("outline reverse-highlight checks", checks.Count, 1);
             // If the literal were missing, label would be -1, the backward walk would not run, and

@@ -31,7 +31,7 @@ namespace UnderRailWorks.Internal
                 if ((long)icon <= 1) { Log.Write("window icon: none in " + exe); return; }
                 IntPtr window = FnaWindow.Hwnd(game.Window.Handle);
                 // Big (1) for the task bar and Alt+Tab, small (0) for the title bar.
-                SendMessageW(window, WM_SETICON, (IntPtr)1, icon);
+                SendMessageW(window, WM_SETICON, 1, icon);
                 SendMessageW(window, WM_SETICON, IntPtr.Zero, icon);
                 Log.Write("window icon: the game's own, from " + exe);
             }
