@@ -569,7 +569,7 @@ namespace UnderRailWorks
             // This returns without effect when the character or text is null, when there is no ps
             // service, or when the character is not in an area.
             if (who == null || text == null || bpo.GetService<ps>() == null || who.Area == null) return;
-            bmj.a(who.Entity, (c3r)FloatingCtor.Invoke(new object[] { text, color ?? Default, (object)null, big }));
+            bmj.a(who.Entity, (c3r)FloatingCtor.Invoke(new object[] { text, color ?? Default, null, big }));
         }
 
         // Add a line to the feeds it names.

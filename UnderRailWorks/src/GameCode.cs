@@ -186,7 +186,7 @@ namespace UnderRailWorks
                     // Member keys are the type and member joined by a newline, so splitting gives
                     // both back.
                     var sep = pair.Key.Split('\n');
-                    var got = (object)(pair.Value.Kind == 'f' ? Field(sep[0], sep[1]) : (object)Method(sep[0], sep[1]));
+                    var got = pair.Value.Kind == 'f' ? Field(sep[0], sep[1]) : (object)Method(sep[0], sep[1]);
                     if (got != null) moks++; else gone.Add(sep[0] + "." + sep[1] + " (" + pair.Value.Scrambled + " " + pair.Value.Extra + ")");
                 }
             // Only the first 40 misses go into this line. The returned text counts all of them,

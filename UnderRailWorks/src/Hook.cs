@@ -336,7 +336,7 @@ namespace UnderRailWorks
             T[] list = handlers;
             // Compares references, so a handler whose type overrides equality still matches only
             // itself.
-            for (int i = 0; i < list.Length; i++) if ((object)list[i] == (object)handler) return owners[i];
+            for (int i = 0; i < list.Length; i++) if (list[i] == handler) return owners[i];
 
             return "?";
         }

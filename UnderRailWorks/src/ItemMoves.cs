@@ -259,7 +259,7 @@ namespace UnderRailWorks
         {
             // Walks base types until one is built from FreeItemSlotControl<>; returns null when
             // none is.
-            for (var t = ((object)cell).GetType(); t != null; t = t.BaseType)
+            for (var t = cell.GetType(); t != null; t = t.BaseType)
             {
                 if (!t.IsGenericType || t.GetGenericTypeDefinition() != typeof(TimelapseVertigo.UI.Controls.FreeItemSlotControl<>)) continue;
                 // Only fields declared at that generic level are searched, and the first

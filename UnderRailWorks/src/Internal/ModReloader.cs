@@ -444,7 +444,7 @@ namespace UnderRailWorks.Internal
         {
             // Mods switched on for the next start count too.
             return ModLoader.Mods.Where(m =>
-                ((m.Loaded || (m.Enabled && m.RestartPending)) && (object)m != (object)mod
+                ((m.Loaded || (m.Enabled && m.RestartPending)) && m != mod
                     && m.Requires.Any(d => d.Id.Equals(mod.Id, StringComparison.OrdinalIgnoreCase)))).ToList();
         }
 

@@ -265,10 +265,10 @@ namespace UnderRailWorks.Internal {
             if (Current.Count == 0 && running.Count == 0 && !SideFile.HasOthers(Root, OwnKeys)) return null;   // nothing to keep: no file (a new game)
             var data = new Dictionary<string, object> {
                 { "works", "0.0.1" },
-                { "mods", (object)Current },
-                { "versions", (object)ver },
+                { "mods", Current },
+                { "versions", ver },
                 { "running", running },
-                { "token", (object)Token }
+                { "token", Token }
             };
             var zoneId = World.ZoneId;
             var zoneOwner = Zones.OwnerOf(zoneId);
