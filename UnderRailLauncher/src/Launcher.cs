@@ -163,7 +163,7 @@ static class Launcher
         var unsupported = false;
         // "isn't supported" may sit anywhere in the chain, but the reason shown is always the
         // unwrapped exception's own message.
-        for (var e = (Exception)inner; e != null; e = e.InnerException)
+        for (var e = inner; e != null; e = e.InnerException)
             if (e.Message.Contains("isn't supported")) unsupported = true;
 
         string logPath = LogPath;

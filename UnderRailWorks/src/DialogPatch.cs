@@ -484,7 +484,7 @@ namespace UnderRailWorks {
         }
 
         public DialogLine Option(string text, string goTo, params Outcome[] then) {
-            return this.Option(text, goTo, (Condition)null, then);
+            return this.Option(text, goTo, null, then);
         }
 
         public DialogLine Option(string text, string goTo, Condition when, params Outcome[] then) {

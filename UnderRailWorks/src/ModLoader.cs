@@ -962,7 +962,7 @@ namespace UnderRailWorks {
                     // trimmed; a read error gives null, and an empty value gives an empty string
                     // rather than null.
                     string l = File.Exists(ListPath) ? File.ReadAllLines(ListPath).FirstOrDefault(x => x.StartsWith("@profile=", System.StringComparison.OrdinalIgnoreCase)) : null;
-                    return l == null ? (string)null : l.Substring("@profile=".Length).Trim();
+                    return l == null ? null : l.Substring("@profile=".Length).Trim();
                 } catch { return null; }
             }
         }
@@ -1353,7 +1353,7 @@ namespace UnderRailWorks {
                 method.Invoke(null, args);
                 // For a WorksMod entry the patch list comes from the instance's Harmony; a () or
                 // (string) entry logs no patches.
-                if (harmony == null && parameters.Length == 1 && parameters[0].ParameterType == typeof(WorksMod)) harmony = (Harmony)instance.Harmony;
+                if (harmony == null && parameters.Length == 1 && parameters[0].ParameterType == typeof(WorksMod)) harmony = instance.Harmony;
                 mod.Loaded = true;
                 ModConfig.Register(mod, t.Assembly);
                 // GetPatchedMethods is called through reflection on whichever Harmony object the
@@ -1414,7 +1414,7 @@ namespace UnderRailWorks {
                         ModConfig.Register(mod, assembly);
                         // Patches are listed from the instance's Harmony after Load, once Load's
                         // patches are in.
-                        string[] patchedNames = ((IEnumerable<MethodBase>)instance.Harmony.GetPatchedMethods()).Select(m => m.DeclaringType.Name + "." + m.Name).ToArray();
+                        string[] patchedNames = instance.Harmony.GetPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).ToArray();
                         UnderRailWorks.Internal.Log.Write("mods: loaded " + mod.Id + " " + mod.VersionText + " (" + Path.GetFileName(dll) + ", " + t.FullName + ")"
                             + (patchedNames.Length > 0 ? ", patched: " + string.Join(", ", patchedNames) : string.Empty));
                         entryPoints++;

@@ -88,7 +88,7 @@ namespace UnderRailWorks
                 // element state.
                 if (player != null && player.Inventory.Has(KeyCode, 1, true)) return true;
                 // With no state dictionary the null-conditional gives null, and null > 0 is false.
-                return (State("cc_ph_houseState") as Dictionary<PlayerHouseElement, string>)?.Count > 0;
+                return State("cc_ph_houseState")?.Count > 0;
             }
         }
 
