@@ -324,8 +324,7 @@ namespace UnderRailWorks
         // Only an attack made with a weapon names its ammunition.
         private static string Ammo(cwt a)
         {
-            cd1 weapon;
-            return weaponOf.TryGetValue(a, out weapon) || a.ai != null ? a.x.ToString() : null;
+            return weaponOf.TryGetValue(a, out _) || a.ai != null ? a.x.ToString() : null;
         }
 
         private static List<DamagePart> Parts(List<csk> list)

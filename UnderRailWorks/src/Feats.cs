@@ -213,8 +213,7 @@ namespace UnderRailWorks
         // Could the character pick this feat now; why tells why not.
         public static bool CanTake(Character who, string key)
         {
-            string why;
-            return CanTake(who, key, out why);
+            return CanTake(who, key, out _);
         }
         public static bool CanTake(Character who, string key, out string why)
         {

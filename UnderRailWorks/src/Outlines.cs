@@ -21,8 +21,7 @@ namespace UnderRailWorks
 
         internal static bool Has(bym set)
         {
-            a2f layer;
-            return set != null && outlined.TryGetValue(set, out layer);
+            return set != null && outlined.TryGetValue(set, out _);
         }
 
         /// <summary>Mods' requests, each a callback that says whether it wants the outlines now.</summary>

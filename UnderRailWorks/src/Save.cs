@@ -136,9 +136,7 @@ namespace UnderRailWorks
 
 			public static bool Capturing(GraphicsDevice g)
 			{
-				Vector2 a;
-				float k;
-				return Capturing(g, out a, out k);
+				return Capturing(g, out _, out _);
 			}
 
 			/// <summary>

@@ -311,7 +311,7 @@ namespace UnderRailWorks.Internal
         /// <summary>
         /// The form used by the replacements that don't need to know which mod answered.
         /// </summary>
-        static string Map(string path) { string m; return Map(path, out m); }
+        static string Map(string path) { return Map(path, out _); }
 
         // File
         public static FileStream OpenRead(string path) { return File.OpenRead(Map(path)); }

@@ -107,8 +107,7 @@ namespace UnderRailWorks.Internal
                 cache.Remove(key);
             }
             string who = mod ?? "the Works logo";
-            int w, h;
-            string refusal = ModIconPath.Check(path, out w, out h);
+            string refusal = ModIconPath.Check(path, out _, out _);
             if (refusal != null)
             {
                 // The warning key carries the file's time, so a file that is changed and still

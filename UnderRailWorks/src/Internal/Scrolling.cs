@@ -385,7 +385,7 @@ namespace UnderRailWorks.Internal
       lock (entries) return key != null && entries.TryGetValue(key, out var list) ? Top(list)?.Mod : null;
     }
 
-    internal bool Contains(string key) { T x; return TryGet(key, out x); }
+    internal bool Contains(string key) { return TryGet(key, out _); }
     internal int Count { get { lock (entries) return entries.Count; } }
     internal List<string> Keys { get { lock (entries) return entries.Keys.ToList(); } }
     /// <summary>
