@@ -174,15 +174,15 @@ internal static class AudioHooks
     {
         string chosen = null;
         var current = CurrentChoice.GetValue(__instance) as bn3;
-        if (current?.a()?.StartsWith("works:", StringComparison.Ordinal) != true)
+        bool mine = current?.a()?.StartsWith("works:", StringComparison.Ordinal) == true;
+        if (!mine)
             gameChoice = current?.a();
         if (Music.Choosing.Any)
         {
             var pick = new SongChoice
             {
                 // A mod's own choice steps aside for the game's last one.
-                GameChoice = current?.a()?.StartsWith("works:",
-                    System.StringComparison.Ordinal) == true ? gameChoice : current?.a(),
+                GameChoice = gameChoice,
             };
             // All handlers share one SongChoice, so a later handler can overwrite an earlier one's
             // Song.
@@ -192,18 +192,15 @@ internal static class AudioHooks
 
         if (chosen == null)
         {
-            // A mod's song is dropped back for the game's own choice.
-            if (current?.a() != null &&
-                current.a().StartsWith("works:", StringComparison.Ordinal))
+            // A mod's song is dropped back for the game's own choice: cleared, so that the game
+            // picks afresh instead of keeping the mod's song.
+            if (mine)
             {
                 CurrentChoice.SetValue(__instance, null);
                 Playing = null;
                 return true;
             }
-            // A "works:" choice was cleared above so that the game picks afresh instead of keeping
-            // the mod's song.
             Playing = current?.a();
-            gameChoice = current?.a();
             return true;
         }
         // Example: a handler picks "Theme" while nothing is current. ad3 gets "theme" and the
