@@ -24,7 +24,7 @@ namespace UnderRailWorks.Tests
                 File.WriteAllText(Path.Combine(f.Mods, "world", "data", "Maps", "cave.uz"), "Area=Cave 4 4\nGround=0 0 4 4\nEntry=1 1\n");
                 f.Environment["UNDERRAILWORKS_TEST"] = "1";
                 var lines = new[] {
-                    "works.newgame", "world.tab", "works.accept Hero", "world.sheet", "world.rules", "world.levels", "world.exits", "world.members", "world.talk",
+                    "works.newgame", "world.tab", "works.accept Hero", "world.tiles", "world.sheet", "world.rules", "world.levels", "world.exits", "world.members", "world.talk",
                     // W4: the guard, 4 tiles off, holds the party back; within 3 it lets it go.
                     "world.party on", "world.travel street FromYard", "world.wait", "world.where",
                     "world.walk Guard 3 3", "wait:40", "world.where Guard", "world.travel street FromYard", "world.wait", "world.where",
@@ -88,6 +88,7 @@ namespace UnderRailWorks.Tests
         {
             Assert.Contains("used Fixture by Hero", run.Output);
             Assert.Contains("used Container by Hero; follower close", run.Output);
+            Assert.Contains("tiles Prop Door Floor Floor", run.Output);
         }
 
         [Fact]

@@ -70,8 +70,8 @@ namespace UnderRailWorks {
             if (ch.GetAspect<cnb>() != null) return TileKind.Door;
             // A solid needs cd0 and must lack dha.
             if (ch.GetAspect<cd0>() == null || ch.GetAspect<dha>() != null) return TileKind.Nothing;
-            // A solid with a null or empty name is an Obstacle; one with a name is a Cabinet.
-            return string.IsNullOrEmpty(Name(e)) ? TileKind.Obstacle : TileKind.Cabinet;
+            // A solid with a null or empty name is a Wall; one with a name is a Prop.
+            return string.IsNullOrEmpty(Name(e)) ? TileKind.Wall : TileKind.Prop;
         }
 
         /// <summary>A character's attitude to the player. <c>None</c> for an

@@ -177,7 +177,7 @@ namespace UnderRailWorks
     public enum HouseRoom { EntranceHall, LivingRoom, Kitchen }
 
     /// <summary>What is on a tile.</summary>
-    public enum TileKind { Nothing, Floor, Wall, Prop, Door, Obstacle, Cabinet }
+    public enum TileKind { Nothing, Floor, Wall, Prop, Door }
     public enum TileMarkStyle { Fill, Outline }
 
     public interface IPlayerScreens

@@ -191,6 +191,11 @@ public static class WorldProbe
         Commands.Add(mod, "world.import", "world.import: the pack world.export kept", run => "import: " + Zones.Import(kept));
         Commands.Add(mod, "world.drop", "world.drop: a bag with two bandages at 3,3", run =>
             "drop: " + Containers.LootBagAt(3, 3, Guid.NewGuid().ToString()).Add("consumables\\Bandage", 2));
+        Commands.Add(mod, "world.tiles", "world.tiles: what the yard's crate, door (as itself and as floor) and ground make their tiles", run =>
+        {
+            var area = World.Player.Area;
+            return "tiles " + area.KindAt(9, 2, false) + " " + area.KindAt(11, 5, false) + " " + area.KindAt(11, 5, true) + " " + area.KindAt(3, 3, false);
+        });
         Commands.Add(mod, "world.bags", "world.bags: the zone's containers and what they hold", run => "bags: " + string.Join("; ",
             World.Containers.Select(c => c.Name + " " + string.Join(",", c.Items.Select(i => i.Name + "*" + i.Stacks)))));
         // W1, W3: a character from the player's file, given his later sheet, sides, trades and
